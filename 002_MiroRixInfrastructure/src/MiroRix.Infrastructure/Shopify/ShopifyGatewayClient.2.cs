@@ -1,0 +1,196 @@
+using System.IO;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using MiroRix.Application.Shopify;
+
+namespace MiroRix.Infrastructure.Shopify;
+
+public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IShopifyGateway, IShopifyProductMediaOrderingGateway, IShopifyFilesGateway, IShopifyProductVariantsGateway, IShopifyVariantMediaGateway, IShopifyProductDetailGateway, IShopifyCustomersGateway, IShopifyProductImageCopyGateway, IShopifyProductVideoGateway
+{
+    private async Task<JsonElement> Request(string backend, string path, HttpMethod method, object? body, ShopifySession? session, CancellationToken ct)
+    {
+        var uri = new Uri(ShopifyAddress.Backend(backend), path);
+        using var request = new HttpRequestMessage(method, uri);
+        try
+        {
+            if (session is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
+            if (body is not null) request.Content = JsonContent.Create(body, options: Json);
+            using var response = await ahv.SendAsync(request, ct);
+            if (!response.IsSuccessStatusCode)
+            {
+                var message = response.StatusCode switch
+                {
+                    System.Net.HttpStatusCode.Unauthorized => "La connexion Shopify a expiré ou a été révoquée. Reconnectez la boutique.",
+                    System.Net.HttpStatusCode.Forbidden => "Cette connexion ne permet pas cette opération. Reconnectez la boutique avec les autorisations nécessaires.",
+                    System.Net.HttpStatusCode.NotFound => "La passerelle Shopify n’est pas encore déployée sur ce serveur, ou la fiche est introuvable.",
+                    System.Net.HttpStatusCode.Conflict => "La fiche a changé sur Shopify. Synchronisez puis reprenez la version Shopify avant de publier.",
+                    System.Net.HttpStatusCode.TooManyRequests => "Shopify limite temporairement les requêtes. Réessayez dans quelques instants.",
+                    System.Net.HttpStatusCode.ServiceUnavailable => "La connexion Shopify doit être configurée sur le serveur avant de connecter une boutique.",
+                    _ => "L’opération Shopify n’a pas abouti. Vos brouillons locaux sont conservés."
+                };
+                if (response.StatusCode is System.Net.HttpStatusCode.Forbidden or System.Net.HttpStatusCode.Conflict or (System.Net.HttpStatusCode)422)
+                    try
+                    {
+                        using var failure = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
+                        if (failure.RootElement.TryGetProperty("error", out var backendCode) && backendCode.ValueKind == JsonValueKind.String && backendCode.GetString() is { Length: > 0 and <= 500 } code)
+                            message = code switch
+                            {
+                                "customer_data_restricted" => "Shopify a refusé les données client protégées. L’application doit obtenir l’accès requis dans le Partner Dashboard.",
+                                "content_update_rejected" => "Shopify a refusé la modification du contenu. Vérifiez les champs puis réessayez.",
+                                "inventory_changed" => "Une quantité Shopify a changé depuis l’aperçu. Actualisez les stocks et créez un nouvel aperçu avant de réessayer.",
+                                "inventory_adjustment_rejected" => "Shopify a refusé la correction du stock. Vérifiez le suivi d’inventaire de la variante et l’emplacement choisi.",
+                                "no_open_fulfillment_orders" => "Shopify ne trouve aucun article restant à expédier pour cette commande. Actualisez la commande dans Shopify puis réessayez.",
+                                "fulfillment_not_found" => "Cette expédition n’existe plus dans Shopify. Rechargez la commande avant de modifier son suivi.",
+                                "bad_request" => "Les informations du suivi sont incomplètes ou invalides. Vérifiez le transporteur, le numéro et le lien.",
+                                "write_products_required" => "Cochez « Autoriser la modification des produits » puis reconnectez la boutique : l’ajout d’images et l’enregistrement des fiches exigent l’autorisation write_products.",
+                                "write_files_required" => "Autorisez write_files (gestion des fichiers) puis reconnectez la boutique pour supprimer des images de produit.",
+                                "write_content_required" => "Autorisez write_content dans Shopify pour publier les modifications Pages & Blog.",
+                                "read_content_required" => "Autorisez read_content dans Shopify pour ouvrir ce contenu.",
+                                "content_changed" => "Ce contenu a été modifié dans Shopify depuis son ouverture. Rechargez-le avant de publier votre brouillon.",
+                                "inventory_permission_missing" => "Autorisez write_inventory et vérifiez que votre compte Shopify peut modifier les quantités à cet emplacement.",
+                                "read_customers_required" => "Reconnectez la boutique et autorisez read_customers pour consulter les clients.",
+                                _ when code.Contains(' ') => code,
+                                _ => message
+                            };
+                        if (failure.RootElement.TryGetProperty("userErrors", out var userErrors) && userErrors.ValueKind == JsonValueKind.Array)
+                        {
+                            var messages = userErrors.EnumerateArray().Take(5).Select(e => e.ValueKind == JsonValueKind.Object && e.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() : null).Where(m => !string.IsNullOrWhiteSpace(m) && m!.Length <= 300).Cast<string>().ToArray();
+                            if (messages.Length > 0) message += " Shopify : " + string.Join(" · ", messages);
+                        }
+                    }
+                    catch (JsonException) { }
+                throw new ShopifyGatewayException(message, (int)response.StatusCode);
+            }
+            try { using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct)); return doc.RootElement.Clone(); }
+            catch (JsonException) { throw new ShopifyGatewayException("Réponse Shopify illisible. Aucune donnée locale n’a été remplacée.", 0); }
+        }
+        finally { request.Dispose(); }
+    }
+    public Task<ShopifyConfig> ConfigAsync(string backend, bool write, bool orders, CancellationToken ct) => ConfigAsync(backend, write, orders, false, ct);
+    public Task<ShopifyConfig> ConfigAsync(string backend, bool write, bool orders, bool inventory, CancellationToken ct) => ConfigAsync(backend, write, orders, inventory, false, ct);
+    public Task<ShopifyConfig> ConfigAsync(string backend, bool write, bool orders, bool inventory, bool files, CancellationToken ct) => ConfigAsync(backend, write, orders, inventory, files, false, ct);
+    public async Task<ShopifyConfig> ConfigAsync(string backend, bool write, bool orders, bool inventory, bool files, bool filesWrite, CancellationToken ct) => await ConfigAsync(backend, write, orders, inventory, files, filesWrite, false, ct);
+    public async Task<ShopifyConfig> ConfigAsync(string backend, bool write, bool orders, bool inventory, bool files, bool filesWrite, bool reports, CancellationToken ct) => await ConfigAsync(backend, write, orders, inventory, files, filesWrite, reports, false, ct);
+    public async Task<ShopifyConfig> ConfigAsync(string backend, bool write, bool orders, bool inventory, bool files, bool filesWrite, bool reports, bool content, CancellationToken ct) => await ConfigAsync(backend, write, orders, inventory, files, filesWrite, reports, content, false, ct);
+    public async Task<ShopifyConfig> ConfigAsync(string backend, bool write, bool orders, bool inventory, bool files, bool filesWrite, bool reports, bool content, bool inventoryWrite, CancellationToken ct) => await ConfigAsync(backend, write, orders, inventory, files, filesWrite, reports, content, inventoryWrite, false, ct);
+    public Task<ShopifyConfig> ConfigAsync(string backend, bool write, bool orders, bool inventory, bool files, bool filesWrite, bool reports, bool content, bool inventoryWrite, bool contentWrite, CancellationToken ct) => ConfigAsync(backend, write, orders, inventory, files, filesWrite, reports, content, inventoryWrite, contentWrite, false, ct);
+    public async Task<ShopifyConfig> ConfigAsync(string backend, bool write, bool orders, bool inventory, bool files, bool filesWrite, bool reports, bool content, bool inventoryWrite, bool contentWrite, bool discounts, CancellationToken ct) => await ConfigAsync(backend, write, orders, inventory, files, filesWrite, reports, content, inventoryWrite, contentWrite, discounts, false, ct);
+    public async Task<ShopifyConfig> ConfigAsync(string backend, bool write, bool orders, bool inventory, bool files, bool filesWrite, bool reports, bool content, bool inventoryWrite, bool contentWrite, bool discounts, bool customers, CancellationToken ct)
+    {
+        var query = new List<string>();
+        if (write) query.Add("write=1"); if (orders) query.Add("orders=1"); if (inventory) query.Add("inventory=1"); if (inventoryWrite) query.Add("inventoryWrite=1");
+        if (files) query.Add("files=1"); if (filesWrite) query.Add("filesWrite=1"); if (reports) query.Add("reports=1"); if (content) query.Add("content=1"); if (contentWrite) query.Add("contentWrite=1"); if (discounts) query.Add("discounts=1");
+        if (customers) query.Add("customers=1"); var path = "api/shopify/config" + (query.Count == 0 ? "" : "?" + string.Join("&", query));
+        var document = await Request(backend, path, HttpMethod.Get, null, null, ct);
+        return document.Deserialize<ShopifyConfig>(Json) ?? throw new ShopifyGatewayException("Configuration Shopify indisponible.", 0);
+    }
+    private static string? ContentSeoValue(JsonElement node, string name) => node.TryGetProperty(name, out var value) ? Text(value, "value") : null;
+    private static void VerifyContentShop(JsonElement data, ShopifySession session)
+    {
+        if (!data.TryGetProperty("shop", out var shop) || Text(shop, "myshopifyDomain") != ShopifyAddress.Shop(session.ShopDomain))
+            throw new InvalidDataException("La boutique ne correspond pas à la session.");
+    }
+    public async Task<ShopifyContentPage> ContentAsync(ShopifySession session, string resource, string? cursor, CancellationToken ct)
+    {
+        StringBuilder query;
+        switch (resource)
+        {
+            case "pages":
+            case "blogs":
+                query = new StringBuilder("query ContentResource($after: String) { shop { myshopifyDomain } ").Append(resource).Append("(first: 100, after: $after) { edges { cursor node { id title handle updatedAt");
+                if (resource == "pages") query.Append(" body isPublished");
+                query.Append(" seoTitle: metafield(namespace: \"global\", key: \"title_tag\") { value } seoDescription: metafield(namespace: \"global\", key: \"description_tag\") { value }");
+                query.Append(" } } pageInfo { hasNextPage endCursor } } }");
+                break;
+            case "articles":
+                query = new StringBuilder("query ContentResource($after: String) { shop { myshopifyDomain } articles(first: 100, after: $after) { edges { cursor node { id title handle updatedAt body summary tags isPublished publishedAt blog { id title handle } seoTitle: metafield(namespace: \"global\", key: \"title_tag\") { value } seoDescription: metafield(namespace: \"global\", key: \"description_tag\") { value } } } pageInfo { hasNextPage endCursor } } }");
+                break;
+            default:
+                throw new ArgumentException("Type de contenu Shopify invalide.", nameof(resource));
+        }
+        var data = await ShopifyAdminQueryAsync(session, query.ToString(), new { after = cursor }, ct, false);
+        VerifyContentShop(data, session);
+        var connection = data.GetProperty(resource);
+        var total = connection.GetProperty("edges").GetArrayLength();
+        if (total > 100) throw new MiroRix.Application.Shopify.ShopifyGatewayException("Shopify a renvoyé plus de 100 ressources de contenu par page.", 422);
+        var items = connection.GetProperty("edges").EnumerateArray().Select(edge =>
+        {
+            var node = edge.GetProperty("node");
+            return new ShopifyContentListItem(Text(node, "id") ?? "", resource, Text(node, "title") ?? "", Text(node, "handle") ?? "", Text(node, "updatedAt"),
+                node.TryGetProperty("isPublished", out var published) && published.ValueKind is JsonValueKind.True or JsonValueKind.False ? published.GetBoolean() : null,
+                node.TryGetProperty("publishedAt", out var published_) && published_.ValueKind is JsonValueKind.True or JsonValueKind.False ? published_.GetBoolean() : null,
+                Text(node, "summary"), Text(node, "tags"), Text(node, "blog.title"), Text(node, "blog.id"), ContentSeoValue(node, "seoTitle"), ContentSeoValue(node, "seoDescription"));
+        }).ToArray();
+        var pageInfo = connection.GetProperty("pageInfo");
+        return new ShopifyContentPage(items, pageInfo.TryGetProperty("hasNextPage", out var more) && more.ValueKind is JsonValueKind.True or JsonValueKind.False && more.GetBoolean(), Text(pageInfo, "endCursor"));
+    }
+    public async Task<ShopifyContentDetail> ContentDetailAsync(ShopifySession session, string id, string resource, CancellationToken ct)
+    {
+        if (!session.CanReadContent) throw new ShopifyGatewayException("Autorisez read_content pour consulter les pages et articles Shopify.", 403);
+        var pattern = resource switch { "pages" => @"^gid://shopify/Page/[0-9]{1,20}$", "blogs" => @"^gid://shopify/Blog/[0-9]{1,20}$", "articles" => @"^gid://shopify/Article/[0-9]{1,20}$", _ => throw new ArgumentException("Type de contenu Shopify invalide.", nameof(resource)) };
+        if (!System.Text.RegularExpressions.Regex.IsMatch(id, pattern, System.Text.RegularExpressions.RegexOptions.CultureInvariant)) throw new ArgumentException("Identifiant de contenu Shopify invalide.", nameof(id));
+        var type = resource switch { "pages" => "Page", "blogs" => "Blog", _ => "Article" };
+        var extra = resource switch { "pages" => "body isPublished", "blogs" => "", _ => "body summary tags isPublished publishedAt blog { id title handle }" };
+        const string query = "query ContentItem($id: ID!) { shop { myshopifyDomain } node(id: $id) { __typename ... on %TYPE% { id title handle updatedAt %EXTRA% seoTitle: metafield(namespace: \"global\", key: \"title_tag\") { value } seoDescription: metafield(namespace: \"global\", key: \"description_tag\") { value }  } } }";
+        var data = await ShopifyAdminQueryAsync(session, query.Replace("%TYPE%", type, StringComparison.Ordinal).Replace("%EXTRA%", extra, StringComparison.Ordinal), new { id }, ct, false);
+        VerifyContentShop(data, session);
+        var node = data.GetProperty("node");
+        if (node.ValueKind != JsonValueKind.Object || Text(node, "__typename") != type || Text(node, "id") != id) throw new ShopifyGatewayException("Le contenu Shopify est introuvable.", 404);
+        var blog = node.TryGetProperty("blog", out var raw) ? raw : default;
+        var tags = node.TryGetProperty("tags", out var rawTags) && rawTags.ValueKind == JsonValueKind.Array ? rawTags.EnumerateArray().Where(value => value.ValueKind == JsonValueKind.String).Select(value => value.GetString() ?? "").ToArray() : Array.Empty<string>();
+        return new ShopifyContentDetail(Text(node, "id") ?? id, resource, Text(node, "title") ?? "", Text(node, "handle") ?? "", Text(node, "body") ?? "", Text(node, "summary"), ContentSeoValue(node, "seoTitle"), ContentSeoValue(node, "seoDescription"), node.TryGetProperty("isPublished", out var published) && published.ValueKind is JsonValueKind.True or JsonValueKind.False ? published.GetBoolean() : null, Text(node, "updatedAt"), Text(blog, "id"), Text(blog, "title"), Text(blog, "handle"), tags);
+    }
+    public async Task UpdateContentAsync(ShopifySession session, ShopifyContentDraft draft, CancellationToken ct)
+    {
+        if (!session.CanReadContent || !session.CanWriteContent) throw new ShopifyGatewayException("Autorisez read_content et write_content pour modifier Pages & Blog.", 403);
+        var pattern = draft.Resource switch { "pages" => @"^gid://shopify/Page/[0-9]{1,20}$", "blogs" => @"^gid://shopify/Blog/[0-9]{1,20}$", "articles" => @"^gid://shopify/Article/[0-9]{1,20}$", _ => throw new ArgumentException("Type de contenu Shopify invalide.", nameof(draft)) };
+        if (!System.Text.RegularExpressions.Regex.IsMatch(draft.Id, pattern, System.Text.RegularExpressions.RegexOptions.CultureInvariant)) throw new ArgumentException("Identifiant de contenu Shopify invalide.", nameof(draft));
+        await Request(session.BackendUrl, "api/shopify/content/item", HttpMethod.Patch, new { shop = ShopifyAddress.Shop(session.ShopDomain), resource = draft.Resource, id = draft.Id, baseUpdatedAt = draft.BaseUpdatedAt, title = draft.Title, handle = draft.Handle, bodyHtml = draft.BodyHtml, summaryHtml = draft.SummaryHtml, tags = draft.Tags ?? Array.Empty<string>(), isPublished = draft.IsPublished, seoTitle = draft.SeoTitle ?? "", seoDescription = draft.SeoDescription ?? "", redirectNewHandle = draft.RedirectNewHandle }, session, ct);
+    }
+    public async Task DeleteContentAsync(ShopifySession session, string id, string resource, CancellationToken ct)
+    {
+        if (!session.CanReadContent || !session.CanWriteContent) throw new ShopifyGatewayException("Autorisez read_content et write_content pour supprimer du contenu Pages & Blog.", 403);
+        var pattern = resource switch { "pages" => @"^gid://shopify/Page/[0-9]{1,20}$", "blogs" => @"^gid://shopify/Blog/[0-9]{1,20}$", "articles" => @"^gid://shopify/Article/[0-9]{1,20}$", _ => throw new ArgumentException("Type de contenu Shopify invalide.", nameof(resource)) };
+        if (!System.Text.RegularExpressions.Regex.IsMatch(id, pattern, System.Text.RegularExpressions.RegexOptions.CultureInvariant)) throw new ArgumentException("Identifiant de contenu Shopify invalide.", nameof(id));
+        await Request(session.BackendUrl, $"api/shopify/content/item?shop={Uri.EscapeDataString(ShopifyAddress.Shop(session.ShopDomain))}&resource={resource}&id={Uri.EscapeDataString(id)}", HttpMethod.Delete, null, session, ct);
+    }
+    public async Task<ShopifyInventoryResult> InventoryAsync(ShopifySession session, IReadOnlyList<string> variantIds, CancellationToken ct)
+    {
+        var data = await Request(session.BackendUrl, "api/shopify/inventory", HttpMethod.Post, new { shop = ShopifyAddress.Shop(session.ShopDomain), variantIds }, session, ct);
+        if (data.GetProperty("shop").GetProperty("myshopifyDomain").GetString() != ShopifyAddress.Shop(session.ShopDomain)) throw new InvalidDataException("La boutique ne correspond pas à la session.");
+        return new ShopifyInventoryResult(data.GetProperty("items").EnumerateArray().Select(item => new ShopifyInventoryLevel(item.TryGetProperty("variantId", out var v) ? v.GetString() ?? "" : "", item.TryGetProperty("variantTitle", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString() : null, item.TryGetProperty("status", out var s) && s.ValueKind == JsonValueKind.String ? s.GetString() : null, item.TryGetProperty("inventory", out var q) && q.ValueKind == JsonValueKind.Number && q.TryGetInt32(out var quantity) ? quantity : null, item.TryGetProperty("inventoryItemId", out var iid) && iid.ValueKind == JsonValueKind.String ? iid.GetString() : null, item.TryGetProperty("locationId", out var lid) && lid.ValueKind == JsonValueKind.String ? lid.GetString() : null, item.TryGetProperty("locationName", out var lname) && lname.ValueKind == JsonValueKind.String ? lname.GetString() : null, item.TryGetProperty("locations", out var locations) && locations.ValueKind == JsonValueKind.Array ? locations.EnumerateArray().Select(location => new ShopifyInventoryLocation(location.TryGetProperty("locationId", out var id) && id.ValueKind == JsonValueKind.String ? id.GetString() : null, location.TryGetProperty("locationName", out var name) && name.ValueKind == JsonValueKind.String ? name.GetString() : null, location.TryGetProperty("quantity", out var locationQuantity) && locationQuantity.ValueKind == JsonValueKind.Number && locationQuantity.TryGetInt32(out var value) ? value : null)).ToArray() : Array.Empty<ShopifyInventoryLocation>())).ToArray());
+    }
+    public async Task AdjustInventoryAsync(ShopifySession session, ShopifyInventoryAdjustmentBatch batch, CancellationToken ct)
+    {
+        if (!session.CanReadInventory || !session.CanWriteInventory) throw new ShopifyGatewayException("Reconnectez Shopify pour autoriser read_inventory, read_locations et write_inventory.", 403);
+        if (batch.Changes.Count is < 1 or > 250 || !Guid.TryParse(batch.IdempotencyKey, out _)) throw new ArgumentException("Lot de correction de stock invalide.");
+        var request = new { shop = ShopifyAddress.Shop(session.ShopDomain), idempotencyKey = batch.IdempotencyKey, changes = batch.Changes.Select(change => new { inventoryItemId = change.InventoryItemId, locationId = change.LocationId, currentAvailable = change.CurrentAvailable, delta = change.Delta }).ToArray() };
+        await Request(session.BackendUrl, "api/shopify/inventory", HttpMethod.Patch, request, session, ct);
+    }
+    public async Task<ShopifyStoreFilesPage> FilesAsync(ShopifySession session, string? cursor, CancellationToken ct)
+    {
+        const string query = "query StoreFiles($after: String) { shop { myshopifyDomain } files(first: 100, after: $after, reverse: true) { edges { cursor node { __typename id alt createdAt updatedAt fileStatus fileErrors { code message details } preview { image { url } } ... on MediaImage { mediaContentType } ... on GenericFile { url originalFileSize mimeType referenceCount { count precision } duration sources { url fileSize mimeType width height format mediaContentType } } ... on Video { duration originalSource { url fileSize mimeType width height format mediaContentType } sources { url fileSize mimeType width height format mediaContentType } } ... on ExternalVideo { embedUrl height width } ... on Model3d { originalSource { url fileSize mimeType format mediaContentType } sources { url fileSize mimeType format mediaContentType } } } } pageInfo { hasNextPage endCursor } } }";
+        var data = await ShopifyAdminQueryAsync(session, query, new { after = cursor }, ct, false);
+        if (data.GetProperty("shop").GetProperty("myshopifyDomain").GetString() != ShopifyAddress.Shop(session.ShopDomain)) throw new InvalidDataException("La boutique ne correspond pas à la session.");
+        var files = data.GetProperty("files");
+        if (files.GetProperty("edges").GetArrayLength() > 100) throw new MiroRix.Application.Shopify.ShopifyGatewayException("Shopify a renvoyé plus de 100 fichiers par page.", 422);
+        var items = files.GetProperty("edges").EnumerateArray().Select(edge =>
+        {
+            var node = edge.GetProperty("node");
+            var errors = node.TryGetProperty("fileErrors", out var raw) && raw.ValueKind == JsonValueKind.Array ? raw.EnumerateArray().Where(e => e.TryGetProperty("code", out var code) && code.ValueKind == JsonValueKind.String && code.GetString() is { Length: > 0 and <= 120 }).Select(e => new ShopifyStoreFileError(Text(e, "code")!, Text(e, "message"), Text(e, "details"))).ToArray() : Array.Empty<ShopifyStoreFileError>();
+            return new ShopifyStoreFile(Text(node, "id") ?? "", Text(node, "__typename")!, Text(node, "alt") ?? "", Text(node, "preview.image.url"), Text(node, "createdAt"), Text(node, "fileStatus"), Text(node, "updatedAt"), Text(node, "url") ?? Text(node, "originalSource.url"), Text(node, "duration"), Text(node, "mimeType") ?? Text(node, "mediaContentType"), Text(node, "originalSource.fileSize") ?? Text(node, "originalFileSize"), Text(node, "referenceCount.count"), Text(node, "referenceCount.precision"), Text(node, "width"), Text(node, "height"), Text(node, "embedUrl"), errors);
+        }).ToArray();
+        var pageInfo = files.GetProperty("pageInfo");
+        return new ShopifyStoreFilesPage(items, pageInfo.TryGetProperty("hasNextPage", out var more) && more.ValueKind == JsonValueKind.True, Text(pageInfo, "endCursor"));
+    }
+    public async Task UpdateFileAltAsync(ShopifySession session, string fileId, string alt, CancellationToken ct)
+    {
+        if (!session.CanWriteFiles) throw new ShopifyGatewayException("Autorisez write_files pour modifier le texte ALT des fichiers Shopify.", 403);
+        if (!System.Text.RegularExpressions.Regex.IsMatch(fileId, "^gid://shopify/(?:MediaImage|GenericFile|Video|ExternalVideo|Model3d)/[0-9]{1,20}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)) throw new ArgumentException("Identifiant de fichier Shopify invalide.");
+        if (alt.Length > 512) throw new ArgumentException("Le texte ALT ne peut pas dépasser 512 caractères.");
+        await UpdateShopifyFileAsync(session, fileId, new { id = fileId, alt }, ct);
+    }
+    public async Task UploadStoreFileAsync(ShopifySession session, string filePath, string mimeType, CancellationToken ct) => await UploadStoreFileWithResultAsync(session, filePath, mimeType, ct);
+}

@@ -1,0 +1,6 @@
+namespace MiroRix.Desktop.Services;
+
+public interface IExternalBrowser
+{
+    void Open(Uri uri);
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace MiroRix.Desktop.ViewModels;
+
+public record AssistantMessage(string Author, string Content, bool IsUser)
+{
+    public string Timestamp { get; } = DateTime.Now.ToString("HH:mm");
+}
+
+public record AssistantListingChoice(int Id, string Title);

@@ -1,0 +1,10 @@
+using MiroRix.Application.Media;
+using MiroRix.Desktop.Services;
+
+namespace MiroRix.Desktop.ViewModels;
+
+public sealed class PhotosViewModel : MediaWorkspaceViewModel
+{
+    public PhotosViewModel(IMediaProcessor processor, IMediaFilePicker picker)
+        : base(video: false, processor, picker) { }
+}

@@ -1,0 +1,10 @@
+using MiroRix.Application.Media;
+using MiroRix.Desktop.Services;
+
+namespace MiroRix.Desktop.ViewModels;
+
+public sealed class VideosViewModel : MediaWorkspaceViewModel
+{
+    public VideosViewModel(IMediaProcessor processor, IMediaFilePicker picker)
+        : base(video: true, processor, picker) { }
+}

@@ -1,0 +1,9 @@
+using Avalonia.Controls;
+namespace MiroRix.Desktop.Views;
+public partial class AppUpdateWindow : Window
+{
+public AppUpdateWindow()
+{
+InitializeComponent();
+}
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace MiroRix.Desktop.Views {
+    public partial class CustomersView : UserControl
+    {
+        public CustomersView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,56 @@
+#pragma warning disable CS0169, CS0219, CS8618, CS0649, CS8633, CS8603, CA2255
+namespace MiroRix.Desktop.Views
+{
+    /// <summary>
+    /// ListingsView
+    /// </summary>
+    public partial class ListingsView : global::Avalonia.Controls.UserControl
+    {
+        private partial class XamlClosure_12
+        {
+            public static global::System.Object Build_12(global::System.IServiceProvider param)
+            {
+                global::Avalonia.Controls.StackPanel __root = new global::Avalonia.Controls.StackPanel();
+                __root.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
+                __root.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
+                __root.Children.Add(CreateBadge(param, "ListingSuccessBadgeBrush", "HasSuccess", new global::MiroRix.Desktop.Localization.LocExtension("m01ae116959f14bd1").ProvideValue(param)));
+                __root.Children.Add(CreateBadge(param, "DangerBgBrush", "HasError", new global::MiroRix.Desktop.Localization.LocExtension("m45e5b152d9fed661").ProvideValue(param)));
+                return __root;
+            }
+            public static global::System.Object Build_13(global::System.IServiceProvider param)
+            {
+                global::Avalonia.Controls.StackPanel __root = new global::Avalonia.Controls.StackPanel();
+                __root.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
+                __root.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
+                ApplyValue(__root, global::Avalonia.Controls.ToolTip.TipProperty, new global::MiroRix.Desktop.Localization.LocExtension("m0bd0875be7202e49").ProvideValue(param));
+                __root.Children.Add(CreateBadge(param, "ListingSuccessBadgeBrush", "HasSuccess", new global::Avalonia.Data.Binding("Count")));
+                __root.Children.Add(CreateBadge(param, "WarningBgBrush", "HasWarning", new global::Avalonia.Data.Binding("Count")));
+                __root.Children.Add(CreateBadge(param, "DangerBgBrush", "HasError", new global::Avalonia.Data.Binding("Count")));
+                return __root;
+            }
+            private static global::Avalonia.Controls.Border CreateBadge(global::System.IServiceProvider param, global::System.String brushKey, global::System.String visibilityPath, global::System.Object text)
+            {
+                global::Avalonia.Controls.Border badge = new global::Avalonia.Controls.Border();
+                badge.Classes.Add("badge");
+                ApplyValue(badge, global::Avalonia.Controls.Border.BackgroundProperty, new global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension(brushKey).ProvideValue(param));
+                badge.Bind(global::Avalonia.Visual.IsVisibleProperty, new global::Avalonia.Data.Binding(visibilityPath));
+                global::Avalonia.Controls.TextBlock label = new global::Avalonia.Controls.TextBlock();
+                badge.Child = label;
+                ApplyValue(label, global::Avalonia.Controls.TextBlock.TextProperty, text);
+                label.Foreground = new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(4278190080);
+                return badge;
+            }
+            private static void ApplyValue(global::Avalonia.AvaloniaObject target, global::Avalonia.AvaloniaProperty property, global::System.Object value)
+            {
+                if (value is global::Avalonia.Data.BindingBase binding)
+                {
+                    target.Bind(property, binding);
+                }
+                else
+                {
+                    target.SetValue(property, value);
+                }
+            }
+        }
+    }
+}

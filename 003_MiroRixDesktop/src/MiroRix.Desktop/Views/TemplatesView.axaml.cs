@@ -1,0 +1,10 @@
+using Avalonia.Controls;
+
+namespace MiroRix.Desktop.Views;
+
+public partial class TemplatesView : UserControl
+{
+    public TemplatesView(){
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,32 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using MiroRix.Desktop.ViewModels;
+
+namespace MiroRix.Desktop.Views;
+
+public partial class PriceCalculatorView : UserControl
+{
+    private static readonly FuncDataTemplate<object> WrappedTextTemplate = new((_, _) =>
+    {
+        var text = new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap,
+            FontSize = 12d
+        };
+        text.Bind(TextBlock.TextProperty, new Binding("Description"));
+        return text;
+    });
+
+    public PriceCalculatorView()
+    {
+        InitializeComponent();
+    }
+}

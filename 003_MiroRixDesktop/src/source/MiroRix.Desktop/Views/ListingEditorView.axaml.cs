@@ -1,0 +1,90 @@
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Platform.Storage;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using MiroRix.Application.Content;
+using MiroRix.Desktop.ViewModels;
+
+namespace MiroRix.Desktop.Views;
+
+public partial class ListingEditorView : UserControl
+{
+    private ListingEditorViewModel? _highlightOwner;
+
+    public ListingEditorView()
+    {
+        InitializeComponent();
+
+        DataContextChanged += (_, _) => ConnectHighlights();
+        AttachedToVisualTree += (_, _) => ConnectHighlights();
+        DetachedFromVisualTree += (_, _) => {
+            if (_highlightOwner is not null) _highlightOwner.SectionFocusRequested -= FocusSection;
+            _highlightOwner = null;
+        };
+    }
+
+    private void ConnectHighlights()
+    {
+        if (_highlightOwner is not null) _highlightOwner.SectionFocusRequested -= FocusSection;
+        _highlightOwner = DataContext as ListingEditorViewModel;
+        if (_highlightOwner is not null) _highlightOwner.SectionFocusRequested += FocusSection;
+    }
+
+    private void FocusSection(string section)
+    {
+        Control? target = section switch {
+            "save" => SaveButton,
+            "title" => TitleInput,
+            "description" => DescriptionEditor,
+            "tags" => TagInput,
+            "media" => MediaGalleryControl,
+            "quantity" => QuantityInput,
+            _ => null
+        };
+        if (target is null) return;
+        target.BringIntoView();
+        target.Focus();
+    }
+    private async void SaveListing(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is not ListingEditorViewModel vm) return;
+        try
+        {
+            vm.EditDescription = await DescriptionEditor.CommitAsync();
+            if (!vm.SaveCommand.CanExecute(null))
+            {
+                vm.StatusMessage = vm.HasOverlongTags ? "Raccourcissez les tags qui dépassent 30 caractères avant d'enregistrer." : vm.HasDuplicateTags ? "Retirez les doublons de tags affichés en rouge avant d'enregistrer." : "Enregistrement déjà en cours.";
+                return;
+            }
+
+            await vm.SaveCommand.ExecuteAsync(null);
+        }
+        catch
+        {
+            vm.StatusMessage = "Enregistrement impossible. Votre texte reste disponible dans l'éditeur.";
+        }
+    }
+    private async void CopyDescriptionHtml(object? sender, RoutedEventArgs e) => await CopyAsync(html: true);
+
+    private async void CopyDescriptionText(object? sender, RoutedEventArgs e) => await CopyAsync(html: false);
+
+    private async Task CopyAsync(bool html)
+    {
+        if (DataContext is not ListingEditorViewModel vm) return;
+        try
+        {
+            var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
+            if (clipboard is null) return;
+            vm.EditDescription = await DescriptionEditor.CommitAsync();
+            await clipboard.SetTextAsync(html ? HtmlDescriptionService.Sanitize(vm.EditDescription, attributes: false) : HtmlDescriptionService.ToPlainText(vm.EditDescription));
+
+            vm.StatusMessage = html ? "Code HTML copié." : "Texte de la description copié.";
+        }
+        catch
+        {
+            vm.StatusMessage = "Impossible de copier la description.";
+        }
+    }
+}

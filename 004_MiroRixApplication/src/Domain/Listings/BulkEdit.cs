@@ -1,0 +1,12 @@
+namespace MiroRix.Application.Listings;
+
+public enum BulkActionType
+{
+    AddTag,
+    RemoveTag,
+    PrefixTitle,
+    SuffixTitle,
+    ReplaceInTitle,
+    PriceChangePercent,
+    PriceChangeFixed,
+}

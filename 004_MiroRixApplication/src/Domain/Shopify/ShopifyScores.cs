@@ -1,0 +1,3 @@
+namespace MiroRix.Application.Shopify;
+
+public enum ShopifyScoreBucket { Good, Medium, Low, Unscored }

@@ -1,0 +1,3 @@
+namespace MiroRix.Application.Etsy;
+
+public record CompetitorDiscoveryResult(int CompetitorsFound, int ListingsFound);

@@ -1,0 +1,3 @@
+namespace MiroRix.Application.Shopify;
+
+public sealed record ShopifyLiveViewCounts(int Sessions, int Visitors);

@@ -1,0 +1,9 @@
+namespace Valtavex.Feedback.Core.Models;
+
+public enum FeedbackImpact
+{
+    Unspecified = 0,
+    Minor,
+    Annoying,
+    Blocking
+}

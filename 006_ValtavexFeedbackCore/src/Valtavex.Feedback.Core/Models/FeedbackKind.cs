@@ -1,0 +1,8 @@
+namespace Valtavex.Feedback.Core.Models;
+
+public enum FeedbackKind
+{
+    Bug,
+    Idea,
+    Experience
+}

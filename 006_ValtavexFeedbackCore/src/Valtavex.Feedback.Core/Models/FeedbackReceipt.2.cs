@@ -1,0 +1,3 @@
+namespace Valtavex.Feedback.Core.Models;
+
+public sealed record FeedbackReceipt(string PublicReference, string Status, DateTimeOffset CreatedAtUtc);

@@ -1,0 +1,7 @@
+namespace Valtavex.Feedback.Core.Models;
+
+public enum ReleaseChannel
+{
+    Beta,
+    Stable
+}

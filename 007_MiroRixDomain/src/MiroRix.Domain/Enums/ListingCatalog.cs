@@ -1,0 +1,7 @@
+namespace MiroRix.Domain.Enums;
+
+public enum ListingCatalog
+{
+    Csv = 0,
+    Connected = 1
+}

@@ -1,0 +1,13 @@
+namespace MiroRix.Domain.Enums;
+
+public enum SyncStatus
+{
+    Synced,
+    LocalModified,
+    RemoteModified,
+    Conflict,
+    PendingUpload,
+    PendingDownload,
+    Error,
+    Offline
+}

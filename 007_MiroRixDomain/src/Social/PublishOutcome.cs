@@ -1,0 +1,9 @@
+namespace MiroRix.Domain.Social;
+
+public enum PublishOutcome
+{
+    Unknown,
+    Success,
+    TransientFailure,
+    PermanentFailure
+}

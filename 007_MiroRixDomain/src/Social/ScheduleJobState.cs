@@ -1,0 +1,10 @@
+namespace MiroRix.Domain.Social;
+
+public enum ScheduleJobState
+{
+    Pending,
+    Leased,
+    Done,
+    Failed,
+    Cancelled
+}

@@ -1,0 +1,9 @@
+namespace MiroRix.Domain.Social;
+
+public enum SocialAccountState
+{
+    Disconnected,
+    Connected,
+    NeedsReconnect,
+    Ineligible
+}

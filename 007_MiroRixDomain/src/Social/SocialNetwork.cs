@@ -1,0 +1,8 @@
+namespace MiroRix.Domain.Social;
+
+public enum SocialNetwork
+{
+    Facebook,
+    Instagram,
+    Pinterest
+}
