@@ -3,7 +3,7 @@ namespace Valtavex.Feedback.Core.Models;
 /// <summary>
 /// A feedback report the user is composing.
 /// </summary>
-public sealed class FeedbackDraft
+public sealed partial class FeedbackDraft
 {
     /// <summary>Gets or sets the application identifier, for example "Valtavex.ToolKit".</summary>
     public string AppId { get; set; } = string.Empty;

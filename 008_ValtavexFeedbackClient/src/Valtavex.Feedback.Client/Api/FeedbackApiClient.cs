@@ -37,20 +37,20 @@ public sealed class FeedbackApiClient : IFeedbackSubmissionService
         }
         catch (Exception ex)
         {
-            throw new FeedbackSubmissionException("Le retour n'a pas pu être envoyé (réseau indisponible).", isTransient: true, ex);
+            throw new FeedbackSubmissionException("Le retour n'a pas pu être envoyé (réseau indisponible).", isNetworkFailure: true, ex);
         }
 
         if (!response.IsSuccessStatusCode)
         {
             var detail = await SafeReadAsync(response, ct);
             throw new FeedbackSubmissionException(
-                $"Le serveur a refusé le retour (HTTP {(int)response.StatusCode}). {detail}".Trim());
+                $"Le serveur a refusé le retour (HTTP {(int)response.StatusCode}). {detail}".Trim(), isNetworkFailure: false);
         }
 
         var payload = await response.Content.ReadFromJsonAsync<FeedbackReceiptResponse>(FeedbackJson.Options, ct);
         if (payload is null || string.IsNullOrWhiteSpace(payload.PublicReference))
         {
-            throw new FeedbackSubmissionException("Réponse du serveur invalide : aucune référence reçue.");
+            throw new FeedbackSubmissionException("Réponse du serveur invalide : aucune référence reçue.", isNetworkFailure: false);
         }
 
         return new FeedbackReceipt
@@ -63,8 +63,8 @@ public sealed class FeedbackApiClient : IFeedbackSubmissionService
 
     private static FeedbackSubmissionRequest ToRequest(FeedbackDraft d)
     {
-        bool allowAttachments = d.Consent.HasFlag(ConsentFlags.AllowAttachments);
-        bool allowDiag = d.Consent.HasFlag(ConsentFlags.AllowDiagnostics);
+        bool allowAttachments = d.Consent.HasFlag(ConsentFlags.IncludeAttachments);
+        bool allowDiag = d.Consent.HasFlag(ConsentFlags.IncludeDiagnostics);
 
         return new FeedbackSubmissionRequest
         {
