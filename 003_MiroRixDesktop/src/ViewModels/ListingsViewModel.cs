@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using MiroRix.Application.Etsy;
 using MiroRix.Application.Listings;
 using MiroRix.Application.SEO;
-using MiroRix.Domain;
 using MiroRix.Domain.Entities;
 using MiroRix.Domain.Enums;
 using MiroRix.Domain.Interfaces;

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using MiroRix.Desktop.ViewModels;
-using MiroRix.Domain.Models;
 
 namespace MiroRix.Desktop.Views;
 

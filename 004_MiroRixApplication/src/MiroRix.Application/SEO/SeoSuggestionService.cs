@@ -1,5 +1,3 @@
-using MiroRix.Domain;
-
 namespace MiroRix.Application.SEO;
 
 public record SeoSuggestionResult(string Category, string Message, string Severity);

@@ -1,5 +1,3 @@
-using MiroRix.Domain;
-
 namespace MiroRix.Application.Shopify;
 
 public record ShopifyCollectionDraft(

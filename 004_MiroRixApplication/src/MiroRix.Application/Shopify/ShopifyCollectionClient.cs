@@ -1,5 +1,3 @@
-using MiroRix.Domain.Shopify;
-
 namespace MiroRix.Application.Shopify;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using MiroRix.Domain.Shopify;
-
 namespace MiroRix.Application.Shopify;
 
 /// <summary>Computes the bucketed restock/usage signal for one raw material (last 7/30/90 days or all loaded history).</summary>

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using MiroRix.Domain.Shopify;
 
 namespace MiroRix.Application.Shopify;
 

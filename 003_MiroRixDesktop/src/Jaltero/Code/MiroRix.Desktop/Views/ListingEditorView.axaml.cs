@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MiroRix.Application.Persistence;
 using MiroRix.Desktop.Localization;
-using TranslatedListing = MiroRix.Domain.Entities.TranslatedListing;
 using Controls = Avalonia.Controls.Controls;
 
 namespace MiroRix.Desktop.Views;

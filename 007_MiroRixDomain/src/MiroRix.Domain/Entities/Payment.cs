@@ -1,0 +1,5 @@
+namespace MiroRix.Domain.Entities;
+
+public class Payment : BaseEntity
+{
+}

@@ -1,0 +1,7 @@
+namespace MiroRix.Domain.Interfaces;
+
+public interface IAppSettingRepository
+{
+    Task<string?> GetAsync(string key);
+    Task SetAsync(string key, string value);
+}
