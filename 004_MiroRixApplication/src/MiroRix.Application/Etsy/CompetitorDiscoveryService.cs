@@ -54,7 +54,7 @@ public sealed class CompetitorDiscoveryService
         foreach (string keyword in keywords)
         {
             ct.ThrowIfCancellationRequested();
-            EtsyCompetitorListingPage page = await Gateway.SearchActiveListingsAsync(backend, keyword, 0, ct);
+            EtsyCompetitorSearchPage page = await Gateway.SearchActiveListingsAsync(backend, keyword, 0, ct);
             foreach (EtsyCompetitorListingData listing in page.Results)
             {
                 if (listing.ShopId == shop.EtsyShopId) { continue; }
@@ -69,7 +69,7 @@ public sealed class CompetitorDiscoveryService
         foreach ((long remoteId, List<EtsyCompetitorListingData> shopListings) in byShop)
         {
             Competitor competitor = await Competitors.UpsertAsync(shop.Id, $"Boutique Etsy #{remoteId}", remoteId, shopListings.Count);
-            await Competitors.ReplaceListingsAsync(competitor.Id, shopListings.Select(l => (l.ListingId, l.Title, (decimal?)l.Price, (string?)null)));
+            await Competitors.ReplaceListingsAsync(competitor.Id, shopListings.Select(l => (l.ListingId, l.Title, (decimal?)l.Price, (string?)l.Url)));
         }
 
         return new CompetitorDiscoveryResult(byShop.Count, byShop.Values.Sum(l => l.Count));

@@ -23,9 +23,9 @@ public sealed class SocialPublisherRegistry : ISocialPublisherRegistry
     /// </summary>
     public static SocialPublisherRegistry Simulation() => new(
         [
-            new FakeSocialPublisher(SocialNetwork.Threads),
+            new FakeSocialPublisher(SocialNetwork.Facebook),
             new FakeSocialPublisher(SocialNetwork.Pinterest),
-            new FakeSocialPublisher(SocialNetwork.Tumblr),
+            new FakeSocialPublisher(SocialNetwork.Instagram),
         ],
         isSimulation: true);
 

@@ -21,21 +21,21 @@ public sealed class FakeSocialPublisher : ISocialPublisher
 
     public static ProviderCapabilities CapabilitiesFor(SocialNetwork network) => network switch
     {
-        SocialNetwork.Threads => new(SocialNetwork.Threads,
-            MaxBoardTitleLength: null, MaxTextLength: 63206,
-            RequiresLink: false, AllowsRepublish: true, SupportsReconcile: true,
-            SupportsVerify: true, IsImmutable: false, NeedsManualPublishing: false,
-            AllowedImageMimeTypes: ["image/jpeg", "image/png"]),
+        SocialNetwork.Facebook => new(SocialNetwork.Facebook,
+            MaxTitleLength: null, MaxTextLength: 63206,
+            SupportsMultiplePhotos: false, SupportsLink: true, LinkClickableInBody: true,
+            SupportsAltText: false, RequiresBoard: false, RequiresPublicHttpsMedia: true,
+            AcceptedMimeTypes: ["image/jpeg", "image/png"]),
+        SocialNetwork.Instagram => new(SocialNetwork.Instagram,
+            MaxTitleLength: null, MaxTextLength: 2200,
+            SupportsMultiplePhotos: false, SupportsLink: true, LinkClickableInBody: false,
+            SupportsAltText: false, RequiresBoard: false, RequiresPublicHttpsMedia: true,
+            AcceptedMimeTypes: ["image/jpeg"]),
         SocialNetwork.Pinterest => new(SocialNetwork.Pinterest,
-            MaxBoardTitleLength: null, MaxTextLength: 2200,
-            RequiresLink: false, AllowsRepublish: true, SupportsReconcile: false,
-            SupportsVerify: true, IsImmutable: false, NeedsManualPublishing: true,
-            AllowedImageMimeTypes: ["image/jpeg"]),
-        SocialNetwork.Tumblr => new(SocialNetwork.Tumblr,
-            MaxBoardTitleLength: 100, MaxTextLength: 500,
-            RequiresLink: false, AllowsRepublish: true, SupportsReconcile: true,
-            SupportsVerify: true, IsImmutable: true, NeedsManualPublishing: false,
-            AllowedImageMimeTypes: ["image/jpeg", "image/png"]),
+            MaxTitleLength: 100, MaxTextLength: 500,
+            SupportsMultiplePhotos: false, SupportsLink: true, LinkClickableInBody: true,
+            SupportsAltText: true, RequiresBoard: true, RequiresPublicHttpsMedia: true,
+            AcceptedMimeTypes: ["image/jpeg", "image/png"]),
         _ => throw new ArgumentOutOfRangeException(nameof(network)),
     };
 
@@ -48,16 +48,16 @@ public sealed class FakeSocialPublisher : ISocialPublisher
         if (!validation.IsValid)
         {
             var firstBlocking = validation.Issues.FirstOrDefault(i => i.IsBlocking)?.Code ?? "validation";
-            return new(false, null, null, PublishOutcome.PermanentFailed, firstBlocking, payload.CorrelationId);
+            return new(false, null, null, PublishOutcome.PermanentFailure, firstBlocking, payload.CorrelationId);
         }
 
         var id = SimulatedIdPrefix + Network.ToString().ToUpperInvariant() + "-" + DeterministicId(payload);
         var url = "https://simulation.local/" + Network.ToString().ToLowerInvariant() + "/" + id;
-        return new(true, id, url, PublishOutcome.Active, null, payload.CorrelationId);
+        return new(true, id, url, PublishOutcome.Success, null, payload.CorrelationId);
     }
 
     public Task<ReconcileResult> ReconcileAsync(PublishAttemptInfo attempt, CancellationToken ct = default)
-        => Task.FromResult(new ReconcileResult(true, PublicationTargetState.Verified, attempt.ProviderContainerId, null, false));
+        => Task.FromResult(new ReconcileResult(true, PublicationTargetState.Published, attempt.ProviderContainerId, null, false));
 
     // Un hache de contenu — pas string.GetHashCode (randomisé par processus),
     // qui rendrait le double non déterministe d'un lancement à l'autre.

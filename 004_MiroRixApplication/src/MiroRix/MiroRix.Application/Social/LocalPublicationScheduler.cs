@@ -108,7 +108,7 @@ public sealed class LocalPublicationScheduler : IPublicationScheduler
     {
         if (!_publishers.Supports(target.Network))
         {
-            target.State = PublicationTargetState.NeedsUser;
+            target.State = PublicationTargetState.NeedsReconnect;
             target.LastErrorCode = "provider.unavailable";
             return;
         }
@@ -132,7 +132,7 @@ public sealed class LocalPublicationScheduler : IPublicationScheduler
             attempt.Outcome = PublishOutcome.Unknown;
             attempt.CompletedAt = _clock.UtcNow;
             target.Attempts.Add(attempt);
-            target.State = PublicationTargetState.Unknown;
+            target.State = PublicationTargetState.UnknownOutcome;
             return;
         }
 
@@ -143,10 +143,10 @@ public sealed class LocalPublicationScheduler : IPublicationScheduler
         target.State = result.Outcome switch
         {
             PublishOutcome.Success => PublicationTargetState.Published,
-            PublishOutcome.Transient => PublicationTargetState.WaitingRetry,
-            PublishOutcome.Permanent when SocialErrorCodes.IsAuth(result.ErrorCode) => PublicationTargetState.NeedsUser,
-            PublishOutcome.Permanent => PublicationTargetState.Failed,
-            _ => PublicationTargetState.Unknown,
+            PublishOutcome.TransientFailure => PublicationTargetState.RetryPending,
+            PublishOutcome.PermanentFailure when SocialErrorCodes.IsAuth(result.ErrorCode) => PublicationTargetState.NeedsReconnect,
+            PublishOutcome.PermanentFailure => PublicationTargetState.Failed,
+            _ => PublicationTargetState.UnknownOutcome,
         };
         target.RemoteId = result.RemoteId;
         target.RemoteUrl = result.RemoteUrl;

@@ -1,0 +1,46 @@
+using MiroRix.Application.Workspace;
+
+namespace MiroRix.Tests.Application;
+
+public sealed class BusinessCalculationsTests
+{
+    // 50 € listed, 20 % off → 40 € + 10 € shipping charged = 50 € revenue.
+    // Labor 30 min × 12 €/h = 6 €; production 2 + 1 + 8 = 11 €.
+    // Fees: (5 + 3) % × 1.25 VAT = 10 % of revenue = 5 €, plus (0.40 + 0.40) × 1.25 = 1 € → 6 €.
+    // Profit 50 − 6 − 11 − 6 = 27 € → margin 54 %.
+    // Break-even: revenue (6 + 11 + 1) / 0.9 = 20 € → price (20 − 10) / 0.8 = 12.50 €.
+    // Target 30 %: revenue 18 / 0.6 = 30 € → price (30 − 10) / 0.8 = 25 €.
+    private static readonly CostScenario Scenario = new()
+    {
+        Price = 50, DiscountPercent = 20, ShippingCharged = 10,
+        Materials = 2, Minutes = 30, HourlyRate = 12, Packaging = 1, ShippingCost = 8,
+        TransactionPercent = 5, PaymentPercent = 3, FixedFees = 0.40m, ListingFee = 0.40m,
+        VatOnFeesPercent = 25, TargetMarginPercent = 30,
+    };
+
+    [Fact]
+    public void Calculate_gives_profit_margin_break_even_and_target_price()
+    {
+        var result = BusinessCalculations.Calculate(Scenario);
+
+        Assert.Equal(new CostResult(50m, 6m, 11m, 6m, 27m, 54m, 12.5m, 25m), result);
+    }
+
+    [Fact]
+    public void Target_price_is_absent_when_fees_and_margin_take_the_whole_sale()
+    {
+        var result = BusinessCalculations.Calculate(Scenario with { TargetMarginPercent = 90 });
+
+        Assert.Equal(12.5m, result.BreakEvenPrice);
+        Assert.Null(result.TargetPrice);
+    }
+
+    [Theory]
+    [InlineData(-1, 0)]
+    [InlineData(0, 100)]
+    public void Calculate_refuses_negative_amounts_and_a_full_discount(int materials, int discount)
+    {
+        Assert.Throws<ArgumentException>(() => BusinessCalculations.Calculate(
+            Scenario with { Materials = materials, DiscountPercent = discount }));
+    }
+}
