@@ -100,7 +100,7 @@ public class BulkEditService
 
             await _listingRepository.UpdateAsync(id,
                 new ListingUpdateInput(newTitle, listing.Description, newPrice, listing.Quantity, newTags, listing.ExternalReference),
-                actor: "bulk-editor");
+                changeSource: "bulk-editor");
 
             // Réévaluer le score
             var editService = new ListingEditService(_listingRepository, _settings!);

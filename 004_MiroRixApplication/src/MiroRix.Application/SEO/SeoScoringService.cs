@@ -25,7 +25,7 @@ public static class SeoScoringService
         var duplicateText=string.Join(", ",duplicates.Select(g=>$"{g.Key} ({g.Count()} fois)"));
         Add("titre","Pas de répétition inutile : 1 occurrence maximum par mot",hasTitle&&duplicates.Count==0,5,duplicates.Count>0?$"Mots répétés dans votre titre : {duplicateText}. Gardez une seule occurrence de chacun de ces mots ou reformulez. Exemple : Mug floral, mug cadeau devient Mug floral personnalisé à offrir. Les majuscules ne changent pas le comptage ; les petits mots comme de, pour et avec sont ignorés.":"Une seule occurrence par mot significatif de 3 caractères ou plus. Dès la deuxième occurrence, ce critère perd ses 5 points. L’infobulle indique les mots répétés et leur nombre d’occurrences pour vous aider à les modifier. Les petits mots comme de, pour et avec sont ignorés.","warning");
         var titleTechnical=ListingQualityAnalysis.TitleTechnical(title);
-        Add("titre","Titre : caractères et début lisibles",hasTitle&&titleTechnical.IsGood,4,titleTechnical.Advice,"warning");
+        Add("titre","Titre : caractères et début lisibles",hasTitle&&titleTechnical.Ok,4,titleTechnical.Message,"warning");
         Add("titre","Titre sans majuscules excessives",hasTitle&&!ListingQualityAnalysis.ExcessiveUppercase(title),2,"Évitez un titre entièrement ou presque entièrement en majuscules. Gardez une casse naturelle, sauf les sigles et tailles utiles (PDF, LED, A4, XL). Il s’agit d’un conseil de lisibilité, pas d’une interdiction générale Etsy vérifiée.","warning");
         if(!string.IsNullOrWhiteSpace(focusKeyword))
         {

@@ -56,7 +56,7 @@ public static class AiSemanticEvaluator
         try
         {
             reply = await assistant.ReplyAsync(apiKey, model,
-                [new AssistantTurn("user", prompt.ToString())], null, ct);
+                [new AssistantTurn("user", prompt.ToString())], null!, ct);
         }
         catch
         {
@@ -88,9 +88,9 @@ public static class AiSemanticEvaluator
             var confidence = Math.Clamp(item.Confidence, 0m, 1m);
             var comment = string.IsNullOrWhiteSpace(item.Comment) ? "Avis IA sans commentaire détaillé." : item.Comment.Trim();
             result[spec.Id] = new ScoreRuleResult(
-                spec.Id, spec.Label, spec.Max, earned, Applicable: true, Evaluated: true, Status: RuleStatus.AiReview,
-                Explanation: $"Avis IA (non confirmé, confiance {confidence:P0}) : {comment}",
-                PointsLabel: $"{earned:0.#}/{spec.Max:0.#} (IA)", Confidence: confidence);
+                spec.Id, spec.Label, spec.Max, earned, Applicable: true, Evaluable: true, Status: RuleStatus.AiReview,
+                Advice: $"Avis IA (non confirmé, confiance {confidence:P0}) : {comment}",
+                Evidence: $"{earned:0.#}/{spec.Max:0.#} (IA)", Confidence: confidence);
         }
 
         return result;

@@ -33,7 +33,7 @@ public static class EtsySeoScoringService
     /// missing / incomplete — max excluded from the computable denominator.
     /// Non-penalised.</summary>
     private static ScoreRuleResult NotEvaluated(string id, string label, decimal max, string reason) =>
-        new(id, label, max, 0m, Applicable: true, Evaluable: false, Status: RuleStatus.NotEvaluable, Diagnostic: reason);
+        new(id, label, max, 0m, Applicable: true, Evaluable: false, Status: RuleStatus.NotEvaluated, Advice: reason);
 
     /// <summary>A rule whose real Etsy content/intelligence contract isn't
     /// modelled in SEO Studio's data yet (title identity, traits, language,
@@ -42,7 +42,7 @@ public static class EtsySeoScoringService
     /// text. Non-penalised, non-applicable, so the UI can show ground truth
     /// is unavailable.</summary>
     private static ScoreRuleResult NotYetSupported(string id, string label, decimal max, string reason) =>
-        new(id, label, max, 0m, Applicable: false, Evaluable: false, Status: RuleStatus.NotSupported, Diagnostic: reason);
+        new(id, label, max, 0m, Applicable: false, Evaluable: false, Status: RuleStatus.NotApplicable, Advice: reason);
 
     public static ScoreResult Evaluate(string? title, string? description, IReadOnlyList<string>? tags, string? focusKeyword = null)
     {
@@ -126,9 +126,9 @@ public static class EtsySeoScoringService
         return new ScoreRuleResult("TITLE_LENGTH", "Titre clair et concis", 5m, points,
             Applicable: true,
             Evaluable: true,
-            Status: points == 5 ? RuleStatus.Passed : points > 0 ? RuleStatus.Partial : RuleStatus.Failed,
-            Diagnostic: "Barème SEO Studio (pas un seuil officiel Etsy) : 5 pts pour 1–15 mots, 3 pts pour 16–18, 1 pt pour 19–24, 0 au-delà. La recommandation Etsy du 27 avril 2026 est « moins de 15 mots » à titre indicatif, pas une règle de classement absolue.",
-            Actual: $"{wordCount} mot(s)");
+            Status: points == 5 ? RuleStatus.Pass : points > 0 ? RuleStatus.Warning : RuleStatus.Blocking,
+            Advice: "Barème SEO Studio (pas un seuil officiel Etsy) : 5 pts pour 1–15 mots, 3 pts pour 16–18, 1 pt pour 19–24, 0 au-delà. La recommandation Etsy du 27 avril 2026 est « moins de 15 mots » à titre indicatif, pas une règle de classement absolue.",
+            Evidence: $"{wordCount} mot(s)");
     }
 
     /// <summary>Public so the title-editing UI can warn about repetition live,
@@ -159,11 +159,11 @@ public static class EtsySeoScoringService
         return new ScoreRuleResult("TITLE_REPEAT", "Absence de répétitions inutiles", 5m, clean ? 5m : 0m,
             Applicable: true,
             Evaluable: true,
-            Status: clean ? RuleStatus.Passed : RuleStatus.Partial,
-            Diagnostic: repeats.Count > 0
+            Status: clean ? RuleStatus.Pass : RuleStatus.Warning,
+            Advice: repeats.Count > 0
                 ? $"Mots répétés : {detail}. Gardez une seule occurrence de chaque mot significatif."
                 : "Une seule occurrence par mot significatif (3 caractères ou plus). Les petits mots comme de, pour, avec sont ignorés.",
-            Actual: detail);
+            Evidence: detail);
     }
 
     // ----- Tag specifics -----
@@ -176,24 +176,24 @@ public static class EtsySeoScoringService
         return new ScoreRuleResult("TAG_COUNT", $"Utilisation des 13 emplacements ({validTags.Count}/13)", 10m, awarded,
             Applicable: true,
             Evaluable: true,
-            Status: validTags.Count >= 13 ? RuleStatus.Passed : validTags.Count > 0 ? RuleStatus.Partial : RuleStatus.Failed,
-            Diagnostic: "Etsy accepte jusqu'à 13 tags : complétez avec des expressions pertinentes et distinctes.",
-            Actual: $"{validTags.Count} tag(s) valide(s)");
+            Status: validTags.Count >= 13 ? RuleStatus.Pass : validTags.Count > 0 ? RuleStatus.Warning : RuleStatus.Blocking,
+            Advice: "Etsy accepte jusqu'à 13 tags : complétez avec des expressions pertinentes et distinctes.",
+            Evidence: $"{validTags.Count} tag(s) valide(s)");
     }
 
     private static ScoreRuleResult TagPhrases(List<string> validTags)
     {
         if (validTags.Count == 0)
         {
-            return new ScoreRuleResult("TAG_PHRASES", "Expressions multi-mots utiles", 6m, 0, Applicable: true, Evaluable: false, Status: RuleStatus.NotEvaluable, Diagnostic: "Aucun tag à évaluer.");
+            return new ScoreRuleResult("TAG_PHRASES", "Expressions multi-mots utiles", 6m, 0, Applicable: true, Evaluable: false, Status: RuleStatus.NotEvaluated, Advice: "Aucun tag à évaluer.");
         }
         var multiWord = validTags.Count(t => Words(t).Length >= 2);
         var awarded = decimal.Round(6m * multiWord / validTags.Count, MidpointRounding.AwayFromZero);
         return new ScoreRuleResult("TAG_PHRASES", $"Expressions multi-mots ({multiWord}/{validTags.Count})", 6m, awarded,
             Applicable: true,
             Evaluable: true,
-            Status: multiWord == validTags.Count ? RuleStatus.Passed : RuleStatus.Partial,
-            Diagnostic: "Les expressions de plusieurs mots décrivent souvent mieux un produit qu'un mot isolé, quand elles restent pertinentes — ne forcez pas une phrase artificielle.");
+            Status: multiWord == validTags.Count ? RuleStatus.Pass : RuleStatus.Warning,
+            Advice: "Les expressions de plusieurs mots décrivent souvent mieux un produit qu'un mot isolé, quand elles restent pertinentes — ne forcez pas une phrase artificielle.");
     }
 
     private static ScoreRuleResult TagDiversity(List<string> validTags)
@@ -203,8 +203,8 @@ public static class EtsySeoScoringService
             return new ScoreRuleResult("TAG_DIVERSITY", "Diversité sémantique", 6m, validTags.Count == 1 ? 6m : 0m,
                 Applicable: true,
                 Evaluable: validTags.Count == 1,
-                Status: validTags.Count == 1 ? RuleStatus.Passed : RuleStatus.NotEvaluable,
-                Diagnostic: "Pas assez de tags pour évaluer la diversité.");
+                Status: validTags.Count == 1 ? RuleStatus.Pass : RuleStatus.NotEvaluated,
+                Advice: "Pas assez de tags pour évaluer la diversité.");
         }
         var wordSets = validTags.Select(t => Words(t).ToHashSet(StringComparer.OrdinalIgnoreCase)).ToList();
         var similarPairs = 0;
@@ -222,8 +222,8 @@ public static class EtsySeoScoringService
         return new ScoreRuleResult("TAG_DIVERSITY", "Diversité sémantique des tags", 6m, awarded,
             Applicable: true,
             Evaluable: true,
-            Status: similarPairs == 0 ? RuleStatus.Passed : RuleStatus.Partial,
-            Diagnostic: similarPairs > 0
+            Status: similarPairs == 0 ? RuleStatus.Pass : RuleStatus.Warning,
+            Advice: similarPairs > 0
                 ? $"{similarPairs} paire(s) de tags quasi identiques détectée(s) (≥ 80 % de mots communs). Variez les intentions/attributs plutôt que de dupliquer une variante proche."
                 : "Bonne diversité détectée entre vos tags (peu de recoupement de mots).");
     }
@@ -235,8 +235,8 @@ public static class EtsySeoScoringService
             return new ScoreRuleResult("TAG_LANGUAGE", "Langue, redondances et syntaxe", 3m, 0,
                 Applicable: true,
                 Evaluable: false,
-                Status: RuleStatus.NotEvaluable,
-                Diagnostic: "Aucun tag à évaluer.");
+                Status: RuleStatus.NotEvaluated,
+                Advice: "Aucun tag à évaluer.");
         }
 
         var invalidTags = rawTags.Where(t => !IsValidTag(t)).ToList();
@@ -246,8 +246,8 @@ public static class EtsySeoScoringService
         return new ScoreRuleResult("TAG_LANGUAGE", "Langue, redondances et syntaxe", 3m, ok ? 3m : 0m,
             Applicable: true,
             Evaluable: true,
-            Status: ok ? RuleStatus.Passed : RuleStatus.Failed,
-            Diagnostic: ok
+            Status: ok ? RuleStatus.Pass : RuleStatus.Blocking,
+            Advice: ok
                 ? "Tags conformes : longueur, caractères et absence de doublons."
                 : $"Problèmes détectés : {(invalidTags.Count > 0 ? $"{invalidTags.Count} tag(s) invalide(s) (longueur/caractères)" : "")}{(invalidTags.Count > 0 && duplicateCount > 0 ? ", " : "")}{(duplicateCount > 0 ? $"{duplicateCount} doublon(s)" : "")}{(rawTags.Count > 13 ? ", plus de 13 tags" : "")}.");
     }
@@ -258,7 +258,7 @@ public static class EtsySeoScoringService
     {
         if (!present)
         {
-            return new ScoreRuleResult("DESC_KEYWORDS", "Expressions pertinentes naturelles", 3m, 0, Applicable: true, Evaluable: true, Status: RuleStatus.Failed, Diagnostic: "Description vide : aucune expression ne peut être intégrée naturellement.");
+            return new ScoreRuleResult("DESC_KEYWORDS", "Expressions pertinentes naturelles", 3m, 0, Applicable: true, Evaluable: true, Status: RuleStatus.Blocking, Advice: "Description vide : aucune expression ne peut être intégrée naturellement.");
         }
 
         var rawLists = Application.SEO.ListingQualityAnalysis.RawKeywordLists(description, distinctTags);
@@ -267,9 +267,9 @@ public static class EtsySeoScoringService
             return new ScoreRuleResult("DESC_KEYWORDS", "Expressions pertinentes naturelles", 3m, 0,
                 Applicable: true,
                 Evaluable: true,
-                Status: RuleStatus.Failed,
-                Diagnostic: "Suite de mots-clés ou hashtags bruts détectée : reformulez-les en phrases naturelles plutôt qu'en liste.",
-                Actual: string.Join(" ; ", rawLists.Select(t => t.Length > 180 ? t[..180] + "…" : t)));
+                Status: RuleStatus.Blocking,
+                Advice: "Suite de mots-clés ou hashtags bruts détectée : reformulez-les en phrases naturelles plutôt qu'en liste.",
+                Evidence: string.Join(" ; ", rawLists.Select(t => t.Length > 180 ? t[..180] + "…" : t)));
         }
 
         // Delegates to ListingQualityAnalysis.Introduction rather than
@@ -280,16 +280,16 @@ public static class EtsySeoScoringService
         return new ScoreRuleResult("DESC_KEYWORDS", $"Expressions intégrées naturellement ({intro.Found.Count})", 3m, found,
             Applicable: true,
             Evaluable: true,
-            Status: found >= 3 ? RuleStatus.Passed : found > 0 ? RuleStatus.Partial : RuleStatus.Failed,
-            Diagnostic: "Intégrez 3 à 4 expressions communes au titre et aux tags dans les 150 premiers caractères visibles, sans bourrage.",
-            Actual: intro.Found.Count == 0 ? "aucune" : string.Join(", ", intro.Found));
+            Status: found >= 3 ? RuleStatus.Pass : found > 0 ? RuleStatus.Warning : RuleStatus.Blocking,
+            Advice: "Intégrez 3 à 4 expressions communes au titre et aux tags dans les 150 premiers caractères visibles, sans bourrage.",
+            Evidence: intro.Found.Count == 0 ? "aucune" : string.Join(", ", intro.Found));
     }
 
     private static ScoreRuleResult DescReadability(bool present, string? description, List<string> distinctTags)
     {
         if (!present)
         {
-            return new ScoreRuleResult("DESC_READABILITY", "Structure et lisibilité", 2m, 0, Applicable: true, Evaluable: true, Status: RuleStatus.Failed, Diagnostic: "Description vide : aucune structure à évaluer.");
+            return new ScoreRuleResult("DESC_READABILITY", "Structure et lisibilité", 2m, 0, Applicable: true, Evaluable: true, Status: RuleStatus.Blocking, Advice: "Description vide : aucune structure à évaluer.");
         }
         // A raw-keyword/hashtag block isn't a real bullet list, even though it
         // may use <br>/•-line breaks — see RawKeywordLists.
@@ -298,8 +298,8 @@ public static class EtsySeoScoringService
         return new ScoreRuleResult("DESC_READABILITY", "Structure et lisibilité", 2m, hasList ? 2m : 0m,
             Applicable: true,
             Evaluable: true,
-            Status: hasList ? RuleStatus.Passed : RuleStatus.Partial,
-            Diagnostic: hasList
+            Status: hasList ? RuleStatus.Pass : RuleStatus.Warning,
+            Advice: hasList
                 ? "Liste à puces ou numérotée détectée pour présenter les caractéristiques."
                 : "Utilisez les outils de liste de l'éditeur (puces ou numéros) pour présenter caractéristiques, dimensions et matières. Une liste de mots-clés bruts ne compte pas.");
     }

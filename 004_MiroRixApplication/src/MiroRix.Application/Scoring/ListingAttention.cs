@@ -23,7 +23,7 @@ public sealed record ListingAttention(
         // Tags are tracked only through the TAG_COUNT rule of the scoring
         // engine, so the hint and the score never disagree.
         var detail = EtsySeoScoringService.Evaluate(title, null, tags);
-        var missingTags = detail.Rules.Any(r => r.RuleId == "TAG_COUNT" && r.Status != RuleStatus.Passed);
+        var missingTags = detail.Rules.Any(r => r.RuleId == "TAG_COUNT" && r.Status != RuleStatus.Pass);
 
         var missingAlt = media?.Photos?.Any(p => p is not null && p.AltText is not null && string.IsNullOrWhiteSpace(p.AltText)) == true;
         var unknownAlt = media?.Photos?.Any(p => p is null || p.AltText is null) ?? true;
@@ -35,7 +35,7 @@ public sealed record ListingAttention(
         // identity/traits/language (AI-dependent, excluded from the
         // computable denominator) are not user-fixable from this surface and
         // would make the hint permanently true.
-        var unclearTitle = detail.Rules.Any(r => r.RuleId.StartsWith("TITLE_", StringComparison.Ordinal) && r.Applicable && r.Evaluable && r.Status != RuleStatus.Passed);
+        var unclearTitle = detail.Rules.Any(r => r.RuleId.StartsWith("TITLE_", StringComparison.Ordinal) && r.Applicable && r.Evaluable && r.Status != RuleStatus.Pass);
 
         return new ListingAttention(missingTags, missingAlt, unknownAlt, missingVideo, unknownVideo, unclearTitle);
     }

@@ -64,7 +64,7 @@ public class CsvListingImportService
         var imported = await _listingRepository.ImportAsync(shop, items);
 
         // Scoring SEO/qualite pour les fiches nouvelles (les plus recentes).
-        var created = (await _listingRepository.GetByCatalogAsync(ListingCatalog.Created))
+        var created = (await _listingRepository.GetByCatalogAsync(ListingCatalog.Csv))
             .OrderByDescending(l => l.Id).Take(imported);
         foreach (var l in created) await _editService.RescoreAsync(l.Id);
 

@@ -59,8 +59,8 @@ public class ListingEditService
         var quality = ListingQualityScoringService.Evaluate(images.Count, media);
 
         var alerts = seo.Rules.Concat(quality.Rules)
-            .Where(r => r.Applicable && r.Evaluable && r.Status is not RuleStatus.Good and not RuleStatus.NotApplicable)
-            .Select(r => (r.RuleId, r.Advice, r.Status is RuleStatus.Error or RuleStatus.Violation ? "error" : "warning"))
+            .Where(r => r.Applicable && r.Evaluable && r.Status is not RuleStatus.Pass and not RuleStatus.NotApplicable)
+            .Select(r => (r.RuleId, r.Advice, r.Status is RuleStatus.Blocking ? "error" : "warning"))
             .ToList();
 
         await _listingRepository.SaveSeoAuditAsync(listingId, seo.Score ?? 0, quality.Score, seo.Coverage, quality.Coverage, alerts);
