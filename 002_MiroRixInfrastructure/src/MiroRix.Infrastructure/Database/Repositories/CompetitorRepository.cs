@@ -56,11 +56,11 @@ public class CompetitorRepository : ICompetitorRepository
         });
 
     public Task ReplaceListingsAsync(int competitorId,
-        IEnumerable<(long EtsyListingId, string Title, decimal? Price, string Category)> listings) =>
+        IEnumerable<(long EtsyListingId, string? Title, decimal? Price, string? Url)> listings) =>
         _db.RunAsync(async db =>
         {
             db.CompetitorListings.RemoveRange(db.CompetitorListings.Where(l => l.CompetitorId == competitorId));
-            foreach (var (id, title, price, category) in listings)
+            foreach (var (id, title, price, url) in listings)
             {
                 db.CompetitorListings.Add(new CompetitorListing
                 {
@@ -68,7 +68,7 @@ public class CompetitorRepository : ICompetitorRepository
                     EtsyListingId = id,
                     Title = title,
                     Price = price,
-                    Category = category,
+                    Url = url,
                 });
             }
             await db.SaveChangesAsync();

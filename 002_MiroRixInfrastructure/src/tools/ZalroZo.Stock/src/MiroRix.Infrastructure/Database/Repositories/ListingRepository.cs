@@ -227,7 +227,7 @@ public class ListingRepository : IListingRepository
 
     public Task<SeoAudit> SaveSeoAuditAsync(
         int listingId, int seoScore, int? qualityScore, int? seoCoverage, int? qualityCoverage,
-        List<(string category, string message, string severity)> suggestions) => _db.QueryAsync(async db =>
+        List<(string Code, string Message, string Severity)> suggestions) => _db.QueryAsync(async db =>
     {
         var audit = new SeoAudit
         {
