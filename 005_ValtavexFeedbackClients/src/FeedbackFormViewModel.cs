@@ -205,9 +205,9 @@ public sealed partial class FeedbackFormViewModel : ObservableObject
         _draft.Module = _services.Context.CurrentModule;
         _draft.Attachments = Attachments.ToList();
         var consent = ConsentFlags.None;
-        if (IncludeDiagnostics) consent |= ConsentFlags.ShareSafeDiagnostics;
-        if (Attachments.Count > 0) consent |= ConsentFlags.ShareAttachment;
-        if (AllowContact && !string.IsNullOrWhiteSpace(ContactEmail)) consent |= ConsentFlags.ContactForFollowUp;
+        if (IncludeDiagnostics) consent |= ConsentFlags.IncludeDiagnostics;
+        if (Attachments.Count > 0) consent |= ConsentFlags.IncludeAttachments;
+        if (AllowContact && !string.IsNullOrWhiteSpace(ContactEmail)) consent |= ConsentFlags.AllowContact;
         _draft.Consent = consent;
     }
 
