@@ -7,7 +7,7 @@ using Avalonia.Themes.Fluent;
 namespace MiroRix.Tests;
 
 /// <summary>The Avalonia application the headless view tests run in.</summary>
-public sealed class TestApp : Application
+public sealed class TestApp : Avalonia.Application
 {
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
