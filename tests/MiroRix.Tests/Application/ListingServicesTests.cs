@@ -3,11 +3,15 @@ using MiroRix.Application.Content;
 using MiroRix.Application.Listings;
 using MiroRix.Domain.Entities;
 using MiroRix.Domain.Interfaces;
+using MiroRix.Infrastructure.Database.Repositories;
+using MiroRix.Tests.Infrastructure;
 
 namespace MiroRix.Tests.Application;
 
-public sealed class ListingServicesTests
+public sealed class ListingServicesTests : IDisposable
 {
+    private readonly List<TestDatabase> _databases = [];
+
     private const string EtsyExport =
         "TITRE,DESCRIPTION,PRIX,CODE_DEVISE,QUANTITÉ,TAGS,MATÉRIAUX,IMAGE 1,IMAGE 2,NOM VARIATION 1,VALEURS VARIATION 1,RÉFÉRENCE\r\n"
         + "\"Mug en céramique, blanc\",\"Un mug, fait main.\r\nSecond paragraphe avec \"\"guillemets\"\".\",12.50,EUR,3,\"mug,tasse à café,cadeau_maman\",céramique,"
@@ -17,9 +21,20 @@ public sealed class ListingServicesTests
 
     private static Stream Utf8(string text) => new MemoryStream(Encoding.UTF8.GetBytes(text));
 
-    private static async Task<InMemoryListingRepository> ImportAsync(Stream csv)
+    private ListingRepository NewRepository()
     {
-        var repository = new InMemoryListingRepository();
+        _databases.Add(new TestDatabase());
+        return new ListingRepository(_databases[^1].Factory);
+    }
+
+    public void Dispose() => _databases.ForEach(d => d.Dispose());
+
+    private static async Task<List<Listing>> ListingsAsync(IListingRepository repository) =>
+        (await repository.GetAllAsync()).OrderBy(l => l.Id).ToList();
+
+    private async Task<ListingRepository> ImportAsync(Stream csv)
+    {
+        var repository = NewRepository();
         var result = await new CsvListingImportService(repository, new ListingEditService(repository)).ImportAsync(csv);
         Assert.Empty(result.Errors);
         Assert.Equal(2, result.Imported);
@@ -31,27 +46,27 @@ public sealed class ListingServicesTests
     {
         var repository = await ImportAsync(Utf8(EtsyExport));
 
-        var mug = repository.Listings[0];
+        var mug = (await ListingsAsync(repository))[0];
         Assert.Equal("Mug en céramique, blanc", mug.Title);
         Assert.Equal("Un mug, fait main.\r\nSecond paragraphe avec \"guillemets\".", mug.Description);
         Assert.Equal((12.50m, "EUR", 3, "céramique", "REF-1"), (mug.Price, mug.Currency, mug.Quantity, mug.Materials, mug.ExternalReference));
-        Assert.Equal(new[] { "mug", "tasse à café", "cadeau maman" }, (await repository.GetTagsAsync(mug.Id)).Select(t => t.Value));
+        Assert.Equal(new[] { "cadeau maman", "mug", "tasse à café" }, (await repository.GetTagsAsync(mug.Id)).Select(t => t.Value).Order());
         Assert.Equal(2, (await repository.GetImagesAsync(mug.Id)).Count);
-        Assert.Equal(new[] { "Blanc", "Noir" }, repository.Variations.Where(v => v.PropertyName == "Couleur").Select(v => v.ValueName));
-        Assert.All(repository.Listings, l => Assert.NotNull(l.SeoScore));
+        Assert.Equal(new[] { "Blanc", "Noir" }, (await repository.GetVariationsAsync(mug.Id)).Where(v => v.PropertyName == "Couleur").Select(v => v.ValueName));
+        Assert.All(await repository.GetAllAsync(), l => Assert.NotNull(l.SeoScore));
         Assert.Equal(40, mug.QualityScore); // 2 imported photos out of the 5 that give full points; other media unknown
     }
 
     [Fact]
     public async Task Csv_import_refuses_a_file_without_the_title_column()
     {
-        var repository = new InMemoryListingRepository();
+        var repository = NewRepository();
         var result = await new CsvListingImportService(repository, new ListingEditService(repository))
             .ImportAsync(Utf8("TITLE,DESCRIPTION,PRICE\r\nMug,Un mug,12\r\n"));
 
         Assert.Equal(0, result.Imported);
         Assert.Contains("TITRE", Assert.Single(result.Errors).Reason);
-        Assert.Empty(repository.Listings);
+        Assert.Empty(await repository.GetAllAsync());
     }
 
     [Fact]
@@ -68,7 +83,7 @@ public sealed class ListingServicesTests
 
         exported.Position = 0;
         var copy = await ImportAsync(exported);
-        foreach (var (a, b) in source.Listings.OrderBy(l => l.Title).Zip(copy.Listings.OrderBy(l => l.Title)))
+        foreach (var (a, b) in (await source.GetAllAsync()).OrderBy(l => l.Title).Zip((await copy.GetAllAsync()).OrderBy(l => l.Title)))
         {
             Assert.Equal((a.Title, a.Description, a.Price, a.Currency, a.Quantity, a.Materials, a.ExternalReference),
                 (b.Title, b.Description, b.Price, b.Currency, b.Quantity, b.Materials, b.ExternalReference));
@@ -89,19 +104,20 @@ public sealed class ListingServicesTests
         var preview = await service.PreviewAsync(ids, new BulkAction(BulkActionType.PriceChangePercent, NumberValue: 10));
         Assert.Equal(new[] { ("Prix", "12.50", "13.75"), ("Prix", "8.00", "8.80") },
             preview.Select(p => (p.FieldAffected, p.CurrentValue, p.NewValue)));
-        Assert.Equal(12.50m, repository.Listings[0].Price);
+        Assert.Equal(12.50m, (await repository.GetByIdAsync(1))!.Price);
 
         Assert.Equal(2, await service.ApplyAsync(ids, new BulkAction(BulkActionType.PriceChangePercent, NumberValue: 10)));
-        Assert.Equal(new[] { 13.75m, 8.80m }, repository.Listings.Select(l => l.Price));
-        Assert.All(repository.Versions, v => Assert.Equal("bulk-editor", v.ChangeSource));
+        Assert.Equal(new[] { 13.75m, 8.80m }, (await ListingsAsync(repository)).Select(l => l.Price));
+        using var db = _databases[^1].Create();
+        Assert.All(db.ListingVersions, v => Assert.Equal("bulk-editor", v.ChangeSource));
 
         // Replacing a tag: only the listing that carries it is previewed and changed.
         Assert.Single(await service.PreviewAsync(ids, new BulkAction(BulkActionType.RemoveTag, "mug")));
         Assert.Equal(1, await service.ApplyAsync(ids, new BulkAction(BulkActionType.RemoveTag, "mug")));
         Assert.Equal(2, await service.ApplyAsync(ids, new BulkAction(BulkActionType.AddTag, "mug_blanc")));
-        Assert.Equal(new[] { "tasse à café", "cadeau maman", "mug blanc" }, (await repository.GetTagsAsync(1)).Select(t => t.Value));
-        Assert.Equal(new[] { "bol", "mug blanc" }, (await repository.GetTagsAsync(2)).Select(t => t.Value));
-        Assert.Equal(4, repository.Audits.Count(a => a.ListingId == 1)); // import + each applied change rescored
+        Assert.Equal(new[] { "cadeau maman", "mug blanc", "tasse à café" }, (await repository.GetTagsAsync(1)).Select(t => t.Value).Order());
+        Assert.Equal(new[] { "bol", "mug blanc" }, (await repository.GetTagsAsync(2)).Select(t => t.Value).Order());
+        Assert.Equal(4, db.SeoAudits.Count(a => a.ListingId == 1)); // import + each applied change rescored
     }
 
     [Fact]

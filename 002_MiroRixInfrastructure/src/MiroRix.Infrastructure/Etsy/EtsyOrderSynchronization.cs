@@ -23,67 +23,17 @@ public sealed class EtsyOrderSynchronization : IDisposable
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var session = await sessions.LoadAsync().ConfigureAwait(false)
+            var session = await sessions.LoadValidAsync(gateway, ct).ConfigureAwait(false)
                 ?? throw new InvalidOperationException("Connectez d'abord un compte Etsy.");
             var shop = session.Shop
                 ?? throw new InvalidOperationException("Aucune boutique Etsy sélectionnée.");
-            if (!await gateway.IsReconnectionRequiredAsync(session, ct).ConfigureAwait(false)
-                && DateTimeOffset.FromUnixTimeSeconds(session.AccessExpiresAt) <= DateTimeOffset.UtcNow.AddSeconds(60))
-                session = await gateway.RefreshAsync(session, ct).ConfigureAwait(false);
-            var from = session.OrdersSyncedUntil ?? (DateTimeOffset.UtcNow - EtsySupportRetention.Period)
-                .ToUnixTimeSeconds();
+            var from = (await store.LastSyncAsync(shop.RemoteId, ct).ConfigureAwait(false))?.ToUnixTimeSeconds() ?? 0;
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var sinceLastSuccessfulSync = session.OrdersSyncedAt is { } aged
-                ? (DateTimeOffset.UtcNow - aged).TotalSeconds
-                : double.MaxValue;
-            if (session.OrdersSyncedUntil is not null && sinceLastSuccessfulSync > 15 * 24 * 60 * 60)
-                throw new InvalidOperationException("La dernière synchronisation Etsy remonte à plus de 15 jours. Relancez manuellement la synchronisation pour rattraper les fenêtres par paliers.");
-            var partition = EtsyOrderWindow.Plan(from, now, DateTimeOffset.UtcNow);
-            var pageable = partition.Where(w => w.Pageable).ToArray();
-            if (pageable.Length == 0)
-                throw new InvalidOperationException("Aucune commande Etsy n’est disponible sur l’intervalle de la synchronisation.");
-            var skippedFrom = pageable[0].From > from
-                ? DateTimeOffset.FromUnixTimeSeconds(from)
-                : (DateTimeOffset?)null;
-            try
-            {
-                var created = new List<EtsyOrderData>();
-                var modified = new List<EtsyOrderData>();
-                long? createdAt = null;
-                foreach (var window in pageable)
-                {
-                    created.AddRange(await ReadWindowAsync(session, shop, window.From, window.Until, false, ct).ConfigureAwait(false));
-                    modified.AddRange(await ReadWindowAsync(session, shop, window.From, window.Until, true, ct).ConfigureAwait(false));
-                    createdAt = window.Until;
-                }
-                if (createdAt is null)
-                    throw new InvalidOperationException();
-                var result = await store.ApplyAsync(new EtsyOrderSyncResult(session.StoreId, shop.RemoteId,
-                    createdAt.Value, now, created, modified, [], Partial: false), ct).ConfigureAwait(false);
-                if (skippedFrom is not null)
-                    result = result with { PartialSince = skippedFrom };
-                await sessions.SaveAsync(session with
-                {
-                    OrdersSyncedUntil = createdAt.Value,
-                    OrdersSyncedAt = DateTimeOffset.UtcNow,
-                    FeatureSynchronisationErrors = session.FeatureSynchronisationErrors
-                        .Where(e => !e.StartsWith("versements/commandes:", StringComparison.Ordinal))
-                        .ToArray()
-                }).ConfigureAwait(false);
-                return result;
-            }
-            catch (Exception error) when (error is not OperationCanceledException)
-            {
-                if (partition.Any(w => !w.Pageable))
-                    await sessions.SaveAsync(session with
-                    {
-                        FeatureSynchronisationErrors = session.FeatureSynchronisationErrors
-                            .Where(e => !e.StartsWith("versements/commandes:", StringComparison.Ordinal))
-                            .Append("versements/commandes: " + error.Message)
-                            .ToArray()
-                    }).ConfigureAwait(false);
-                throw;
-            }
+            var receipts = (await ReadWindowAsync(session, shop, from, now, false, ct).ConfigureAwait(false))
+                .Concat(await ReadWindowAsync(session, shop, from, now, true, ct).ConfigureAwait(false))
+                .DistinctBy(r => r.RemoteId).ToList();
+            var result = await store.ApplyAsync(shop, receipts, ct, DateTimeOffset.FromUnixTimeSeconds(now)).ConfigureAwait(false);
+            return new EtsyOrderRefreshResult(shop.RemoteId, result, DateTimeOffset.UtcNow);
         }
         finally
         {

@@ -105,7 +105,7 @@ public class ListingRepository : IListingRepository
 
     public Task<List<Listing>> GetByCatalogAsync(ListingCatalog catalog) => _db.QueryAsync(db => db.Listings
         .Where(l => db.Shops.Any(s => s.Id == l.ShopId &&
-                                      (catalog == ListingCatalog.Shop ? s.EtsyShopId != 0 : s.EtsyShopId == 0)))
+                                      (catalog == ListingCatalog.Connected ? s.EtsyShopId != 0 : s.EtsyShopId == 0)))
         .AsNoTracking()
         .OrderByDescending(l => l.Id)
         .ToListAsync());
@@ -140,7 +140,7 @@ public class ListingRepository : IListingRepository
         foreach (var item in items)
         {
             item.Listing.ShopId = shop.Id;
-            item.Listing.SyncStatus = SyncStatus.PendingCreate;
+            item.Listing.SyncStatus = SyncStatus.PendingUpload;
             db.Listings.Add(item.Listing);
             await db.SaveChangesAsync();
 
@@ -156,7 +156,7 @@ public class ListingRepository : IListingRepository
                     ShopId = shop.Id,
                     Url = item.ImageUrls[i],
                     Rank = i,
-                    SyncStatus = SyncStatus.PendingCreate,
+                    SyncStatus = SyncStatus.PendingUpload,
                 });
             }
 
@@ -208,7 +208,7 @@ public class ListingRepository : IListingRepository
         listing.Quantity = input.Quantity;
         listing.ExternalReference = input.Sku;
         listing.UpdatedAt = DateTimeOffset.UtcNow;
-        listing.SyncStatus = SyncStatus.PendingUpdate;
+        listing.SyncStatus = SyncStatus.LocalModified;
 
         var existingTags = await db.ListingTags.Where(t => t.ListingId == listingId).ToListAsync();
         var oldTags = existingTags.Select(t => t.Value).OrderBy(v => v).ToList();
@@ -282,7 +282,7 @@ public class ListingRepository : IListingRepository
         });
         var listing = await db.Listings.FirstAsync(l => l.Id == listingId);
         listing.UpdatedAt = DateTimeOffset.UtcNow;
-        listing.SyncStatus = SyncStatus.PendingUpdate;
+        listing.SyncStatus = SyncStatus.LocalModified;
         await db.SaveChangesAsync();
     });
 
@@ -325,7 +325,7 @@ public class ListingRepository : IListingRepository
             Quantity = source.Quantity,
             State = source.State,
             Materials = source.Materials,
-            SyncStatus = SyncStatus.PendingCreate,
+            SyncStatus = SyncStatus.PendingUpload,
         };
         db.Listings.Add(copy);
         await db.SaveChangesAsync();
@@ -339,7 +339,7 @@ public class ListingRepository : IListingRepository
                 ShopId = copy.ShopId,
                 Url = img.Url,
                 Rank = img.Rank,
-                SyncStatus = SyncStatus.PendingCreate,
+                SyncStatus = SyncStatus.PendingUpload,
             });
 
         await db.SaveChangesAsync();
