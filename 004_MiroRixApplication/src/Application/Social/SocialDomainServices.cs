@@ -5,6 +5,8 @@ namespace MiroRix.Application.Social;
 public interface IPublicationRepository
 {
     Task<MiroRix.Domain.Social.SocialPublication> GetAsync(Guid id, CancellationToken ct = default);
+    /// <summary>La publication qui porte la cible, avec toutes ses cibles.</summary>
+    Task<MiroRix.Domain.Social.SocialPublication> GetByTargetAsync(Guid targetId, CancellationToken ct = default);
     Task AddAsync(MiroRix.Domain.Social.SocialPublication publication, CancellationToken ct = default);
     Task UpdateAsync(MiroRix.Domain.Social.SocialPublication publication, CancellationToken ct = default);
     Task<IReadOnlyList<MiroRix.Domain.Social.SocialPublication>> ListByShopAsync(string shopKey, CancellationToken ct = default);

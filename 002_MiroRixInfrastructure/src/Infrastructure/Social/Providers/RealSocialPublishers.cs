@@ -12,17 +12,17 @@ public static class RealSocialPublishers
     public static SocialPublisherRegistry Registry(HttpClient http, SocialProvidersOptions options, ISocialTokenProvider tokens)
     {
         var publishers = new List<ISocialPublisher>();
-        foreach (var network in new[] { SocialNetwork.FacebookPage, SocialNetwork.InstagramProfessional, SocialNetwork.Pinterest })
+        foreach (var network in new[] { SocialNetwork.Facebook, SocialNetwork.Instagram, SocialNetwork.Pinterest })
         {
             var config = options.For(network);
             if (config is null) continue;
             publishers.Add(network switch
             {
-                SocialNetwork.FacebookPage => new FacebookPagePublisher(http, config, tokens),
-                SocialNetwork.InstagramProfessional => new InstagramPublisher(http, config, tokens),
+                SocialNetwork.Facebook => new FacebookPagePublisher(http, config, tokens),
+                SocialNetwork.Instagram => new InstagramPublisher(http, config, tokens),
                 _ => new PinterestPublisher(http, config, tokens),
             });
         }
-        return new SocialPublisherRegistry(publishers);
+        return new SocialPublisherRegistry(publishers, isSimulation: false);
     }
 }

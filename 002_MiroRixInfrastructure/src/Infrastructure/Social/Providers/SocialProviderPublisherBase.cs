@@ -38,7 +38,7 @@ public abstract class SocialProviderPublisherBase(HttpClient http, SocialProvide
     ///     seguro: a tentativa fica pendente de confirmação manual e nada é publicado de novo.
     /// </summary>
     public virtual Task<ReconcileResult> ReconcileAsync(PublishAttemptInfo attempt, CancellationToken ct = default)
-        => Task.FromResult(new ReconcileResult(false, PublicationTargetState.NeedsManualConfirmation, attempt.ProviderContainerId, null, true));
+        => Task.FromResult(new ReconcileResult(false, PublicationTargetState.UnknownOutcome, attempt.ProviderContainerId, null, true));
 
     protected string BuildUrl(string path) => $"{Config.ApiBaseUrl.TrimEnd('/')}/{Config.ApiVersion}/{path.TrimStart('/')}";
 

@@ -13,9 +13,9 @@ public static class SocialProvidersDefaults
     {
         var providers = new Dictionary<SocialNetwork, SocialProviderConfig>
         {
-            [SocialNetwork.FacebookPage] = new(SocialNetwork.FacebookPage, "https://graph.facebook.com", "v26.0", "https://www.facebook.com/v26.0/dialog/oauth",
+            [SocialNetwork.Facebook] = new(SocialNetwork.Facebook, "https://graph.facebook.com", "v26.0", "https://www.facebook.com/v26.0/dialog/oauth",
                 new[] { "pages_show_list", "pages_read_engagement", "pages_manage_posts" }),
-            [SocialNetwork.InstagramProfessional] = new(SocialNetwork.InstagramProfessional, "https://graph.facebook.com", "v26.0", "https://www.facebook.com/v26.0/dialog/oauth",
+            [SocialNetwork.Instagram] = new(SocialNetwork.Instagram, "https://graph.facebook.com", "v26.0", "https://www.facebook.com/v26.0/dialog/oauth",
                 new[] { "instagram_basic", "instagram_content_publish", "pages_show_list", "pages_read_engagement" }),
             [SocialNetwork.Pinterest] = new(SocialNetwork.Pinterest, "https://api.pinterest.com", "v5", "https://www.pinterest.com/oauth/",
                 new[] { "boards:read", "pins:read", "pins:write" }),

@@ -45,13 +45,13 @@ public sealed class SocialConnectionFlow : ISocialConnectionFlow
         var callback = await listenTask;
 
         if (callback.Error is "access_denied" or "cancelled")
-            return new ConnectionOutcome(ConnectionStatus.UserCancelled, null, null, "Connexion annulée.");
+            return new ConnectionOutcome(ConnectionStatus.Cancelled, null, null, "Connexion annulée.");
         if (callback.Error is not null)
-            return new ConnectionOutcome(ConnectionStatus.Failed, null, null, $"Erreur du fournisseur : {callback.Error}.");
+            return new ConnectionOutcome(ConnectionStatus.Error, null, null, $"Erreur du fournisseur : {callback.Error}.");
         if (string.IsNullOrEmpty(callback.Code))
-            return new ConnectionOutcome(ConnectionStatus.Failed, null, null, "Aucun code d'autorisation reçu.");
+            return new ConnectionOutcome(ConnectionStatus.Error, null, null, "Aucun code d'autorisation reçu.");
         if (callback.State != state)
-            return new ConnectionOutcome(ConnectionStatus.RejectedState, null, null, "État OAuth invalide (anti-CSRF).");
+            return new ConnectionOutcome(ConnectionStatus.StateMismatch, null, null, "État OAuth invalide (anti-CSRF).");
 
         OAuthTokens tokens;
         try

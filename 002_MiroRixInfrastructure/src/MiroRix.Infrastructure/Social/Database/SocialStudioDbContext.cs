@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using MiroRix.Domain.Social;
 
 namespace MiroRix.Infrastructure.Social.Database;
@@ -21,6 +22,11 @@ public sealed class SocialStudioDbContext : DbContext
         : base(options)
     {
     }
+
+    // SQLite ne sait ni comparer ni trier des DateTimeOffset : stockés en entier, ils le peuvent
+    // (échéances des jobs, baux).
+    protected override void ConfigureConventions(ModelConfigurationBuilder b)
+        => b.Properties<DateTimeOffset>().HaveConversion<DateTimeOffsetToBinaryConverter>();
 
     protected override void OnModelCreating(ModelBuilder b)
     {

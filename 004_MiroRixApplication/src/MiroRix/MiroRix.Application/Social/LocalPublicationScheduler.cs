@@ -95,16 +95,29 @@ public sealed class LocalPublicationScheduler : IPublicationScheduler
         return new ScheduleResult(true, publication.Id, [.. publication.Targets.Select(t => t.Id)]);
     }
 
-    public Task CancelAsync(Guid targetId, CancellationToken ct = default) => _jobs.CancelByTargetAsync(targetId, ct);
+    public async Task CancelAsync(Guid targetId, CancellationToken ct = default)
+    {
+        await _jobs.CancelByTargetAsync(targetId, ct);
+        var publication = await _publications.GetByTargetAsync(targetId, ct);
+        publication.Targets.Single(t => t.Id == targetId).State = PublicationTargetState.Cancelled;
+        await _publications.UpdateAsync(publication, ct);
+    }
 
     public async Task<ScheduleResult> RescheduleAsync(Guid targetId, DateTimeOffset dueAtUtc, CancellationToken ct = default)
     {
         await _jobs.CancelByTargetAsync(targetId, ct);
-        await _jobs.EnqueueAsync(new SocialScheduleJob { TargetId = targetId, DueAtUtc = dueAtUtc.ToUniversalTime() }, ct);
+        // Nouvelle version de la cible : un job par version (index unique TargetId, TargetVersion).
+        var publication = await _publications.GetByTargetAsync(targetId, ct);
+        var target = publication.Targets.Single(t => t.Id == targetId);
+        target.Version++;
+        target.State = PublicationTargetState.Scheduled;
+        target.ScheduledAtUtc = dueAtUtc;
+        await _publications.UpdateAsync(publication, ct);
+        await _jobs.EnqueueAsync(new SocialScheduleJob { TargetId = targetId, TargetVersion = target.Version, DueAtUtc = dueAtUtc.ToUniversalTime() }, ct);
         return new ScheduleResult(true, null, [targetId]);
     }
 
-    private async Task PublishTargetNowAsync(PublicationTargetRequest request, SocialPublicationTarget target, CancellationToken ct)
+    internal async Task PublishTargetNowAsync(PublicationTargetRequest request, SocialPublicationTarget target, CancellationToken ct)
     {
         if (!_publishers.Supports(target.Network))
         {

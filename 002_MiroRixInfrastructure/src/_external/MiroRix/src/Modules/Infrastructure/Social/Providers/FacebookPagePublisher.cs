@@ -21,15 +21,15 @@ public sealed class FacebookPagePublisher : SocialProviderPublisherBase
     {
         var validation = await ValidateAsync(payload, ct);
         if (!validation.IsValid)
-            return Fail(validation.Issues.FirstOrDefault(i => i.IsBlocking)?.Code ?? "validation", PublishOutcome.FailedPermanent, payload.CorrelationId);
+            return Fail(validation.Issues.FirstOrDefault(i => i.IsBlocking)?.Code ?? "validation", PublishOutcome.PermanentFailure, payload.CorrelationId);
 
         var token = await GetTokenAsync(payload.Account, ct);
         if (string.IsNullOrEmpty(token))
-            return Fail("auth.no-token", PublishOutcome.FailedPermanent, payload.CorrelationId);
+            return Fail("auth.no-token", PublishOutcome.PermanentFailure, payload.CorrelationId);
 
         var imageUrl = PublicImageUrl(payload);
         if (imageUrl is null)
-            return Fail("media.not-public", PublishOutcome.FailedPermanent, payload.CorrelationId);
+            return Fail("media.not-public", PublishOutcome.PermanentFailure, payload.CorrelationId);
 
         var caption = payload.Text;
         if (!string.IsNullOrWhiteSpace(payload.Link))
@@ -50,7 +50,7 @@ public sealed class FacebookPagePublisher : SocialProviderPublisherBase
                 return new PublishResult(false, null, null, outcome, error, payload.CorrelationId);
 
             var postId = StringField(json, "post_id") ?? StringField(json, "id");
-            return new PublishResult(true, postId, null, PublishOutcome.Succeeded, null, payload.CorrelationId);
+            return new PublishResult(true, postId, null, PublishOutcome.Success, null, payload.CorrelationId);
         }
         catch (OperationCanceledException)
         {
@@ -58,7 +58,7 @@ public sealed class FacebookPagePublisher : SocialProviderPublisherBase
         }
         catch (HttpRequestException)
         {
-            return Fail("network", PublishOutcome.FailedRetryable, payload.CorrelationId);
+            return Fail("network", PublishOutcome.TransientFailure, payload.CorrelationId);
         }
     }
 }

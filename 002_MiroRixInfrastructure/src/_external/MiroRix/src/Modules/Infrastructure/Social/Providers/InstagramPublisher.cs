@@ -29,15 +29,15 @@ public sealed class InstagramPublisher : SocialProviderPublisherBase
     {
         var validation = await ValidateAsync(payload, ct);
         if (!validation.IsValid)
-            return Fail(validation.Issues.FirstOrDefault(i => i.IsBlocking)?.Code ?? "validation", PublishOutcome.FailedPermanent, payload.CorrelationId);
+            return Fail(validation.Issues.FirstOrDefault(i => i.IsBlocking)?.Code ?? "validation", PublishOutcome.PermanentFailure, payload.CorrelationId);
 
         var token = await GetTokenAsync(payload.Account, ct);
         if (string.IsNullOrEmpty(token))
-            return Fail("auth.no-token", PublishOutcome.FailedPermanent, payload.CorrelationId);
+            return Fail("auth.no-token", PublishOutcome.PermanentFailure, payload.CorrelationId);
 
         var imageUrl = PublicImageUrl(payload);
         if (imageUrl is null)
-            return Fail("media.not-public", PublishOutcome.FailedPermanent, payload.CorrelationId);
+            return Fail("media.not-public", PublishOutcome.PermanentFailure, payload.CorrelationId);
 
         var igUserId = payload.Account.ProviderAccountId;
 
@@ -60,7 +60,7 @@ public sealed class InstagramPublisher : SocialProviderPublisherBase
             }
 
             if (containerId is null)
-                return Fail("http.bad-request", PublishOutcome.FailedPermanent, payload.CorrelationId);
+                return Fail("http.bad-request", PublishOutcome.PermanentFailure, payload.CorrelationId);
 
             // Step 2 — poll container status until FINISHED.
             for (var attempt = 0; attempt < _maxPolls; attempt++)
@@ -78,10 +78,10 @@ public sealed class InstagramPublisher : SocialProviderPublisherBase
                 if (code == "FINISHED")
                     break;
                 if (code == "ERROR")
-                    return Fail("ig.container-error", PublishOutcome.FailedPermanent, payload.CorrelationId);
+                    return Fail("ig.container-error", PublishOutcome.PermanentFailure, payload.CorrelationId);
                 // IN_PROGRESS / EXPIRED → keep polling; EXPIRED never resolves, so bound the loop.
                 if (attempt == _maxPolls - 1)
-                    return Fail("ig.container-timeout", PublishOutcome.FailedRetryable, payload.CorrelationId);
+                    return Fail("ig.container-timeout", PublishOutcome.TransientFailure, payload.CorrelationId);
             }
 
             // Step 3 — publish the container.
@@ -96,7 +96,7 @@ public sealed class InstagramPublisher : SocialProviderPublisherBase
                 return new PublishResult(false, null, null, publishOutcome, publishError, payload.CorrelationId);
 
             var mediaId = StringField(publishJson, "id");
-            return new PublishResult(true, mediaId, null, PublishOutcome.Succeeded, null, payload.CorrelationId);
+            return new PublishResult(true, mediaId, null, PublishOutcome.Success, null, payload.CorrelationId);
         }
         catch (OperationCanceledException)
         {
@@ -104,7 +104,7 @@ public sealed class InstagramPublisher : SocialProviderPublisherBase
         }
         catch (HttpRequestException)
         {
-            return Fail("network", PublishOutcome.FailedRetryable, payload.CorrelationId);
+            return Fail("network", PublishOutcome.TransientFailure, payload.CorrelationId);
         }
     }
 }

@@ -11,21 +11,21 @@ namespace MiroRix.Infrastructure.Social.Providers;
 public static class ProviderError
 {
     /// <summary>
-    /// 401/403 → <see cref="PublishOutcome.FailedPermanent"/>, 429 → <see cref="PublishOutcome.FailedRetryable"/>,
-    /// other 5xx → <see cref="PublishOutcome.FailedRetryable"/>, other 4xx → <see cref="PublishOutcome.FailedPermanent"/>,
-    /// 2xx → <see cref="PublishOutcome.Succeeded"/> with an empty code.
+    /// 401/403 → <see cref="PublishOutcome.PermanentFailure"/>, 429 → <see cref="PublishOutcome.TransientFailure"/>,
+    /// other 5xx → <see cref="PublishOutcome.TransientFailure"/>, other 4xx → <see cref="PublishOutcome.PermanentFailure"/>,
+    /// 2xx → <see cref="PublishOutcome.Success"/> with an empty code.
     /// </summary>
     public static (PublishOutcome Outcome, string Code) Classify(HttpStatusCode status)
     {
         var code = (int)status;
         if (status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
-            return (PublishOutcome.FailedPermanent, "auth.invalid");
+            return (PublishOutcome.PermanentFailure, "auth.invalid");
         if (status == HttpStatusCode.TooManyRequests)
-            return (PublishOutcome.FailedRetryable, "http.rate-limited");
+            return (PublishOutcome.TransientFailure, "http.rate-limited");
         if (code is >= 500)
-            return (PublishOutcome.FailedRetryable, "http.server");
+            return (PublishOutcome.TransientFailure, "http.server");
         if (code is >= 400)
-            return (PublishOutcome.FailedPermanent, "http.bad-request");
-        return (PublishOutcome.Succeeded, string.Empty); // 2xx
+            return (PublishOutcome.PermanentFailure, "http.bad-request");
+        return (PublishOutcome.Success, string.Empty); // 2xx
     }
 }
