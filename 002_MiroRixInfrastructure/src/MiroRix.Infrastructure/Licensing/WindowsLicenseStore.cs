@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Runtime.InteropServices;
 using System.Text;
 using MiroRix.Application.Licensing;
 
@@ -12,47 +10,9 @@ public sealed class WindowsLicenseStore : ILicenseStore
 
     public WindowsLicenseStore(string path) => this.path = path;
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct Blob
-    {
-        public int Size;
-        public IntPtr Data;
-    }
-
-    [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern bool CryptProtectData(ref Blob input, string description, nint entropy,
-        nint reserved, nint prompt, int flags, out Blob output);
-
-    [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern bool CryptUnprotectData(ref Blob input, nint description, nint entropy,
-        nint reserved, nint prompt, int flags, out Blob output);
-
-    [DllImport("kernel32.dll")]
-    private static extern nint LocalFree(nint memory);
-
-    private static byte[] Transform(byte[] input, bool protect)
-    {
-        if (!OperatingSystem.IsWindows())
-            throw new PlatformNotSupportedException("La protection de la licence nécessite Windows.");
-        var blob = new Blob { Size = input.Length, Data = Marshal.AllocHGlobal(input.Length) };
-        var output = new Blob();
-        try
-        {
-            Marshal.Copy(input, 0, blob.Data, input.Length);
-            var ok = protect
-                ? CryptProtectData(ref blob, "SEO Studio Licence", nint.Zero, nint.Zero, nint.Zero, 1, out output)
-                : CryptUnprotectData(ref blob, nint.Zero, nint.Zero, nint.Zero, nint.Zero, 1, out output);
-            if (!ok) throw new Win32Exception(Marshal.GetLastWin32Error());
-            var result = new byte[output.Size];
-            Marshal.Copy(output.Data, result, 0, result.Length);
-            return result;
-        }
-        finally
-        {
-            Marshal.FreeHGlobal(blob.Data);
-            if (output.Data != nint.Zero) LocalFree(output.Data);
-        }
-    }
+    // Même protection DPAPI que la session Etsy (Windows uniquement).
+    private static byte[] Transform(byte[] input, bool protect) =>
+        MiroRix.Infrastructure.Etsy.WindowsEtsySessionStore.Transform(input, protect, "SEO Studio Licence");
 
     public async Task<string?> LoadTokenAsync()
     {
