@@ -94,7 +94,7 @@ public partial class ListingsViewModel : ViewModelBase
         : CatalogFilter switch
         {
             ListingCatalog.Csv => "Annonces CSV",
-            ListingCatalog.Etsy => "Annonces Etsy",
+            ListingCatalog.Connected => "Annonces Etsy",
             _ => "Annonces"
         };
 
@@ -103,14 +103,14 @@ public partial class ListingsViewModel : ViewModelBase
     public partial ListingCatalog? CatalogFilter { get; set; }
 
     public bool IsCsvCatalog => CatalogFilter == ListingCatalog.Csv;
-    public bool IsConnectedCatalog => CatalogFilter == ListingCatalog.Etsy;
+    public bool IsConnectedCatalog => CatalogFilter == ListingCatalog.Connected;
 
     public string HeaderSubtitle => IsDemoMode
         ? DemoNotice
         : CatalogFilter switch
     {
         ListingCatalog.Csv => "Catalogue local : import CSV et annonces créées à la main. Jamais écrasé par une synchronisation Etsy.",
-        ListingCatalog.Etsy => "Catalogue lu depuis votre boutique Etsy connectée (lecture seule, mis à jour par Synchroniser).",
+        ListingCatalog.Connected => "Catalogue lu depuis votre boutique Etsy connectée (lecture seule, mis à jour par Synchroniser).",
         _ => "Gérez vos annonces Etsy et optimisez leur SEO"
     };
 

@@ -25,14 +25,13 @@ public static class ScoreRuleMapping
     /// plus de conseils exploitables sans rapport avec le score, ni l'inverse.</summary>
     public static IEnumerable<SeoSuggestionVm> ToSuggestions(IEnumerable<ScoreRuleResult> rules) =>
         rules.Where(r => r.Applicable && r.Evaluable
-                         && (r.Status == RuleStatus.Fail
-                             || r.Status == RuleStatus.Warning
-                             || r.Status == RuleStatus.Missing))
+                         && (r.Status == RuleStatus.Blocking
+                             || r.Status == RuleStatus.Warning))
              .Select(r => new SeoSuggestionVm
              {
                  Category = r.RuleId,
                  Message  = r.Advice,
-                 Severity = (r.Status == RuleStatus.Fail || r.Status == RuleStatus.Missing) ? "error" : "warning"
+                 Severity = r.Status == RuleStatus.Blocking ? "error" : "warning"
              });
 
     public static QualityIndicator ToIndicator(ScoreRuleResult r) => new(

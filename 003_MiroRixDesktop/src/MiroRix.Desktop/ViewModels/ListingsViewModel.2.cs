@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MiroRix.Application.Analytics;
 using MiroRix.Application.Etsy;
 using MiroRix.Application.Listings;
 using MiroRix.Application.Content;
@@ -17,7 +16,6 @@ public partial class ListingsViewModel : ViewModelBase
 {
     [ObservablePropertyAttribute]
     public partial int OutOfStockCount { get; set; }
-private readonly List<ListingRowVm> _allRows = [];
     [ObservablePropertyAttribute]
     public partial string AverageScoreDisplay { get; set; } = "—";
     public List<int> PageSizes { get; } = [10, 25, 50, 0];
@@ -181,7 +179,7 @@ private async Task PublishSelectedToEtsyAsync()
         var listing = await _listingRepository.GetByIdAsync(row.Id);
         if (listing is null) return;
         var tags = (await _listingRepository.GetTagsAsync(row.Id)).Select(t => t.Value).ToList();
-        await _gateway.UpdateListingAsync(session, remoteId, new EtsyListingUpdate(listing.Title, HtmlDescriptionService.ToPlainText(listing.Description), tags, listing.Price, listing.Quantity, listing.ExternalReference));
+        await _gateway.UpdateListingAsync(session, remoteId, new EtsyListingUpdate(listing.Title, HtmlDescriptionService.ToPlainText(listing.Description), tags, listing.Price, listing.Quantity, listing.ExternalReference), CancellationToken.None);
         await _listingRepository.MarkSyncedAsync(row.Id);
         StatusMessage = $"« {row.Title} » publiée sur Etsy (titre, description, tags, prix, quantité). Pour les photos/vidéos, utilisez les boutons de l'onglet Médias ; le texte alternatif se modifie directement sur Etsy.";
     }

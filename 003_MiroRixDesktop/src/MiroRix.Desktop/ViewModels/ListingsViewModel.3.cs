@@ -40,7 +40,7 @@ public partial class ListingsViewModel : ViewModelBase
             var rank = MediaGallery.Photos.Count + 1;
             foreach (var file in files)
             {
-                await _gateway.UploadListingImageAsync(session, remoteId, file, rank++);
+                await _gateway.UploadListingImageAsync(session, remoteId, file, rank++, altText: null!, CancellationToken.None);
             }
 
             StatusMessage = $"{(files.Count == 1 ? "Photo envoyée" : $"{files.Count} photos envoyées")} sur Etsy pour « {row.Title} ». Synchronisez votre boutique (page Synchronisation) pour l'afficher ici et recalculer le score Qualité.";
@@ -86,7 +86,7 @@ public partial class ListingsViewModel : ViewModelBase
 
             foreach (var file in files)
             {
-                await _gateway.UploadListingVideoAsync(session, remoteId, file);
+                await _gateway.UploadListingVideoAsync(session, remoteId, file, CancellationToken.None);
             }
 
             StatusMessage = $"{(files.Count == 1 ? "Vidéo envoyée" : $"{files.Count} vidéos envoyées")} sur Etsy pour « {row.Title} ». Synchronisez votre boutique (page Synchronisation) pour l'afficher ici.";
@@ -136,7 +136,7 @@ public partial class ListingsViewModel : ViewModelBase
             "Supprimer l'annonce ?",
             $"« {row.Title} » sera supprimée de la base locale. Cette action est irréversible (mais tu peux la ré-importer depuis ton CSV Etsy).",
             "Supprimer",
-            isDangerous: true);
+            isDestructive: true);
         if (!confirmed)
         {
             return;
@@ -247,12 +247,7 @@ public partial class ListingsViewModel : ViewModelBase
 
     public Task RefreshTutorialResultsAsync() => ReloadAsync();
 
-    private async Task ReloadAsync()
-    {
-        var rows = await _listingRepository.GetAllAsync();
-        _allRows = rows.Select(ListingRowVm.From).ToList();
-        ApplyFilter();
-    }
+    private Task ReloadAsync() => LoadAsync();
 
     private void ApplyFilter(bool resetPage = true)
     {

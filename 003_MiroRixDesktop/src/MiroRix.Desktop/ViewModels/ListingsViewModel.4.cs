@@ -1,11 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MiroRix.Application.Abstractions;
 using MiroRix.Application.Etsy;
-using MiroRix.Application.Import;
 using MiroRix.Application.Scoring;
 using MiroRix.Application.SEO;
-using MiroRix.Desktop.Dialogs;
 using MiroRix.Desktop.Models;
 using MiroRix.Domain.Entities;
 using MiroRix.Domain.Scoring;
@@ -47,7 +44,7 @@ public partial class ListingsViewModel : ViewModelBase
         EditImageUrl = (from i in images select i).FirstOrDefault()?.Url;
 
         var mediaAudit = await ListingMediaAuditService.LoadAsync(_settings, listingId);
-        MediaGallery = ListingMediaGalleryVm.Build(images, mediaAudit, showStale: false, IsDemoMode);
+        MediaGallery = ListingMediaGalleryVm.Build(images, mediaAudit, allowDeletion: false, IsDemoMode);
 
         // Scores SEO / Qualité, distincts et explicites.
         var seoEvaluation = EtsySeoScoringService.Evaluate(listing.Title, listing.Description, EditTags.ToList(), DetailFocusKeyword);

@@ -4,7 +4,6 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Valtavex.Feedback.Avalonia;
-using MiroRix.Application.Analysis.Seo;
 using MiroRix.Application.Listings;
 using MiroRix.Desktop.Models;
 using MiroRix.Desktop.Services;

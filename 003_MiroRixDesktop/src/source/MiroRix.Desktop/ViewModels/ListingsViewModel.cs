@@ -3,7 +3,6 @@ using Avalonia.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MiroRix.Application.Etsy;
-using MiroRix.Application.Optimization;
 using MiroRix.Application.Scoring;
 using MiroRix.Application.SEO;
 using MiroRix.Desktop.Models;
