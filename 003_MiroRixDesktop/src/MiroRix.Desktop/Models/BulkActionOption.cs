@@ -19,7 +19,7 @@ public class BulkActionOption
         new() { Type=BulkActionType.PrefixTitle,           Label="Préfixer le titre",                     NeedsText1=true, Text1Label="Préfixe" },
         new() { Type=BulkActionType.SuffixTitle,           Label="Suffixer le titre",                     NeedsText1=true, Text1Label="Suffixe" },
         new() { Type=BulkActionType.ReplaceInTitle,        Label="Remplacer du texte dans le titre",      NeedsText1=true, NeedsText2=true, Text1Label="Texte à remplacer (→ remplacement)" },
-        new() { Type=BulkActionType.AdjustPricePercent,    Label="Changer le prix (%)",                   NeedsNumber=true },
-        new() { Type=BulkActionType.AdjustPriceFixed,      Label="Changer le prix (montant fixe)",        NeedsNumber=true }
+        new() { Type=BulkActionType.PriceChangePercent,    Label="Changer le prix (%)",                   NeedsNumber=true },
+        new() { Type=BulkActionType.PriceChangeFixed,      Label="Changer le prix (montant fixe)",        NeedsNumber=true }
     ];
 }

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MiroRix.Application.AI;
+using MiroRix.Application.Etsy;
 using MiroRix.Application.Listings;
 using MiroRix.Application.SEO;
 using MiroRix.Desktop.Localization;
@@ -584,9 +585,9 @@ public partial class ListingEditorViewModel : ViewModelBase
                 var session = await LoadWritableSessionAsync();
                 if (session is null) return;
                 if (item.EtsyImageId is { } imageId)
-                    await _gateway.DeleteListingImageAsync(session, remoteId, imageId);
+                    await _gateway.DeleteListingImageAsync(session, remoteId, imageId, CancellationToken.None);
                 else
-                    await _gateway.DeleteListingImageAsync(session, remoteId, item.ImageUrl!);
+                    await _gateway.DeleteListingImageAsync(session, remoteId, item.ImageUrl!, CancellationToken.None);
                 removedOnEtsy = true;
             }
             if (item.LocalImageId is { } localImageId)
@@ -650,7 +651,7 @@ public partial class ListingEditorViewModel : ViewModelBase
             if (!await _dialog.ConfirmAsync("Supprimer cette vidéo ?", $"{item.Label} sera retirée de cette annonce sur Etsy. Les autres médias et vos modifications en cours seront conservés.", "Supprimer", isDestructive: true)) return;
             var session = await LoadWritableSessionAsync();
             if (session is null) return;
-            await _gateway.DeleteListingVideoAsync(session, remoteId, videoId);
+            await _gateway.DeleteListingVideoAsync(session, remoteId, videoId, CancellationToken.None);
             await RefreshRemoteVideosAsync(session, remoteId);
             StatusMessage = "Vidéo supprimée sur Etsy et dans la galerie.";
         }
@@ -691,7 +692,7 @@ public partial class ListingEditorViewModel : ViewModelBase
             await using (var file = System.IO.File.Create(tempFile)) await download.CopyToAsync(file);
             try
             {
-                await _gateway.UploadListingImageAsync(session, remoteId, tempFile, rank, newAltText, replace: true);
+                await _gateway.UploadListingImageAsync(session, remoteId, tempFile, rank, newAltText, CancellationToken.None, overwrite: true);
             }
             finally
             {
@@ -740,7 +741,7 @@ public partial class ListingEditorViewModel : ViewModelBase
                 if (uploadPath is null) return;
                 try
                 {
-                    await _gateway.UploadListingImageAsync(session, remoteId, uploadPath, rank++, altText);
+                    await _gateway.UploadListingImageAsync(session, remoteId, uploadPath, rank++, altText, CancellationToken.None);
                 }
                 finally
                 {
@@ -774,7 +775,7 @@ public partial class ListingEditorViewModel : ViewModelBase
             StatusMessage = "Cette photo pèse " + MiroRix.Application.Media.MediaInfo.FormatSize(original.Length) + ". Le serveur accepte moins de 4,5 Mo par envoi; installez FFmpeg pour que l’app la compresse automatiquement.";
             return null;
         }
-        var probe = await _mediaProcessor.ProbeAsync(file);
+        var probe = await _mediaProcessor.ProbeAsync(file, CancellationToken.None);
         var extension = System.IO.Path.GetExtension(file).ToLowerInvariant();
         var format = extension == ".png" ? "png" : "jpg";
         var emergencyLongEdge = System.Math.Min(3000, System.Math.Max(probe.Width, probe.Height));
@@ -784,7 +785,7 @@ public partial class ListingEditorViewModel : ViewModelBase
         var outputDirectory = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "MiroRix", "PhotoUploads");
         foreach (var (quality, edge) in attempts)
         {
-            var result = await _mediaProcessor.ExportAsync(file, outputDirectory, new(false, format, quality, System.Math.Max(64, edge), true));
+            var result = await _mediaProcessor.ExportAsync(file, outputDirectory, new(false, format, quality, System.Math.Max(64, edge), true, 0, null), CancellationToken.None);
             if (result.Bytes <= 4_000_000) return result.Path;
             try { System.IO.File.Delete(result.Path); } catch { }
         }
@@ -793,7 +794,7 @@ public partial class ListingEditorViewModel : ViewModelBase
     }
     private async System.Threading.Tasks.Task RefreshRemoteMediaAsync(MiroRix.Application.Etsy.EtsySession session, long remoteId)
     {
-        var audit = await _gateway!.ListingImagesAsync(session, remoteId);
+        var audit = await _gateway!.ListingImagesAsync(session, remoteId, CancellationToken.None);
         _mediaAudit = audit with { Videos = _mediaAudit?.Videos };
         await _settings.SetAsync($"listing:{_listingId}:media-audit", System.Text.Json.JsonSerializer.Serialize(_mediaAudit));
         var images = await _listingRepository.GetImagesAsync(_listingId);
@@ -823,7 +824,7 @@ public partial class ListingEditorViewModel : ViewModelBase
             await RefreshRemoteVideosAsync(session, remoteId);
             if ((_mediaAudit?.Videos?.Count ?? 0) + files.Count > 2) { StatusMessage = "Limite Etsy : 2 vidéos par annonce. Choisissez moins de fichiers ou retirez une vidéo avant d’en ajouter."; return; }
             foreach (var file in files)
-                await _gateway.UploadListingVideoAsync(session, remoteId, file);
+                await _gateway.UploadListingVideoAsync(session, remoteId, file, CancellationToken.None);
             try { await RefreshRemoteVideosAsync(session, remoteId); }
             catch { StatusMessage = (files.Count == 1 ? "Vidéo envoyée" : $"{files.Count} vidéos envoyées") + " sur Etsy, mais la galerie n’a pas pu être actualisée. Synchronisez votre boutique pour l'afficher ici."; return; }
             StatusMessage = (files.Count == 1 ? "Vidéo envoyée" : $"{files.Count} vidéos envoyées") + " sur Etsy et affichée dans la galerie. Etsy peut encore mettre quelques minutes à générer sa vignette.";
@@ -843,7 +844,7 @@ public partial class ListingEditorViewModel : ViewModelBase
     }
     private async System.Threading.Tasks.Task RefreshRemoteVideosAsync(MiroRix.Application.Etsy.EtsySession session, long remoteId)
     {
-        var videoAudit = await _gateway!.ListingVideosAsync(session, remoteId);
+        var videoAudit = await _gateway!.ListingVideosAsync(session, remoteId, CancellationToken.None);
         _mediaAudit = _mediaAudit is null ? videoAudit : _mediaAudit with { Videos = videoAudit.Videos };
         await _settings.SetAsync($"listing:{_listingId}:media-audit", System.Text.Json.JsonSerializer.Serialize(_mediaAudit));
         var images = await _listingRepository.GetImagesAsync(_listingId);

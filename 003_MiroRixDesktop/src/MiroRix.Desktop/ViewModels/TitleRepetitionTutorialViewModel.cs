@@ -46,7 +46,7 @@ public partial class TitleRepetitionTutorialViewModel : ViewModelBase
     {
         Verification = string.IsNullOrWhiteSpace(CurrentTitle)
             ? "Le titre est vide. Saisissez un titre avant de vérifier."
-            : EtsySeoScoringService.DiagnoseTitleRepetition(CurrentTitle).Status == MiroRix.Domain.Scoring.RuleStatus.Passed
+            : EtsySeoScoringService.DiagnoseTitleRepetition(CurrentTitle).Status == MiroRix.Domain.Scoring.RuleStatus.Pass
                 ? "Répétitions corrigées dans le brouillon. Enregistrez vos modifications avec le bouton habituel. Une publication Etsy reste une action distincte."
                 : "Des répétitions restent présentes. Relisez les mots surlignés et réessayez.";
     }

@@ -33,8 +33,8 @@ namespace MiroRix.Desktop.Views
                     Converter = TagFocusBrushConverter.Instance
                 };
                 background.Bindings.Add(new Binding());
-                background.Bindings.Add(ViewModelBinding("Tags"));
-                background.Bindings.Add(ViewModelBinding("MaxTagLevel"));
+                background.Bindings.Add(ViewModelBinding("TagOccurrences"));
+                background.Bindings.Add(ViewModelBinding("FocusKeyword"));
                 border.Bind(Border.BackgroundProperty, background);
 
                 var content = new StackPanel
@@ -68,7 +68,7 @@ namespace MiroRix.Desktop.Views
                 };
                 toggleButton.Bind(ContentControl.ContentProperty, new Binding());
                 var tip = new LocExtension("m231f992e4a79d276").ProvideValue(serviceProvider);
-                if (tip is IBinding tipBinding)
+                if (tip is BindingBase tipBinding)
                     toggleButton.Bind(ToolTip.TipProperty, tipBinding);
                 else
                     ToolTip.SetTip(toggleButton, tip);

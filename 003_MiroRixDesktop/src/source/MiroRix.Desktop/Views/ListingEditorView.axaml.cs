@@ -78,7 +78,7 @@ public partial class ListingEditorView : UserControl
             var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
             if (clipboard is null) return;
             vm.EditDescription = await DescriptionEditor.CommitAsync();
-            await clipboard.SetTextAsync(html ? HtmlDescriptionService.Sanitize(vm.EditDescription, attributes: false) : HtmlDescriptionService.ToPlainText(vm.EditDescription));
+            await clipboard.SetTextAsync(html ? HtmlDescriptionService.Sanitize(vm.EditDescription, allowMediaAndRelativeLinks: false) : HtmlDescriptionService.ToPlainText(vm.EditDescription));
 
             vm.StatusMessage = html ? "Code HTML copié." : "Texte de la description copié.";
         }

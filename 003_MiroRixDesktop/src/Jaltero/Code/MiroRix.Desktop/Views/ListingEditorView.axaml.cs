@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MiroRix.Application.Persistence;
 using MiroRix.Desktop.Localization;
 using Controls = Avalonia.Controls.Controls;
 
