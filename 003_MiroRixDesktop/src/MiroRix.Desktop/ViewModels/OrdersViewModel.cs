@@ -426,9 +426,9 @@ public partial class OrdersViewModel : ViewModelBase
             if (session is null) throw new InvalidDataException(UiText.Get("orders_connect_first"));
             if (!(session.Scopes ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Contains("transactions_w"))
                 throw new InvalidDataException(UiText.Get("orders_reconnect_write"));
-            var receipt = await _gateway.CreateReceiptShipmentAsync(session, row.RemoteId, carrier.ApiValue, trackingCode);
+            var receipt = await _gateway.CreateReceiptShipmentAsync(session, row.RemoteId, carrier.ApiValue, trackingCode, CancellationToken.None);
             if (session.Shop is not null && _sync is not null)
-                await _sync.ApplyAsync(session.Shop, [receipt], orderRefreshedAt: null);
+                await _sync.ApplyAsync(session.Shop, [receipt], synchronizedThrough: null);
             if (await LoadLocalAsync())
                 StatusMessage = UiText.Get("orders_tracking_saved");
             SelectedOrder = Orders.FirstOrDefault(order => order.RemoteId == row.RemoteId);

@@ -324,7 +324,7 @@ public partial class ShopConnectionViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanSynchronize))]
     private async Task DisconnectAsync()
     {
-        if (!await _dialog.ConfirmAsync("Déconnecter Etsy ?", "L’autorisation enregistrée sur cet ordinateur sera supprimée. Les annonces téléchargées seront conservées et le catalogue précédent sera réactivé si disponible. L’accès peut aussi être retiré depuis votre compte Etsy.", "Déconnecter", danger: true))
+        if (!await _dialog.ConfirmAsync("Déconnecter Etsy ?", "L’autorisation enregistrée sur cet ordinateur sera supprimée. Les annonces téléchargées seront conservées et le catalogue précédent sera réactivé si disponible. L’accès peut aussi être retiré depuis votre compte Etsy.", "Déconnecter", isDestructive: true))
             return;
         await RunAsync(async ct =>
         {

@@ -59,6 +59,13 @@ public sealed class EtsyAuthorizationRequest
 		if (code is null || code.Length is < 10 or > 4096 || code.Any(c => !char.IsAsciiLetterOrDigit(c) && c is not ('-' or '.' or '_' or '~'))) throw new ArgumentException("Code de retour invalide.");
 		return code;
 	}
+	/// <summary>Reads the return code pasted from the callback page (its mirorix:// address or its "state=…&code=…" part) and checks it as a callback.</summary>
+	public string ValidateGrant(string pasted)
+	{
+		var parts = pasted[(pasted.IndexOf('?') + 1)..].Split('&', StringSplitOptions.RemoveEmptyEntries).Select(part => part.Split('=', 2)).ToList();
+		string? Value(string name) => parts.Where(part => part[0] == name).Select(part => part.Length > 1 ? Uri.UnescapeDataString(part[1]) : "").FirstOrDefault();
+		return ValidateCallback(Value("state"), Value("code"), Value("error"));
+	}
 	public static bool IsDefaultHost(Uri backend) => string.Equals(backend.Host, DefaultHost, StringComparison.OrdinalIgnoreCase);
 	public static Uri ValidateBackend(Uri backend)
 	{

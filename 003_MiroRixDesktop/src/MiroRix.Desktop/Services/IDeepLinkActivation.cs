@@ -1,0 +1,6 @@
+namespace MiroRix.Desktop.Services;
+
+public interface IDeepLinkActivation
+{
+    event Action<Uri> Activated;
+}
