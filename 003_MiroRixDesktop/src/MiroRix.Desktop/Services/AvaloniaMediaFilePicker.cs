@@ -1,5 +1,4 @@
 using Avalonia.Platform.Storage;
-using MiroRix.Application.MockupCreator;
 using MiroRix.Desktop.Localization;
 
 namespace MiroRix.Desktop.Services;

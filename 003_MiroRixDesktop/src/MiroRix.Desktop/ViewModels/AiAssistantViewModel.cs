@@ -166,11 +166,8 @@ public partial class AiAssistantViewModel : ViewModelBase
     partial void OnUseAiChanged(bool value) => OnPropertyChanged(nameof(ModeDisplay));
 }
 
-public sealed record AssistantListingChoice(int Id, string Title) { public override string ToString() => Title; }
-public sealed class AssistantMessage(string author, string content, bool fromUser)
+public sealed partial record AssistantListingChoice { public override string ToString() => Title; }
+public sealed partial record AssistantMessage
 {
-    public string Author { get; } = author;
-    public string Content { get; } = content;
-    public bool FromUser { get; } = fromUser;
-    public bool FromAssistant => !FromUser;
+    public bool FromAssistant => !IsUser;
 }

@@ -2,9 +2,9 @@ using System;
 
 namespace MiroRix.Desktop.ViewModels;
 
-public record AssistantMessage(string Author, string Content, bool IsUser)
+public partial record AssistantMessage(string Author, string Content, bool IsUser)
 {
     public string Timestamp { get; } = DateTime.Now.ToString("HH:mm");
 }
 
-public record AssistantListingChoice(int Id, string Title);
+public partial record AssistantListingChoice(int Id, string Title);

@@ -6,5 +6,5 @@ namespace MiroRix.Desktop.ViewModels;
 public sealed class PhotosViewModel : MediaWorkspaceViewModel
 {
     public PhotosViewModel(IMediaProcessor processor, IMediaFilePicker picker)
-        : base(video: false, processor, picker) { }
+        : base(isVideo: false, processor, picker) { }
 }

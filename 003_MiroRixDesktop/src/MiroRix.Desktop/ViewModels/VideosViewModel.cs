@@ -6,5 +6,5 @@ namespace MiroRix.Desktop.ViewModels;
 public sealed class VideosViewModel : MediaWorkspaceViewModel
 {
     public VideosViewModel(IMediaProcessor processor, IMediaFilePicker picker)
-        : base(video: true, processor, picker) { }
+        : base(isVideo: true, processor, picker) { }
 }

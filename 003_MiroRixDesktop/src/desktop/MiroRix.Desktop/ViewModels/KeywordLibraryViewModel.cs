@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using MiroRix.Application.Listings;
 using MiroRix.Application.Workspace;
 using MiroRix.Desktop.Services;
-using MiroRix.Desktop.Shared;
 
 using MiroRix.Domain.Entities;
 using MiroRix.Domain.Interfaces;
