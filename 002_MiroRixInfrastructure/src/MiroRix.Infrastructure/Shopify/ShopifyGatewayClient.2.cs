@@ -17,7 +17,7 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
         {
             if (session is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
             if (body is not null) request.Content = JsonContent.Create(body, options: Json);
-            using var response = await ahv.SendAsync(request, ct);
+            using var response = await http.SendAsync(request, ct);
             if (!response.IsSuccessStatusCode)
             {
                 var message = response.StatusCode switch
@@ -92,40 +92,7 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
         if (!data.TryGetProperty("shop", out var shop) || Text(shop, "myshopifyDomain") != ShopifyAddress.Shop(session.ShopDomain))
             throw new InvalidDataException("La boutique ne correspond pas à la session.");
     }
-    public async Task<ShopifyContentPage> ContentAsync(ShopifySession session, string resource, string? cursor, CancellationToken ct)
-    {
-        StringBuilder query;
-        switch (resource)
-        {
-            case "pages":
-            case "blogs":
-                query = new StringBuilder("query ContentResource($after: String) { shop { myshopifyDomain } ").Append(resource).Append("(first: 100, after: $after) { edges { cursor node { id title handle updatedAt");
-                if (resource == "pages") query.Append(" body isPublished");
-                query.Append(" seoTitle: metafield(namespace: \"global\", key: \"title_tag\") { value } seoDescription: metafield(namespace: \"global\", key: \"description_tag\") { value }");
-                query.Append(" } } pageInfo { hasNextPage endCursor } } }");
-                break;
-            case "articles":
-                query = new StringBuilder("query ContentResource($after: String) { shop { myshopifyDomain } articles(first: 100, after: $after) { edges { cursor node { id title handle updatedAt body summary tags isPublished publishedAt blog { id title handle } seoTitle: metafield(namespace: \"global\", key: \"title_tag\") { value } seoDescription: metafield(namespace: \"global\", key: \"description_tag\") { value } } } pageInfo { hasNextPage endCursor } } }");
-                break;
-            default:
-                throw new ArgumentException("Type de contenu Shopify invalide.", nameof(resource));
-        }
-        var data = await ShopifyAdminQueryAsync(session, query.ToString(), new { after = cursor }, ct, false);
-        VerifyContentShop(data, session);
-        var connection = data.GetProperty(resource);
-        var total = connection.GetProperty("edges").GetArrayLength();
-        if (total > 100) throw new MiroRix.Application.Shopify.ShopifyGatewayException("Shopify a renvoyé plus de 100 ressources de contenu par page.", 422);
-        var items = connection.GetProperty("edges").EnumerateArray().Select(edge =>
-        {
-            var node = edge.GetProperty("node");
-            return new ShopifyContentListItem(Text(node, "id") ?? "", resource, Text(node, "title") ?? "", Text(node, "handle") ?? "", Text(node, "updatedAt"),
-                node.TryGetProperty("isPublished", out var published) && published.ValueKind is JsonValueKind.True or JsonValueKind.False ? published.GetBoolean() : null,
-                node.TryGetProperty("publishedAt", out var published_) && published_.ValueKind is JsonValueKind.True or JsonValueKind.False ? published_.GetBoolean() : null,
-                Text(node, "summary"), Text(node, "tags"), Text(node, "blog.title"), Text(node, "blog.id"), ContentSeoValue(node, "seoTitle"), ContentSeoValue(node, "seoDescription"));
-        }).ToArray();
-        var pageInfo = connection.GetProperty("pageInfo");
-        return new ShopifyContentPage(items, pageInfo.TryGetProperty("hasNextPage", out var more) && more.ValueKind is JsonValueKind.True or JsonValueKind.False && more.GetBoolean(), Text(pageInfo, "endCursor"));
-    }
+    public Task<ShopifyContentPage> ContentAsync(ShopifySession session, string resource, string? cursor, CancellationToken ct) => ListContentAsync(session, resource, cursor, ct);
     public async Task<ShopifyContentDetail> ContentDetailAsync(ShopifySession session, string id, string resource, CancellationToken ct)
     {
         if (!session.CanReadContent) throw new ShopifyGatewayException("Autorisez read_content pour consulter les pages et articles Shopify.", 403);
@@ -134,7 +101,7 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
         var type = resource switch { "pages" => "Page", "blogs" => "Blog", _ => "Article" };
         var extra = resource switch { "pages" => "body isPublished", "blogs" => "", _ => "body summary tags isPublished publishedAt blog { id title handle }" };
         const string query = "query ContentItem($id: ID!) { shop { myshopifyDomain } node(id: $id) { __typename ... on %TYPE% { id title handle updatedAt %EXTRA% seoTitle: metafield(namespace: \"global\", key: \"title_tag\") { value } seoDescription: metafield(namespace: \"global\", key: \"description_tag\") { value }  } } }";
-        var data = await ShopifyAdminQueryAsync(session, query.Replace("%TYPE%", type, StringComparison.Ordinal).Replace("%EXTRA%", extra, StringComparison.Ordinal), new { id }, ct, false);
+        var data = await QueryAsync(session, query.Replace("%TYPE%", type, StringComparison.Ordinal).Replace("%EXTRA%", extra, StringComparison.Ordinal), new { id }, ct, false);
         VerifyContentShop(data, session);
         var node = data.GetProperty("node");
         if (node.ValueKind != JsonValueKind.Object || Text(node, "__typename") != type || Text(node, "id") != id) throw new ShopifyGatewayException("Le contenu Shopify est introuvable.", 404);
@@ -156,12 +123,7 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
         if (!System.Text.RegularExpressions.Regex.IsMatch(id, pattern, System.Text.RegularExpressions.RegexOptions.CultureInvariant)) throw new ArgumentException("Identifiant de contenu Shopify invalide.", nameof(id));
         await Request(session.BackendUrl, $"api/shopify/content/item?shop={Uri.EscapeDataString(ShopifyAddress.Shop(session.ShopDomain))}&resource={resource}&id={Uri.EscapeDataString(id)}", HttpMethod.Delete, null, session, ct);
     }
-    public async Task<ShopifyInventoryResult> InventoryAsync(ShopifySession session, IReadOnlyList<string> variantIds, CancellationToken ct)
-    {
-        var data = await Request(session.BackendUrl, "api/shopify/inventory", HttpMethod.Post, new { shop = ShopifyAddress.Shop(session.ShopDomain), variantIds }, session, ct);
-        if (data.GetProperty("shop").GetProperty("myshopifyDomain").GetString() != ShopifyAddress.Shop(session.ShopDomain)) throw new InvalidDataException("La boutique ne correspond pas à la session.");
-        return new ShopifyInventoryResult(data.GetProperty("items").EnumerateArray().Select(item => new ShopifyInventoryLevel(item.TryGetProperty("variantId", out var v) ? v.GetString() ?? "" : "", item.TryGetProperty("variantTitle", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString() : null, item.TryGetProperty("status", out var s) && s.ValueKind == JsonValueKind.String ? s.GetString() : null, item.TryGetProperty("inventory", out var q) && q.ValueKind == JsonValueKind.Number && q.TryGetInt32(out var quantity) ? quantity : null, item.TryGetProperty("inventoryItemId", out var iid) && iid.ValueKind == JsonValueKind.String ? iid.GetString() : null, item.TryGetProperty("locationId", out var lid) && lid.ValueKind == JsonValueKind.String ? lid.GetString() : null, item.TryGetProperty("locationName", out var lname) && lname.ValueKind == JsonValueKind.String ? lname.GetString() : null, item.TryGetProperty("locations", out var locations) && locations.ValueKind == JsonValueKind.Array ? locations.EnumerateArray().Select(location => new ShopifyInventoryLocation(location.TryGetProperty("locationId", out var id) && id.ValueKind == JsonValueKind.String ? id.GetString() : null, location.TryGetProperty("locationName", out var name) && name.ValueKind == JsonValueKind.String ? name.GetString() : null, location.TryGetProperty("quantity", out var locationQuantity) && locationQuantity.ValueKind == JsonValueKind.Number && locationQuantity.TryGetInt32(out var value) ? value : null)).ToArray() : Array.Empty<ShopifyInventoryLocation>())).ToArray());
-    }
+    public Task<ShopifyInventoryResult> InventoryAsync(ShopifySession session, IReadOnlyList<string> variantIds, CancellationToken ct) => GetInventoryAsync(session, variantIds, ct);
     public async Task AdjustInventoryAsync(ShopifySession session, ShopifyInventoryAdjustmentBatch batch, CancellationToken ct)
     {
         if (!session.CanReadInventory || !session.CanWriteInventory) throw new ShopifyGatewayException("Reconnectez Shopify pour autoriser read_inventory, read_locations et write_inventory.", 403);
@@ -169,22 +131,7 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
         var request = new { shop = ShopifyAddress.Shop(session.ShopDomain), idempotencyKey = batch.IdempotencyKey, changes = batch.Changes.Select(change => new { inventoryItemId = change.InventoryItemId, locationId = change.LocationId, currentAvailable = change.CurrentAvailable, delta = change.Delta }).ToArray() };
         await Request(session.BackendUrl, "api/shopify/inventory", HttpMethod.Patch, request, session, ct);
     }
-    public async Task<ShopifyStoreFilesPage> FilesAsync(ShopifySession session, string? cursor, CancellationToken ct)
-    {
-        const string query = "query StoreFiles($after: String) { shop { myshopifyDomain } files(first: 100, after: $after, reverse: true) { edges { cursor node { __typename id alt createdAt updatedAt fileStatus fileErrors { code message details } preview { image { url } } ... on MediaImage { mediaContentType } ... on GenericFile { url originalFileSize mimeType referenceCount { count precision } duration sources { url fileSize mimeType width height format mediaContentType } } ... on Video { duration originalSource { url fileSize mimeType width height format mediaContentType } sources { url fileSize mimeType width height format mediaContentType } } ... on ExternalVideo { embedUrl height width } ... on Model3d { originalSource { url fileSize mimeType format mediaContentType } sources { url fileSize mimeType format mediaContentType } } } } pageInfo { hasNextPage endCursor } } }";
-        var data = await ShopifyAdminQueryAsync(session, query, new { after = cursor }, ct, false);
-        if (data.GetProperty("shop").GetProperty("myshopifyDomain").GetString() != ShopifyAddress.Shop(session.ShopDomain)) throw new InvalidDataException("La boutique ne correspond pas à la session.");
-        var files = data.GetProperty("files");
-        if (files.GetProperty("edges").GetArrayLength() > 100) throw new MiroRix.Application.Shopify.ShopifyGatewayException("Shopify a renvoyé plus de 100 fichiers par page.", 422);
-        var items = files.GetProperty("edges").EnumerateArray().Select(edge =>
-        {
-            var node = edge.GetProperty("node");
-            var errors = node.TryGetProperty("fileErrors", out var raw) && raw.ValueKind == JsonValueKind.Array ? raw.EnumerateArray().Where(e => e.TryGetProperty("code", out var code) && code.ValueKind == JsonValueKind.String && code.GetString() is { Length: > 0 and <= 120 }).Select(e => new ShopifyStoreFileError(Text(e, "code")!, Text(e, "message"), Text(e, "details"))).ToArray() : Array.Empty<ShopifyStoreFileError>();
-            return new ShopifyStoreFile(Text(node, "id") ?? "", Text(node, "__typename")!, Text(node, "alt") ?? "", Text(node, "preview.image.url"), Text(node, "createdAt"), Text(node, "fileStatus"), Text(node, "updatedAt"), Text(node, "url") ?? Text(node, "originalSource.url"), Text(node, "duration"), Text(node, "mimeType") ?? Text(node, "mediaContentType"), Text(node, "originalSource.fileSize") ?? Text(node, "originalFileSize"), Text(node, "referenceCount.count"), Text(node, "referenceCount.precision"), Text(node, "width"), Text(node, "height"), Text(node, "embedUrl"), errors);
-        }).ToArray();
-        var pageInfo = files.GetProperty("pageInfo");
-        return new ShopifyStoreFilesPage(items, pageInfo.TryGetProperty("hasNextPage", out var more) && more.ValueKind == JsonValueKind.True, Text(pageInfo, "endCursor"));
-    }
+    public Task<ShopifyStoreFilesPage> FilesAsync(ShopifySession session, string? cursor, CancellationToken ct) => ListStoreFilesAsync(session, cursor, ct);
     public async Task UpdateFileAltAsync(ShopifySession session, string fileId, string alt, CancellationToken ct)
     {
         if (!session.CanWriteFiles) throw new ShopifyGatewayException("Autorisez write_files pour modifier le texte ALT des fichiers Shopify.", 403);

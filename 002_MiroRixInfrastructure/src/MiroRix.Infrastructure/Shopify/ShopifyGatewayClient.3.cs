@@ -28,7 +28,7 @@ mutation StageShopifyFile($input: [StagedUploadInput!]!) {
   stagedUploadsCreate(input: $input) { stagedTargets { url resourceUrl parameters { name value } } userErrors { field message } }
 }
 """;
-        var staged = await ShopifyAdminQueryAsync(session, stageMutation, new
+        var staged = await QueryAsync(session, stageMutation, new
         {
             input = new[] { new
             {
@@ -54,7 +54,7 @@ mutation StageShopifyFile($input: [StagedUploadInput!]!) {
                     parameter.GetProperty("value").GetString() ?? throw new ShopifyGatewayException("Paramètre d’envoi Shopify invalide."))
                 && !content.Headers.TryAddWithoutValidation(parameter.GetProperty("name").GetString()!, parameter.GetProperty("value").GetString()!))
                 throw new ShopifyGatewayException("Paramètre d’envoi Shopify invalide.");
-        using var response = await (ahw ?? StoreFileUploadHttp).SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
+        using var response = await (uploadHttp ?? StoreFileUploadHttp).SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         if (!response.IsSuccessStatusCode)
             throw new ShopifyGatewayException($"L’envoi vers Shopify a échoué (HTTP {(int)response.StatusCode}).", (int)response.StatusCode);
         const string createMutation = """
@@ -65,7 +65,7 @@ mutation CreateShopifyFile($files: [FileCreateInput!]!) {
   }
 }
 """;
-        var result = await ShopifyAdminQueryAsync(session, createMutation, new { files = new[] { new { originalSource = resource.AbsoluteUri, contentType = mimeType.StartsWith("video/", StringComparison.Ordinal) ? "VIDEO" : "IMAGE" } } }, ct);
+        var result = await QueryAsync(session, createMutation, new { files = new[] { new { originalSource = resource.AbsoluteUri, contentType = mimeType.StartsWith("video/", StringComparison.Ordinal) ? "VIDEO" : "IMAGE" } } }, ct);
         var create = result.GetProperty("fileCreate");
         if (create.GetProperty("userErrors").GetArrayLength() > 0 || create.GetProperty("files").GetArrayLength() != 1)
             throw new ShopifyGatewayException("Shopify n’a pas pu enregistrer le fichier importé.");
@@ -92,7 +92,7 @@ mutation CreateShopifyFile($files: [FileCreateInput!]!) {
         foreach (var fileId in fileIds)
             if (!Regex.IsMatch(fileId, "^gid://shopify/(?:MediaImage|GenericFile|Video|ExternalVideo|Model3d)/[0-9]{1,20}$", RegexOptions.CultureInvariant))
                 throw new ArgumentException("Identifiant de fichier Shopify invalide.");
-        var result = await ShopifyAdminQueryAsync(session, """
+        var result = await QueryAsync(session, """
 mutation DeleteShopifyFiles($fileIds: [ID!]!) {
   fileDelete(fileIds: $fileIds) { deletedFileIds userErrors { field message code } }
 }
@@ -104,7 +104,7 @@ mutation DeleteShopifyFiles($fileIds: [ID!]!) {
 
     private async Task UpdateShopifyFileAsync(ShopifySession session, string fileId, object input, CancellationToken ct)
     {
-        var result = await ShopifyAdminQueryAsync(session, """
+        var result = await QueryAsync(session, """
 mutation UpdateShopifyFile($files: [FileUpdateInput!]!) {
   fileUpdate(files: $files) { files { id alt fileStatus } userErrors { field message code } }
 }

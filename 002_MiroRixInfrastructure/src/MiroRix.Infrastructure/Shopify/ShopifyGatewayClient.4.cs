@@ -186,7 +186,7 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
                 && !content.Headers.TryAddWithoutValidation(name, value))
                 throw new ShopifyGatewayException("Paramètre d’envoi Shopify invalide.");
         }
-        using (var response = await ahv.SendAsync(post, ct))
+        using (var response = await http.SendAsync(post, ct))
         {
             if (!response.IsSuccessStatusCode)
             {

@@ -92,7 +92,7 @@ public sealed partial class ShopifyGatewayClient:
         using var content=new ByteArrayContent(data);content.Headers.ContentType=new MediaTypeHeaderValue(mimeType);
         using var request=new HttpRequestMessage(HttpMethod.Put,url){Content=content};
         foreach(var p in target.GetProperty("parameters").EnumerateArray()){var name=p.GetProperty("name").GetString()??throw new ShopifyGatewayException("Paramètre d’envoi Shopify invalide.",0);var value=p.GetProperty("value").GetString()??throw new ShopifyGatewayException("Paramètre d’envoi Shopify invalide.",0);if(!request.Headers.TryAddWithoutValidation(name,value)&&!content.Headers.TryAddWithoutValidation(name,value))throw new ShopifyGatewayException("Paramètre d’envoi Shopify invalide.",0);}
-        using var response=await ahv.SendAsync(request,ct);if(!response.IsSuccessStatusCode)throw new ShopifyGatewayException($"L’envoi de l’image vers Shopify a échoué (HTTP {(int)response.StatusCode}).",(int)response.StatusCode);
+        using var response=await http.SendAsync(request,ct);if(!response.IsSuccessStatusCode)throw new ShopifyGatewayException($"L’envoi de l’image vers Shopify a échoué (HTTP {(int)response.StatusCode}).",(int)response.StatusCode);
         var registered=await Request(session.BackendUrl,"api/shopify/collections/image-register",HttpMethod.Post,new{shop=session.ShopDomain,resourceUrl=resource.AbsoluteUri,filename=Path.GetFileName(filename),alt=""},session,ct);
         for(var attempt=0;attempt<20;attempt++){
             if(registered.TryGetProperty("url",out var readyUrl) && readyUrl.ValueKind==JsonValueKind.String && Uri.TryCreate(readyUrl.GetString(),UriKind.Absolute,out var cdn) && IsShopifyCdnUri(cdn))return cdn.AbsoluteUri;

@@ -167,6 +167,8 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
     private static DateTimeOffset? Date(JsonElement value, string key) => DateTimeOffset.TryParse(Text(value, key), out var date) ? date : null;
     private static int? Number(JsonElement value, string key) => value.ValueKind == JsonValueKind.Object && value.TryGetProperty(key, out var p) && p.TryGetInt32(out var v) ? v : null;
     private static int? QuantityNumber(string name, ref AnalyticsResponse response) => response.quantities.ValueKind == JsonValueKind.Array ? response.quantities.EnumerateArray().Where(q => string.Equals(Text(q, "name"), name, StringComparison.OrdinalIgnoreCase)).Select(q => q.TryGetProperty("quantity", out var p) && p.TryGetInt32(out var v) ? (int?)v : null).FirstOrDefault(v => v is not null) : null;
+    /// <summary>An analytics answer whose quantities list <see cref="QuantityNumber"/> reads.</summary>
+    private readonly record struct AnalyticsResponse(JsonElement quantities);
 
     public async Task CopyImageToProductAsync(ShopifySession session, string productId, string sourceUrl, string alt, CancellationToken ct)
     {
@@ -178,7 +180,7 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
         var media = new[] { new { originalSource = uri.AbsoluteUri, mediaContentType = "IMAGE", alt } };
         // Aucun média n'est supprimé : Shopify ajoute seulement une nouvelle image à la fiche courante.
         const string query = "mutation CopyLibraryImage($product: ProductUpdateInput!, $media: [CreateMediaInput!]) {\n  productUpdate(product: $product, media: $media) {\n    product { id }\n    userErrors { field message }\n  }\n}";
-        var data = await ShopifyAdminQueryAsync(session, query, new { product = new { id = productId }, media }, ct);
+        var data = await QueryAsync(session, query, new { product = new { id = productId }, media }, ct);
         var result = data.GetProperty("productUpdate");
         var errors = result.GetProperty("userErrors");
         if (errors.GetArrayLength() > 0)
@@ -224,7 +226,7 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
         ShopifyAddress.ProductNumber(productId);
         if (length is < 1 or > 1_000_000_000 || mimeType is not ("video/mp4" or "video/quicktime" or "video/webm")) throw new ArgumentException("Vidéo invalide : MP4, MOV ou WebM, 1 Go maximum.");
         const string stageQuery = "mutation StageProductVideo($input: [StagedUploadInput!]!) {\r\n  stagedUploadsCreate(input: $input) { stagedTargets { url resourceUrl parameters { name value } } userErrors { field message } }\r\n}";
-        var staged = await ShopifyAdminQueryAsync(session, stageQuery, new
+        var staged = await QueryAsync(session, stageQuery, new
         {
             input = new[] { new { resource = "VIDEO", filename = Path.GetFileName(filename), mimeType, fileSize = length.ToString(System.Globalization.CultureInfo.InvariantCulture), httpMethod = "POST" } }
         }, ct);
@@ -240,10 +242,10 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
         var file = new StreamContent(stream);
         file.Headers.ContentType = new MediaTypeHeaderValue(mimeType);
         form.Add(file, "file", Path.GetFileName(filename));
-        using var response = await (ahw ?? VideoUploadHttp).PostAsync(uploadUri, form, ct);
+        using var response = await (uploadHttp ?? VideoUploadHttp).PostAsync(uploadUri, form, ct);
         if (!response.IsSuccessStatusCode) throw new ShopifyGatewayException("Le transfert de la vidéo n’a pas abouti.", (int)response.StatusCode);
         const string mutation = "mutation AttachProductVideo($product: ProductUpdateInput!, $media: [CreateMediaInput!]!) {\r\n  productUpdate(product: $product, media: $media) { product { id } userErrors { field message } }\r\n}";
-        var result = await ShopifyAdminQueryAsync(session, mutation, new
+        var result = await QueryAsync(session, mutation, new
         {
             product = new { id = productId },
             media = new[] { new { originalSource = resourceUri.AbsoluteUri, mediaContentType = "VIDEO", alt = "" } }

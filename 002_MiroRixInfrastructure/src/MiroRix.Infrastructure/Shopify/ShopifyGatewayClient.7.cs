@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
-using MiroRix.Application.Abstractions;
 using MiroRix.Application.Shopify;
 
 namespace MiroRix.Infrastructure.Shopify;
@@ -115,7 +114,7 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
             "seoTitle: metafield(namespace: \"global\", key: \"title_tag\") { value } " +
             "seoDescription: metafield(namespace: \"global\", key: \"description_tag\") { value }" +
             "  } } pageInfo { hasNextPage endCursor } } }";
-        JsonElement document = await ShopifyAdminQueryAsync(
+        JsonElement document = await QueryAsync(
             session,
             query,
             new { first = 50, after = cursor },

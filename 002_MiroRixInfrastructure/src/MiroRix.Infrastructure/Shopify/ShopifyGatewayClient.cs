@@ -11,13 +11,15 @@ public sealed partial class ShopifyGatewayClient(HttpClient http, HttpClient? up
     private const string ContentSeoFields = " seoTitle: metafield(namespace: \"global\", key: \"title_tag\") { value } seoDescription: metafield(namespace: \"global\", key: \"description_tag\") { value } ";
     private static readonly HttpClient StoreFileUploadHttp = FreshUploadHttp(TimeSpan.FromMinutes(5));
     private static readonly HttpClient VideoUploadHttp = FreshUploadHttp(TimeSpan.FromHours(1));
+    /// <summary>A client of its own for the uploads to Shopify's storage, with the given timeout.</summary>
+    private static HttpClient FreshUploadHttp(TimeSpan timeout) => new() { Timeout = timeout };
 
     public async Task<ShopifyVariantMediaPage> VariantMediaAsync(ShopifySession session, string? cursor, CancellationToken ct)
     {
         if (!session.CanRead) throw new ShopifyGatewayException("La boutique n’autorise pas la lecture des produits.", 403);
         if (cursor?.Length > 512) throw new ArgumentException("Curseur Shopify trop long.", nameof(cursor));
         var variables = new { first = 100, after = cursor };
-        var root = await ShopifyAdminQueryAsync(session, "query ShopifyVariantMedia($first: Int!, $after: String) {\r\n  productVariants(first: $first, after: $after, sortKey: ID) {\r\n    pageInfo { hasNextPage endCursor }\r\n    edges { node { id title product { id title }\r\n      media(first: 5) { pageInfo { hasNextPage } edges { node {\r\n        id mediaContentType alt status preview { image { url } }\r\n        ... on MediaImage { image { url altText width height } }\r\n        ... on Video { sources { url } }\r\n        ... on ExternalVideo { embedUrl }\r\n        ... on Model3d { sources { url } }\r\n      } } }\r\n    } }\r\n  }\r\n}", variables, ct);
+        var root = await QueryAsync(session, "query ShopifyVariantMedia($first: Int!, $after: String) {\r\n  productVariants(first: $first, after: $after, sortKey: ID) {\r\n    pageInfo { hasNextPage endCursor }\r\n    edges { node { id title product { id title }\r\n      media(first: 5) { pageInfo { hasNextPage } edges { node {\r\n        id mediaContentType alt status preview { image { url } }\r\n        ... on MediaImage { image { url altText width height } }\r\n        ... on Video { sources { url } }\r\n        ... on ExternalVideo { embedUrl }\r\n        ... on Model3d { sources { url } }\r\n      } } }\r\n    } }\r\n  }\r\n}", variables, ct);
         var data = root.GetProperty("productVariants");
         var associations = data.GetProperty("edges").EnumerateArray().Select(edge =>
         {
@@ -51,7 +53,7 @@ public sealed partial class ShopifyGatewayClient(HttpClient http, HttpClient? up
               }
             }
             """;
-        var root = await ShopifyAdminQueryAsync(session, query, new { after = cursor }, ct);
+        var root = await QueryAsync(session, query, new { after = cursor }, ct);
         var data = root.GetProperty("discountNodes");
         var discounts = new List<ShopifyDiscount>();
         foreach (var node in data.GetProperty("nodes").EnumerateArray())
@@ -77,7 +79,7 @@ public sealed partial class ShopifyGatewayClient(HttpClient http, HttpClient? up
     public async Task<ShopifyLiveViewSnapshot> LiveViewAsync(ShopifySession session, CancellationToken ct)
     {
         if (!session.CanReadReports) throw new ShopifyGatewayException("La consultation des visites nécessite read_reports.", 403);
-        var shop = await ShopifyAdminQueryAsync(session, "query LiveViewShop { shop { createdAt ianaTimezone myshopifyDomain } }", new { }, ct);
+        var shop = await QueryAsync(session, "query LiveViewShop { shop { createdAt ianaTimezone myshopifyDomain } }", new { }, ct);
         var shopValue = shop.GetProperty("shop");
         if (Text(shopValue, "myshopifyDomain") != ShopifyAddress.Shop(session.ShopDomain)) throw new InvalidDataException("La boutique ne correspond pas à la session.");
         var timeZoneId = Text(shopValue, "ianaTimezone") ?? throw new InvalidDataException("Fuseau horaire Shopify indisponible.");
@@ -114,7 +116,7 @@ public sealed partial class ShopifyGatewayClient(HttpClient http, HttpClient? up
         {
             variables[key + "CountriesReport"] = "FROM sessions SHOW sessions, online_store_visitors WHERE human_or_bot_session = 'human' GROUP BY session_country_code, session_country, session_city " + periods[key] + " ORDER BY sessions DESC LIMIT 1000";
         }
-        var data = await ShopifyAdminQueryAsync(session, reportsQuery, variables, ct, isLiveViewReport: true);
+        var data = await QueryAsync(session, reportsQuery, variables, ct, isLiveViewReport: true);
         var todayCounts = ReadTrafficCounts(data.GetProperty("today"));
         var weekCounts = ReadTrafficCounts(data.GetProperty("week"));
         var monthCounts = ReadTrafficCounts(data.GetProperty("month"));
@@ -182,7 +184,7 @@ public sealed partial class ShopifyGatewayClient(HttpClient http, HttpClient? up
     {
         if (!session.CanReadOrders) throw new ShopifyGatewayException("La lecture des commandes nécessite read_orders.", 403);
         const string shopQuery = "query DashboardShop { shop { myshopifyDomain currencyCode ianaTimezone } currentAppInstallation { accessScopes { handle } } }";
-        var shopRoot = await ShopifyAdminQueryAsync(session, shopQuery, new { }, ct); var shop = shopRoot.GetProperty("shop");
+        var shopRoot = await QueryAsync(session, shopQuery, new { }, ct); var shop = shopRoot.GetProperty("shop");
         if (Text(shop, "myshopifyDomain") != ShopifyAddress.Shop(session.ShopDomain))
             throw new InvalidDataException("La boutique ne correspond pas à la session.");
         var zoneId = shop.GetProperty("ianaTimezone").GetString()!;
@@ -217,7 +219,7 @@ public sealed partial class ShopifyGatewayClient(HttpClient http, HttpClient? up
         {
             if (page >= 1000)
                 throw new ShopifyGatewayException("Historique commercial incomplet : limite de pagination atteinte.");
-            var root = await ShopifyAdminQueryAsync(session, query, new { after = cursor, search }, ct);
+            var root = await QueryAsync(session, query, new { after = cursor, search }, ct);
             var connection = root.GetProperty("orders");
             var pageOrders = connection.GetProperty("nodes").EnumerateArray().ToArray();
             foreach (var node in pageOrders)
@@ -281,7 +283,7 @@ public sealed partial class ShopifyGatewayClient(HttpClient http, HttpClient? up
             retrieved,
             allOrders,
             orders.Values.OrderBy(o => o.CreatedAt).ToArray(),
-            IncludesProductLineItems: includeProductLineItems,
+            HasProductLineItems: includeProductLineItems,
             ProductLineItemsRetrievedAt: includeProductLineItems ? retrieved : null);
     }
 }

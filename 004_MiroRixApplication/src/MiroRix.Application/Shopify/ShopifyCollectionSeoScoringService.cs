@@ -72,9 +72,9 @@ public static class ShopifyCollectionSeoScoringService
 
         var passed = checks.Count(c => c.Passed);
         var score = passed * 100 / checks.Count;
-        var bucket = string.IsNullOrWhiteSpace(title) ? ShopifyScoreBucket.Critical :
-            score >= 80 ? ShopifyScoreBucket.Excellent :
-            score >= 50 ? ShopifyScoreBucket.ToImprove : ShopifyScoreBucket.Important;
+        var bucket = string.IsNullOrWhiteSpace(title) ? ShopifyScoreBucket.Unscored :
+            score >= 80 ? ShopifyScoreBucket.Good :
+            score >= 50 ? ShopifyScoreBucket.Medium : ShopifyScoreBucket.Low;
 
         return new ShopifyScoreResult(score, bucket, checks);
     }

@@ -83,7 +83,7 @@ public static class ShopifyInternalLinkAnalyzer
     private static IReadOnlyList<InternalLinkSuggestion> BuildSuggestions(IReadOnlyList<InternalLinkNodeMetrics> nodes, Uri storefrontBase)
     {
         var products = nodes
-            .Where(node => node.Content.EntityType == "Produit" && node.Content.IsPublished)
+            .Where(node => node.Content.EntityType == "product" && node.Content.IsPublished)
             .ToArray();
         var productsByTerm = new Dictionary<string, List<InternalLinkNodeMetrics>>(StringComparer.OrdinalIgnoreCase);
         foreach (var product in products)
@@ -99,7 +99,7 @@ public static class ShopifyInternalLinkAnalyzer
         }
 
         var suggestions = new List<InternalLinkSuggestion>();
-        foreach (var isolated in nodes.Where(node => node.Content.EntityType == "Produit" && node.OutgoingCount == 0))
+        foreach (var isolated in nodes.Where(node => node.Content.EntityType == "product" && node.OutgoingCount == 0))
         {
             var terms = NormalizeTerms(isolated.Content.RelationshipTerms);
             var candidates = new Dictionary<string, (InternalLinkNodeMetrics Product, List<string> MatchedTerms)>(StringComparer.Ordinal);

@@ -52,8 +52,8 @@ public static class ShopifyCommercialAnalyticsService
                 for (var right = left + 1; right < lines.Length; right++)
                 {
                     var pair = (lines[left].ProductId, lines[right].ProductId);
-                    var current = pairs.GetValueOrDefault(pair, (
-                        lines[left].Title, lines[right].Title, 0, 0));
+                    if (!pairs.TryGetValue(pair, out var current))
+                        current = (lines[left].Title, lines[right].Title, 0, 0);
                     pairs[pair] = (
                         current.TitleA, current.TitleB,
                         current.OrdersTogether + 1,

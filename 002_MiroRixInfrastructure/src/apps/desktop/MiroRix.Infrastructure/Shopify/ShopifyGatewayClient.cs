@@ -31,7 +31,7 @@ public sealed partial class ShopifyGatewayClient : IShopifyGateway, IShopifyProd
                 request.Headers.Add("X-Shopify-Access-Token", session.AccessToken);
                 request.Content = JsonContent.Create(new { query, variables });
             }
-            using var response = await client.SendAsync(request, ct);
+            using var response = await http.SendAsync(request, ct);
             if (response.StatusCode == HttpStatusCode.TooManyRequests && attempt < 2)
             {
                 await Task.Delay(TimeSpan.FromSeconds(Math.Clamp(response.Headers.RetryAfter?.Delta?.TotalSeconds ?? 2, 1, 15)), ct);

@@ -11,16 +11,16 @@ namespace MiroRix.Application.Shopify;
 // por una confirmación explícita del usuario.
 public interface IShopifyContentGateway
 {
-    Task<ShopifyContentSnapshot?> ReadAsync(ShopifySession session, ShopifyContentResource resource, string id, CancellationToken ct);
+    Task<ShopifyContentDetail?> ReadAsync(ShopifySession session, string resource, string id, CancellationToken ct);
 
-    Task<ShopifyContentPage> ListAsync(ShopifySession session, ShopifyContentResource resource, string? cursor, CancellationToken ct);
+    Task<ShopifyContentPage> ListAsync(ShopifySession session, string resource, string? cursor, CancellationToken ct);
 
     // Devuelve los errores comunicables de userErrors (vacíos si todo fue bien); la excepción queda para fallos de transporte.
-    Task<IReadOnlyList<string>> UpdateAsync(ShopifySession session, ShopifyContentResource resource, string id, ShopifyContentDraft draft, CancellationToken ct);
+    Task<IReadOnlyList<string>> UpdateAsync(ShopifySession session, string resource, string id, ShopifyContentDraft draft, CancellationToken ct);
 
     // Recuperación de un borrador local corrupto o incompatible (F7.14).
     // La implementa solo el adaptador de producción; los dobles de prueba conservan el borrador.
-    void DiscardDraft(ShopifyContentResource resource, string id)
+    void DiscardDraft(string resource, string id)
     {
     }
 
