@@ -1,5 +1,6 @@
 // Stand-in server for the remote services the program calls and that can't be reached here.
-// It listens on 127.0.0.1 only (by default http://127.0.0.1:5080; --urls sets another address).
+// It listens on 127.0.0.1 only (by default http://127.0.0.1:5080; --urls sets other addresses, https ones
+// with the stand-in's own certificate).
 // Each route group, in its own file, says which service it stands in for.
 using System.Text.Json.Serialization;
 
@@ -9,7 +10,7 @@ public static class Program
 {
     public static void Main(string[] args) => Build(args).Run();
 
-    /// <summary>Builds the server from its command line (--urls, --FeedbackStore).</summary>
+    /// <summary>Builds the server from its command line (--urls, --CertificateFile, --FeedbackStore, --ShopifyData).</summary>
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
@@ -17,10 +18,12 @@ public static class Program
         if (urls.Split(';').Any(url => new Uri(url).Host != "127.0.0.1"))
             throw new ArgumentException("The stand-in server listens on 127.0.0.1 only: " + urls);
         builder.WebHost.UseUrls(urls);
+        builder.UseStandInCertificate();
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Add(new JsonStringEnumConverter()));
 
         var app = builder.Build();
         app.MapFeedbackRoutes();
+        app.MapShopifyRoutes();
         return app;
     }
 }
