@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.VisualTree;
 using System;
-using MiroRix.Application.Services;
 using MiroRix.Desktop.Localization;
 using MiroRix.Desktop.Services;
 using MiroRix.Desktop.ViewModels;
@@ -28,6 +27,8 @@ public partial class DashboardView : UserControl
     public DashboardView()
     {
         InitializeComponent();
+        PriorityList.ItemTemplate = ProjectItemTemplate;
+        ActivityList.ItemTemplate = ActivityItemTemplate;
     }
 
     private static Control BuildProjectItem()
@@ -41,7 +42,7 @@ public partial class DashboardView : UserControl
             BorderBrush = new ImmutableSolidColorBrush(0xFFF8EFE8u),
             BorderThickness = new Thickness(0, 0, 0, 1)
         };
-        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenProjectCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenPriorityCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -80,7 +81,7 @@ public partial class DashboardView : UserControl
             MaxLines = 1,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Title"));
         texts.Children.Add(name);
 
         var summary = new TextBlock
@@ -88,7 +89,7 @@ public partial class DashboardView : UserControl
             FontSize = 10
         };
         summary.Classes.Add("muted");
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary")
+        summary.Bind(TextBlock.TextProperty, new Binding("Reason")
         {
             Converter = UiTextConverter.Instance
         });
@@ -110,7 +111,7 @@ public partial class DashboardView : UserControl
             FontSize = 11,
             FontWeight = FontWeight.Bold
         };
-        score.Bind(TextBlock.TextProperty, new Binding("ScoreText"));
+        score.Bind(TextBlock.TextProperty, new Binding("Score"));
         badge.Child = score;
 
         return button;
@@ -157,7 +158,7 @@ public partial class DashboardView : UserControl
             FontSize = 11
         };
         message.Classes.Add("muted");
-        message.Bind(TextBlock.TextProperty, new Binding("Message")
+        message.Bind(TextBlock.TextProperty, new Binding("Detail")
         {
             Converter = UiTextConverter.Instance
         });
@@ -168,7 +169,7 @@ public partial class DashboardView : UserControl
             Foreground = new ImmutableSolidColorBrush(0xFF000000u),
             FontSize = 10
         };
-        time.Bind(TextBlock.TextProperty, new Binding("TimeText"));
+        time.Bind(TextBlock.TextProperty, new Binding("Date"));
         texts.Children.Add(time);
 
         return grid;

@@ -115,7 +115,7 @@ internal sealed class Program
         }
     }
 
-    private static IServiceProvider BuildServiceProvider()
+    internal static IServiceProvider BuildServiceProvider()
     {
         var services = new ServiceCollection();
 
@@ -181,7 +181,7 @@ internal sealed class Program
         services.AddSingleton<AppUpdateChecker>();
         services.AddSingleton<IFilePickerService, AvaloniaFilePickerService>();
         services.AddSingleton<IDialogService, AvaloniaDialogService>();
-        services.AddScoped<AppNavigator>();
+        services.AddSingleton<AppNavigator>();
 
         // Rangement du travail en cours sur le poste (sauvegarde automatique).
         // Dossier propre au poste, pas dans les Documents.

@@ -13,6 +13,9 @@ public sealed class AppUpdateChecker
     private readonly SemaphoreSlim _gate = new(1, 1);
     private string? _lastPromptedVersion;
 
+    /// <summary>Raised with each newly found release, before its prompt.</summary>
+    public event Action<AppRelease>? UpdateAvailable;
+
     public AppUpdateChecker(IAppUpdateService updates, IAppUpdatePrompt prompt)
     {
         _updates = updates;
@@ -30,6 +33,7 @@ public sealed class AppUpdateChecker
             if (result is { Failed: false, IsUpdateAvailable: true, Release: { } release }
                 && release.Version != _lastPromptedVersion)
             {
+                UpdateAvailable?.Invoke(release);
                 await _prompt.ShowAsync(release);
                 _lastPromptedVersion = release.Version;
             }

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using MiroRix.Application.Updates;
 using MiroRix.Desktop.Models;
 using MiroRix.Desktop.Services;
 using MiroRix.Domain.Enums;
@@ -46,6 +47,13 @@ public partial class MainViewModel : ViewModelBase
     [ObservableProperty]
     private NavigationItem? _selectedItem;
 
+    /// <summary>Mise à jour trouvée par la vérification automatique, installable depuis le bandeau.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsUpdateAvailable))]
+    private AppUpdateViewModel? _updates;
+
+    public bool IsUpdateAvailable => Updates is not null;
+
     public MainViewModel(IDbContextFactory<AppDbContext> dbFactory, IServiceProvider services, AppNavigator navigator, ShopConnectionViewModel? etsyConnection = null)
     {
         _dbFactory = dbFactory;
@@ -64,6 +72,11 @@ public partial class MainViewModel : ViewModelBase
             // Le catalogue a changé (connexion, déconnexion, passage live↔CSV) : on
             // recharge la page courante pour ne pas afficher l'état du catalogue précédent.
             EtsyConnection.CatalogueChanged += () => OnBackToListingsRequested();
+        }
+        if (_services.GetService<AppUpdateChecker>() is { } updateChecker)
+        {
+            updateChecker.UpdateAvailable += release => Updates = new AppUpdateViewModel(release,
+                _services.GetRequiredService<IAppUpdateDownloader>(), _services.GetRequiredService<IUpdateInstallerLauncher>());
         }
         _navigator.EtsyConnectionRequested += OpenEtsyConnection;
         _navigator.SettingsRequested += OpenSettings;
@@ -174,7 +187,7 @@ public partial class MainViewModel : ViewModelBase
     {
         _demoWorkspace ??= new DemoWorkspace(_services, _navigator);
         var vm = _demoWorkspace.CreateListings();
-        vm.ConfigureCatalog(ListingCatalog.EtsyLive);
+        vm.ConfigureCatalog(ListingCatalog.Connected);
         return vm;
     }
 
@@ -209,7 +222,7 @@ public partial class MainViewModel : ViewModelBase
             // outils prospectifs sortent dans des groupes à part.
             new() { Title = "BOUTIQUE", IsGroupHeader = true },
             new() { Title = "Annonces CSV", CreateViewModel = () => Configured(_services.GetRequiredService<ListingsViewModel>(), ListingCatalog.Csv) },
-            new() { Title = "Annonces Etsy", CreateViewModel = () => Configured(_services.GetRequiredService<ListingsViewModel>(), ListingCatalog.EtsyLive) },
+            new() { Title = "Annonces Etsy", CreateViewModel = () => Configured(_services.GetRequiredService<ListingsViewModel>(), ListingCatalog.Connected) },
             new() { Title = "Commandes", CreateViewModel = () => _services.GetRequiredService<OrdersViewModel>() },
             new() { Title = "SEO", IsGroupHeader = true },
             new() { Title = "Mots-clés et tags", CreateViewModel = () => _services.GetRequiredService<KeywordLibraryViewModel>() },

@@ -136,7 +136,7 @@ public partial class DashboardViewModel : ViewModelBase
             InStockCount = localListings.Count(l => l.Quantity > 0);
             OutOfStockCount = localListings.Count(l => l.Quantity <= 0);
             LowStockCount = localListings.Count(l => l.Quantity > 0 && l.Quantity < 5);
-            PendingSyncCount = localListings.Count(l => l.SyncStatus == SyncStatus.PendingPush);
+            PendingSyncCount = localListings.Count(l => l.SyncStatus == SyncStatus.LocalModified);
 
             GoodScoreCount = localListings.Count(l => l.SeoScore >= 80);
             MediumScoreCount = localListings.Count(l => l.SeoScore is >= 60 and < 80);

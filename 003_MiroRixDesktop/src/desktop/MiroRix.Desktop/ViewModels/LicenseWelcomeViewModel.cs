@@ -62,6 +62,9 @@ public partial class LicenseWelcomeViewModel : ViewModelBase
     }
 
     [RelayCommand]
+    private void Cancel() => CloseRequested?.Invoke();
+
+    [RelayCommand]
     private void Buy()
     {
         const string url = "https://shop.example/acheter?product=MIRORIX";

@@ -1,0 +1,165 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using MiroRix.Application.Licensing;
+using MiroRix.Desktop;
+using MiroRix.Desktop.Localization;
+using MiroRix.Desktop.ViewModels;
+using MiroRix.Desktop.Views;
+using MiroRix.Domain.Entities;
+using MiroRix.Infrastructure.Database;
+using MiroRix.Infrastructure.Database.Repositories;
+using MiroRix.Infrastructure.Licensing;
+using MiroRix.Tests.Infrastructure;
+
+namespace MiroRix.Tests.Desktop;
+
+public sealed class ShellTests
+{
+    private const string Unreachable = "Impossible de contacter le serveur de licences. Vérifiez votre connexion et réessayez.";
+
+    [AvaloniaFact]
+    public void Main_window_behind_the_licence_shows_the_dashboard_figures_and_each_entry_opens_its_page()
+    {
+        // The program's database lives under the user's data folder: point that folder at a new one.
+        var home = Directory.CreateTempSubdirectory("mirorix-home-").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        var services = Program.BuildServiceProvider();
+        using (var db = services.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext())
+        {
+            db.Database.Migrate();
+            var shop = new Shop { ShopName = "Atelier Lune" };
+            db.Shops.Add(shop);
+            db.SaveChanges();
+            Listing Add(string title, int quantity, int? score)
+            {
+                var listing = new Listing { ShopId = shop.Id, Title = title, Quantity = quantity, SeoScore = score, Currency = "EUR" };
+                db.Listings.Add(listing);
+                return listing;
+            }
+            var candle = Add("Bougie parfumée à la lavande", 10, 90);
+            Add("Mug", 2, 70);
+            Add("Coussin", 0, null);
+            db.SaveChanges();
+            db.ListingImages.Add(new ListingImage { ListingId = candle.Id, ShopId = shop.Id, Url = "https://img.example/bougie.jpg" });
+            db.ListingVersions.Add(new ListingVersion { ListingId = candle.Id, FieldName = "Titre", ChangeSource = "manuel" });
+            db.SaveChanges();
+        }
+
+        using var scope = services.CreateScope();
+        var vm = scope.ServiceProvider.GetRequiredService<MainViewModel>();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        var dashboard = Assert.IsType<DashboardViewModel>(vm.CurrentPage);
+        Assert.Equal((3, 1, 1, 0, "80 / 100"), (dashboard.ListingsCount, dashboard.GoodScoreCount, dashboard.MediumScoreCount,
+            dashboard.LowScoreCount, dashboard.AverageScoreDisplay));
+        Assert.Equal(["Coussin", "Mug"], dashboard.Priorities.Take(2).Select(p => p.Title));
+        var shown = window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+        Assert.Contains("Atelier Lune", shown);
+        Assert.Contains("80 / 100", shown);
+        Assert.Contains("2 en stock · 1 en rupture · 1 à stock faible", shown);
+        Assert.Contains("Titre modifié · manuel", shown);
+
+        var navigation = window.GetVisualDescendants().OfType<ListBox>().Single();
+        var opened = new List<string>();
+        foreach (var entry in vm.NavigationItems.Where(n => n.IsSelectable))
+        {
+            navigation.SelectedItem = entry;
+            Dispatcher.UIThread.RunJobs();
+            var page = vm.CurrentPage!;
+            var host = window.GetVisualDescendants().OfType<ContentControl>().Single(c => ReferenceEquals(c.Content, page));
+            // A page whose view waits for its issue shows the locator's placeholder.
+            Assert.True(host.Presenter!.Child is PlaceholderView || host.Presenter.Child!.DataContext == page, page.GetType().Name);
+            opened.Add(page.GetType().Name);
+        }
+        Assert.Equal(["DashboardViewModel", "ListingsViewModel", "ListingsViewModel", "ListingsViewModel", "OrdersViewModel",
+            "KeywordLibraryViewModel", "ShopPlannerViewModel", "PhotosViewModel", "VideosViewModel", "ShopConnectionViewModel",
+            "HistoryViewModel", "SettingsViewModel"], opened);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Licence_window_reports_each_answer_of_an_unreachable_server_and_quit_closes_it()
+    {
+        var engine = new LicenseEngine(new HttpClient(new UnreachableHandler()), new MemoryStore());
+        var vm = new LicenseWelcomeViewModel(engine);
+        var window = new LicenseWelcomeWindow { DataContext = vm };
+        var closed = false;
+        window.Closed += (_, _) => closed = true;
+        window.Show();
+
+        Click(Button(window, "Activer"));
+        Assert.True(Shows(window, "Renseignez votre e-mail et votre clé de licence."));
+
+        Box(window, "vous@exemple.com").Text = "vendeuse@exemple.fr";
+        Box(window, "XXXX-XXXX-XXXX-XXXX").Text = "ABCD-EFGH-IJKL-MNOP";
+        Click(Button(window, "Activer"));
+        await vm.ActivateCommand.ExecutionTask!;
+        Assert.True(Shows(window, Unreachable));
+        Assert.False(engine.Current.IsActive);
+        Assert.False(closed);
+
+        vm.Status = "";
+        Click(Button(window, "Essayer gratuitement 7 jours"));
+        await vm.StartTrialCommand.ExecutionTask!;
+        Assert.True(Shows(window, Unreachable));
+
+        using var database = new TestDatabase();
+        var settings = new SettingsViewModel(new AppSettingRepository(database.Factory), license: engine) { RecoverEmail = "vendeuse@exemple.fr" };
+        await settings.RecoverLicenseCommand.ExecuteAsync(null);
+        Assert.Equal("Si cette adresse est associée à une licence, vous allez recevoir un e-mail avec votre clé.", settings.LicenseStatusMessage);
+
+        Click(Button(window, "Quitter"));
+        Assert.True(closed);
+    }
+
+    [Fact]
+    public void UiText_gives_a_key_in_each_language_and_translates_a_french_message_with_values()
+    {
+        Assert.Equal(["Paramètres", "Settings", "Einstellungen", "Ajustes", "Impostazioni", "Definições"],
+            UiText.Languages.Select(l => UiText.Get("m01923df7a446c42f", l.Code)));
+        Assert.Equal("Sync complete: 3 order(s) read, 1 added, 2 updated.",
+            UiText.Translate("Synchronisation terminée : 3 commande(s) lue(s), 1 ajoutée(s), 2 mise(s) à jour.", "en"));
+        Assert.Equal("Mug", UiText.Translate("Mug", "de"));
+    }
+
+    private sealed class MemoryStore : ILicenseStore
+    {
+        public Task<string?> LoadTokenAsync() => Task.FromResult<string?>(null);
+        public Task SaveTokenAsync(string token) => throw new InvalidOperationException("No key may be stored here.");
+        public Task ClearAsync() => Task.CompletedTask;
+    }
+
+    private sealed class UnreachableHandler : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            throw new HttpRequestException("Serveur injoignable");
+    }
+
+    private static bool Shows(Window w, string text) =>
+        w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text && t.IsEffectivelyVisible);
+
+    private static TextBox Box(Window w, string placeholder) =>
+        w.GetLogicalDescendants().OfType<TextBox>().Single(b => b.PlaceholderText == placeholder);
+
+    private static Button Button(Window w, string label) =>
+        w.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == label);
+
+    private static void Click(Control control)
+    {
+        Dispatcher.UIThread.RunJobs();
+        var top = TopLevel.GetTopLevel(control)!;
+        var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), top)!.Value;
+        top.MouseDown(point, MouseButton.Left);
+        top.MouseUp(point, MouseButton.Left);
+    }
+}
