@@ -18,9 +18,11 @@ using MiroRix.Infrastructure.Database;
 using MiroRix.Infrastructure.Database.Repositories;
 using MiroRix.Infrastructure.Licensing;
 using MiroRix.Tests.Infrastructure;
+using static MiroRix.Tests.Desktop.Ui;
 
 namespace MiroRix.Tests.Desktop;
 
+[Collection(ProgramCollection.Name)]
 public sealed class ShellTests
 {
     private const string Unreachable = "Impossible de contacter le serveur de licences. Vérifiez votre connexion et réessayez.";
@@ -28,13 +30,8 @@ public sealed class ShellTests
     [AvaloniaFact]
     public void Main_window_behind_the_licence_shows_the_dashboard_figures_and_each_entry_opens_its_page()
     {
-        // The program's database lives under the user's data folder: point that folder at a new one.
-        var home = Directory.CreateTempSubdirectory("mirorix-home-").FullName;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-        var services = Program.BuildServiceProvider();
-        using (var db = services.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext())
+        var services = ProgramHost.Create(db =>
         {
-            db.Database.Migrate();
             var shop = new Shop { ShopName = "Atelier Lune" };
             db.Shops.Add(shop);
             db.SaveChanges();
@@ -50,8 +47,7 @@ public sealed class ShellTests
             db.SaveChanges();
             db.ListingImages.Add(new ListingImage { ListingId = candle.Id, ShopId = shop.Id, Url = "https://img.example/bougie.jpg" });
             db.ListingVersions.Add(new ListingVersion { ListingId = candle.Id, FieldName = "Titre", ChangeSource = "manuel" });
-            db.SaveChanges();
-        }
+        });
 
         using var scope = services.CreateScope();
         var vm = scope.ServiceProvider.GetRequiredService<MainViewModel>();
@@ -143,23 +139,5 @@ public sealed class ShellTests
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
             throw new HttpRequestException("Serveur injoignable");
-    }
-
-    private static bool Shows(Window w, string text) =>
-        w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text && t.IsEffectivelyVisible);
-
-    private static TextBox Box(Window w, string placeholder) =>
-        w.GetLogicalDescendants().OfType<TextBox>().Single(b => b.PlaceholderText == placeholder);
-
-    private static Button Button(Window w, string label) =>
-        w.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == label);
-
-    private static void Click(Control control)
-    {
-        Dispatcher.UIThread.RunJobs();
-        var top = TopLevel.GetTopLevel(control)!;
-        var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), top)!.Value;
-        top.MouseDown(point, MouseButton.Left);
-        top.MouseUp(point, MouseButton.Left);
     }
 }
