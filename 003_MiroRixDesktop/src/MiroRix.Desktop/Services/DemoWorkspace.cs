@@ -109,7 +109,7 @@ public sealed class DemoWorkspace
     public ListingEditorViewModel CreateEditor()
         => new(Repository, new ListingVersionRepository(Db), Editor, _navigator, Settings, null, null, null, null, _services.GetRequiredService<IDialogService>(), _services.GetRequiredService<IMediaFilePicker>()) { DemoWorkspace = this };
     public BulkEditorViewModel CreateBulk()
-        => new(Repository, new BulkEditService(Repository, Settings));
+        => new(Repository, new BulkEditService(Repository, Settings), _navigator);
 
     public string CopyUpload(string path)
     {

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MiroRix.Application.Listings;
 using MiroRix.Desktop.Models;
+using MiroRix.Desktop.Services;
 using MiroRix.Domain.Interfaces;
 
 namespace MiroRix.Desktop.ViewModels;
@@ -15,6 +16,7 @@ public partial class BulkEditorViewModel : ViewModelBase
 {
     private readonly IListingRepository _listingRepository;
     private readonly BulkEditService _bulkEditService;
+    private readonly AppNavigator _navigator;
     private HashSet<int>? _requestedSelection;
 
     public ObservableCollection<SelectableListingRowVm> Rows { get; } = [];
@@ -54,10 +56,11 @@ public partial class BulkEditorViewModel : ViewModelBase
     /// <summary>Number of selected listings — drives the "apply" state.</summary>
     public int SelectedCount => Rows.Count(r => r.IsSelected);
 
-    public BulkEditorViewModel(IListingRepository listingRepository, BulkEditService bulkEditService)
+    public BulkEditorViewModel(IListingRepository listingRepository, BulkEditService bulkEditService, AppNavigator navigator)
     {
         _listingRepository = listingRepository;
         _bulkEditService = bulkEditService;
+        _navigator = navigator;
         SelectedAction = Actions[0];
         _ = ReloadAsync();
     }
@@ -105,6 +108,8 @@ public partial class BulkEditorViewModel : ViewModelBase
             return;
         }
 
+        if (MissingValue()) return;
+
         var action = BuildAction();
         var result = await _bulkEditService.PreviewAsync(ids, action);
         Preview.Clear();
@@ -126,6 +131,8 @@ public partial class BulkEditorViewModel : ViewModelBase
             return;
         }
 
+        if (MissingValue()) return;
+
         IsBusy = true;
         try
         {
@@ -138,6 +145,17 @@ public partial class BulkEditorViewModel : ViewModelBase
         {
             IsBusy = false;
         }
+    }
+
+    [RelayCommand]
+    private void Back() => _navigator.GoBackToListings();
+
+    /// <summary>Refuses an action whose value is empty (a text) or zero (a price change), naming the field.</summary>
+    private bool MissingValue()
+    {
+        if (!(SelectedAction.NeedsText1 && string.IsNullOrWhiteSpace(Text1)) && !(SelectedAction.NeedsNumber && NumberValue == 0)) return false;
+        StatusMessage = $"Renseignez « {SelectedAction.Text1Label} ».";
+        return true;
     }
 
     private BulkAction BuildAction()
