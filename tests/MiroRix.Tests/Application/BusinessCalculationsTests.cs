@@ -35,12 +35,21 @@ public sealed class BusinessCalculationsTests
         Assert.Null(result.TargetPrice);
     }
 
+    [Fact]
+    public void A_zero_price_has_no_margin_and_still_gets_its_break_even_and_target_prices()
+    {
+        var result = BusinessCalculations.Calculate(Scenario with { Price = 0, ShippingCharged = 0 });
+
+        Assert.Equal(new CostResult(0m, 6m, 11m, 1m, -18m, 0m, 25m, 37.5m), result);
+    }
+
     [Theory]
-    [InlineData(-1, 0)]
-    [InlineData(0, 100)]
-    public void Calculate_refuses_negative_amounts_and_a_full_discount(int materials, int discount)
+    [InlineData(-1, 0, 30)]
+    [InlineData(0, 100, 30)]
+    [InlineData(0, 0, 100)]
+    public void Calculate_refuses_negative_amounts_a_full_discount_and_a_full_target_margin(int materials, int discount, int target)
     {
         Assert.Throws<ArgumentException>(() => BusinessCalculations.Calculate(
-            Scenario with { Materials = materials, DiscountPercent = discount }));
+            Scenario with { Materials = materials, DiscountPercent = discount, TargetMarginPercent = target }));
     }
 }

@@ -78,7 +78,8 @@ public sealed class ShellTests
             opened.Add(page.GetType().Name);
         }
         Assert.Equal(["DashboardViewModel", "ListingsViewModel", "ListingsViewModel", "ListingsViewModel", "OrdersViewModel",
-            "KeywordLibraryViewModel", "ShopPlannerViewModel", "PhotosViewModel", "VideosViewModel", "ShopConnectionViewModel",
+            "KeywordLibraryViewModel", "ShopPlannerViewModel", "PriceCalculatorViewModel", "ProfitabilityViewModel",
+            "VariantTrackingViewModel", "PhotosViewModel", "VideosViewModel", "ShopConnectionViewModel",
             "HistoryViewModel", "SettingsViewModel"], opened);
         window.Close();
     }

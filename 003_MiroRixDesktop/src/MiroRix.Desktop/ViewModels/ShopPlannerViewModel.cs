@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MiroRix.Application.Listings;
 using MiroRix.Application.Workspace;
 using MiroRix.Desktop.Services;
 using MiroRix.Domain.Interfaces;

@@ -7,7 +7,6 @@ using MiroRix.Application.Listings;
 using MiroRix.Application.Workspace;
 using MiroRix.Desktop.Services;
 
-using MiroRix.Domain.Entities;
 using MiroRix.Domain.Interfaces;
 
 namespace MiroRix.Desktop.ViewModels;

@@ -1,14 +1,7 @@
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Avalonia.VisualTree;
-using Microsoft.Extensions.DependencyInjection;
-using MiroRix.Desktop.ViewModels;
 
 namespace MiroRix.Desktop.Views;
 
