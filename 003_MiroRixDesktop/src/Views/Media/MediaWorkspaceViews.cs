@@ -39,7 +39,7 @@ public partial class MediaWorkspaceView : UserControl
 
         grid.Children.Add(new CheckBox
         {
-            [!CheckBox.IsCheckedProperty] = new Binding("IsSelected") { Mode = BindingMode.TwoWay },
+            [!CheckBox.IsCheckedProperty] = new Binding("IsChecked") { Mode = BindingMode.TwoWay },
             MinWidth = 20,
             MinHeight = 24,
             VerticalAlignment = VerticalAlignment.Center
@@ -47,7 +47,7 @@ public partial class MediaWorkspaceView : UserControl
 
         var thumbnail = new Image
         {
-            [!ImageLoader.SourceProperty] = new Binding("ThumbnailSource"),
+            [!ImageLoader.SourceProperty] = new Binding("OriginalPreview"),
             Stretch = Stretch.UniformToFill
         };
 
@@ -72,7 +72,7 @@ public partial class MediaWorkspaceView : UserControl
 
         details.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Title"),
+            [!TextBlock.TextProperty] = new Binding("Name"),
             FontSize = 11,
             FontWeight = FontWeight.Bold,
             TextTrimming = TextTrimming.CharacterEllipsis,
@@ -81,7 +81,7 @@ public partial class MediaWorkspaceView : UserControl
 
         details.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Metadata.Summary"),
+            [!TextBlock.TextProperty] = new MultiBinding { StringFormat = "{0} · {1}", Bindings = { new Binding("Source.DimensionsDisplay"), new Binding("Source.SizeDisplay") } },
             Classes = { "muted" },
             FontSize = 10
         });
