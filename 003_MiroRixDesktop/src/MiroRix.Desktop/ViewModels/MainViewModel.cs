@@ -227,6 +227,7 @@ public partial class MainViewModel : ViewModelBase
             new() { Title = "SEO", IsGroupHeader = true },
             new() { Title = "Mots-clés et tags", CreateViewModel = () => _services.GetRequiredService<KeywordLibraryViewModel>() },
             new() { Title = "Templates", CreateViewModel = () => _services.GetRequiredService<TemplatesViewModel>() },
+            new() { Title = "Assistant IA", CreateViewModel = () => _services.GetRequiredService<AiAssistantViewModel>() },
             new() { Title = "OUTILS", IsGroupHeader = true },
             new() { Title = "Planificateur", CreateViewModel = () => _services.GetRequiredService<ShopPlannerViewModel>() },
             new() { Title = "Calculateur de prix", CreateViewModel = () => _services.GetRequiredService<PriceCalculatorViewModel>() },
