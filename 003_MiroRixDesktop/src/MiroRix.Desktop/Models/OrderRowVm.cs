@@ -30,6 +30,7 @@ public partial class OrderRowVm(Action? selectionChanged = null) : ObservableObj
     public string CustomerDisplay => !string.IsNullOrWhiteSpace(BuyerName)
         ? BuyerName!
         : UiText.Get("medf3c28b2b4c5c0a");
+    public string CustomerInitial => CustomerDisplay[..1].ToUpperInvariant();
     public int ItemCount => Items.Sum(item => item.Quantity);
     public string ItemsCountDisplay => string.Format(UiText.Get("orders_item_count"), ItemCount);
     public bool IsCanceled => Receipt?.IsCanceled == true

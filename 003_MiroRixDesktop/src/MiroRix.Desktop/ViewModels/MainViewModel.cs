@@ -224,6 +224,7 @@ public partial class MainViewModel : ViewModelBase
             new() { Title = "Annonces CSV", CreateViewModel = () => Configured(_services.GetRequiredService<ListingsViewModel>(), ListingCatalog.Csv) },
             new() { Title = "Annonces Etsy", CreateViewModel = () => Configured(_services.GetRequiredService<ListingsViewModel>(), ListingCatalog.Connected) },
             new() { Title = "Commandes", CreateViewModel = () => _services.GetRequiredService<OrdersViewModel>() },
+            new() { Title = "Clients", CreateViewModel = () => _services.GetRequiredService<CustomersViewModel>() },
             new() { Title = "SEO", IsGroupHeader = true },
             new() { Title = "Mots-clés et tags", CreateViewModel = () => _services.GetRequiredService<KeywordLibraryViewModel>() },
             new() { Title = "OUTILS", IsGroupHeader = true },

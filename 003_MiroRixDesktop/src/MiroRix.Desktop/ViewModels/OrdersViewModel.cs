@@ -326,6 +326,7 @@ public partial class OrdersViewModel : ViewModelBase
         OnPropertyChanged(nameof(VisibleOrders));
         OnPropertyChanged(nameof(HasMoreOrders));
         OnPropertyChanged(nameof(LoadMoreOrdersLabel));
+        OnPropertyChanged(nameof(VisibleOrdersLabel));
         OnPropertyChanged(nameof(HasOrders));
         if (IsAllOrdersSelected != (FilteredOrders.Count > 0 && FilteredOrders.All(row => row.IsSelected)))
             IsAllOrdersSelected = FilteredOrders.Count > 0 && FilteredOrders.All(row => row.IsSelected);

@@ -100,7 +100,7 @@ public partial class OrderDetailsWindow : Window
         };
         var confirm = new Button { Content = UiText.Get("orders_add_tracking") };
         confirm.Classes.Add("primary");
-        var cancel = new Button { Content = UiText.Get("cancel") };
+        var cancel = new Button { Content = UiText.Get("m46ad3916f6a09798") };
         var dialog = new Window
         {
             Title = string.Format(UiText.Get("orders_tracking_dialog_title"), $"#{order.RemoteId}"),

@@ -12,9 +12,4 @@ public partial class OrdersView : UserControl
     {
         HorizontalAlignment = HorizontalAlignment.Right
     });
-
-    public OrdersView()
-    {
-        InitializeComponent();
-    }
 }

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -23,6 +24,10 @@ public partial class OrdersView : UserControl
     public OrdersView()
     {
         InitializeComponent();
+        AttachedToVisualTree += (_, _) => { _attached = true; UpdateSubscription(); };
+        DetachedFromVisualTree += (_, _) => { _attached = false; UpdateSubscription(); };
+        // React to the DataContext changing as well as to tree attach/detach.
+        DataContextChanged += (_, _) => UpdateSubscription();
     }
 
     private void InitializeComponent()
@@ -83,7 +88,7 @@ public partial class OrdersView : UserControl
         Grid.SetColumn(syncButton, 1);
         syncButton.Classes.Add("primary");
         SetLoc(syncButton, ContentControl.ContentProperty, "m23cdf6afcb767c7c");
-        Bind(syncButton, Button.CommandProperty, "SyncOrdersCommand");
+        Bind(syncButton, Button.CommandProperty, "SynchronizeCommand");
         Bind(syncButton, InputElement.IsEnabledProperty, "!IsBusy");
         header.Children.Add(syncButton);
 
@@ -130,7 +135,7 @@ public partial class OrdersView : UserControl
 
         var reconnectButton = new Button { HorizontalAlignment = HorizontalAlignment.Left };
         SetLoc(reconnectButton, ContentControl.ContentProperty, "mce02206e1d2e991a");
-        Bind(reconnectButton, Button.CommandProperty, "ReconnectCommand");
+        Bind(reconnectButton, Button.CommandProperty, "GoToSynchronisationCommand");
         content.Children.Add(reconnectButton);
 
         banner.Child = content;
@@ -152,8 +157,10 @@ public partial class OrdersView : UserControl
 
         var statusFilters = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Left };
         Grid.SetRow(statusFilters, 0);
-        statusFilters.Children.Add(BuildStatusFilterButton("ALL", "IsAllFilterActive", "☷", "orders_status_all", "AllCount"));
-        statusFilters.Children.Add(BuildStatusFilterButton("PREPARE", "IsPrepareFilterActive", "□", "orders_status_prepare", "PrepareCount"));
+        statusFilters.Children.Add(BuildStatusFilterButton("ALL", "IsFilterAll", "☷", "orders_status_all", "OrdersTotal"));
+        statusFilters.Children.Add(BuildStatusFilterButton("PREPARE", "IsFilterPrepare", "□", "orders_status_prepare", "OrdersToPrepare"));
+        statusFilters.Children.Add(BuildStatusFilterButton("SHIPPED", "IsFilterShipped", "✓", "orders_status_shipped", "OrdersShipped"));
+        statusFilters.Children.Add(BuildStatusFilterButton("CANCELLED", "IsFilterCancelled", "⊗", "orders_status_cancelled", "OrdersCancelled"));
         main.Children.Add(statusFilters);
 
         main.Children.Add(BuildSummaryCards());
@@ -191,7 +198,7 @@ public partial class OrdersView : UserControl
             ItemsPanel = new FuncTemplate<Panel?>(() => BuildOrdersItemsPanel()),
             ItemTemplate = new FuncDataTemplate<OrderRowVm>((row, _) => BuildOrderRow(row))
         };
-        Bind(ordersList, ItemsControl.ItemsSourceProperty, "Orders");
+        Bind(ordersList, ItemsControl.ItemsSourceProperty, "VisibleOrders");
         scroller.Content = ordersList;
         main.Children.Add(scroller);
 
@@ -210,12 +217,12 @@ public partial class OrdersView : UserControl
             Foreground = Brush(0xFF52616B),
             FontSize = 11
         };
-        Bind(pagingText, TextBlock.TextProperty, "PagingText");
+        Bind(pagingText, TextBlock.TextProperty, "VisibleOrdersLabel");
         paging.Children.Add(pagingText);
 
         var loadMoreButton = new Button();
-        Bind(loadMoreButton, ContentControl.ContentProperty, "LoadMoreText");
-        Bind(loadMoreButton, Button.CommandProperty, "LoadMoreCommand");
+        Bind(loadMoreButton, ContentControl.ContentProperty, "LoadMoreOrdersLabel");
+        Bind(loadMoreButton, Button.CommandProperty, "LoadMoreOrdersCommand");
         paging.Children.Add(loadMoreButton);
 
         main.Children.Add(paging);
@@ -263,11 +270,11 @@ public partial class OrdersView : UserControl
         };
         Grid.SetRow(cards, 1);
 
-        cards.Children.Add(BuildSummaryCard(0, 0xFFDDF4E7, "\uE7BF", 0xFF16864B, "TotalCount", 22, BoundCaption("TotalCaption")));
-        cards.Children.Add(BuildSummaryCard(1, 0xFFFFF1D6, "\uE7B8", 0xFFC07800, "PendingCount", 22, BoundCaption("PendingCaption")));
-        cards.Children.Add(BuildSummaryCard(2, 0xFFDDF4E7, "\uE8C7", 0xFF16864B, "RevenueText", 18, BoundCaption("RevenueCaption")));
-        cards.Children.Add(BuildSummaryCard(3, 0xFFFCE6DB, "\uE823", 0xFFD46A38, "PrepareCount", 22, LocalizedCaption("orders_status_prepare")));
-        cards.Children.Add(BuildSummaryCard(4, 0xFFE3EFFF, "\uE7C1", 0xFF246BC2, "ShippedCount", 22, LocalizedCaption("orders_status_shipped")));
+        cards.Children.Add(BuildSummaryCard(0, 0xFFDDF4E7, "\uE7BF", 0xFF16864B, "OrdersInRange", 22, BoundCaption("OrdersInRangeLabel")));
+        cards.Children.Add(BuildSummaryCard(1, 0xFFFFF1D6, "\uE7B8", 0xFFC07800, "ItemsSoldInRange", 22, BoundCaption("ItemsInRangeLabel")));
+        cards.Children.Add(BuildSummaryCard(2, 0xFFDDF4E7, "\uE8C7", 0xFF16864B, "RevenueInRangeDisplay", 18, BoundCaption("RevenueInRangeLabel")));
+        cards.Children.Add(BuildSummaryCard(3, 0xFFFCE6DB, "\uE823", 0xFFD46A38, "OrdersToPrepare", 22, LocalizedCaption("orders_status_prepare")));
+        cards.Children.Add(BuildSummaryCard(4, 0xFFE3EFFF, "\uE7C1", 0xFF246BC2, "OrdersShipped", 22, LocalizedCaption("orders_status_shipped")));
 
         return cards;
     }
@@ -348,8 +355,8 @@ public partial class OrdersView : UserControl
         var toolbar = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Stretch };
         Grid.SetRow(toolbar, 2);
 
-        toolbar.Children.Add(BuildFilterCombo(190, "orders_sort_filter", "SortOptions", "SelectedSortOption", new Thickness(0, 0, 8, 0)));
-        toolbar.Children.Add(BuildFilterCombo(190, "orders_date_filter", "DateFilterOptions", "SelectedDateFilter", new Thickness(0, 0, 8, 0)));
+        toolbar.Children.Add(BuildFilterCombo(190, "orders_sort_filter", "SortOptions", "SelectedSort", new Thickness(0, 0, 8, 0)));
+        toolbar.Children.Add(BuildFilterCombo(190, "orders_date_filter", "DateRanges", "SelectedDateRange", new Thickness(0, 0, 8, 0)));
 
         var search = new TextBox
         {
@@ -361,7 +368,7 @@ public partial class OrdersView : UserControl
         toolbar.Children.Add(search);
 
         var selectAll = new CheckBox { VerticalAlignment = VerticalAlignment.Center };
-        Bind(selectAll, ToggleButton.IsCheckedProperty, "SelectAllVisible");
+        Bind(selectAll, ToggleButton.IsCheckedProperty, "IsAllOrdersSelected");
         toolbar.Children.Add(selectAll);
 
         var selectAllLabel = new TextBlock
@@ -377,7 +384,7 @@ public partial class OrdersView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             FontWeight = FontWeight.Bold
         };
-        Bind(selectedCount, TextBlock.TextProperty, "SelectedCountText");
+        Bind(selectedCount, TextBlock.TextProperty, "SelectedOrdersCount");
         toolbar.Children.Add(selectedCount);
 
         var bulkActions = BuildFilterCombo(170, "orders_action_sync", "BulkActions", "SelectedBulkAction", new Thickness(8, 0, 0, 0));
@@ -399,6 +406,11 @@ public partial class OrdersView : UserControl
         combo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(selectedPath) { Mode = BindingMode.TwoWay });
         return combo;
     }
+
+    private static Panel? BuildOrdersItemsPanel() => WrapItemsPanel.Build();
+
+    // The card template builds against the view as its root object (its buttons open the details and shipment dialogs).
+    private Control BuildOrderRow(OrderRowVm row) => (Control)XamlClosure_16.Build_2(new CardTemplateContext(this));
 
     private static IBrush Brush(uint argb) => new ImmutableSolidColorBrush(argb);
 
@@ -431,6 +443,15 @@ public partial class OrdersView : UserControl
         public object TargetObject { get; }
 
         public object TargetProperty { get; }
+
+        public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
+    }
+
+    private sealed class CardTemplateContext(OrdersView view) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => view;
+
+        public object IntermediateRootObject => view;
 
         public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
     }

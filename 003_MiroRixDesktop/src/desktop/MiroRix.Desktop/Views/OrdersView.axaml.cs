@@ -27,7 +27,7 @@ public partial class OrdersView : UserControl
                 Margin = new Thickness(0.0, 0.0, 9.0, 9.0)
             };
             card.Classes.Add("moduleCard");
-            card.Bind(Visual.OpacityProperty, new Binding("IsCompleted"));
+            card.Bind(Visual.OpacityProperty, new Binding("CardOpacity"));
 
             var content = new StackPanel { Spacing = 7.0 };
             card.Child = content;
@@ -53,7 +53,7 @@ public partial class OrdersView : UserControl
                 FontSize = 15.0,
                 FontWeight = FontWeight.Bold
             };
-            orderNumberText.Bind(TextBlock.TextProperty, new Binding("Order.DisplayOrderNumber") { StringFormat = "#{0}" });
+            orderNumberText.Bind(TextBlock.TextProperty, new Binding("RemoteId") { StringFormat = "#{0}" });
             titlePanel.Children.Add(orderNumberText);
 
             var createdAtText = new TextBlock
@@ -61,7 +61,7 @@ public partial class OrdersView : UserControl
                 FontSize = 10.0,
                 Foreground = new ImmutableSolidColorBrush(0xFF64736Au)
             };
-            createdAtText.Bind(TextBlock.TextProperty, new Binding("Order.CreatedAt"));
+            createdAtText.Bind(TextBlock.TextProperty, new Binding("CreatedDisplay"));
             titlePanel.Children.Add(createdAtText);
 
             var statusPanel = new StackPanel
@@ -78,7 +78,7 @@ public partial class OrdersView : UserControl
                 FontSize = 10.0
             };
             SetLocalized(prepareText, TextBlock.TextProperty, "orders_status_prepare", serviceProvider);
-            statusPanel.Children.Add(CreateBadge(0xFFE6A700u, "IsWaitingForPayment", prepareText));
+            statusPanel.Children.Add(CreateBadge(0xFFE6A700u, "IsToPrepare", prepareText));
 
             var shippedText = new TextBlock
             {
@@ -89,10 +89,10 @@ public partial class OrdersView : UserControl
 
             var cancelledText = new TextBlock
             {
-                Text = "⊗  {loc:Loc orders_status_cancelled}",
+                Text = "⊗  " + UiText.Get("orders_status_cancelled"),
                 FontSize = 10.0
             };
-            statusPanel.Children.Add(CreateBadge(0xFFFBE4E4u, "IsCancelled", cancelledText));
+            statusPanel.Children.Add(CreateBadge(0xFFFBE4E4u, "IsCanceled", cancelledText));
 
             var refundedText = new TextBlock { FontSize = 10.0 };
             SetLocalized(refundedText, TextBlock.TextProperty, "orders_status_refunded", serviceProvider);
@@ -108,7 +108,7 @@ public partial class OrdersView : UserControl
                 FontWeight = FontWeight.Bold,
                 HorizontalAlignment = HorizontalAlignment.Right
             };
-            totalText.Bind(TextBlock.TextProperty, new Binding("Order.TotalGross"));
+            totalText.Bind(TextBlock.TextProperty, new Binding("TotalDisplay"));
             statusPanel.Children.Add(totalText);
 
             // Preview picture with placeholder and customer initial
@@ -124,8 +124,8 @@ public partial class OrdersView : UserControl
             previewGrid.Children.Add(imageFrame);
 
             var previewImage = new Image { Stretch = Stretch.UniformToFill };
-            previewImage.Bind(ImageLoader.SourceProperty, new Binding("Order.PreviewImageUrl"));
-            previewImage.Bind(Visual.IsVisibleProperty, new Binding("HasPreviewImage"));
+            previewImage.Bind(ImageLoader.SourceProperty, new Binding("MainImage"));
+            previewImage.Bind(Visual.IsVisibleProperty, new Binding("HasImage"));
             imageFrame.Child = previewImage;
 
             var placeholderText = new TextBlock
@@ -136,7 +136,7 @@ public partial class OrdersView : UserControl
                 FontSize = 30.0,
                 Opacity = 0.5
             };
-            placeholderText.Bind(Visual.IsVisibleProperty, new Binding("!HasPreviewImage"));
+            placeholderText.Bind(Visual.IsVisibleProperty, new Binding("!HasImage"));
             previewGrid.Children.Add(placeholderText);
 
             var initialBadge = new Border
@@ -161,7 +161,7 @@ public partial class OrdersView : UserControl
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            initialText.Bind(TextBlock.TextProperty, new Binding("Order.CustomerInitial"));
+            initialText.Bind(TextBlock.TextProperty, new Binding("CustomerInitial"));
             initialBadge.Child = initialText;
 
             // Customer
@@ -171,8 +171,8 @@ public partial class OrdersView : UserControl
                 FontSize = 13.0,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            customerNameText.Bind(TextBlock.TextProperty, new Binding("Order.CustomerDisplayName"));
-            customerNameText.Bind(ToolTip.TipProperty, new Binding("Order.CustomerDisplayName"));
+            customerNameText.Bind(TextBlock.TextProperty, new Binding("CustomerDisplay"));
+            customerNameText.Bind(ToolTip.TipProperty, new Binding("CustomerDisplay"));
             content.Children.Add(customerNameText);
 
             var customerEmailText = new TextBlock
@@ -181,8 +181,8 @@ public partial class OrdersView : UserControl
                 Foreground = new ImmutableSolidColorBrush(0xFF52616Bu),
                 TextWrapping = TextWrapping.Wrap
             };
-            customerEmailText.Bind(TextBlock.TextProperty, new Binding("Order.CustomerEmail"));
-            customerEmailText.Bind(Visual.IsVisibleProperty, new Binding("HasDisplayableCustomerEmail"));
+            customerEmailText.Bind(TextBlock.TextProperty, new Binding("Receipt.BuyerEmail"));
+            customerEmailText.Bind(Visual.IsVisibleProperty, new Binding("Receipt.BuyerEmail") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty });
             content.Children.Add(customerEmailText);
 
             // Actions
@@ -197,7 +197,7 @@ public partial class OrdersView : UserControl
             var trackingButton = new Button();
             SetLocalized(trackingButton, ContentControl.ContentProperty, "orders_add_tracking", serviceProvider);
             trackingButton.Click += view.OpenShipmentDialogForOrder;
-            trackingButton.Bind(Visual.IsVisibleProperty, new Binding("CanAddTrackingNumber"));
+            trackingButton.Bind(Visual.IsVisibleProperty, new Binding("CanShip"));
             actionsPanel.Children.Add(trackingButton);
 
             return card;
