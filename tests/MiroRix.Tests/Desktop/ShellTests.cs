@@ -78,7 +78,7 @@ public sealed class ShellTests
             opened.Add(page.GetType().Name);
         }
         Assert.Equal(["DashboardViewModel", "ListingsViewModel", "ListingsViewModel", "ListingsViewModel", "OrdersViewModel",
-            "KeywordLibraryViewModel", "TemplatesViewModel", "AiAssistantViewModel", "ShopPlannerViewModel", "PriceCalculatorViewModel", "ProfitabilityViewModel",
+            "CustomersViewModel", "KeywordLibraryViewModel", "TemplatesViewModel", "AiAssistantViewModel", "ShopPlannerViewModel", "PriceCalculatorViewModel", "ProfitabilityViewModel",
             "VariantTrackingViewModel", "PhotosViewModel", "VideosViewModel", "ShopConnectionViewModel",
             "HistoryViewModel", "SettingsViewModel"], opened);
         window.Close();
