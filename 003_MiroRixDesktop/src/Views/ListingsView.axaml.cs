@@ -40,7 +40,7 @@ public partial class ListingsView : UserControl
         new FuncDataTemplate<object>((_, _) =>
         {
             var checkBox = new CheckBox { IsThreeState = true };
-            checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("DataContext.AreAllSelected")
+            checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("DataContext.AllPageChecked")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
                 Mode = BindingMode.TwoWay
@@ -57,7 +57,7 @@ public partial class ListingsView : UserControl
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.TwoWay });
+            checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked") { Mode = BindingMode.TwoWay });
             return checkBox;
         });
 
@@ -65,7 +65,7 @@ public partial class ListingsView : UserControl
         new FuncDataTemplate<object>((_, _) =>
         {
             var image = new Image { Stretch = Stretch.UniformToFill };
-            image.Bind(ImageLoader.SourceProperty, new Binding("ThumbnailUrl"));
+            image.Bind(ImageLoader.SourceProperty, new Binding("ImageUrl"));
 
             return new Border
             {
@@ -88,7 +88,7 @@ public partial class ListingsView : UserControl
                 FontWeight = FontWeight.Bold,
                 FontSize = 10.5
             };
-            text.Bind(TextBlock.TextProperty, new Binding("TagText") { Converter = UiTextConverter.Instance });
+            text.Bind(TextBlock.TextProperty, new Binding { Converter = UiTextConverter.Instance });
 
             var border = new Border
             {

@@ -6,6 +6,7 @@ using MiroRix.Application.Scoring;
 using MiroRix.Desktop.Models;
 using MiroRix.Desktop.Services;
 using MiroRix.Domain.Interfaces;
+using Serilog;
 using static MiroRix.Application.Scoring.EtsySeoScoringService;
 
 namespace MiroRix.Desktop.ViewModels;
@@ -186,8 +187,10 @@ public partial class ListingsViewModel : ViewModelBase
         {
             await using var stream = File.OpenRead(path);
             var result = await _importService.ImportAsync(stream);
+            foreach (var error in result.Errors) Log.Warning("Import CSV, ligne {Row} : {Reason}", error.RowNumber, error.Reason);
             StatusMessage = result.Errors.Count == 0
                 ? $"{result.Imported} annonce(s) importée(s) avec succès."
+                : result.Imported == 0 ? $"Échec de l'import : {result.Errors[0].Reason}"
                 : $"{result.Imported} annonce(s) importée(s), {result.Errors.Count} ligne(s) en erreur (voir journal).";
             await ReloadAsync();
         }

@@ -32,7 +32,7 @@ namespace MiroRix.Desktop.Views
                     MaxWidth = 360d,
                     Foreground = new ImmutableSolidColorBrush(0xFF000000)
                 };
-                tipText.Bind(TextBlock.TextProperty, new Binding("Tooltip") { Converter = UiTextConverter.Instance });
+                tipText.Bind(TextBlock.TextProperty, new Binding("Help") { Converter = UiTextConverter.Instance });
                 ToolTip.SetTip(topLevelGrid, tipText);
 
                 var passedBorder = new Border
@@ -45,7 +45,7 @@ namespace MiroRix.Desktop.Views
                 };
                 Grid.SetColumn(passedBorder, 0);
                 passedBorder.Bind(Border.BackgroundProperty, passedBorder.GetResourceObservable("ChecklistPassedBrush"));
-                passedBorder.Bind(Visual.IsVisibleProperty, new Binding("IsPassed"));
+                passedBorder.Bind(Visual.IsVisibleProperty, new Binding("Passed"));
                 passedBorder.Child = new Avalonia.Controls.Shapes.Path
                 {
                     Data = Geometry.Parse("M 2,6 L 5,9 L 11,2"),
@@ -133,7 +133,7 @@ namespace MiroRix.Desktop.Views
                     MaxWidth = 360d,
                     Foreground = new ImmutableSolidColorBrush(0xFF000000)
                 };
-                tipText.Bind(TextBlock.TextProperty, new Binding("Tooltip") { Converter = UiTextConverter.Instance });
+                tipText.Bind(TextBlock.TextProperty, new Binding("Help") { Converter = UiTextConverter.Instance });
                 ToolTip.SetTip(checklistItemBorder, tipText);
 
                 var stackPanel = new StackPanel

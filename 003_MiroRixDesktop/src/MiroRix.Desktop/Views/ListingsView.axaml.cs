@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -11,6 +12,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Media.Imaging;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using AsyncImageLoader;
 using Serilog;
 using MiroRix.Desktop.Localization;
@@ -25,6 +27,35 @@ public partial class ListingsView : UserControl
     {
         InitializeComponent();
         ColumnsCarousel.AddHandler(KeyDownEvent, OnColumnsCarouselKeyDown, RoutingStrategies.Tunnel);
+        JoinTemplates();
+    }
+
+    /// <summary>
+    /// Modèles de la page : en-têtes et cellules de la grille, cartes du carrousel,
+    /// checklists, indicateurs, tags et libellés des filtres.
+    /// </summary>
+    private void JoinTemplates()
+    {
+        var context = XamlIlRuntimeHelpers.CreateRootServiceProviderV2();
+        IDataTemplate Closure(Func<IServiceProvider, object?> build) => new FuncDataTemplate<object>((_, _) => (Control)build(context)!);
+
+        foreach (var column in ListingsGrid.Columns)
+            column.HeaderTemplate = CreateUiTextHeaderTemplate();
+        ListingsGrid.Columns[0].HeaderTemplate = CreateSelectAllHeaderTemplate();
+        IDataTemplate[] cells = [CreateRowSelectionTemplate(), CreateThumbnailTemplate(), Closure(XamlClosure_12.Build_12),
+            Closure(XamlClosure_12.Build_13), Closure(XamlClosure_12.Build_14), Closure(XamlClosure_12.Build_15)];
+        var templateColumns = ListingsGrid.Columns.OfType<DataGridTemplateColumn>().ToList();
+        for (var i = 0; i < cells.Length; i++)
+            templateColumns[i].CellTemplate = cells[i];
+
+        ColumnsCarousel.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_12.Build_16(context));
+        ColumnsCarousel.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildListingCard());
+        SeoChecklistList.ItemTemplate = QualityChecklistList.ItemTemplate = Closure(XamlClosure_12.Build_21);
+        SeoIndicatorList.ItemTemplate = QualityIndicatorList.ItemTemplate = Closure(XamlClosure_12.Build_22);
+        TagList.ItemTemplate = CreateTagTemplate();
+        StatusBox.ItemTemplate = StockBox.ItemTemplate = SortBox.ItemTemplate = PeriodBox.ItemTemplate = CreateUiTextHeaderTemplate();
+        SectionBox.ItemTemplate = CreateSectionHeaderTemplate();
+        ScoreBox.ItemTemplate = CreateScoreFilterHeaderTemplate();
     }
 
     /// <summary>
@@ -39,7 +70,7 @@ public partial class ListingsView : UserControl
         if (PresentationHotkeys.IsCaptureHotkeyHeld())
             return;
 
-        if (DataContext is ListingsViewModel { HasNextPage: true } vm && vm.NextPageCommand.CanExecute(null))
+        if (DataContext is ListingsViewModel vm && vm.CurrentPage < vm.TotalPages && vm.NextPageCommand.CanExecute(null))
         {
             vm.NextPageCommand.Execute(null);
             e.Handled = true;
@@ -101,10 +132,10 @@ public partial class ListingsView : UserControl
         image.Bind(ImageLoader.SourceProperty, new Binding("ImageUrl"));
         thumbnail.Children.Add(image);
 
-        thumbnail.Children.Add(CreateStatusDot("SuccessBrush", "IsActive", "StateLabel"));
-        thumbnail.Children.Add(CreateStatusDot("WarningBrush", "IsInactive", "StateLabel"));
-        thumbnail.Children.Add(CreateStatusDot("SuccessBrush", "IsSynced", "SyncLabel"));
-        thumbnail.Children.Add(CreateStatusDot("DangerBrush", "IsSyncFailed", "SyncLabel"));
+        thumbnail.Children.Add(CreateStatusDot("SuccessBrush", "IsActiveState", "StateLabel"));
+        thumbnail.Children.Add(CreateStatusDot("WarningBrush", "!IsActiveState", "StateLabel"));
+        thumbnail.Children.Add(CreateStatusDot("SuccessBrush", "IsSyncedActive", "StateLabel"));
+        thumbnail.Children.Add(CreateStatusDot("DangerBrush", "IsSyncedOther", "StateLabel"));
 
         layout.Children.Add(new Border
         {
@@ -142,12 +173,12 @@ public partial class ListingsView : UserControl
             LineSpacing = 4,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
-        badges.Children.Add(CreateScoreBadge("ListingSuccessBadgeBrush", "IsSeoScoreGood", "Score SEO", "SeoScore"));
-        badges.Children.Add(CreateScoreBadge("WarningBgBrush", "IsSeoScoreMedium", "Score SEO", "SeoScore"));
-        badges.Children.Add(CreateScoreBadge("DangerBgBrush", "IsSeoScoreLow", "Score SEO", "SeoScore"));
-        badges.Children.Add(CreateScoreBadge("ListingSuccessBadgeBrush", "IsQualityScoreGood", "Score qualité", "QualityScore"));
-        badges.Children.Add(CreateScoreBadge("WarningBgBrush", "IsQualityScoreMedium", "Score qualité", "QualityScore"));
-        badges.Children.Add(CreateScoreBadge("DangerBgBrush", "IsQualityScoreLow", "Score qualité", "QualityScore"));
+        badges.Children.Add(CreateScoreBadge("ListingSuccessBadgeBrush", "IsScoreGood", "Score SEO", "ScoreDisplay"));
+        badges.Children.Add(CreateScoreBadge("WarningBgBrush", "IsScoreWarning", "Score SEO", "ScoreDisplay"));
+        badges.Children.Add(CreateScoreBadge("DangerBgBrush", "IsScoreBad", "Score SEO", "ScoreDisplay"));
+        badges.Children.Add(CreateScoreBadge("ListingSuccessBadgeBrush", "IsQualityScoreGood", "Score qualité", "QualityScoreDisplay"));
+        badges.Children.Add(CreateScoreBadge("WarningBgBrush", "IsQualityScoreWarning", "Score qualité", "QualityScoreDisplay"));
+        badges.Children.Add(CreateScoreBadge("DangerBgBrush", "IsQualityScoreBad", "Score qualité", "QualityScoreDisplay"));
         details.Children.Add(badges);
 
         var actions = new StackPanel
@@ -172,10 +203,10 @@ public partial class ListingsView : UserControl
             },
         };
         onlineButton.Classes.Add("outline");
-        onlineButton.Bind(Visual.IsVisibleProperty, new Binding("IsPublished"));
+        onlineButton.Bind(Visual.IsVisibleProperty, new Binding("CanPublishToEtsy"));
         SetLocalized(onlineButton, ToolTip.TipProperty, "listings_view_online");
         SetLocalized(onlineButton, AutomationProperties.NameProperty, "listings_view_online");
-        onlineButton.Bind(Button.CommandProperty, ViewModelBinding("OpenOnlineCommand"));
+        onlineButton.Bind(Button.CommandProperty, ViewModelBinding("ViewOnlineListingCommand"));
         onlineButton.Bind(Button.CommandParameterProperty, new Binding());
         actions.Children.Add(onlineButton);
 
@@ -186,14 +217,14 @@ public partial class ListingsView : UserControl
         };
         detailsButton.Classes.Add("outline");
         SetLocalized(detailsButton, ContentControl.ContentProperty, "m42e37604b638b627");
-        detailsButton.Bind(Button.CommandProperty, ViewModelBinding("OpenDetailsCommand"));
+        detailsButton.Bind(Button.CommandProperty, ViewModelBinding("EditListingCommand"));
         detailsButton.Bind(Button.CommandParameterProperty, new Binding());
         actions.Children.Add(detailsButton);
 
         details.Children.Add(actions);
 
         var stats = new StackPanel();
-        stats.Bind(Visual.IsVisibleProperty, new Binding("IsPublished"));
+        stats.Bind(Visual.IsVisibleProperty, new Binding("CanPublishToEtsy"));
 
         var views = new TextBlock
         {
@@ -203,8 +234,8 @@ public partial class ListingsView : UserControl
             Margin = new Thickness(0, 4, 0, 2),
             TextAlignment = TextAlignment.Center,
         };
-        views.Bind(TextBlock.TextProperty, new Binding("ViewsText"));
-        views.Bind(ToolTip.TipProperty, new Binding("ViewsTooltip"));
+        views.Bind(TextBlock.TextProperty, new Binding("ViewsDisplay"));
+        views.Bind(ToolTip.TipProperty, new Binding("ViewsHelp"));
         AutomationProperties.SetAutomationId(views, "ListingViewsCount");
         stats.Children.Add(views);
 
@@ -215,7 +246,7 @@ public partial class ListingsView : UserControl
             Padding = new Thickness(8, 6, 8, 6),
             Margin = new Thickness(0, 4, 0, 0),
         };
-        history.Bind(Visual.IsVisibleProperty, ViewModelBinding("ShowEtsyHistory"));
+        history.Bind(Visual.IsVisibleProperty, ViewModelBinding("SalesInfoVisible"));
 
         var historyContent = new StackPanel { Spacing = 2 };
 
@@ -228,11 +259,11 @@ public partial class ListingsView : UserControl
             TextWrapping = TextWrapping.Wrap,
             TextAlignment = TextAlignment.Center,
         };
-        loading.Bind(Visual.IsVisibleProperty, ViewModelBinding("IsEtsyHistoryLoading"));
+        loading.Bind(Visual.IsVisibleProperty, ViewModelBinding("IsSalesBusy"));
         historyContent.Children.Add(loading);
 
         var historyValues = new StackPanel { Spacing = 2 };
-        historyValues.Bind(Visual.IsVisibleProperty, ViewModelBinding("IsEtsyHistoryLoaded"));
+        historyValues.Bind(Visual.IsVisibleProperty, ViewModelBinding("SalesCountsVisible"));
 
         var summary = new TextBlock
         {
@@ -241,7 +272,7 @@ public partial class ListingsView : UserControl
             Foreground = Brushes.Black,
             TextAlignment = TextAlignment.Center,
         };
-        summary.Bind(TextBlock.TextProperty, new Binding("EtsyHistorySummary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("SalesDisplay"));
         historyValues.Children.Add(summary);
 
         var detail = new TextBlock
@@ -251,7 +282,7 @@ public partial class ListingsView : UserControl
             Foreground = Brushes.Black,
             TextAlignment = TextAlignment.Center,
         };
-        detail.Bind(TextBlock.TextProperty, new Binding("EtsyHistoryDetails"));
+        detail.Bind(TextBlock.TextProperty, new Binding("SalesOrdersDisplay"));
         historyValues.Children.Add(detail);
 
         historyContent.Children.Add(historyValues);

@@ -13,8 +13,8 @@ namespace MiroRix.Desktop.Views
                 global::Avalonia.Controls.StackPanel __root = new global::Avalonia.Controls.StackPanel();
                 __root.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
                 __root.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
-                __root.Children.Add(CreateBadge(param, "ListingSuccessBadgeBrush", "HasSuccess", new global::MiroRix.Desktop.Localization.LocExtension("m01ae116959f14bd1").ProvideValue(param)));
-                __root.Children.Add(CreateBadge(param, "DangerBgBrush", "HasError", new global::MiroRix.Desktop.Localization.LocExtension("m45e5b152d9fed661").ProvideValue(param)));
+                __root.Children.Add(CreateBadge(param, "ListingSuccessBadgeBrush", "ShowStockBadgeOk", new global::Avalonia.Data.Binding("StockStatusLabel")));
+                __root.Children.Add(CreateBadge(param, "DangerBgBrush", "ShowStockBadgeOut", new global::Avalonia.Data.Binding("StockStatusLabel")));
                 return __root;
             }
             public static global::System.Object Build_13(global::System.IServiceProvider param)
@@ -23,9 +23,9 @@ namespace MiroRix.Desktop.Views
                 __root.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
                 __root.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
                 ApplyValue(__root, global::Avalonia.Controls.ToolTip.TipProperty, new global::MiroRix.Desktop.Localization.LocExtension("m0bd0875be7202e49").ProvideValue(param));
-                __root.Children.Add(CreateBadge(param, "ListingSuccessBadgeBrush", "HasSuccess", new global::Avalonia.Data.Binding("Count")));
-                __root.Children.Add(CreateBadge(param, "WarningBgBrush", "HasWarning", new global::Avalonia.Data.Binding("Count")));
-                __root.Children.Add(CreateBadge(param, "DangerBgBrush", "HasError", new global::Avalonia.Data.Binding("Count")));
+                __root.Children.Add(CreateBadge(param, "ListingSuccessBadgeBrush", "IsScoreGood", new global::Avalonia.Data.Binding("ScoreDisplay")));
+                __root.Children.Add(CreateBadge(param, "WarningBgBrush", "IsScoreWarning", new global::Avalonia.Data.Binding("ScoreDisplay")));
+                __root.Children.Add(CreateBadge(param, "DangerBgBrush", "IsScoreBad", new global::Avalonia.Data.Binding("ScoreDisplay")));
                 return __root;
             }
             private static global::Avalonia.Controls.Border CreateBadge(global::System.IServiceProvider param, global::System.String brushKey, global::System.String visibilityPath, global::System.Object text)

@@ -9,11 +9,6 @@ namespace MiroRix.Desktop.Views;
 
 public partial class ListingsView : UserControl
 {
-    public ListingsView()
-    {
-        InitializeComponent();
-    }
-
     private void OpenListingOnDoubleTap(object? sender, Avalonia.Input.TappedEventArgs e)
     {
         if (DataContext is not ListingsViewModel vm || e.Source is not Avalonia.Visual source)

@@ -79,10 +79,12 @@ public partial class ListingsViewModel : ViewModelBase
                 if (e.PropertyName == nameof(ListingRowVm.IsChecked)) UpdateChecks();
             };
 
+        var section = SectionSelection;
         SectionOptions.Clear();
         SectionOptions.Add("Toutes les catégories");
         foreach (var s in _allRows.Select(r => r.Section).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct().Order())
             SectionOptions.Add(s!);
+        SectionSelection = SectionOptions.Contains(section) ? section : SectionOptions[0];
 
         TotalCount = _allRows.Count;
         InStockCount = _allRows.Count(r => !r.IsOutOfStock);

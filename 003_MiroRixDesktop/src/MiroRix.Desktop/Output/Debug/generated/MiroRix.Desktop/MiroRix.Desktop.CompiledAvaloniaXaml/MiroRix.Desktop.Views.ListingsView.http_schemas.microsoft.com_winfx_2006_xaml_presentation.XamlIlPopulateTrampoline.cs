@@ -16,11 +16,11 @@ namespace MiroRix.Desktop.Views
     public partial class ListingsView : 
         global::Avalonia.Controls.UserControl
     {
-        private class XamlClosure_12
+        private partial class XamlClosure_12
         {
             public static object Build_14(IServiceProvider prov)
             {
-                var pctx = CreateContext(prov);
+                var pctx = prov;
                 var root = new StackPanel
                 {
                     Orientation = Orientation.Horizontal,
@@ -34,10 +34,10 @@ namespace MiroRix.Desktop.Views
                 ideasBadge.Classes.Add("badge");
                 SetOrBind(ideasBadge, Border.BackgroundProperty,
                     new StaticResourceExtension("ListingSuccessBadgeBrush").ProvideValue(pctx));
-                ideasBadge.Bind(Visual.IsVisibleProperty, new Binding("IsIdeasTab"));
+                ideasBadge.Bind(Visual.IsVisibleProperty, new Binding("IsQualityScoreGood"));
                 var ideasText = new TextBlock();
                 ideasBadge.Child = ideasText;
-                ideasText.Bind(TextBlock.TextProperty, new Binding("IdeasMenuLabel"));
+                ideasText.Bind(TextBlock.TextProperty, new Binding("QualityScoreDisplay"));
                 ideasText.Foreground = new ImmutableSolidColorBrush(4278190080);
 
                 var workdeskBadge = new Border();
@@ -45,10 +45,10 @@ namespace MiroRix.Desktop.Views
                 workdeskBadge.Classes.Add("badge");
                 SetOrBind(workdeskBadge, Border.BackgroundProperty,
                     new StaticResourceExtension("WarningBgBrush").ProvideValue(pctx));
-                workdeskBadge.Bind(Visual.IsVisibleProperty, new Binding("IsWorkdeskTab"));
+                workdeskBadge.Bind(Visual.IsVisibleProperty, new Binding("IsQualityScoreWarning"));
                 var workdeskText = new TextBlock();
                 workdeskBadge.Child = workdeskText;
-                workdeskText.Bind(TextBlock.TextProperty, new Binding("IdeasMenuLabel"));
+                workdeskText.Bind(TextBlock.TextProperty, new Binding("QualityScoreDisplay"));
                 workdeskText.Foreground = new ImmutableSolidColorBrush(4278190080);
 
                 var reviewsBadge = new Border();
@@ -56,10 +56,10 @@ namespace MiroRix.Desktop.Views
                 reviewsBadge.Classes.Add("badge");
                 SetOrBind(reviewsBadge, Border.BackgroundProperty,
                     new StaticResourceExtension("DangerBgBrush").ProvideValue(pctx));
-                reviewsBadge.Bind(Visual.IsVisibleProperty, new Binding("IsReviewsTab"));
+                reviewsBadge.Bind(Visual.IsVisibleProperty, new Binding("IsQualityScoreBad"));
                 var reviewsText = new TextBlock();
                 reviewsBadge.Child = reviewsText;
-                reviewsText.Bind(TextBlock.TextProperty, new Binding("IdeasMenuLabel"));
+                reviewsText.Bind(TextBlock.TextProperty, new Binding("QualityScoreDisplay"));
                 reviewsText.Foreground = new ImmutableSolidColorBrush(4278190080);
 
                 return root;

@@ -27,8 +27,8 @@ namespace MiroRix.Desktop.Views
                 SetLocalized(onlineButton, ContentControl.ContentProperty, new LocExtension("listings_view_online").ProvideValue(serviceProvider));
                 onlineButton.Padding = new Thickness(7d, 3d, 7d, 3d);
                 onlineButton.MinHeight = 28d;
-                onlineButton.Bind(Visual.IsVisibleProperty, new Binding("HasSelection"));
-                onlineButton.Bind(Button.CommandProperty, ViewModelCommand("OnlineProductCommand"));
+                onlineButton.Bind(Visual.IsVisibleProperty, new Binding("CanPublishToEtsy"));
+                onlineButton.Bind(Button.CommandProperty, ViewModelCommand("ViewOnlineListingCommand"));
                 onlineButton.Bind(Button.CommandParameterProperty, new Binding());
 
                 var editButton = new Button();
@@ -45,7 +45,7 @@ namespace MiroRix.Desktop.Views
                 copyButton.Classes.Add("iconBtn");
                 copyButton.Content = "⧉";
                 SetLocalized(copyButton, ToolTip.TipProperty, new LocExtension("m9d726e2b316de2ac").ProvideValue(serviceProvider));
-                copyButton.Bind(Button.CommandProperty, ViewModelCommand("RenewCommand"));
+                copyButton.Bind(Button.CommandProperty, ViewModelCommand("DuplicateListingCommand"));
                 copyButton.Bind(Button.CommandParameterProperty, new Binding());
 
                 var deleteButton = new Button();
@@ -53,7 +53,7 @@ namespace MiroRix.Desktop.Views
                 deleteButton.Classes.Add("iconBtn");
                 deleteButton.Content = "🗑";
                 SetLocalized(deleteButton, ToolTip.TipProperty, new LocExtension("m5e5d0216ce0b5b9e").ProvideValue(serviceProvider));
-                deleteButton.Bind(Button.CommandProperty, ViewModelCommand("DeleteCommand"));
+                deleteButton.Bind(Button.CommandProperty, ViewModelCommand("DeleteListingCommand"));
                 deleteButton.Bind(Button.CommandParameterProperty, new Binding());
 
                 return panel;
