@@ -10,7 +10,7 @@ public static class Program
 {
     public static void Main(string[] args) => Build(args).Run();
 
-    /// <summary>Builds the server from its command line (--urls, --CertificateFile, --FeedbackStore, --ShopifyData).</summary>
+    /// <summary>Builds the server from its command line (--urls, --CertificateFile, --FeedbackStore, --ShopifyData, --EtsyData).</summary>
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
@@ -24,6 +24,7 @@ public static class Program
         var app = builder.Build();
         app.MapFeedbackRoutes();
         app.MapShopifyRoutes();
+        app.MapEtsyRoutes();
         return app;
     }
 }

@@ -1,5 +1,6 @@
 // The stand-in's HTTPS certificate, for the clients that take only https origins (the Shopify gateway client).
-// When --urls names an https address, a certificate for 127.0.0.1 is made at start, signed by itself, and
+// When --urls names an https address, a certificate for 127.0.0.1 (and for www.etsy.com and backend.example, the hosts
+// the program fixes, which tries point at 127.0.0.1 through the hosts file) is made at start, signed by itself, and
 // written as PEM to the file named by --CertificateFile (by default stand-in-cert.pem beside the server's
 // build output); the client's run trusts that file (SSL_CERT_FILE=<file>, or a handler that trusts it).
 using System.Net;
@@ -18,6 +19,8 @@ public static class StandInCertificate
         var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
         names.AddIpAddress(IPAddress.Loopback);
+        names.AddDnsName("www.etsy.com");
+        names.AddDnsName("backend.example");
         request.CertificateExtensions.Add(names.Build());
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
         using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(30));

@@ -204,9 +204,11 @@ internal sealed class Program
             Timeout = TimeSpan.FromSeconds(110),
         }));
 
-        // Persistance de la session Etsy protégée par l'utilisateur Windows.
-        services.AddSingleton<IEtsySessionStore>(_ => new WindowsEtsySessionStore(
-            Path.Combine(LocalDataPaths.DataDirectory, "Auth", "etsy-session.bin")));
+        // Persistance de la session Etsy protégée par l'utilisateur Windows ; ailleurs, le fichier en clair
+        // du stand-in (stubs/EtsySessionFileStore), sans protection.
+        services.AddSingleton<IEtsySessionStore>(_ => OperatingSystem.IsWindows()
+            ? new WindowsEtsySessionStore(Path.Combine(LocalDataPaths.DataDirectory, "Auth", "etsy-session.bin"))
+            : new EtsySessionFileStore.PlainFileEtsySessionStore(Path.Combine(LocalDataPaths.DataDirectory, "Auth", "etsy-session.json")));
 
         // Synchronisation du catalogue Etsy dans la base locale.
         services.AddSingleton<EtsyCatalogSync>(_ => new EtsyCatalogSync(

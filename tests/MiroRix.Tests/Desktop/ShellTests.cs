@@ -78,7 +78,7 @@ public sealed class ShellTests
             opened.Add(page.GetType().Name);
         }
         Assert.Equal(["DashboardViewModel", "ListingsViewModel", "ListingsViewModel", "ListingsViewModel", "OrdersViewModel",
-            "KeywordLibraryViewModel", "ShopPlannerViewModel", "PhotosViewModel", "VideosViewModel", "ShopConnectionViewModel",
+            "KeywordLibraryViewModel", "CompetitorsViewModel", "ShopPlannerViewModel", "PhotosViewModel", "VideosViewModel", "ShopConnectionViewModel",
             "HistoryViewModel", "SettingsViewModel"], opened);
         window.Close();
     }

@@ -9,14 +9,16 @@ namespace MiroRix.Desktop.Services
     public sealed class EtsyOrderAutoRefresh : IDisposable
     {
         private EtsyOrderSynchronization _synchronization;
+        private readonly IEtsySessionStore _sessions;
         private readonly DispatcherTimer _timer;
         private readonly CancellationTokenSource _stop;
         private bool _started;
         private bool _running;
         private bool _disposed;
-        public EtsyOrderAutoRefresh(EtsyOrderSynchronization synchronization)
+        public EtsyOrderAutoRefresh(EtsyOrderSynchronization synchronization, IEtsySessionStore sessions)
         {
             _synchronization=synchronization;
+            _sessions=sessions;
             _timer = new() { Interval = TimeSpan.FromMinutes(1) };
             _stop = new();
         }
@@ -27,7 +29,7 @@ namespace MiroRix.Desktop.Services
         public void Start() { if(_started)return; _started=true; _timer.Tick+=OnTick; _timer.Start(); _=RefreshAsync(); }
         private async void OnTick(object? sender,EventArgs args) { await RefreshAsync(); }
         private async Task RefreshAsync()
-        { if(_running||_synchronization.IsRefreshing||_stop.IsCancellationRequested)return; _running=true; try{var ct=_stop.Token;var result=await Task.Run(()=>_synchronization.RefreshAsync(ct),ct);if(!ct.IsCancellationRequested)SetResultFeedback(result);if(!ct.IsCancellationRequested&&result?.Changes is{}changes&&(changes.Added>0||changes.Updated>0))OrdersChanged?.Invoke(result.ShopId);}catch(OperationCanceledException) when(_stop.IsCancellationRequested){}catch(Exception error){Log.Warning(error,"Actualisation automatique des commandes Etsy indisponible ; historique local conservé");SetFailureFeedback(error);}finally{_running=false;} }
+        { if(_running||_synchronization.IsRefreshing||_stop.IsCancellationRequested)return; _running=true; try{if(await _sessions.LoadAsync() is not {Shop:not null})return;var ct=_stop.Token;var result=await Task.Run(()=>_synchronization.RefreshAsync(ct),ct);if(!ct.IsCancellationRequested)SetResultFeedback(result);if(!ct.IsCancellationRequested&&result?.Changes is{}changes&&(changes.Added>0||changes.Updated>0))OrdersChanged?.Invoke(result.ShopId);}catch(OperationCanceledException) when(_stop.IsCancellationRequested){}catch(Exception error){Log.Warning(error,"Actualisation automatique des commandes Etsy indisponible ; historique local conservé");SetFailureFeedback(error);}finally{_running=false;} }
         public void Dispose() { if(_disposed)return; _disposed=true; _timer.Stop(); _timer.Tick-=OnTick; _stop.Cancel(); _stop.Dispose(); }
     }
 }

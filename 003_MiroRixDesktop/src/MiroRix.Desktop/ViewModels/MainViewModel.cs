@@ -226,6 +226,7 @@ public partial class MainViewModel : ViewModelBase
             new() { Title = "Commandes", CreateViewModel = () => _services.GetRequiredService<OrdersViewModel>() },
             new() { Title = "SEO", IsGroupHeader = true },
             new() { Title = "Mots-clés et tags", CreateViewModel = () => _services.GetRequiredService<KeywordLibraryViewModel>() },
+            new() { Title = "Concurrents", CreateViewModel = () => _services.GetRequiredService<CompetitorsViewModel>() },
             new() { Title = "OUTILS", IsGroupHeader = true },
             new() { Title = "Planificateur", CreateViewModel = () => _services.GetRequiredService<ShopPlannerViewModel>() },
             new() { Title = "Photos", CreateViewModel = () => _services.GetRequiredService<PhotosViewModel>() },

@@ -1,4 +1,3 @@
-using Avalonia.Controls;
 
 namespace MiroRix.Desktop.Views;
 
