@@ -11,7 +11,7 @@ public static class Program
     public static void Main(string[] args) => Build(args).Run();
 
     /// <summary>Builds the server from its command line (--urls, --CertificateFile, --FeedbackStore, --ShopifyData,
-    /// --UpdateInstaller, --UpdateVersion, --UpdateNotes).</summary>
+    /// --UpdateInstaller, --UpdateVersion, --UpdateNotes, --EtsyData).</summary>
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
@@ -26,6 +26,7 @@ public static class Program
         app.MapFeedbackRoutes();
         app.MapShopifyRoutes();
         app.MapUpdateRoutes();
+        app.MapEtsyRoutes();
         return app;
     }
 }
