@@ -50,7 +50,7 @@ namespace MiroRix.Desktop.Views
                     Foreground = new ImmutableSolidColorBrush(0xFF000000),
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                label.Bind(TextBlock.TextProperty, new Binding("Keyword")
+                label.Bind(TextBlock.TextProperty, new Binding("Length")
                 {
                     Converter = UiTextConverter.Instance,
                     ConverterParameter = "m6661070ad76d9c52"
@@ -72,7 +72,7 @@ namespace MiroRix.Desktop.Views
                     toggleButton.Bind(ToolTip.TipProperty, tipBinding);
                 else
                     ToolTip.SetTip(toggleButton, tip);
-                toggleButton.Bind(Button.CommandProperty, ViewModelBinding("ToggleTagAssignmentCommand"));
+                toggleButton.Bind(Button.CommandProperty, ViewModelBinding("SetFocusCommand"));
                 toggleButton.Bind(Button.CommandParameterProperty, new Binding());
                 content.Children.Add(toggleButton);
 

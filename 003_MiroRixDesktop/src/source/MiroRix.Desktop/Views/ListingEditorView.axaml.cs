@@ -1,7 +1,9 @@
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Platform.Storage;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using MiroRix.Application.Content;
@@ -16,6 +18,9 @@ public partial class ListingEditorView : UserControl
     public ListingEditorView()
     {
         InitializeComponent();
+        TagList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_11.Build_1(null!));
+        TagList.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)XamlClosure_11.Build_2(null!));
+        SuggestionList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control?)XamlClosure_11.Build_9(null!));
 
         DataContextChanged += (_, _) => ConnectHighlights();
         AttachedToVisualTree += (_, _) => ConnectHighlights();

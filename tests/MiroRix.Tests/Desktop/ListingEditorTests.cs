@@ -1,0 +1,159 @@
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input.Platform;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using MiroRix.Desktop.Services;
+using MiroRix.Desktop.ViewModels;
+using MiroRix.Desktop.Views;
+using MiroRix.Domain.Entities;
+using MiroRix.Infrastructure.Database;
+using static MiroRix.Tests.Desktop.Ui;
+
+namespace MiroRix.Tests.Desktop;
+
+[Collection(ProgramCollection.Name)]
+public sealed class ListingEditorTests
+{
+    private const string LongTag = "bougie artisanale parfumée lavande";
+
+    [AvaloniaFact]
+    public async Task Editor_opened_from_the_list_saves_the_edits_with_versions_and_scores_copies_and_goes_back()
+    {
+        var (services, window, main, ids) = Open();
+        main.SelectedItem = main.NavigationItems.First(n => n.Title == "Annonces CSV");
+        var editor = await Edit(window, main, () => services.GetRequiredService<AppNavigator>().OpenListingEditor(ids[0]));
+        Assert.Equal(("Bougie lavande", 18.5m, 7, "cire de soja", "bougie"), (Named<TextBox>(window, "TitleInput").Text,
+            editor.EditPrice, editor.EditQuantity, editor.Materials, editor.FocusKeyword));
+        Assert.True(Shows(window, "6/30"));
+        var before = editor.LiveScore;
+
+        Named<TextBox>(window, "TitleInput").Text = "Bougie parfumée lavande, cire de soja naturelle";
+        Named<TextBox>(window, "TagInput").Text = "cadeau fête des mères, bougie soja";
+        Press(Button(window, "Ajouter"));
+        Assert.NotEqual(before, editor.LiveScore);
+        Press(Named<Button>(window, "SaveButton"));
+        await Until(() => editor.StatusMessage == "Annonce enregistrée. Vous pouvez continuer à la modifier.");
+
+        using (var db = services.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext())
+        {
+            var listing = db.Listings.Single(l => l.Id == ids[0]);
+            Assert.Equal(("Bougie parfumée lavande, cire de soja naturelle", editor.LiveScore, editor.QualityScore),
+                (listing.Title, listing.SeoScore, listing.QualityScore));
+            Assert.Equal(["bougie", "bougie soja", "cadeau fête des mères"],
+                db.ListingTags.Where(t => t.ListingId == ids[0]).Select(t => t.Value).OrderBy(v => v));
+            Assert.Equal(["Description:<p>Bougie <strong>lavande</strong><script>x()</script></p>:<p>Bougie <strong>lavande</strong></p>",
+                "Tags:bougie:bougie, bougie soja, cadeau fête des mères", "Titre:Bougie lavande:Bougie parfumée lavande, cire de soja naturelle"],
+                db.ListingVersions.Where(v => v.ListingId == ids[0]).Select(v => v.FieldName + ":" + v.OldValue + ":" + v.NewValue).OrderBy(v => v));
+            Assert.Equal(editor.LiveScore, db.SeoAudits.Single(a => a.ListingId == ids[0]).Score);
+        }
+
+        Press(Button(window, "Copier le HTML"));
+        await Until(() => editor.StatusMessage == "Code HTML copié.");
+        Assert.Equal("<p>Bougie <strong>lavande</strong></p>", await window.Clipboard!.TryGetTextAsync());
+        Press(Button(window, "Copier le texte"));
+        await Until(() => editor.StatusMessage == "Texte de la description copié.");
+        Assert.Equal("Bougie lavande", await window.Clipboard!.TryGetTextAsync());
+
+        Press(Button(window, "Suggérer des corrections"));
+        Assert.StartsWith("Conseils locaux :", editor.AssistantResponse);
+        Press(Button(window, "Annuler"));
+        Assert.IsType<ListingsViewModel>(main.CurrentPage);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Guided_tags_editor_refuses_to_save_an_overlong_or_duplicate_tag()
+    {
+        var (services, window, main, ids) = Open();
+        var editor = await Edit(window, main, () => services.GetRequiredService<AppNavigator>().OpenGuidedTagsEditor(ids[1]));
+        Assert.True(Shows(window, "Étape 1 / 4 · Tags Etsy"));
+
+        Press(Named<Button>(window, "SaveButton"));
+        Assert.Equal("Raccourcissez les tags qui dépassent 30 caractères avant d'enregistrer.", editor.StatusMessage);
+        editor.RemoveTagCommand.Execute(LongTag);
+        Named<TextBox>(window, "TagInput").Text = "Mug";
+        Press(Button(window, "Ajouter"));
+        Press(Named<Button>(window, "SaveButton"));
+        Assert.Equal("Retirez les doublons de tags affichés en rouge avant d'enregistrer.", editor.StatusMessage);
+
+        using var db = services.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();
+        Assert.Empty(db.ListingVersions);
+        Assert.Equal([LongTag, "mug"], db.ListingTags.Where(t => t.ListingId == ids[1]).Select(t => t.Value).OrderBy(v => v));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Restoring_a_version_from_the_history_puts_the_old_value_back()
+    {
+        var (services, window, main, ids) = Open((db, id) => db.ListingVersions.Add(new ListingVersion
+            { ListingId = id, FieldName = "Titre", OldValue = "Bougie", NewValue = "Bougie lavande", ChangeSource = "manuel" }));
+        var editor = await Edit(window, main, () => services.GetRequiredService<AppNavigator>().OpenListingEditor(ids[0]));
+
+        Press(Button(window, "Historique"));
+        Press(Button(window, "Restaurer"));
+        await Until(() => editor.EditTitle == "Bougie");
+
+        using var db = services.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();
+        Assert.Equal("Bougie", db.Listings.Single(l => l.Id == ids[0]).Title);
+        Assert.Contains(db.ListingVersions, v => v.ChangeSource == "restauration-historique" && v.NewValue == "Bougie");
+        window.Close();
+    }
+
+    private static (IServiceProvider, MainWindow, MainViewModel, int[]) Open(Action<AppDbContext, int>? more = null)
+    {
+        var ids = new int[2];
+        var services = ProgramHost.Create(db =>
+        {
+            var shop = new Shop { ShopName = "Atelier Lune" };
+            db.Shops.Add(shop);
+            db.SaveChanges();
+            var candle = new Listing { ShopId = shop.Id, Title = "Bougie lavande", Description = "<p>Bougie <strong>lavande</strong><script>x()</script></p>",
+                Price = 18.5m, Quantity = 7, Materials = "cire de soja", Currency = "EUR" };
+            var mug = new Listing { ShopId = shop.Id, Title = "Mug", Quantity = 3, Currency = "EUR" };
+            db.Listings.AddRange(candle, mug);
+            db.SaveChanges();
+            db.ListingTags.AddRange(new ListingTag { ListingId = candle.Id, Value = "bougie" },
+                new ListingTag { ListingId = mug.Id, Value = "mug" }, new ListingTag { ListingId = mug.Id, Value = LongTag });
+            (ids[0], ids[1]) = (candle.Id, mug.Id);
+            more?.Invoke(db, candle.Id);
+        });
+        var main = services.GetRequiredService<MainViewModel>();
+        var window = new MainWindow { DataContext = main };
+        window.Show();
+        return (services, window, main, ids);
+    }
+
+    private static async Task<ListingEditorViewModel> Edit(Window window, MainViewModel main, Action open)
+    {
+        open();
+        var editor = Assert.IsType<ListingEditorViewModel>(main.CurrentPage);
+        await Until(() => editor.EditTitle != "" && window.GetLogicalDescendants().OfType<ListingEditorView>().Any());
+        Dispatcher.UIThread.RunJobs();
+        return editor;
+    }
+
+    /// <summary>Presses a button as the keyboard or a screen reader does (the page may be scrolled past it).</summary>
+    private static void Press(Button button)
+    {
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static T Named<T>(Control root, string name) where T : Control =>
+        root.GetLogicalDescendants().OfType<T>().Single(c => c.Name == name);
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        Assert.True(done());
+    }
+}
