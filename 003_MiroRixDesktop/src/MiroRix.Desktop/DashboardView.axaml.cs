@@ -51,7 +51,7 @@ public partial class DashboardView : UserControl
         });
         button.Bind(Button.CommandParameterProperty, new Binding());
 
-        var tip = new LocExtension("m043894e78abec58e").ProvideValue(null!);
+        var tip = new LocExtension("m38552e17ee41a9d8").ProvideValue(null!);
         if (tip is BindingBase tipBinding)
         {
             button.Bind(ToolTip.TipProperty, tipBinding);

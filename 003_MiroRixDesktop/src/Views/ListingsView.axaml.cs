@@ -99,7 +99,7 @@ public partial class ListingsView : UserControl
                 VerticalAlignment = VerticalAlignment.Center,
                 Child = text
             };
-            SetLocalizedTip(border, "m36d178d43d1ddbb1");
+            SetLocalizedTip(border, "ma642f4e493847735");
             return border;
         });
 

@@ -22,7 +22,7 @@ namespace MiroRix.Desktop.Views
                 global::Avalonia.Controls.StackPanel __root = new global::Avalonia.Controls.StackPanel();
                 __root.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
                 __root.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
-                ApplyValue(__root, global::Avalonia.Controls.ToolTip.TipProperty, new global::MiroRix.Desktop.Localization.LocExtension("m0bd0875be7202e49").ProvideValue(param));
+                ApplyValue(__root, global::Avalonia.Controls.ToolTip.TipProperty, new global::MiroRix.Desktop.Localization.LocExtension("m89213f8698f248bd").ProvideValue(param));
                 __root.Children.Add(CreateBadge(param, "ListingSuccessBadgeBrush", "IsScoreGood", new global::Avalonia.Data.Binding("ScoreDisplay")));
                 __root.Children.Add(CreateBadge(param, "WarningBgBrush", "IsScoreWarning", new global::Avalonia.Data.Binding("ScoreDisplay")));
                 __root.Children.Add(CreateBadge(param, "DangerBgBrush", "IsScoreBad", new global::Avalonia.Data.Binding("ScoreDisplay")));

@@ -79,7 +79,7 @@ public partial class OrdersView : UserControl
             Foreground = Brush(0xFF000000),
             FontSize = 12
         };
-        SetLoc(subtitle, TextBlock.TextProperty, "m2dc6925a7a261408");
+        SetLoc(subtitle, TextBlock.TextProperty, "me42b4d5a60e1b2aa");
         titles.Children.Add(subtitle);
 
         header.Children.Add(titles);
@@ -104,7 +104,7 @@ public partial class OrdersView : UserControl
         };
         Grid.SetRow(banners, 1);
 
-        banners.Children.Add(BuildReconnectBanner(0xFFFEFBF8, 0xFFF6AA78, "NeedsReconnect", "m209bb1c073a67180"));
+        banners.Children.Add(BuildReconnectBanner(0xFFFEFBF8, 0xFFF6AA78, "NeedsReconnect", "m26fad11941064d14"));
         banners.Children.Add(BuildReconnectBanner(0xFFFFF8E8, 0xFFE4B854, "NeedsWriteReconnect", "orders_reconnect_write"));
 
         return banners;

@@ -67,7 +67,7 @@ namespace MiroRix.Desktop.Views
                     Padding = new Thickness(0, 0, 0, 0)
                 };
                 toggleButton.Bind(ContentControl.ContentProperty, new Binding());
-                var tip = new LocExtension("m231f992e4a79d276").ProvideValue(serviceProvider);
+                var tip = new LocExtension("mb510b97a3b35964a").ProvideValue(serviceProvider);
                 if (tip is BindingBase tipBinding)
                     toggleButton.Bind(ToolTip.TipProperty, tipBinding);
                 else

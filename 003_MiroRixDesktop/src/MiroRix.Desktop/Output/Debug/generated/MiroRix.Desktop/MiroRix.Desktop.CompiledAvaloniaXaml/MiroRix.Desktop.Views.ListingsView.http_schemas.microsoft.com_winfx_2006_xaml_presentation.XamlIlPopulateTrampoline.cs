@@ -27,7 +27,7 @@ namespace MiroRix.Desktop.Views
                     VerticalAlignment = VerticalAlignment.Center
                 };
                 SetOrBind(root, ToolTip.TipProperty,
-                    new LocExtension("m9fb2b54224b23d59").ProvideValue(pctx));
+                    new LocExtension("m09428266c972dbc5").ProvideValue(pctx));
 
                 var ideasBadge = new Border();
                 root.Children.Add(ideasBadge);
