@@ -69,7 +69,7 @@ public sealed class CompetitorDiscoveryService
         foreach ((long remoteId, List<EtsyCompetitorListingData> shopListings) in byShop)
         {
             Competitor competitor = await Competitors.UpsertAsync(shop.Id, $"Boutique Etsy #{remoteId}", remoteId, shopListings.Count);
-            await Competitors.ReplaceListingsAsync(competitor.Id, shopListings.Select(l => (l.ListingId, l.Title, (decimal?)l.Price, (string?)l.Url)));
+            await Competitors.ReplaceListingsAsync(competitor.Id, shopListings.Select(l => (l.ListingId, l.Title, (decimal?)l.Price, (string?)null)));
         }
 
         return new CompetitorDiscoveryResult(byShop.Count, byShop.Values.Sum(l => l.Count));

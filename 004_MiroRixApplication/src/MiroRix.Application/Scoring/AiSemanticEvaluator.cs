@@ -56,7 +56,7 @@ public static class AiSemanticEvaluator
         try
         {
             reply = await assistant.ReplyAsync(apiKey, model,
-                [new AssistantTurn("user", prompt.ToString())], null!, ct);
+                [new AssistantTurn("user", prompt.ToString())], null, ct);
         }
         catch
         {
