@@ -28,7 +28,7 @@ public sealed class WindowsEtsySessionStore : IEtsySessionStore
     [DllImport("kernel32.dll")]
     private static extern nint LocalFree(nint memory);
 
-    internal static byte[] Transform(byte[] input, bool protect, string description = "SEO Studio Etsy")
+    internal static byte[] Transform(byte[] input, bool protect)
     {
         if (!OperatingSystem.IsWindows())
             throw new PlatformNotSupportedException("La protection des identifiants nécessite Windows.");
@@ -38,7 +38,7 @@ public sealed class WindowsEtsySessionStore : IEtsySessionStore
         {
             Marshal.Copy(input, 0, blob.Data, input.Length);
             var ok = protect
-                ? CryptProtectData(ref blob, description, nint.Zero, nint.Zero, nint.Zero, 1, out output)
+                ? CryptProtectData(ref blob, "SEO Studio Etsy", nint.Zero, nint.Zero, nint.Zero, 1, out output)
                 : CryptUnprotectData(ref blob, nint.Zero, nint.Zero, nint.Zero, nint.Zero, 1, out output);
             if (!ok) throw new Win32Exception(Marshal.GetLastWin32Error());
             var result = new byte[output.Size];

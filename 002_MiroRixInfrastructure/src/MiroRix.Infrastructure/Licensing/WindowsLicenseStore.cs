@@ -12,7 +12,7 @@ public sealed class WindowsLicenseStore : ILicenseStore
 
     // Même protection DPAPI que la session Etsy (Windows uniquement).
     private static byte[] Transform(byte[] input, bool protect) =>
-        MiroRix.Infrastructure.Etsy.WindowsEtsySessionStore.Transform(input, protect, "SEO Studio Licence");
+        MiroRix.Infrastructure.Etsy.WindowsEtsySessionStore.Transform(input, protect);
 
     public async Task<string?> LoadTokenAsync()
     {
