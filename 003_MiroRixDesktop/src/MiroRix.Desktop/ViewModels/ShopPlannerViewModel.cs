@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using MiroRix.Application.Listings;
 using MiroRix.Application.Workspace;
 using MiroRix.Desktop.Services;
 using MiroRix.Domain.Interfaces;

@@ -7,6 +7,7 @@ using MiroRix.Application.Listings;
 using MiroRix.Application.Workspace;
 using MiroRix.Desktop.Services;
 
+using MiroRix.Domain.Entities;
 using MiroRix.Domain.Interfaces;
 
 namespace MiroRix.Desktop.ViewModels;
