@@ -21,15 +21,6 @@ public partial class OrdersView : UserControl
 {
     private static readonly FontFamily IconFont = new FontFamily("Segoe Fluent Icons");
 
-    public OrdersView()
-    {
-        InitializeComponent();
-        AttachedToVisualTree += (_, _) => { _attached = true; UpdateSubscription(); };
-        DetachedFromVisualTree += (_, _) => { _attached = false; UpdateSubscription(); };
-        // React to the DataContext changing as well as to tree attach/detach.
-        DataContextChanged += (_, _) => UpdateSubscription();
-    }
-
     private void InitializeComponent()
     {
         Classes.Add("module");

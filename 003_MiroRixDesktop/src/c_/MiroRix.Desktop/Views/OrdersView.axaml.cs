@@ -17,6 +17,15 @@ public partial class OrdersView : UserControl
     private bool _attached;
     private OrdersViewModel? _activeViewModel;
 
+    public OrdersView()
+    {
+        InitializeComponent();
+        AttachedToVisualTree += (_, _) => { _attached = true; UpdateSubscription(); };
+        DetachedFromVisualTree += (_, _) => { _attached = false; UpdateSubscription(); };
+        // React to the DataContext changing as well as to tree attach/detach.
+        DataContextChanged += (_, _) => UpdateSubscription();
+    }
+
     private void UpdateSubscription()
     {
         var wanted = _attached ? DataContext as OrdersViewModel : null;
