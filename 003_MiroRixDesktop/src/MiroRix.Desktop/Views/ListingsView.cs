@@ -13,8 +13,8 @@ namespace MiroRix.Desktop.Views
                 global::Avalonia.Controls.StackPanel __root = new global::Avalonia.Controls.StackPanel();
                 __root.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
                 __root.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
-                __root.Children.Add(CreateBadge(param, "ListingSuccessBadgeBrush", "ShowStockBadgeOk", new global::Avalonia.Data.Binding("StockStatusLabel")));
-                __root.Children.Add(CreateBadge(param, "DangerBgBrush", "ShowStockBadgeOut", new global::Avalonia.Data.Binding("StockStatusLabel")));
+                __root.Children.Add(CreateBadge(param, "ListingSuccessBadgeBrush", "ShowStockBadgeOk", new global::MiroRix.Desktop.Localization.LocExtension("mbac44c6502ca0381").ProvideValue(param)));
+                __root.Children.Add(CreateBadge(param, "DangerBgBrush", "ShowStockBadgeOut", new global::MiroRix.Desktop.Localization.LocExtension("m45ab2e3f28dc2a99").ProvideValue(param)));
                 return __root;
             }
             public static global::System.Object Build_13(global::System.IServiceProvider param)
