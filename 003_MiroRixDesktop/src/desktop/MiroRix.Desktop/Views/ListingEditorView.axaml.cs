@@ -67,7 +67,7 @@ namespace MiroRix.Desktop.Views
                     Padding = new Thickness(0, 0, 0, 0)
                 };
                 toggleButton.Bind(ContentControl.ContentProperty, new Binding());
-                var tip = new LocExtension("mb510b97a3b35964a").ProvideValue(serviceProvider);
+                var tip = new LocExtension("ma66994b531923731").ProvideValue(serviceProvider);
                 if (tip is BindingBase tipBinding)
                     toggleButton.Bind(ToolTip.TipProperty, tipBinding);
                 else

@@ -27,7 +27,7 @@ namespace MiroRix.Desktop.Views
                     VerticalAlignment = VerticalAlignment.Center
                 };
                 SetOrBind(root, ToolTip.TipProperty,
-                    new LocExtension("m09428266c972dbc5").ProvideValue(pctx));
+                    new LocExtension("m89213f8698f248bd").ProvideValue(pctx));
 
                 var ideasBadge = new Border();
                 root.Children.Add(ideasBadge);
