@@ -19,28 +19,13 @@ public sealed class BusinessCalculationsTests
     };
 
     [Fact]
-    public void Calculate_gives_profit_margin_break_even_and_target_price()
+    public void Calculate_gives_profit_margin_break_even_and_target_price_a_zero_price_no_margin_and_an_unreachable_target_none()
     {
-        var result = BusinessCalculations.Calculate(Scenario);
+        Assert.Equal(new CostResult(50m, 6m, 11m, 6m, 27m, 54m, 12.5m, 25m), BusinessCalculations.Calculate(Scenario));
+        Assert.Equal(new CostResult(0m, 6m, 11m, 1m, -18m, 0m, 25m, 37.5m), BusinessCalculations.Calculate(Scenario with { Price = 0, ShippingCharged = 0 }));
 
-        Assert.Equal(new CostResult(50m, 6m, 11m, 6m, 27m, 54m, 12.5m, 25m), result);
-    }
-
-    [Fact]
-    public void Target_price_is_absent_when_fees_and_margin_take_the_whole_sale()
-    {
-        var result = BusinessCalculations.Calculate(Scenario with { TargetMarginPercent = 90 });
-
-        Assert.Equal(12.5m, result.BreakEvenPrice);
-        Assert.Null(result.TargetPrice);
-    }
-
-    [Fact]
-    public void A_zero_price_has_no_margin_and_still_gets_its_break_even_and_target_prices()
-    {
-        var result = BusinessCalculations.Calculate(Scenario with { Price = 0, ShippingCharged = 0 });
-
-        Assert.Equal(new CostResult(0m, 6m, 11m, 1m, -18m, 0m, 25m, 37.5m), result);
+        var unreachable = BusinessCalculations.Calculate(Scenario with { TargetMarginPercent = 90 });
+        Assert.Equal((12.5m, (decimal?)null), (unreachable.BreakEvenPrice, unreachable.TargetPrice));
     }
 
     [Theory]

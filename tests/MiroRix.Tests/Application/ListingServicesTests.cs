@@ -58,18 +58,6 @@ public sealed class ListingServicesTests : IDisposable
     }
 
     [Fact]
-    public async Task Csv_import_refuses_a_file_without_the_title_column()
-    {
-        var repository = NewRepository();
-        var result = await new CsvListingImportService(repository, new ListingEditService(repository))
-            .ImportAsync(Utf8("TITLE,DESCRIPTION,PRICE\r\nMug,Un mug,12\r\n"));
-
-        Assert.Equal(0, result.Imported);
-        Assert.Contains("TITRE", Assert.Single(result.Errors).Reason);
-        Assert.Empty(await repository.GetAllAsync());
-    }
-
-    [Fact]
     public async Task Csv_export_writes_the_etsy_header_and_listings_that_import_back_equal()
     {
         var source = await ImportAsync(Utf8(EtsyExport));

@@ -1,10 +1,5 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
@@ -28,34 +23,23 @@ public sealed class AppUpdateTests
     private string Installer => Path.Combine(_folder, "SEO-Studio-Setup-1.4.0.exe");
     private string Downloads => Path.Combine(_folder, "Updates");
 
-    private async Task<(WebApplication Server, string Endpoint)> StartAsync()
+    private async Task<(WebApplication Server, Func<HttpClient> Client, string Endpoint)> StartAsync()
     {
         File.WriteAllBytes(Installer, RandomNumberGenerator.GetBytes(1_000_000));
-        var server = StandInServer.Program.Build(["--urls", "https://127.0.0.1:0", "--CertificateFile", Path.Combine(_folder, "cert.pem"),
-            "--UpdateInstaller", Installer, "--UpdateVersion", "1.4.0", "--UpdateNotes", "Export CSV plus rapide."]);
-        await server.StartAsync();
-        return (server, server.Urls.Single() + "/api/updates");
-    }
-
-    // The program's clients, trusting the stand-in's certificate as a run does through SSL_CERT_FILE.
-    private HttpClient Client()
-    {
-        var handler = new SocketsHttpHandler { AllowAutoRedirect = false };
-        handler.SslOptions.CertificateChainPolicy = new X509ChainPolicy { TrustMode = X509ChainTrustMode.CustomRootTrust, RevocationMode = X509RevocationMode.NoCheck };
-        handler.SslOptions.CertificateChainPolicy.CustomTrustStore.Add(X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(_folder, "cert.pem"))));
-        return new HttpClient(handler);
+        var (server, client) = await StandIn.StartHttpsAsync("--UpdateInstaller", Installer, "--UpdateVersion", "1.4.0", "--UpdateNotes", "Export CSV plus rapide.");
+        return (server, client, server.Urls.Single() + "/api/updates");
     }
 
     [AvaloniaFact]
     public async Task A_newer_version_shows_in_the_top_bar_and_its_prompt_downloads_the_installer_and_hands_it_to_the_launcher()
     {
-        var (server, endpoint) = await StartAsync();
+        var (server, client, endpoint) = await StartAsync();
         await using var _ = server;
         var services = ProgramHost.Create();
         var launcher = new RecordingLauncher();
-        var downloader = new AppUpdateDownloader(Client(), Downloads, UserAgent);
+        var downloader = new AppUpdateDownloader(client(), Downloads, UserAgent);
         var prompt = new AppUpdatePromptService(services.GetRequiredService<TopLevelProvider>(), downloader, launcher);
-        var checker = new AppUpdateChecker(new AppUpdateService(Client(), "1.3.2", endpoint, UserAgent), prompt);
+        var checker = new AppUpdateChecker(new AppUpdateService(client(), "1.3.2", endpoint, UserAgent), prompt);
         // The main window as App builds it, with the checker, downloader and launcher pointed at the stand-in.
         var program = new ProgramWith(services, checker, downloader, launcher);
         var vm = new MainViewModel(services.GetRequiredService<IDbContextFactory<AppDbContext>>(), program,
@@ -91,23 +75,19 @@ public sealed class AppUpdateTests
     [Fact]
     public async Task The_same_version_is_not_offered_an_unreachable_server_fails_quietly_and_a_changed_installer_is_refused()
     {
-        var (server, endpoint) = await StartAsync();
+        var (server, client, endpoint) = await StartAsync();
         await using var _ = server;
 
-        Assert.Equal(new AppUpdateResult(false), await new AppUpdateService(Client(), "1.4.0", endpoint, UserAgent).CheckAsync());
+        Assert.Equal(new AppUpdateResult(false), await new AppUpdateService(client(), "1.4.0", endpoint, UserAgent).CheckAsync());
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
         var prompt = new RecordingPrompt();
-        var offline = new AppUpdateChecker(new AppUpdateService(Client(), "1.3.2", $"https://127.0.0.1:{closedPort}/api/updates", UserAgent), prompt);
+        var offline = new AppUpdateChecker(new AppUpdateService(client(), "1.3.2", $"https://127.0.0.1:{StandIn.ClosedPort()}/api/updates", UserAgent), prompt);
         Assert.Equal(new AppUpdateResult(false, null, true), await offline.CheckAsync());
         Assert.Empty(prompt.Shown);
 
-        var release = (await new AppUpdateService(Client(), "1.3.2", endpoint, UserAgent).CheckAsync()).Release!;
+        var release = (await new AppUpdateService(client(), "1.3.2", endpoint, UserAgent).CheckAsync()).Release!;
         File.WriteAllBytes(Installer, RandomNumberGenerator.GetBytes(300_000));
-        var refused = await Assert.ThrowsAsync<InvalidDataException>(() => new AppUpdateDownloader(Client(), Downloads, UserAgent).DownloadAsync(release));
+        var refused = await Assert.ThrowsAsync<InvalidDataException>(() => new AppUpdateDownloader(client(), Downloads, UserAgent).DownloadAsync(release));
         Assert.Equal("L'empreinte de l'installateur téléchargé ne correspond pas à la release.", refused.Message);
         Assert.Empty(Directory.GetFiles(Downloads));
     }

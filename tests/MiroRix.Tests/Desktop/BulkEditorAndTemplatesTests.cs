@@ -20,23 +20,15 @@ public sealed class BulkEditorAndTemplatesTests
     [AvaloniaFact]
     public async Task Bulk_editor_opened_from_the_listings_previews_applies_to_the_selection_and_goes_back()
     {
-        var ids = new List<int>();
+        var listings = new[] { ("Mug en grès", 12.50m), ("Bol en grès", 8m), ("Coussin", 20m) }
+            .Select(l => new Listing { Title = l.Item1, Price = l.Item2, Currency = "EUR" }).ToArray();
         var services = ProgramHost.Create(db =>
         {
-            var shop = new Shop { ShopName = "Atelier Lune" };
-            db.Shops.Add(shop);
-            db.SaveChanges();
-            foreach (var (title, price) in new[] { ("Mug en grès", 12.50m), ("Bol en grès", 8m), ("Coussin", 20m) })
-            {
-                var listing = new Listing { ShopId = shop.Id, Title = title, Price = price, Currency = "EUR" };
-                db.Listings.Add(listing);
-                db.SaveChanges();
-                db.ListingTags.Add(new ListingTag { ListingId = listing.Id, Value = "fait main" });
-                ids.Add(listing.Id);
-            }
+            ProgramHost.AddShop(db, listings);
+            db.ListingTags.AddRange(listings.Select(l => new ListingTag { ListingId = l.Id, Value = "fait main" }));
         });
-        var (vm, window) = Open(services, "Annonces CSV");
-        services.GetRequiredService<AppNavigator>().OpenBulkEditor([ids[0], ids[1]]);
+        var (window, vm) = ProgramHost.Open(services, "Annonces CSV");
+        services.GetRequiredService<AppNavigator>().OpenBulkEditor([listings[0].Id, listings[1].Id]);
         var bulk = Assert.IsType<BulkEditorViewModel>(vm.CurrentPage);
         await Until(() => bulk.Rows.Count == 3);
         Assert.Equal([true, true, false], bulk.Rows.OrderBy(r => r.Row.Id).Select(r => r.IsSelected));
@@ -78,7 +70,7 @@ public sealed class BulkEditorAndTemplatesTests
     public async Task Templates_are_created_edited_and_deleted_in_the_database_and_an_empty_name_is_refused()
     {
         var services = ProgramHost.Create();
-        var (vm, window) = Open(services, "Templates");
+        var (window, vm) = ProgramHost.Open(services, "Templates");
         var templates = Assert.IsType<TemplatesViewModel>(vm.CurrentPage);
         var view = Assert.IsType<TemplatesView>(window.GetVisualDescendants().OfType<ContentControl>().Single(c => c.Content == templates).Presenter!.Child);
         List<Template> Stored()
@@ -109,21 +101,5 @@ public sealed class BulkEditorAndTemplatesTests
         Assert.Empty(Stored());
         Assert.Empty(templates.Templates);
         window.Close();
-    }
-
-    private static (MainViewModel, MainWindow) Open(IServiceProvider services, string entry)
-    {
-        var vm = services.CreateScope().ServiceProvider.GetRequiredService<MainViewModel>();
-        var window = new MainWindow { DataContext = vm };
-        window.Show();
-        vm.SelectedItem = vm.NavigationItems.Single(n => n.Title == entry);
-        Dispatcher.UIThread.RunJobs();
-        return (vm, window);
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(10);
-        Dispatcher.UIThread.RunJobs();
     }
 }

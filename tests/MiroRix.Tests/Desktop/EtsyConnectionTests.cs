@@ -1,5 +1,4 @@
 using System.Net;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -31,17 +30,11 @@ public sealed class EtsyConnectionTests
         public Task<bool> ConfirmAsync(string title, string message, string confirmLabel = "Confirmer", bool isDestructive = true) => Task.FromResult(true);
     }
 
-    // The program's gateway client, trusting the stand-in's own certificate as the run does through SSL_CERT_FILE.
+    // The program's gateway client, trusting the stand-in's own certificate.
     private static async Task<(WebApplication Server, HttpClient Http, EtsyGatewayClient Gateway)> StartAsync()
     {
-        var certificate = Path.Combine(Directory.CreateTempSubdirectory().FullName, "cert.pem");
-        var server = StandInServer.Program.Build(["--urls", "https://127.0.0.1:0", "--CertificateFile", certificate,
-            "--EtsyData", Path.Combine(AppContext.BaseDirectory, "etsy-data.json")]);
-        await server.StartAsync();
-        var handler = new SocketsHttpHandler { AllowAutoRedirect = false };
-        handler.SslOptions.CertificateChainPolicy = new X509ChainPolicy { TrustMode = X509ChainTrustMode.CustomRootTrust, RevocationMode = X509RevocationMode.NoCheck };
-        handler.SslOptions.CertificateChainPolicy.CustomTrustStore.Add(X509Certificate2.CreateFromPem(File.ReadAllText(certificate)));
-        var http = new HttpClient(handler) { BaseAddress = new Uri(server.Urls.Single()) };
+        var (server, client) = await StandIn.StartHttpsAsync("--EtsyData", Path.Combine(AppContext.BaseDirectory, "etsy-data.json"));
+        var http = client();
         return (server, http, new EtsyGatewayClient(http));
     }
 

@@ -8,7 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 using MiroRix.Application.Listings;
 using MiroRix.Desktop.Models;
 using MiroRix.Desktop.ViewModels;
-using MiroRix.Desktop.Views;
 using MiroRix.Domain.Entities;
 using MiroRix.Domain.Interfaces;
 using MiroRix.Infrastructure.Database;
@@ -19,35 +18,17 @@ namespace MiroRix.Tests.Desktop;
 [Collection(ProgramCollection.Name)]
 public sealed class HistorySettingsDemoTests
 {
-    private static (MainWindow Window, MainViewModel Vm) Open(IServiceProvider services, string page)
-    {
-        var vm = services.CreateScope().ServiceProvider.GetRequiredService<MainViewModel>();
-        var window = new MainWindow { DataContext = vm };
-        window.Show();
-        vm.SelectedItem = vm.NavigationItems.Single(n => n.Title == page);
-        Dispatcher.UIThread.RunJobs();
-        return (window, vm);
-    }
-
     [AvaloniaFact]
     public async Task History_lists_each_change_newest_first_and_restores_an_old_value()
     {
-        var id = 0;
-        var services = ProgramHost.Create(db =>
-        {
-            var shop = new Shop { ShopName = "Atelier Lune" };
-            db.Shops.Add(shop);
-            db.SaveChanges();
-            var listing = new Listing { ShopId = shop.Id, Title = "Bougie lavande", Description = "", Price = 18m, Quantity = 5, Currency = "EUR" };
-            db.Listings.Add(listing);
-            db.SaveChanges();
-            id = listing.Id;
-        });
+        var listing = new Listing { Title = "Bougie lavande", Description = "", Price = 18m, Quantity = 5, Currency = "EUR" };
+        var services = ProgramHost.Create(db => ProgramHost.AddShop(db, listing));
+        var id = listing.Id;
         var edit = services.CreateScope().ServiceProvider.GetRequiredService<ListingEditService>();
         await edit.SaveAsync(id, new ListingUpdateInput("Bougie parfumée à la lavande", "", 18m, 5, [], null));
         await edit.SaveAsync(id, new ListingUpdateInput("Bougie parfumée à la lavande", "", 21m, 5, [], null));
 
-        var (window, vm) = Open(services, "Historique");
+        var (window, vm) = ProgramHost.Open(services, "Historique");
         var history = Assert.IsType<HistoryViewModel>(vm.CurrentPage);
         Assert.Equal([("Prix", "18.00", "21.00"), ("Titre", "Bougie lavande", "Bougie parfumée à la lavande")],
             history.Entries.Select(e => (e.FieldName, e.OldValue, e.NewValue)));
@@ -75,7 +56,7 @@ public sealed class HistorySettingsDemoTests
     public async Task Settings_save_the_language_and_the_demo_preference_and_open_the_etsy_connection()
     {
         var services = ProgramHost.Create();
-        var (window, vm) = Open(services, "Paramètres");
+        var (window, vm) = ProgramHost.Open(services, "Paramètres");
         var settings = Assert.IsType<SettingsViewModel>(vm.CurrentPage);
         Assert.True(Shows(window, "Aucune licence active"));
 
@@ -106,7 +87,7 @@ public sealed class HistorySettingsDemoTests
     public async Task Demo_trains_on_its_own_catalogue_stops_at_its_limit_and_resets_without_touching_the_real_one()
     {
         var services = ProgramHost.Create();
-        var (window, vm) = Open(services, "Démo / entraînement");
+        var (window, vm) = ProgramHost.Open(services, "Démo / entraînement");
         var demo = Assert.IsType<ListingsViewModel>(vm.CurrentPage);
         Assert.Equal(5, demo.Listings.Count);
 

@@ -1,5 +1,3 @@
-using Avalonia.Automation.Peers;
-using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input.Platform;
@@ -34,9 +32,9 @@ public sealed class ListingEditorTests
 
         Named<TextBox>(window, "TitleInput").Text = "Bougie parfumée lavande, cire de soja naturelle";
         Named<TextBox>(window, "TagInput").Text = "cadeau fête des mères, bougie soja";
-        Press(Button(window, "Ajouter"));
+        Click(Button(window, "Ajouter"));
         Assert.NotEqual(before, editor.LiveScore);
-        Press(Named<Button>(window, "SaveButton"));
+        Click(Named<Button>(window, "SaveButton"));
         await Until(() => editor.StatusMessage == "Annonce enregistrée. Vous pouvez continuer à la modifier.");
 
         using (var db = services.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext())
@@ -52,16 +50,16 @@ public sealed class ListingEditorTests
             Assert.Equal(editor.LiveScore, db.SeoAudits.Single(a => a.ListingId == ids[0]).Score);
         }
 
-        Press(Button(window, "Copier le HTML"));
+        Click(Button(window, "Copier le HTML"));
         await Until(() => editor.StatusMessage == "Code HTML copié.");
         Assert.Equal("<p>Bougie <strong>lavande</strong></p>", await window.Clipboard!.TryGetTextAsync());
-        Press(Button(window, "Copier le texte"));
+        Click(Button(window, "Copier le texte"));
         await Until(() => editor.StatusMessage == "Texte de la description copié.");
         Assert.Equal("Bougie lavande", await window.Clipboard!.TryGetTextAsync());
 
-        Press(Button(window, "Suggérer des corrections"));
+        Click(Button(window, "Suggérer des corrections"));
         Assert.StartsWith("Conseils locaux :", editor.AssistantResponse);
-        Press(Button(window, "Annuler"));
+        Click(Button(window, "Annuler"));
         Assert.IsType<ListingsViewModel>(main.CurrentPage);
         window.Close();
     }
@@ -73,12 +71,12 @@ public sealed class ListingEditorTests
         var editor = await Edit(window, main, () => services.GetRequiredService<AppNavigator>().OpenGuidedTagsEditor(ids[1]));
         Assert.True(Shows(window, "Étape 1 / 4 · Tags Etsy"));
 
-        Press(Named<Button>(window, "SaveButton"));
+        Click(Named<Button>(window, "SaveButton"));
         Assert.Equal("Raccourcissez les tags qui dépassent 30 caractères avant d'enregistrer.", editor.StatusMessage);
         editor.RemoveTagCommand.Execute(LongTag);
         Named<TextBox>(window, "TagInput").Text = "Mug";
-        Press(Button(window, "Ajouter"));
-        Press(Named<Button>(window, "SaveButton"));
+        Click(Button(window, "Ajouter"));
+        Click(Named<Button>(window, "SaveButton"));
         Assert.Equal("Retirez les doublons de tags affichés en rouge avant d'enregistrer.", editor.StatusMessage);
 
         using var db = services.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();
@@ -94,8 +92,8 @@ public sealed class ListingEditorTests
             { ListingId = id, FieldName = "Titre", OldValue = "Bougie", NewValue = "Bougie lavande", ChangeSource = "manuel" }));
         var editor = await Edit(window, main, () => services.GetRequiredService<AppNavigator>().OpenListingEditor(ids[0]));
 
-        Press(Button(window, "Historique"));
-        Press(Button(window, "Restaurer"));
+        Click(Button(window, "Historique"));
+        Click(Button(window, "Restaurer"));
         await Until(() => editor.EditTitle == "Bougie");
 
         using var db = services.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();
@@ -106,26 +104,18 @@ public sealed class ListingEditorTests
 
     private static (IServiceProvider, MainWindow, MainViewModel, int[]) Open(Action<AppDbContext, int>? more = null)
     {
-        var ids = new int[2];
+        var candle = new Listing { Title = "Bougie lavande", Description = "<p>Bougie <strong>lavande</strong><script>x()</script></p>",
+            Price = 18.5m, Quantity = 7, Materials = "cire de soja", Currency = "EUR" };
+        var mug = new Listing { Title = "Mug", Quantity = 3, Currency = "EUR" };
         var services = ProgramHost.Create(db =>
         {
-            var shop = new Shop { ShopName = "Atelier Lune" };
-            db.Shops.Add(shop);
-            db.SaveChanges();
-            var candle = new Listing { ShopId = shop.Id, Title = "Bougie lavande", Description = "<p>Bougie <strong>lavande</strong><script>x()</script></p>",
-                Price = 18.5m, Quantity = 7, Materials = "cire de soja", Currency = "EUR" };
-            var mug = new Listing { ShopId = shop.Id, Title = "Mug", Quantity = 3, Currency = "EUR" };
-            db.Listings.AddRange(candle, mug);
-            db.SaveChanges();
+            ProgramHost.AddShop(db, candle, mug);
             db.ListingTags.AddRange(new ListingTag { ListingId = candle.Id, Value = "bougie" },
                 new ListingTag { ListingId = mug.Id, Value = "mug" }, new ListingTag { ListingId = mug.Id, Value = LongTag });
-            (ids[0], ids[1]) = (candle.Id, mug.Id);
             more?.Invoke(db, candle.Id);
         });
-        var main = services.GetRequiredService<MainViewModel>();
-        var window = new MainWindow { DataContext = main };
-        window.Show();
-        return (services, window, main, ids);
+        var (window, main) = ProgramHost.Open(services);
+        return (services, window, main, [candle.Id, mug.Id]);
     }
 
     private static async Task<ListingEditorViewModel> Edit(Window window, MainViewModel main, Action open)
@@ -137,23 +127,6 @@ public sealed class ListingEditorTests
         return editor;
     }
 
-    /// <summary>Presses a button as the keyboard or a screen reader does (the page may be scrolled past it).</summary>
-    private static void Press(Button button)
-    {
-        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
-        Dispatcher.UIThread.RunJobs();
-    }
-
     private static T Named<T>(Control root, string name) where T : Control =>
         root.GetLogicalDescendants().OfType<T>().Single(c => c.Name == name);
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-        Assert.True(done());
-    }
 }

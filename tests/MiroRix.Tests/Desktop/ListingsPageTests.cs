@@ -3,14 +3,12 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using MiroRix.Desktop.Localization;
 using MiroRix.Desktop.Services;
 using MiroRix.Desktop.ViewModels;
-using MiroRix.Desktop.Views;
 using MiroRix.Domain.Entities;
 using MiroRix.Domain.Enums;
 using static MiroRix.Tests.Desktop.Ui;
@@ -23,21 +21,21 @@ public sealed class ListingsPageTests
     [AvaloniaFact]
     public async Task Csv_page_imports_a_file_shows_rows_and_scores_filters_exports_and_the_export_imports_back()
     {
-        var (window, main, scope) = Open(db =>
+        var services = ProgramHost.Create(db =>
         {
             var shop = new Shop { ShopName = "Ma boutique (import CSV)", Currency = "EUR" };
             db.Shops.Add(shop);
             db.SaveChanges();
             db.Listings.Add(new Listing { ShopId = shop.Id, Title = "Bougie seule", Currency = "EUR", Quantity = 3, State = "draft", ExternalReference = "BS-00" });
         });
-        Navigate(window, main, "Annonces Etsy");
+        var (window, main) = ProgramHost.Open(services, "Annonces Etsy");
         await Until(() => Texts(window).Contains(UiText.Get("m54cf380dbd092533")));
         Click(window.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == UiText.Get("mce02206e1d2e991a")));
         Assert.IsType<ShopConnectionViewModel>(main.CurrentPage);
 
         // The page of the « Annonces CSV » entry, with the file picker the test hands in.
         var picker = new TestFilePicker();
-        var page = (ListingsViewModel)ActivatorUtilities.CreateInstance(scope.ServiceProvider, typeof(ListingsViewModel), picker);
+        var page = ActivatorUtilities.CreateInstance<ListingsViewModel>(services, picker);
         page.ConfigureCatalog(ListingCatalog.Csv);
         main.CurrentPage = page;
         await Until(() => Texts(window).Contains("Bougie seule"));
@@ -107,7 +105,7 @@ public sealed class ListingsPageTests
     [AvaloniaFact]
     public async Task Csv_page_duplicates_deletes_and_creates_listings_opens_the_editors_and_its_catalogue_deletion_keeps_the_etsy_shop()
     {
-        var (window, main, scope) = Open(db =>
+        var services = ProgramHost.Create(db =>
         {
             var csv = new Shop { ShopName = "Ma boutique (import CSV)", Currency = "EUR" };
             var etsy = new Shop { ShopName = "Atelier Lune", EtsyShopId = 4242, Currency = "EUR" };
@@ -120,9 +118,9 @@ public sealed class ListingsPageTests
             db.Listings.Add(new Listing { ShopId = etsy.Id, Title = "Mug Etsy", Currency = "EUR", Quantity = 5, State = "active", RemoteId = 777, SectionId = "Mugs" });
             db.Listings.Add(new Listing { ShopId = etsy.Id, Title = "Carte Etsy", Currency = "EUR", Quantity = 5, State = "active", RemoteId = 778 });
         });
-        Navigate(window, main, "Annonces CSV");
+        var (window, main) = ProgramHost.Open(services, "Annonces CSV");
         var page = Assert.IsType<ListingsViewModel>(main.CurrentPage);
-        var navigator = scope.ServiceProvider.GetRequiredService<AppNavigator>();
+        var navigator = services.GetRequiredService<AppNavigator>();
         await Until(() => Texts(window).Contains("Bougie"));
         Assert.Equal(["Bougie"], Titles(page));
 
@@ -166,7 +164,7 @@ public sealed class ListingsPageTests
         await deleting;
         Assert.Equal("2 annonce(s) du catalogue CSV supprimée(s).", page.StatusMessage);
 
-        Navigate(window, main, "Annonces Etsy");
+        main.SelectedItem = main.NavigationItems.Single(n => n.Title == "Annonces Etsy");
         page = (ListingsViewModel)main.CurrentPage!;
         await Until(() => Texts(window).Contains("Mug Etsy"));
         Assert.Equal(["Carte Etsy", "Mug Etsy"], Titles(page).Order());
@@ -181,40 +179,6 @@ public sealed class ListingsPageTests
 
     private static Button RowButton(Window window, string title, string label) =>
         Row(window, title).GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == label);
-
-    private static (Window, MainViewModel, IServiceScope) Open(Action<MiroRix.Infrastructure.Database.AppDbContext> seed)
-    {
-        var scope = ProgramHost.Create(seed).CreateScope();
-        var main = scope.ServiceProvider.GetRequiredService<MainViewModel>();
-        var window = new MainWindow { DataContext = main };
-        scope.ServiceProvider.GetRequiredService<TopLevelProvider>().Current = window;
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        return (window, main, scope);
-    }
-
-    private static void Navigate(Window window, MainViewModel main, string entry)
-    {
-        window.GetVisualDescendants().OfType<ListBox>().First().SelectedItem = main.NavigationItems.Single(n => n.Title == entry);
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 500 && !done(); i++)
-        {
-            await Task.Delay(10);
-            Dispatcher.UIThread.RunJobs();
-        }
-        Assert.True(done());
-    }
-
-    private static void Confirm(Window window)
-    {
-        Dispatcher.UIThread.RunJobs();
-        var dialog = Assert.IsType<ConfirmDialogWindow>(Assert.Single(window.OwnedWindows));
-        Click(dialog.GetLogicalDescendants().OfType<Button>().Single(b => b.Name == "ConfirmButton"));
-    }
 
     private static List<string> Titles(ListingsViewModel page) => page.Listings.Select(r => r.Title).ToList();
 
@@ -233,13 +197,5 @@ public sealed class ListingsPageTests
         var path = Path.Combine(Directory.CreateTempSubdirectory("mirorix-csv-").FullName, "export.csv");
         File.WriteAllText(path, content, new UTF8Encoding(true));
         return path;
-    }
-
-    private sealed class TestFilePicker : IFilePickerService
-    {
-        public string? OpenPath { get; set; }
-        public string? SavePath { get; set; }
-        public Task<string?> PickCsvToOpenAsync() => Task.FromResult(OpenPath);
-        public Task<string?> PickCsvToSaveAsync(string suggestedFileName) => Task.FromResult(SavePath);
     }
 }

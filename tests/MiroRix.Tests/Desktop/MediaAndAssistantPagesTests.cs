@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
-using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using MiroRix.Application.AI;
 using MiroRix.Application.SEO;
@@ -31,7 +30,7 @@ public sealed class MediaAndAssistantPagesTests
         var medium = await Ffmpeg(directory, "moyenne.png", "testsrc=size=800x600", "-frames:v", "1");
         var fake = Path.Combine(directory, "faux.png");
         File.WriteAllText(fake, "pas une image");
-        var (window, main) = Open(ProgramHost.Create(), "Photos");
+        var (window, main) = ProgramHost.Open(ProgramHost.Create(), "Photos");
         var photos = Assert.IsType<PhotosViewModel>(main.CurrentPage);
 
         await photos.AddFilesAsync([large, medium, fake, Path.Combine(directory, "notes.txt")]);
@@ -46,7 +45,7 @@ public sealed class MediaAndAssistantPagesTests
         photos.Format = "JPEG";
         photos.MaxDimension = 640;
         photos.OutputDirectory = Path.Combine(directory, "export");
-        ClickAtEnd(Button(page, "Lancer le traitement"));
+        Click(Button(page, "Lancer le traitement"));
         await photos.ProcessCommand.ExecutionTask!;
 
         Assert.Equal("2 export(s) terminé(s) · 0 échec(s). Les originaux sont conservés.", photos.Status);
@@ -63,7 +62,7 @@ public sealed class MediaAndAssistantPagesTests
     {
         var directory = Directory.CreateTempSubdirectory("mirorix-videos-").FullName;
         var clip = await Ffmpeg(directory, "clip.mp4", "testsrc=size=320x240:rate=25:duration=3", "-pix_fmt", "yuv420p");
-        var (window, main) = Open(ProgramHost.Create(), "Vidéos");
+        var (window, main) = ProgramHost.Open(ProgramHost.Create(), "Vidéos");
         var videos = Assert.IsType<VideosViewModel>(main.CurrentPage);
 
         await videos.AddFilesAsync([clip]);
@@ -73,7 +72,7 @@ public sealed class MediaAndAssistantPagesTests
         videos.StartSeconds = 1;
         videos.DurationSeconds = 1.5m;
         videos.OutputDirectory = Path.Combine(directory, "export");
-        ClickAtEnd(Button(window, "Lancer le traitement"));
+        Click(Button(window, "Lancer le traitement"));
         await videos.ProcessCommand.ExecutionTask!;
 
         Assert.Equal((Path.Combine(directory, "export", "clip.mp4"), 320, 240, 1.5),
@@ -87,14 +86,10 @@ public sealed class MediaAndAssistantPagesTests
     public async Task Assistant_page_analyses_the_chosen_listing_locally_and_asks_for_a_key_before_openai()
     {
         var tags = new[] { "bougie lavande", "bougie parfumée", "cadeau" };
-        var (window, main) = Open(ProgramHost.Create(db =>
+        var listing = new Listing { Title = "Bougie lavande", Description = "Bougie coulée à la main.", Materials = "cire de soja", Currency = "EUR" };
+        var (window, main) = ProgramHost.Open(ProgramHost.Create(db =>
         {
-            var shop = new Shop { ShopName = "Atelier Lune" };
-            db.Shops.Add(shop);
-            db.SaveChanges();
-            var listing = new Listing { ShopId = shop.Id, Title = "Bougie lavande", Description = "Bougie coulée à la main.", Materials = "cire de soja", Currency = "EUR" };
-            db.Listings.Add(listing);
-            db.SaveChanges();
+            ProgramHost.AddShop(db, listing);
             db.ListingTags.AddRange(tags.Select(t => new ListingTag { ListingId = listing.Id, Value = t }));
         }), "Assistant IA");
         var assistant = Assert.IsType<AiAssistantViewModel>(main.CurrentPage);
@@ -125,12 +120,7 @@ public sealed class MediaAndAssistantPagesTests
     [Fact]
     public async Task OpenAi_service_posts_the_listing_and_conversation_and_reads_the_answer_or_its_refusal()
     {
-        var services = ProgramHost.Create(db =>
-        {
-            db.Shops.Add(new Shop { ShopName = "Atelier Lune" });
-            db.SaveChanges();
-            db.Listings.Add(new Listing { ShopId = db.Shops.Single().Id, Title = "Mug floral", Description = "Grès émaillé.", Materials = "grès" });
-        });
+        var services = ProgramHost.Create(db => ProgramHost.AddShop(db, new Listing { Title = "Mug floral", Description = "Grès émaillé.", Materials = "grès" }));
         var handler = new OpenAiHandler();
         using var scope = services.CreateScope();
         var assistant = new AiAssistantViewModel(scope.ServiceProvider.GetRequiredService<IListingRepository>(),
@@ -165,27 +155,6 @@ public sealed class MediaAndAssistantPagesTests
             handler.Requests[1].Body.GetProperty("input").EnumerateArray().Select(t => t.GetProperty("role").GetString()));
         await assistant.SendCommand.ExecuteAsync(null);
         Assert.Equal(("La réponse IA est incomplète. Réessayez avec une demande plus courte.", 2), (assistant.Status, assistant.Messages.Count));
-    }
-
-    private static (MainWindow, MainViewModel) Open(IServiceProvider services, string entry)
-    {
-        var main = services.CreateScope().ServiceProvider.GetRequiredService<MainViewModel>();
-        var window = new MainWindow { DataContext = main };
-        window.Show();
-        main.SelectedItem = main.NavigationItems.Single(n => n.Title == entry);
-        Dispatcher.UIThread.RunJobs();
-        return (window, main);
-    }
-
-    // The shell scrolls a page taller than the window: the page's footer button is at its end.
-    private static void ClickAtEnd(Button button)
-    {
-        var scroll = button.FindAncestorOfType<ScrollViewer>()!;
-        Dispatcher.UIThread.RunJobs();
-        scroll.UpdateLayout();
-        scroll.ScrollToEnd();
-        Dispatcher.UIThread.RunJobs();
-        Click(button);
     }
 
     private static async Task<string> Ffmpeg(string directory, string name, string source, params string[] options)

@@ -43,16 +43,16 @@ public sealed class OrdersPageTests
         Assert.Equal(100, Cards(window).Count);
         Assert.Equal(["#1002", "#1001"], CardNumbers(window).Take(2));
         Assert.True(Shows(window, "100 sur 102 commande(s) affichée(s)"));
-        Press(Button(window, "Afficher 2 commande(s) de plus"));
+        Click(Button(window, "Afficher 2 commande(s) de plus"));
         Assert.Equal(102, Cards(window).Count);
 
         // Without an Etsy session the sync asks to connect the shop first.
-        Press(Button(window, "Synchroniser les commandes"));
+        Click(Button(window, "Synchroniser les commandes"));
         await orders.SynchronizeCommand.ExecutionTask!;
         Assert.True(Shows(window, "Connectez d’abord votre boutique Etsy depuis Synchronisation."));
 
         // The details window of a card: buyer, items with options and personalisation, messages; copy puts them on the clipboard.
-        Press(Filter(window, "PREPARE"));
+        Click(Filter(window, "PREPARE"));
         Assert.Equal(["#1001"], CardNumbers(window));
         var details = OpenDetails(window);
         foreach (var text in new[] { "Commande #1001", "Alice Martin", "alice@exemple.fr", "Bougie lavande", "Couleur : Bleu",
@@ -62,7 +62,7 @@ public sealed class OrdersPageTests
         {
             var block = details.GetVisualDescendants().OfType<Border>().First(b => b.Classes.Contains("moduleCard")
                 && b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == title) && b.GetLogicalDescendants().OfType<Button>().Count() == 1);
-            Press(block.GetLogicalDescendants().OfType<Button>().Single());
+            Click(block.GetLogicalDescendants().OfType<Button>().Single());
             await Until(() => orders.StatusMessage == "Copié dans le presse-papiers.");
             orders.StatusMessage = "";
             return await details.Clipboard!.TryGetTextAsync();
@@ -73,7 +73,7 @@ public sealed class OrdersPageTests
         details.Close();
 
         // Shipped orders, oldest first; the details show the tracking.
-        Press(Filter(window, "SHIPPED"));
+        Click(Filter(window, "SHIPPED"));
         Assert.Equal(["#1002", "#900"], CardNumbers(window));
         window.GetVisualDescendants().OfType<ComboBox>().Single(c => ReferenceEquals(c.ItemsSource, orders.SortOptions))
             .SelectedItem = "Plus anciennes d’abord";
@@ -133,11 +133,7 @@ public sealed class OrdersPageTests
         await services.GetRequiredService<EtsyOrderSync>()
             .ApplyAsync(new EtsyShopData(4242, "Atelier Lune", "EUR"), JsonSerializer.Deserialize<List<EtsyOrderData>>(receipts)!);
 
-        var main = services.CreateScope().ServiceProvider.GetRequiredService<MainViewModel>();
-        var window = new MainWindow { DataContext = main };
-        window.Show();
-        main.SelectedItem = main.NavigationItems.Single(n => n.Title == page);
-        Dispatcher.UIThread.RunJobs();
+        var (window, main) = ProgramHost.Open(services, page);
         return (services, window, main);
     }
 
@@ -152,28 +148,11 @@ public sealed class OrdersPageTests
 
     private static OrderDetailsWindow OpenDetails(MainWindow window, int card = 0)
     {
-        Press(Cards(window)[card].GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Détails"));
+        Click(Cards(window)[card].GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Détails"));
         Dispatcher.UIThread.RunJobs();
         return Assert.IsType<OrderDetailsWindow>(Assert.Single(window.OwnedWindows));
     }
 
     private static Button Filter(Window window, string status) =>
         window.GetVisualDescendants().OfType<Button>().Single(b => b.CommandParameter as string == status);
-
-    // The shell scrolls its pages: a button below the fold is scrolled to before the click.
-    private static void Press(Control control)
-    {
-        control.BringIntoView();
-        Click(control);
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(10);
-        }
-        Assert.True(done());
-    }
 }

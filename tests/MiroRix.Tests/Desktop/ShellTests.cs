@@ -1,20 +1,12 @@
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
-using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using MiroRix.Application.Licensing;
-using MiroRix.Desktop;
 using MiroRix.Desktop.Localization;
 using MiroRix.Desktop.ViewModels;
 using MiroRix.Desktop.Views;
 using MiroRix.Domain.Entities;
-using MiroRix.Infrastructure.Database;
 using MiroRix.Infrastructure.Database.Repositories;
 using MiroRix.Infrastructure.Licensing;
 using MiroRix.Tests.Infrastructure;
@@ -30,40 +22,21 @@ public sealed class ShellTests
     [AvaloniaFact]
     public void Main_window_behind_the_licence_shows_the_dashboard_figures_and_each_entry_opens_its_page()
     {
-        var services = ProgramHost.Create(db =>
+        var (window, vm) = ProgramHost.Open(ProgramHost.Create(db =>
         {
-            var shop = new Shop { ShopName = "Atelier Lune" };
-            db.Shops.Add(shop);
-            db.SaveChanges();
-            Listing Add(string title, int quantity, int? score)
-            {
-                var listing = new Listing { ShopId = shop.Id, Title = title, Quantity = quantity, SeoScore = score, Currency = "EUR" };
-                db.Listings.Add(listing);
-                return listing;
-            }
-            var candle = Add("Bougie parfumée à la lavande", 10, 90);
-            Add("Mug", 2, 70);
-            Add("Coussin", 0, null);
-            db.SaveChanges();
+            var candle = new Listing { Title = "Bougie parfumée à la lavande", Quantity = 10, SeoScore = 90, Currency = "EUR" };
+            var shop = ProgramHost.AddShop(db, candle, new Listing { Title = "Mug", Quantity = 2, SeoScore = 70, Currency = "EUR" },
+                new Listing { Title = "Coussin", Quantity = 0, Currency = "EUR" });
             db.ListingImages.Add(new ListingImage { ListingId = candle.Id, ShopId = shop.Id, Url = "https://img.example/bougie.jpg" });
             db.ListingVersions.Add(new ListingVersion { ListingId = candle.Id, FieldName = "Titre", ChangeSource = "manuel" });
-        });
-
-        using var scope = services.CreateScope();
-        var vm = scope.ServiceProvider.GetRequiredService<MainViewModel>();
-        var window = new MainWindow { DataContext = vm };
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
+        }));
 
         var dashboard = Assert.IsType<DashboardViewModel>(vm.CurrentPage);
         Assert.Equal((3, 1, 1, 0, "80 / 100"), (dashboard.ListingsCount, dashboard.GoodScoreCount, dashboard.MediumScoreCount,
             dashboard.LowScoreCount, dashboard.AverageScoreDisplay));
         Assert.Equal(["Coussin", "Mug"], dashboard.Priorities.Take(2).Select(p => p.Title));
-        var shown = window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
-        Assert.Contains("Atelier Lune", shown);
-        Assert.Contains("80 / 100", shown);
-        Assert.Contains("2 en stock · 1 en rupture · 1 à stock faible", shown);
-        Assert.Contains("Titre modifié · manuel", shown);
+        foreach (var text in new[] { "Atelier Lune", "80 / 100", "2 en stock · 1 en rupture · 1 à stock faible", "Titre modifié · manuel" })
+            Assert.True(Shows(window, text), text);
 
         var navigation = window.GetVisualDescendants().OfType<ListBox>().Single();
         var opened = new List<string>();
@@ -87,7 +60,7 @@ public sealed class ShellTests
     [AvaloniaFact]
     public async Task Licence_window_reports_each_answer_of_an_unreachable_server_and_quit_closes_it()
     {
-        var engine = new LicenseEngine(new HttpClient(new UnreachableHandler()), new MemoryStore());
+        var engine = new LicenseEngine(new HttpClient(new UnreachableLicenseServer()), new MemoryLicenseStore());
         var vm = new LicenseWelcomeViewModel(engine);
         var window = new LicenseWelcomeWindow { DataContext = vm };
         var closed = false;
@@ -127,18 +100,5 @@ public sealed class ShellTests
         Assert.Equal("Sync complete: 3 order(s) read, 1 added, 2 updated.",
             UiText.Translate("Synchronisation terminée : 3 commande(s) lue(s), 1 ajoutée(s), 2 mise(s) à jour.", "en"));
         Assert.Equal("Mug", UiText.Translate("Mug", "de"));
-    }
-
-    private sealed class MemoryStore : ILicenseStore
-    {
-        public Task<string?> LoadTokenAsync() => Task.FromResult<string?>(null);
-        public Task SaveTokenAsync(string token) => throw new InvalidOperationException("No key may be stored here.");
-        public Task ClearAsync() => Task.CompletedTask;
-    }
-
-    private sealed class UnreachableHandler : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            throw new HttpRequestException("Serveur injoignable");
     }
 }

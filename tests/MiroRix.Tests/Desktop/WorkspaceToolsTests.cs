@@ -5,7 +5,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using MiroRix.Application.Workspace;
-using MiroRix.Desktop.Services;
 using MiroRix.Desktop.ViewModels;
 using MiroRix.Desktop.Views;
 using MiroRix.Domain.Entities;
@@ -21,27 +20,18 @@ public sealed class WorkspaceToolsTests
 {
     private static void Seed(AppDbContext db)
     {
-        var shop = new Shop { ShopName = "Atelier Lune", IsActive = true };
-        db.Shops.Add(shop);
-        db.SaveChanges();
-        var listing = new Listing { ShopId = shop.Id, Title = "Bougie lavande", Price = 40, Quantity = 3, Currency = "EUR" };
-        db.Listings.Add(listing);
-        db.SaveChanges();
+        var listing = new Listing { Title = "Bougie lavande", Price = 40, Quantity = 3, Currency = "EUR" };
+        var shop = ProgramHost.AddShop(db, listing);
         db.ListingTags.AddRange(new ListingTag { ListingId = listing.Id, Value = "bougie" }, new ListingTag { ListingId = listing.Id, Value = "lavande" });
         db.ListingImages.Add(new ListingImage { ListingId = listing.Id, ShopId = shop.Id, Url = "https://img.example/bougie.jpg" });
     }
 
-    /// <summary>The main window behind the licence, as App builds it, with the page of one navigation entry open.</summary>
+    /// <summary>The page of one navigation entry in the main window over the seeded shop, once it has loaded.</summary>
     private static async Task<(IServiceProvider Services, MainViewModel Main, TVm Page, TView View)> OpenAsync<TVm, TView>(string title)
         where TVm : ViewModelBase where TView : Control
     {
         var services = ProgramHost.Create(Seed);
-        var main = services.CreateScope().ServiceProvider.GetRequiredService<MainViewModel>();
-        var window = new MainWindow { DataContext = main };
-        services.GetRequiredService<TopLevelProvider>().Current = window;
-        window.Show();
-        main.SelectedItem = main.NavigationItems.Single(n => n.Title == title);
-        Dispatcher.UIThread.RunJobs();
+        var (window, main) = ProgramHost.Open(services, title);
         var page = Assert.IsType<TVm>(main.CurrentPage);
         await (Task)page.GetType().GetProperty("Initialization")!.GetValue(page)!;
         Dispatcher.UIThread.RunJobs();
@@ -63,21 +53,13 @@ public sealed class WorkspaceToolsTests
     {
         var button = view.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == label);
         button.Command!.Execute(null);
-        Dispatcher.UIThread.RunJobs();
-        var dialog = ((Window)TopLevel.GetTopLevel(view)!).OwnedWindows.OfType<ConfirmDialogWindow>().Single();
-        Click(dialog.ConfirmButton);
+        Confirm((Window)TopLevel.GetTopLevel(view)!);
         await ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)button.Command).ExecutionTask!;
         Dispatcher.UIThread.RunJobs();
     }
 
     private static void Select(Control view, int index) =>
         view.GetLogicalDescendants().OfType<ComboBox>().First(c => c.ItemsSource is IEnumerable<WorkspaceListingChoice>).SelectedIndex = index;
-
-    private static bool Sees(Control view, string text)
-    {
-        Dispatcher.UIThread.RunJobs();
-        return Shows(view, text);
-    }
 
     [AvaloniaFact]
     public async Task Keyword_library_imports_a_listings_tags_saves_searches_applies_and_deletes_a_collection()
@@ -88,15 +70,15 @@ public sealed class WorkspaceToolsTests
         Assert.Equal(("Bougie lavande", "bougie, lavande"), (vm.Name, vm.TagsText));
 
         vm.TagsText += ", un joli cadeau fait main pour maman";
-        Assert.True(Sees(view, "un joli cadeau fait main pour maman · 35/30"));
+        Assert.True(Shows(view, "un joli cadeau fait main pour maman · 35/30"));
         Assert.True(vm.TagPreviews[2].Invalid);
         await PressAsync(view, "Enregistrer le jeu");
         Assert.Empty(vm.Items);
-        Assert.True(Sees(view, "Un tag dépasse 30 caractères. Raccourcissez les tags rouges."));
+        Assert.True(Shows(view, "Un tag dépasse 30 caractères. Raccourcissez les tags rouges."));
 
         vm.TagsText = "bougie, lavande, cadeau maman";
         await PressAsync(view, "Enregistrer le jeu");
-        Assert.True(Sees(view, "Bougie lavande · 3/13"));
+        Assert.True(Shows(view, "Bougie lavande · 3/13"));
         vm.Search = "savon";
         Assert.Empty(vm.VisibleItems);
         vm.Search = "maman";
@@ -138,7 +120,7 @@ public sealed class WorkspaceToolsTests
         await PressAsync(view, "Marquer comme terminée");
         Assert.Empty(vm.VisibleItems);
         checks[0].IsChecked = false; // show the completed tasks
-        Assert.True(Sees(view, "1 à faire · 0 en retard · 1 terminée(s)"));
+        Assert.True(Shows(view, "1 à faire · 0 en retard · 1 terminée(s)"));
         vm.SelectedItem = vm.VisibleItems.Single();
 
         await ConfirmAsync(view, "Supprimer la tâche");
@@ -156,7 +138,7 @@ public sealed class WorkspaceToolsTests
         (vm.Materials, vm.Minutes, vm.HourlyRate, vm.TransactionPercent) = (10, 30, 20, 10);
         // 40 € revenue, 10 € labour, 10 € materials, 4 € fees: 16 € profit (40 %); 20 € / 0.9 and 20 € / 0.6.
         Assert.Equal(new CostResult(40, 10, 10, 4, 16, 40, 20 / 0.9m, 20 / 0.6m), vm.Result);
-        Assert.True(Sees(view, vm.TargetDisplay));
+        Assert.True(Shows(view, vm.TargetDisplay));
 
         await PressAsync(view, "Enregistrer");
         await PressAsync(view, "Dupliquer");
@@ -175,12 +157,13 @@ public sealed class WorkspaceToolsTests
         var (services, _, vm, view) = await OpenAsync<ProfitabilityViewModel, ProfitabilityView>("Rentabilité");
         (vm.Reference, vm.ItemRevenue, vm.Fees, vm.UnitCost) = ("R-1", 30, 3, 10);
         await PressAsync(view, "Enregistrer");
-        Assert.True(Sees(view, vm.ProfitDisplay));
+        Assert.True(Shows(view, vm.ProfitDisplay));
         Assert.Equal(17m, vm.Items.Single().Profit);
 
         var folder = Directory.CreateTempSubdirectory().FullName;
         var (template, export) = (Path.Combine(folder, "modele.csv"), Path.Combine(folder, "export.csv"));
-        var tools = ActivatorUtilities.CreateInstance<ProfitabilityViewModel>(services, new Picker(template, template, export));
+        var picker = new TestFilePicker { SavePath = template, OpenPath = template };
+        var tools = ActivatorUtilities.CreateInstance<ProfitabilityViewModel>(services, picker);
         await tools.Initialization;
         await tools.ExportTemplateCommand.ExecuteAsync(null);
         var thisMonth = DateTime.Today.ToString("yyyy-MM-dd");
@@ -191,6 +174,7 @@ public sealed class WorkspaceToolsTests
         Assert.Equal("1 coût(s) à vérifier", tools.Summary.Split(" · ")[2]);
 
         tools.AllDatesCommand.Execute(null);
+        picker.SavePath = export;
         await tools.ExportCommand.ExecuteAsync(null);
         Assert.Equal(4, File.ReadAllLines(export).Length);
         var restarted = ActivatorUtilities.CreateInstance<ProfitabilityViewModel>(services);
@@ -214,19 +198,12 @@ public sealed class WorkspaceToolsTests
 
         (vm.BeforeVisits, vm.BeforeOrders, vm.BeforeRevenue, vm.AfterVisits, vm.AfterOrders, vm.AfterRevenue) = (70, 1, 40, 140, 7, 315);
         Assert.StartsWith("Visites/jour : 10.0 → 20.0 · Conversion : 1.43 % → 5.00 % (+3.57 pt)", vm.ComparisonDisplay.Replace(',', '.'));
-        Assert.True(Sees(view, vm.ComparisonDisplay));
+        Assert.True(Shows(view, vm.ComparisonDisplay));
 
         vm.Name = "Titre plus parlant";
         await PressAsync(view, "Enregistrer le test");
         var restarted = ActivatorUtilities.CreateInstance<VariantTrackingViewModel>(services);
         await restarted.Initialization;
         Assert.Equal((140, "Bougie lavande parfumée"), (restarted.Items.Single().After.Visits, restarted.Items.Single().After.Title));
-    }
-
-    private sealed class Picker(params string[] paths) : IFilePickerService
-    {
-        private readonly Queue<string> _paths = new(paths);
-        public Task<string?> PickCsvToOpenAsync() => Task.FromResult<string?>(_paths.Dequeue());
-        public Task<string?> PickCsvToSaveAsync(string suggestedFileName) => Task.FromResult<string?>(_paths.Dequeue());
     }
 }

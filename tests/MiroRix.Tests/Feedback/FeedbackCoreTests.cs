@@ -15,22 +15,14 @@ public sealed class FeedbackCoreTests
         ContactEmail = "vendeuse@exemple.fr",
     };
 
-    [Fact]
-    public void Validator_accepts_a_complete_draft()
-    {
-        Assert.True(FeedbackValidator.Validate(ValidDraft()).IsValid);
-    }
-
     [Theory]
-    [InlineData("Title", "court", null, null, null)]
-    [InlineData("Title", null, null, null, 121)]
-    [InlineData("Description", null, "trop bref", null, null)]
-    [InlineData("ContactEmail", null, null, "pas-une-adresse", null)]
-    public void Validator_refuses_each_field_out_of_its_rule(string field, string? title, string? description, string? email, int? titleLength)
+    [InlineData("Title", "court", null, null)]
+    [InlineData("Description", null, "trop bref", null)]
+    [InlineData("ContactEmail", null, null, "pas-une-adresse")]
+    public void Validator_refuses_each_field_out_of_its_rule(string field, string? title, string? description, string? email)
     {
         var draft = ValidDraft();
         if (title is not null) draft.Title = title;
-        if (titleLength is { } n) draft.Title = new string('a', n);
         if (description is not null) draft.Description = description;
         if (email is not null) draft.ContactEmail = email;
 

@@ -1,13 +1,7 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.LogicalTree;
-using Microsoft.AspNetCore.Builder;
 using StandInServer;
 using Valtavex.Feedback.Avalonia;
 using Valtavex.Feedback.Avalonia.Controls;
@@ -19,6 +13,7 @@ using Valtavex.Feedback.Client.Diagnostics;
 using Valtavex.Feedback.Client.Drafts;
 using Valtavex.Feedback.Core.Contracts;
 using Valtavex.Feedback.Core.Models;
+using static MiroRix.Tests.Desktop.Ui;
 
 namespace MiroRix.Tests.Feedback;
 
@@ -30,7 +25,7 @@ public sealed class FeedbackWindowTests
     [AvaloniaFact]
     public async Task Button_sends_each_kind_to_the_server_and_shows_the_receipt()
     {
-        await using var server = await StartServerAsync(0);
+        await using var server = await StandIn.StartAsync("http://127.0.0.1:0", "--FeedbackStore", _store);
         var button = HostButton(server.Urls.Single());
         var attachment = new FeedbackAttachment { FileName = "capture.png", ContentType = "image/png", Content = [1, 2, 3] };
 
@@ -58,7 +53,7 @@ public sealed class FeedbackWindowTests
 
             var kept = Kept(vm.ReferenceText);
             Assert.True(vm.IsSent, vm.StatusMessage);
-            Assert.Contains(Texts(window), t => t.Text == kept.Receipt.PublicReference && t.IsEffectivelyVisible);
+            Assert.True(Shows(window, kept.Receipt.PublicReference));
             Assert.Equal((kind, "Retour " + kind + " sur l'export CSV"), (kept.Submission.Kind, kept.Submission.Title));
             Assert.Equal(kind == FeedbackKind.Bug, kept.Submission.Diagnostics?.AppId == "miro-rix-tests");
             Assert.Equal(kind == FeedbackKind.Bug ? "AQID" : null, kept.Submission.Attachments.SingleOrDefault()?.ContentBase64);
@@ -73,7 +68,7 @@ public sealed class FeedbackWindowTests
     [AvaloniaFact]
     public async Task A_title_too_short_is_refused_on_screen_and_nothing_is_sent()
     {
-        await using var server = await StartServerAsync(0);
+        await using var server = await StandIn.StartAsync("http://127.0.0.1:0", "--FeedbackStore", _store);
         var (window, vm) = Open(HostButton(server.Urls.Single()), FeedbackKind.Idea);
         Box(window, "Résumé court et clair").Text = "Export";
         Box(window, "Décrivez le plus précisément possible").Text = "Pouvoir exporter en Excel directement.";
@@ -82,18 +77,14 @@ public sealed class FeedbackWindowTests
         await vm.SubmitCommand.ExecutionTask!;
 
         Assert.True(vm.IsEditing);
-        Assert.Contains(Texts(window), t => t.IsEffectivelyVisible
-            && t.Text == "• Le titre doit contenir entre 10 et 120 caractères.");
+        Assert.True(Shows(window, "• Le titre doit contenir entre 10 et 120 caractères."));
         Assert.Empty(Directory.GetFiles(_store));
     }
 
     [AvaloniaFact]
     public async Task An_unreachable_server_keeps_the_draft_and_retry_sends_it()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = StandIn.ClosedPort();
         var (window, vm) = Open(HostButton($"http://127.0.0.1:{port}"), FeedbackKind.Idea);
         Box(window, "Résumé court et clair").Text = "Exporter les annonces en Excel";
         Box(window, "Décrivez le plus précisément possible").Text = "Pouvoir exporter en Excel directement.";
@@ -105,20 +96,13 @@ public sealed class FeedbackWindowTests
         var draft = Assert.Single(await new LocalDraftStore("miro-rix-tests", _drafts).ListAsync());
         Assert.Equal("Exporter les annonces en Excel", draft.Title);
 
-        await using var server = await StartServerAsync(port);
+        await using var server = await StandIn.StartAsync($"http://127.0.0.1:{port}", "--FeedbackStore", _store);
         Click(Button(window, "Réessayer l'envoi"));
         await vm.RetryCommand.ExecutionTask!;
 
         Assert.True(vm.IsSent, vm.StatusMessage);
         Assert.Equal(draft.ClientRequestId, Kept(vm.ReferenceText).Submission.ClientRequestId);
         Assert.Empty(await new LocalDraftStore("miro-rix-tests", _drafts).ListAsync());
-    }
-
-    private async Task<WebApplication> StartServerAsync(int port)
-    {
-        var app = StandInServer.Program.Build(["--urls", $"http://127.0.0.1:{port}", "--FeedbackStore", _store]);
-        await app.StartAsync();
-        return app;
     }
 
     private FeedbackButton HostButton(string serverUrl)
@@ -147,24 +131,8 @@ public sealed class FeedbackWindowTests
     private KeptFeedback Kept(string reference) =>
         JsonSerializer.Deserialize<KeptFeedback>(File.ReadAllText(Path.Combine(_store, reference + ".json")), FeedbackJson.Options)!;
 
-    private static void Click(Control control)
-    {
-        var top = TopLevel.GetTopLevel(control)!;
-        var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), top)!.Value;
-        top.MouseDown(point, MouseButton.Left);
-        top.MouseUp(point, MouseButton.Left);
-    }
-
-    private static IEnumerable<TextBlock> Texts(Window w) => w.GetLogicalDescendants().OfType<TextBlock>();
-
-    private static TextBox Box(Window w, string placeholder) =>
-        w.GetLogicalDescendants().OfType<TextBox>().Single(b => b.PlaceholderText == placeholder);
-
     private static CheckBox Check(Window w, string label) =>
         w.GetLogicalDescendants().OfType<CheckBox>().Single(c => ((string)c.Content!).StartsWith(label));
-
-    private static Button Button(Window w, string label) =>
-        w.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == label && b.IsEffectivelyVisible);
 
     private static ComboBox Combo<T>(Window w) =>
         w.GetLogicalDescendants().OfType<ComboBox>().Single(c => c.ItemsSource is IEnumerable<T>);

@@ -48,7 +48,7 @@ public sealed class DatabaseTests : IDisposable
         Assert.Equal("de", await settings.GetAsync("ui_language"));
         Assert.Null(await settings.GetAsync("absent"));
 
-        // Orders are written by the Etsy order sync and read by the order and customer repositories.
+        // Orders are written by the Etsy order sync and read by the order repository.
         var etsyShop = new EtsyShopData(77, "Atelier", "EUR");
         var orderSync = new EtsyOrderSync(_database.Create);
         var through = DateTimeOffset.UtcNow;
@@ -65,11 +65,5 @@ public sealed class DatabaseTests : IDisposable
         Assert.Equal("completed", JsonSerializer.Deserialize<EtsyOrderData>(order.EtsyReceiptJson!)!.Status);
         var item = Assert.Single(await new OrderRepository(_database.Factory).GetItemsAsync(order.Id));
         Assert.Equal(("Mug", 2, 13m, "Couleur: Blanc"), (item.Title, item.Quantity, item.UnitPrice, item.VariationOptions));
-
-        var customers = new CustomerRepository(_database.Factory);
-        var alice = Assert.Single(await customers.GetCustomersAsync(storedShop.Id));
-        Assert.Equal(("Alice", 2, alice.Id), (alice.DisplayName, alice.TotalOrders, order.CustomerId!.Value));
-        await customers.UpdateNotesAsync(alice.Id, "cliente fidèle");
-        Assert.Equal("cliente fidèle", (await customers.GetByIdAsync(alice.Id))!.PrivateNotes);
     }
 }

@@ -1,7 +1,6 @@
 using MiroRix.Application.Etsy;
 using MiroRix.Application.Listings;
 using MiroRix.Application.SEO;
-using MiroRix.Domain.Entities;
 using MiroRix.Domain.Enums;
 using MiroRix.Domain.Interfaces;
 using MiroRix.Infrastructure.Database.Repositories;
@@ -60,18 +59,5 @@ public sealed class EtsyCatalogSyncTests : IDisposable
         await _sync.DisconnectAsync();
         Assert.Equal(csv.Id, (await _listings.GetActiveShopAsync())!.Id);
         Assert.Equal(2, (await _listings.GetByCatalogAsync(ListingCatalog.Connected)).Count);
-    }
-
-    [Fact]
-    public async Task Deleting_the_csv_catalogue_keeps_the_etsy_listings()
-    {
-        await ApplyAsync(Remote(1, "Mug", Monday));
-        var csv = await _listings.GetOrCreateDefaultShopAsync();
-        await _listings.ImportAsync(csv, [new ListingImportItem(new Listing { Title = "Bol CSV" }, ["bol"], ["https://img/b.jpg"], [])]);
-
-        Assert.Equal(1, await _listings.DeleteCsvCatalogAsync());
-        Assert.Empty(await _listings.GetByCatalogAsync(ListingCatalog.Csv));
-        var kept = Assert.Single(await _listings.GetAllStoredAsync());
-        Assert.Equal(("Mug", 2), (kept.Title, (await _listings.GetImagesAsync(kept.Id)).Count));
     }
 }

@@ -1,4 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using MiroRix.Application.Shopify;
@@ -34,12 +33,8 @@ public sealed class ShopifyGatewayClientTests
                 },
             },
         }));
-        var server = StandInServer.Program.Build(["--urls", "https://127.0.0.1:0", "--CertificateFile", Path.Combine(_folder, "cert.pem"), "--ShopifyData", Path.Combine(_folder, "shop.json")]);
-        await server.StartAsync();
-        var handler = new SocketsHttpHandler();
-        handler.SslOptions.CertificateChainPolicy = new X509ChainPolicy { TrustMode = X509ChainTrustMode.CustomRootTrust, RevocationMode = X509RevocationMode.NoCheck };
-        handler.SslOptions.CertificateChainPolicy.CustomTrustStore.Add(X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(_folder, "cert.pem"))));
-        return (server, new ShopifyGatewayClient(new HttpClient(handler)), new ShopifySession(server.Urls.Single(), Shop, "shpat_test", "write_products,read_orders"));
+        var (server, client) = await StandIn.StartHttpsAsync("--ShopifyData", Path.Combine(_folder, "shop.json"));
+        return (server, new ShopifyGatewayClient(client()), new ShopifySession(server.Urls.Single(), Shop, "shpat_test", "write_products,read_orders"));
     }
 
     [Fact]

@@ -1,37 +1,33 @@
 using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
 using MiroRix.Application.Social;
 using MiroRix.Domain.Entities;
 using MiroRix.Domain.Interfaces;
 using MiroRix.Domain.Social;
-using MiroRix.Infrastructure.Database;
 using MiroRix.Infrastructure.Database.Repositories;
 using MiroRix.Infrastructure.Social;
 using MiroRix.Infrastructure.Social.Auth;
 using MiroRix.Infrastructure.Social.Catalog;
 using MiroRix.Infrastructure.Social.Providers;
+using MiroRix.Tests.Infrastructure;
 
 namespace MiroRix.Tests.Social;
 
 /// <summary>Social Studio as Program.cs creates it, over a migrated program database holding one shop.</summary>
 public sealed class SocialStudioModuleTests : IAsyncLifetime
 {
-    private readonly string _dataDirectory = Path.Combine(Path.GetTempPath(), "mirorix-social-" + Guid.NewGuid().ToString("N"));
+    private readonly string _dataDirectory = Directory.CreateTempSubdirectory("mirorix-social-").FullName;
+    private readonly TestDatabase _database = new();
     private SocialStudioModule _module = null!;
 
     public async ValueTask InitializeAsync()
     {
-        Directory.CreateDirectory(_dataDirectory);
-        var appDb = new DbContextOptionsBuilder<AppDbContext>()
-            .UseSqlite("Data Source=" + Path.Combine(_dataDirectory, "mirorix.db")).Options;
-        using (var db = new AppDbContext(appDb)) db.Database.Migrate();
-        var listings = new ListingRepository(new DelegateDbContextFactory(() => new AppDbContext(appDb)));
+        var listings = new ListingRepository(_database.Factory);
         await listings.ImportAsync(await listings.GetOrCreateDefaultShopAsync(),
         [
             new ListingImportItem(new Listing { Title = "Mug en céramique", Price = 18m, Currency = "EUR" }, [], ["https://img.test/mug-1.jpg", "https://img.test/mug-2.png"], []),
             new ListingImportItem(new Listing { Title = "Bol en grès", Price = 24m, Currency = "EUR" }, [], ["https://img.test/bol.jpg"], []),
         ]);
-        _module = SocialStudioModule.CreateLocalSimulation(_dataDirectory, new EtsyCatalogSource(() => new AppDbContext(appDb)));
+        _module = SocialStudioModule.CreateLocalSimulation(_dataDirectory, new EtsyCatalogSource(_database.Create));
         _module.EnsureDatabase();
     }
 
@@ -39,6 +35,7 @@ public sealed class SocialStudioModuleTests : IAsyncLifetime
     {
         SqliteConnection.ClearAllPools();
         Directory.Delete(_dataDirectory, recursive: true);
+        _database.Dispose();
         return ValueTask.CompletedTask;
     }
 
