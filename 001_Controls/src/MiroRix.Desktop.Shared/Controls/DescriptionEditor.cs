@@ -8,7 +8,7 @@ using Avalonia.Media;
 
 namespace MiroRix.Desktop.Controls;
 
-/// <summary>HTML description editor: the markup is typed in a text box; the toolbar wraps the selection in bold, italic or a bulleted list.</summary>
+/// <summary>HTML description editor: the markup is typed in a text box; the toolbar wraps the selection in bold, italic or a bulleted or numbered list.</summary>
 public class DescriptionEditor : DockPanel
 {
     /// <summary>Binds the description HTML (two-way: every keystroke reaches the source).</summary>
@@ -28,6 +28,7 @@ public class DescriptionEditor : DockPanel
         toolbar.Children.Add(Tool("B", "Gras", "<strong>", "</strong>"));
         toolbar.Children.Add(Tool("I", "Italique", "<em>", "</em>"));
         toolbar.Children.Add(Tool("•", "Liste à puces", "<ul>\n<li>", "</li>\n</ul>"));
+        toolbar.Children.Add(Tool("1.", "Liste numérotée", "<ol>\n<li>", "</li>\n</ol>"));
         SetDock(toolbar, Dock.Top);
         Children.Add(toolbar);
         Children.Add(_source);
