@@ -8,6 +8,7 @@ using MiroRix.Application.Etsy;
 using MiroRix.Desktop.Services;
 using MiroRix.Desktop.ViewModels;
 using MiroRix.Desktop.Views;
+using MiroRix.Domain.Entities;
 using MiroRix.Domain.Enums;
 using MiroRix.Domain.Interfaces;
 using MiroRix.Infrastructure.Etsy;
@@ -97,6 +98,24 @@ public sealed class EtsyConnectionTests
         Assert.Equal(("colissimo", "6A0000000001", true), (shipped.CarrierName, shipped.TrackingCode, shipped.IsShipped));
         Assert.Equal("colissimo · 6A0000000001", orders.Orders.Single(o => o.RemoteId == 3100001).TrackingSummary);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Competitor_search_uses_the_main_keyword_saved_for_a_listing()
+    {
+        var services = ProgramHost.Create(db => ProgramHost.AddShop(db, new Listing { Title = "Bougie et savon", Currency = "EUR" }));
+        var (server, http, gateway) = await StartAsync();
+        await using var _ = server;
+        var listing = (await services.GetRequiredService<IListingRepository>().GetAllAsync()).Single();
+        await services.GetRequiredService<IListingRepository>().UpdateAsync(listing.Id, new ListingUpdateInput(listing.Title, "", 0m, 0, ["bougie", "savon bio"]), "manuel");
+        var settings = services.GetRequiredService<IAppSettingRepository>();
+        await settings.SetAsync("etsy_gateway_url", http.BaseAddress!.AbsoluteUri);
+        await settings.SetAsync($"listing:{listing.Id}:focus", "savon bio");
+
+        var competitors = ActivatorUtilities.CreateInstance<CompetitorsViewModel>(services, ActivatorUtilities.CreateInstance<CompetitorDiscoveryService>(services, gateway));
+        await competitors.SearchCommand.ExecuteAsync(null);
+        Assert.Equal("1 boutique(s) concurrente(s) trouvée(s), 1 annonce(s) publique(s) au total.", competitors.StatusMessage);
+        Assert.Equal(["Savon au lait de chèvre bio"], competitors.Competitors.Single().Listings.Select(l => l.Title));
     }
 
     [AvaloniaFact]

@@ -5,6 +5,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using MiroRix.Desktop.Controls;
 using MiroRix.Desktop.Services;
 using MiroRix.Desktop.ViewModels;
 using MiroRix.Desktop.Views;
@@ -33,6 +34,7 @@ public sealed class ListingEditorTests
         Named<TextBox>(window, "TitleInput").Text = "Bougie parfumée lavande, cire de soja naturelle";
         Named<TextBox>(window, "TagInput").Text = "cadeau fête des mères, bougie soja";
         Click(Button(window, "Ajouter"));
+        window.GetLogicalDescendants().OfType<TextBox>().Single(b => b.Text == "cire de soja").Text = "cire de soja, coton";
         Assert.NotEqual(before, editor.LiveScore);
         Click(Named<Button>(window, "SaveButton"));
         await Until(() => editor.StatusMessage == "Annonce enregistrée. Vous pouvez continuer à la modifier.");
@@ -40,12 +42,12 @@ public sealed class ListingEditorTests
         using (var db = services.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext())
         {
             var listing = db.Listings.Single(l => l.Id == ids[0]);
-            Assert.Equal(("Bougie parfumée lavande, cire de soja naturelle", editor.LiveScore, editor.QualityScore),
-                (listing.Title, listing.SeoScore, listing.QualityScore));
+            Assert.Equal(("Bougie parfumée lavande, cire de soja naturelle", "cire de soja, coton", editor.LiveScore, editor.QualityScore),
+                (listing.Title, listing.Materials, listing.SeoScore, listing.QualityScore));
             Assert.Equal(["bougie", "bougie soja", "cadeau fête des mères"],
                 db.ListingTags.Where(t => t.ListingId == ids[0]).Select(t => t.Value).OrderBy(v => v));
             Assert.Equal(["Description:<p>Bougie <strong>lavande</strong><script>x()</script></p>:<p>Bougie <strong>lavande</strong></p>",
-                "Tags:bougie:bougie, bougie soja, cadeau fête des mères", "Titre:Bougie lavande:Bougie parfumée lavande, cire de soja naturelle"],
+                "Matériaux:cire de soja:cire de soja, coton", "Tags:bougie:bougie, bougie soja, cadeau fête des mères", "Titre:Bougie lavande:Bougie parfumée lavande, cire de soja naturelle"],
                 db.ListingVersions.Where(v => v.ListingId == ids[0]).Select(v => v.FieldName + ":" + v.OldValue + ":" + v.NewValue).OrderBy(v => v));
             Assert.Equal(editor.LiveScore, db.SeoAudits.Single(a => a.ListingId == ids[0]).Score);
         }
@@ -61,6 +63,21 @@ public sealed class ListingEditorTests
         Assert.StartsWith("Conseils locaux :", editor.AssistantResponse);
         Click(Button(window, "Annuler"));
         Assert.IsType<ListingsViewModel>(main.CurrentPage);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Description_tool_wraps_the_words_selected_before_the_click()
+    {
+        var (services, window, main, ids) = Open();
+        var editor = await Edit(window, main, () => services.GetRequiredService<AppNavigator>().OpenListingEditor(ids[0]));
+        var description = Named<DescriptionEditor>(window, "DescriptionEditor");
+        var source = description.GetLogicalDescendants().OfType<TextBox>().Single();
+        source.Text = "un cadeau femme";
+        Click(source);
+        (source.SelectionStart, source.SelectionEnd) = (3, 9);
+        Click(description.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "B"));
+        Assert.Equal("un <strong>cadeau</strong> femme", editor.EditDescription);
         window.Close();
     }
 

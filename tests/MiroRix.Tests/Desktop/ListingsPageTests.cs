@@ -174,6 +174,27 @@ public sealed class ListingsPageTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task Custom_period_shows_its_two_dates_and_filters_the_list_by_them()
+    {
+        var services = ProgramHost.Create(db => ProgramHost.AddShop(db,
+            new Listing { Title = "Bougie récente", Currency = "EUR", UpdatedAt = DateTimeOffset.Now.AddDays(-2) },
+            new Listing { Title = "Bougie ancienne", Currency = "EUR", UpdatedAt = DateTimeOffset.Now.AddDays(-60) }));
+        var (window, main) = ProgramHost.Open(services, "Annonces CSV");
+        var page = Assert.IsType<ListingsViewModel>(main.CurrentPage);
+        await Until(() => page.Listings.Count == 2);
+        var pickers = window.GetVisualDescendants().OfType<CalendarDatePicker>().ToList();
+        Assert.DoesNotContain(pickers, p => p.IsEffectivelyVisible);
+
+        page.Period = "Personnalisée";
+        Dispatcher.UIThread.RunJobs();
+        Assert.All(pickers, p => Assert.True(p.IsEffectivelyVisible));
+        pickers[0].SelectedDate = DateTime.Today.AddDays(-70);
+        pickers[1].SelectedDate = DateTime.Today.AddDays(-50);
+        Assert.Equal(["Bougie ancienne"], Titles(page));
+        window.Close();
+    }
+
     private static DataGridRow Row(Window window, string title) =>
         window.GetVisualDescendants().OfType<DataGridRow>().Single(r => r.IsEffectivelyVisible && (r.DataContext as MiroRix.Desktop.Models.ListingRowVm)?.Title == title);
 

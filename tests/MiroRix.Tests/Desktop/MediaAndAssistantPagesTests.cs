@@ -41,6 +41,11 @@ public sealed class MediaAndAssistantPagesTests
             photos.Files.Select(f => (f.Source.Width, f.Source.Height, f.Source.Bytes)));
         var page = window.GetLogicalDescendants().OfType<MediaWorkspaceView>().Single();
         Assert.True(Shows(page, $"{photos.Files[1].Source.DimensionsDisplay} · {photos.Files[1].Source.SizeDisplay}"));
+        var selectAll = page.GetLogicalDescendants().OfType<CheckBox>().First();
+        Click(selectAll);
+        Assert.Equal("0 sélectionné(s) sur 2", photos.SelectionDisplay);
+        Click(selectAll);
+        Assert.Equal("2 sélectionné(s) sur 2", photos.SelectionDisplay);
 
         photos.Format = "JPEG";
         photos.MaxDimension = 640;

@@ -18,12 +18,15 @@ public class DescriptionEditor : DockPanel
     public string? Html { get => GetValue(HtmlProperty); set => SetValue(HtmlProperty, value); }
 
     readonly TextBox _source;
+    (int Start, int End) _selection;
 
     /// <summary>Builds the toolbar and the HTML text box.</summary>
     public DescriptionEditor()
     {
         _source = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 180, MaxHeight = 420, FontFamily = new FontFamily("monospace") };
         _source.Bind(TextBox.TextProperty, new Binding(nameof(Html)) { Source = this, Mode = BindingMode.TwoWay });
+        // Un clic d'outil donne d'abord le focus au panneau, et la zone de texte efface alors sa sélection : on garde la dernière qu'elle avait.
+        _source.PropertyChanged += (_, e) => { if (_source.IsFocused && (e.Property == TextBox.SelectionStartProperty || e.Property == TextBox.SelectionEndProperty)) _selection = (_source.SelectionStart, _source.SelectionEnd); };
         var toolbar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(0, 0, 0, 6) };
         toolbar.Children.Add(Tool("B", "Gras", "<strong>", "</strong>"));
         toolbar.Children.Add(Tool("I", "Italique", "<em>", "</em>"));
@@ -57,11 +60,11 @@ public class DescriptionEditor : DockPanel
     void Wrap(string open, string close)
     {
         var text = _source.Text ?? "";
-        int start = System.Math.Min(_source.SelectionStart, _source.SelectionEnd), end = System.Math.Max(_source.SelectionStart, _source.SelectionEnd);
+        int start = System.Math.Min(_selection.Start, _selection.End), end = System.Math.Max(_selection.Start, _selection.End);
         start = System.Math.Clamp(start, 0, text.Length);
         end = System.Math.Clamp(end, start, text.Length);
         _source.Text = text[..start] + open + text[start..end] + close + text[end..];
-        _source.SelectionStart = _source.SelectionEnd = end + open.Length;
         _source.Focus();
+        _source.SelectionStart = _source.SelectionEnd = end + open.Length;
     }
 }

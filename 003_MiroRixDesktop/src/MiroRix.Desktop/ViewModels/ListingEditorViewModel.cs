@@ -477,7 +477,7 @@ public partial class ListingEditorViewModel : ViewModelBase
         IsBusy = true;
         try
         {
-            await _editService.SaveAsync(_listingId, new MiroRix.Domain.Interfaces.ListingUpdateInput(EditTitle, MiroRix.Application.Content.HtmlDescriptionService.Sanitize(EditDescription), EditPrice, EditQuantity, EditTags.ToList(), Reference), "manuel", FocusKeyword);
+            await _editService.SaveAsync(_listingId, new MiroRix.Domain.Interfaces.ListingUpdateInput(EditTitle, MiroRix.Application.Content.HtmlDescriptionService.Sanitize(EditDescription), EditPrice, EditQuantity, EditTags.ToList(), Reference, Materials), "manuel", FocusKeyword);
             await _settings.SetAsync($"listing:{_listingId}:focus", FocusKeyword ?? "");
             _initialEditState = CaptureEditState();
             RecomputeLiveScore();

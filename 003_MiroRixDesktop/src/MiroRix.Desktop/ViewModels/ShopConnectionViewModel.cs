@@ -56,6 +56,7 @@ public partial class ShopConnectionViewModel : ViewModelBase
         _session = session;
         DeviceCode = "";
         BackendUrl = session.BackendUrl;
+        await _settings.SetAsync("etsy_gateway_url", session.BackendUrl);
         NotifyConnection();
         StatusMessage = $"Appareil associé à « {session.Shop!.Name} ». Les autres appareils restent connectés. Vous pouvez synchroniser.";
     });

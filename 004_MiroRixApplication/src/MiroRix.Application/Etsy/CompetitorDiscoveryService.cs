@@ -75,7 +75,7 @@ public sealed class CompetitorDiscoveryService
         return new CompetitorDiscoveryResult(byShop.Count, byShop.Values.Sum(l => l.Count));
     }
 
-    /// <summary>Focus keyword déduit de chaque annonce de l'utilisateur (fallback titre/premier tag).</summary>
+    /// <summary>Focus keyword enregistré de chaque annonce de l'utilisateur (fallback titre/premier tag).</summary>
     private async Task<List<string>> OwnFocusKeywordsAsync()
     {
         List<Listing> listings = await Listings.GetAllAsync();
@@ -83,7 +83,8 @@ public sealed class CompetitorDiscoveryService
         foreach (Listing listing in listings.Take(MaxOwnListingsScanned))
         {
             List<ListingTag> tags = await Listings.GetTagsAsync(listing.Id);
-            string? chosen = SeoScoringService.ChooseDefaultFocus(listing.Title, tags.Select(t => t.Value));
+            string? chosen = await Settings.GetAsync($"listing:{listing.Id}:focus");
+            if (string.IsNullOrWhiteSpace(chosen)) { chosen = SeoScoringService.ChooseDefaultFocus(listing.Title, tags.Select(t => t.Value)); }
             if (!string.IsNullOrWhiteSpace(chosen)) { keywords.Add(chosen); }
         }
         return keywords.Distinct(StringComparer.OrdinalIgnoreCase).Take(MaxKeywords).ToList();

@@ -9,7 +9,8 @@ public record ListingUpdateInput(
     decimal Price,
     int Quantity,
     List<string> Tags,
-    string? Sku = null);
+    string? Sku = null,
+    string? Materials = null);
 
 public interface IListingRepository
 {

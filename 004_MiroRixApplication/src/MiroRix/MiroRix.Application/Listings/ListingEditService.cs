@@ -93,6 +93,8 @@ public class ListingEditService
                 listing.ExternalReference),
             "Référence" => new ListingUpdateInput(listing.Title, listing.Description, listing.Price, listing.Quantity,
                 tags, valueToRestore),
+            "Matériaux" => new ListingUpdateInput(listing.Title, listing.Description, listing.Price, listing.Quantity,
+                tags, listing.ExternalReference, valueToRestore ?? ""),
             _ => throw new NotSupportedException($"Restauration non supportée pour le champ '{fieldName}'")
         };
 

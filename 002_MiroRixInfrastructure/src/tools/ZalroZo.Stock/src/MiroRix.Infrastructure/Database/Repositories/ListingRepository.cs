@@ -201,12 +201,14 @@ public class ListingRepository : IListingRepository
             input.Price.ToString("0.00", CultureInfo.InvariantCulture));
         TrackField("Stock", listing.Quantity.ToString(), input.Quantity.ToString());
         TrackField("Référence", listing.ExternalReference, input.Sku);
+        if (input.Materials is not null) TrackField("Matériaux", listing.Materials ?? "", input.Materials);
 
         listing.Title = input.Title;
         listing.Description = input.Description;
         listing.Price = input.Price;
         listing.Quantity = input.Quantity;
         listing.ExternalReference = input.Sku;
+        listing.Materials = input.Materials ?? listing.Materials;
         listing.UpdatedAt = DateTimeOffset.UtcNow;
         listing.SyncStatus = SyncStatus.LocalModified;
 
