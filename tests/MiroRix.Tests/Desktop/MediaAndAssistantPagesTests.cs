@@ -88,7 +88,7 @@ public sealed class MediaAndAssistantPagesTests
     }
 
     [AvaloniaFact]
-    public async Task Assistant_page_analyses_the_chosen_listing_locally_and_asks_for_a_key_before_openai()
+    public async Task Assistant_page_analyses_the_chosen_listing_locally_and_takes_the_openai_key_from_settings()
     {
         var tags = new[] { "bougie lavande", "bougie parfumée", "cadeau" };
         var listing = new Listing { Title = "Bougie lavande", Description = "Bougie coulée à la main.", Materials = "cire de soja", Currency = "EUR" };
@@ -119,6 +119,17 @@ public sealed class MediaAndAssistantPagesTests
         await assistant.SendCommand.ExecuteAsync(null);
         Assert.Equal(("Renseignez la clé OpenAI dans Paramètres.", 2), (assistant.Status, assistant.Messages.Count));
         Assert.True(Shows(page, "Clé OpenAI manquante · à configurer dans Paramètres"));
+
+        page.GetLogicalDescendants().OfType<Expander>().Single().IsExpanded = true;
+        Click(Button(page, "Paramètres"));
+        Assert.IsType<SettingsViewModel>(main.CurrentPage);
+        Dispatcher.UIThread.RunJobs();
+        window.GetLogicalDescendants().OfType<TextBox>().Single(b => b.PasswordChar == '•').Text = " sk-session ";
+        main.SelectedItem = main.NavigationItems.Single(n => n.Title == "Assistant IA");
+        Dispatcher.UIThread.RunJobs();
+        assistant = Assert.IsType<AiAssistantViewModel>(main.CurrentPage);
+        assistant.UseAi = true;
+        Assert.True(Shows(window, "Conversation IA · OpenAI"));
         window.Close();
     }
 

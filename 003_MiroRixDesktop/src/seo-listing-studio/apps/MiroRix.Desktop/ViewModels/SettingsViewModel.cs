@@ -28,6 +28,7 @@ public partial class SettingsViewModel : ViewModelBase
     private readonly ILicenseService? _license;
     private readonly Func<LicenseWelcomeViewModel>? _welcomeFactory;
     private readonly TopLevelProvider? _topLevel;
+    private readonly Application.AI.AiSessionSettings? _aiSession;
     private bool _loaded;
     private Application.Updates.AppRelease? _availableRelease;
 
@@ -113,6 +114,13 @@ public partial class SettingsViewModel : ViewModelBase
             UiText.CurrentLanguage == "fr" ? "Ko" : "KB")
         : "—";
 
+    /// <summary>Clé OpenAI de la session : tenue par AiSessionSettings, jamais enregistrée en base ni dans un fichier.</summary>
+    public string OpenAiApiKey
+    {
+        get => _aiSession?.ApiKey ?? "";
+        set { if (_aiSession is not null) _aiSession.ApiKey = value.Trim(); }
+    }
+
     [ObservableProperty]
     private bool _demoMode;
 
@@ -125,7 +133,8 @@ public partial class SettingsViewModel : ViewModelBase
         Func<LicenseWelcomeViewModel>? welcomeFactory = null,
         TopLevelProvider? topLevel = null,
         Application.Updates.IAppUpdateService? updates = null,
-        IAppUpdatePrompt? updatePrompt = null)
+        IAppUpdatePrompt? updatePrompt = null,
+        Application.AI.AiSessionSettings? aiSession = null)
     {
         _settingsRepository = settingsRepository;
         _updates = updates;
@@ -134,6 +143,7 @@ public partial class SettingsViewModel : ViewModelBase
         _license = license;
         _welcomeFactory = welcomeFactory;
         _topLevel = topLevel;
+        _aiSession = aiSession;
         _ = LoadAsync();
     }
 
