@@ -1,9 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using System.Text.RegularExpressions;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using MiroRix.Desktop.Localization;
+using MiroRix.Desktop.Models;
 using MiroRix.Desktop.ViewModels;
 using MiroRix.Desktop.Views;
 using MiroRix.Domain.Entities;
@@ -90,6 +92,37 @@ public sealed class ShellTests
 
         Click(Button(window, "Quitter"));
         Assert.True(closed);
+    }
+
+    // What the first commit shows without UiText stays as written: the feedback library's button, texts written in the
+    // views, raw values of the lists.
+    private static readonly string[] ShownAsWritten = ["Votre avis", "Tout", "WebP", "Français", "Aucune boutique autorisée",
+        "Associer cet appareil", "Associer cet appareil sans nouvelle autorisation Etsy", "Code affiché sur votre appareil déjà connecté",
+        "Recette nette : 0.00 € · Coûts saisis : 0.00 € · Résultat : 0.00 €"];
+
+    [AvaloniaFact]
+    public void Every_text_the_pages_show_through_UiText_has_its_entry_in_the_six_catalogs()
+    {
+        var french = UiText.GetCatalog("fr");
+        Assert.All(UiText.Languages, l => Assert.Equal(french.Keys.Order(), UiText.GetCatalog(l.Code).Keys.Order()));
+
+        var (window, vm) = ProgramHost.Open(ProgramHost.Create());
+        var navigation = window.GetVisualDescendants().OfType<ListBox>().Single();
+        var missing = new HashSet<string>();
+        foreach (var entry in vm.NavigationItems.Where(n => n.IsSelectable))
+        {
+            navigation.SelectedItem = entry;
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            // The training catalogue's listings and the dates are data, not interface.
+            missing.UnionWith(window.GetVisualDescendants().OfType<TextBlock>()
+                .Where(t => t.IsEffectivelyVisible && t.DataContext is not ListingRowVm && t.FindAncestorOfType<Calendar>() is null)
+                .Select(t => t.Text ?? "")
+                .Where(t => Regex.IsMatch(t, "[A-Za-zÀ-ÿ]{3}") && !t.Contains("://") && !t.StartsWith('/') && t != DateTime.Now.ToString("D") && !ShownAsWritten.Contains(t))
+                .Where(t => !french.Values.Contains(t) && UiText.Languages.All(l => UiText.Translate(t, l.Code) == t)));
+        }
+        Assert.Empty(missing);
+        window.Close();
     }
 
     [Fact]
