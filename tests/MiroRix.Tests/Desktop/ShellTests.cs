@@ -96,7 +96,7 @@ public sealed class ShellTests
 
     // What the first commit shows without UiText stays as written: the feedback library's button, texts written in the
     // views, raw values of the lists.
-    private static readonly string[] ShownAsWritten = ["Votre avis", "Tout", "WebP", "Français", "Aucune boutique autorisée",
+    private static readonly string[] ShownAsWritten = ["Votre avis", "Tout", "WebP", "Français",
         "Associer cet appareil", "Associer cet appareil sans nouvelle autorisation Etsy", "Code affiché sur votre appareil déjà connecté",
         "Recette nette : 0.00 € · Coûts saisis : 0.00 € · Résultat : 0.00 €"];
 
