@@ -61,6 +61,7 @@ public sealed class ListingEditorTests
 
         Click(Button(window, "Suggérer des corrections"));
         Assert.StartsWith("Conseils locaux :", editor.AssistantResponse);
+        Assert.True(Shows(window, "Utilisation des 13 emplacements (3/13)"));
         Click(Button(window, "Annuler"));
         Assert.IsType<ListingsViewModel>(main.CurrentPage);
         window.Close();
@@ -78,6 +79,21 @@ public sealed class ListingEditorTests
         (source.SelectionStart, source.SelectionEnd) = (3, 9);
         Click(description.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "B"));
         Assert.Equal("un <strong>cadeau</strong> femme", editor.EditDescription);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task List_tool_makes_one_item_of_each_selected_line()
+    {
+        var (services, window, main, ids) = Open();
+        var editor = await Edit(window, main, () => services.GetRequiredService<AppNavigator>().OpenListingEditor(ids[0]));
+        var description = Named<DescriptionEditor>(window, "DescriptionEditor");
+        var source = description.GetLogicalDescendants().OfType<TextBox>().Single();
+        source.Text = "Perles de verre 6 mm\n\nFil élastique solide";
+        Click(source);
+        (source.SelectionStart, source.SelectionEnd) = (0, source.Text.Length);
+        Click(description.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "•"));
+        Assert.Equal("<ul>\n<li>Perles de verre 6 mm</li>\n<li>Fil élastique solide</li>\n</ul>", editor.EditDescription);
         window.Close();
     }
 

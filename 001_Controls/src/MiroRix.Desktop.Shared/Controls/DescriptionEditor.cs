@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -63,8 +64,11 @@ public class DescriptionEditor : DockPanel
         int start = System.Math.Min(_selection.Start, _selection.End), end = System.Math.Max(_selection.Start, _selection.End);
         start = System.Math.Clamp(start, 0, text.Length);
         end = System.Math.Clamp(end, start, text.Length);
-        _source.Text = text[..start] + open + text[start..end] + close + text[end..];
+        var selected = text[start..end];
+        // Outils de liste : chaque ligne non vide de la sélection devient son propre élément <li>.
+        if (open.EndsWith("<li>")) selected = string.Join("</li>\n<li>", selected.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0));
+        _source.Text = text[..start] + open + selected + close + text[end..];
         _source.Focus();
-        _source.SelectionStart = _source.SelectionEnd = end + open.Length;
+        _source.SelectionStart = _source.SelectionEnd = start + open.Length + selected.Length;
     }
 }

@@ -30,6 +30,7 @@ public static class ScoreRuleMapping
              .Select(r => new SeoSuggestionVm
              {
                  Category = r.RuleId,
+                 Title    = r.Label,
                  Message  = r.Advice,
                  Severity = r.Status == RuleStatus.Blocking ? "error" : "warning"
              });

@@ -37,7 +37,7 @@ public partial class ListingEditorView : UserControl
                 Foreground = Brushes.Black,
                 FontSize = 11
             };
-            titleText.Bind(TextBlock.TextProperty, new Binding("Category") { Converter = UiTextConverter.Instance });
+            titleText.Bind(TextBlock.TextProperty, new Binding("Title") { Converter = UiTextConverter.Instance });
             stackPanel.Children.Add(titleText);
 
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
