@@ -55,6 +55,7 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
             if (!tracked || levelNodes.Length == 0)
             {
                 rows.Add(new ShopifyInventoryRow(productId, productTitle, variantId, variantTitle, sku, tracked, null, null, null, null, null, null, rowHasMore, inventoryItemId));
+                continue;
             }
             foreach (var level in levelNodes)
             {
