@@ -65,6 +65,16 @@ public sealed class SocialStudioModuleTests : IAsyncLifetime
         var mug = await _module.Catalog.GetAsync(page.Items[1].ProductId);
         Assert.Equal(("etsy:0", "Mug en céramique", 18m), (mug.ShopKey, mug.Title, mug.Price));
         Assert.Equal(["https://img.test/mug-1.jpg", "https://img.test/mug-2.png"], mug.Images.Select(i => i.Url));
+
+        // Another shop made active while the module runs: the key follows it.
+        Assert.Equal("etsy:0", _module.Catalog.ShopKey);
+        using (var db = _database.Create())
+        {
+            db.Shops.Single().IsActive = false;
+            db.Shops.Add(new Shop { EtsyShopId = 42, ShopName = "Atelier 2" });
+            db.SaveChanges();
+        }
+        Assert.Equal("etsy:42", _module.Catalog.ShopKey);
     }
 
     [Fact]

@@ -12,7 +12,6 @@ namespace MiroRix.Infrastructure.Social.Catalog;
 public sealed class EtsyCatalogSource : IProductCatalogSource
 {
     private readonly Func<AppDbContext> _contextFactory;
-    private string? _cachedShopKey;
 
     public EtsyCatalogSource(Func<AppDbContext> contextFactory) => _contextFactory = contextFactory;
 
@@ -20,11 +19,9 @@ public sealed class EtsyCatalogSource : IProductCatalogSource
     {
         get
         {
-            if (_cachedShopKey is not null) return _cachedShopKey;
             using var db = _contextFactory();
             var shop = db.Shops.AsNoTracking().FirstOrDefault(s => s.IsActive);
             var key = shop is null ? "etsy" : $"etsy:{shop.EtsyShopId}";
-            if (shop is not null) _cachedShopKey = key;
             return key;
         }
     }
