@@ -235,11 +235,18 @@ public sealed class SocialAccountDiscovery : ISocialAccountDiscovery
         var user = await GetAsync(Url(SocialNetwork.Pinterest, "user_account"), token, ct);
         var username = Str(user, "username") ?? "pinterest";
 
-        var boardsRoot = await GetAsync(Url(SocialNetwork.Pinterest, "boards"), token, ct);
-        var boards = Items(boardsRoot)
-            .Select(b => new DiscoveredBoard(Str(b, "id") ?? "", Str(b, "name") ?? ""))
-            .Where(b => b.Id.Length > 0)
-            .ToList();
+        var boards = new List<DiscoveredBoard>();
+        string? bookmark = null;
+        do
+        {
+            var boardsRoot = await GetAsync(Url(SocialNetwork.Pinterest,
+                bookmark is null ? "boards" : "boards?bookmark=" + Uri.EscapeDataString(bookmark)), token, ct);
+            boards.AddRange(Items(boardsRoot)
+                .Select(b => new DiscoveredBoard(Str(b, "id") ?? "", Str(b, "name") ?? ""))
+                .Where(b => b.Id.Length > 0));
+            bookmark = Str(boardsRoot, "bookmark");
+        }
+        while (!string.IsNullOrEmpty(bookmark));
 
         return
         [
