@@ -24,9 +24,22 @@ public class App : Avalonia.Application
         {
             _rootScope = Program.Services.CreateScope();
             desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            _ = BootstrapAsync(desktop);
+            _ = RunBootstrapAsync(desktop);
         }
         base.OnFrameworkInitializationCompleted();
+    }
+
+    private async Task RunBootstrapAsync(IClassicDesktopStyleApplicationLifetime desktop)
+    {
+        try
+        {
+            await BootstrapAsync(desktop);
+        }
+        catch (Exception exception)
+        {
+            Log.Fatal(exception, "Échec du démarrage de l'application");
+            desktop.Shutdown(1);
+        }
     }
 
     private async Task BootstrapAsync(IClassicDesktopStyleApplicationLifetime desktop)
