@@ -166,8 +166,17 @@ public partial class ListingMediaGallery : UserControl
         {
             save.IsEnabled = false;
             cancel.IsEnabled = false;
-            await gallery.UpdateAltTextAsync(item, textBox.Text ?? "");
-            window.Close();
+            try
+            {
+                await gallery.UpdateAltTextAsync(item, textBox.Text ?? "");
+                window.Close();
+            }
+            catch
+            {
+                gallery.StatusMessage = "Impossible d’enregistrer le texte alternatif. Réessayez.";
+                save.IsEnabled = true;
+                cancel.IsEnabled = true;
+            }
         };
         await window.ShowDialog(owner);
     }
