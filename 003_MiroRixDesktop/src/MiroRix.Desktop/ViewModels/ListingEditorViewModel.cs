@@ -484,6 +484,10 @@ public partial class ListingEditorViewModel : ViewModelBase
             await LoadHistoryAsync();
             StatusMessage = "Annonce enregistrée. Vous pouvez continuer à la modifier.";
         }
+        catch
+        {
+            StatusMessage = "L'enregistrement de l'annonce n'a pas abouti. Vos modifications restent dans l'éditeur.";
+        }
         finally
         {
             IsBusy = false;
