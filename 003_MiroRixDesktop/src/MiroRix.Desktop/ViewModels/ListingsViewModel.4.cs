@@ -11,10 +11,13 @@ namespace MiroRix.Desktop.ViewModels;
 
 public partial class ListingsViewModel : ViewModelBase
 {
+    private int _detailLoadVersion;
+
     private async Task LoadDetailAsync(int listingId)
     {
+        var version = ++_detailLoadVersion;
         var listing = await _listingRepository.GetByIdAsync(listingId);
-        if (listing is null)
+        if (listing is null || version != _detailLoadVersion)
         {
             return;
         }
@@ -26,8 +29,9 @@ public partial class ListingsViewModel : ViewModelBase
         EditReference = listing.ExternalReference;
         LastUpdatedDisplay = $"Mis à jour le {listing.UpdatedAt.LocalDateTime:dd/MM/yyyy à HH:mm}";
 
-        EditTags.Clear();
         var tags = await _listingRepository.GetTagsAsync(listingId);
+        if (version != _detailLoadVersion) return;
+        EditTags.Clear();
         foreach (var t in from t in tags select t.Value)
         {
             EditTags.Add(t);
@@ -36,14 +40,17 @@ public partial class ListingsViewModel : ViewModelBase
         // Restaure l'expression principale enregistrée pour cette fiche ; sinon
         // le choix intelligent titre → tags. Le champ ne crée jamais de tag.
         var focus = _settings is null ? null : await _settings.GetAsync($"listing:{listingId}:focus");
+        if (version != _detailLoadVersion) return;
         var trimmedFocus = (from t in EditTags where t.Equals(focus, StringComparison.OrdinalIgnoreCase) select t)
             .FirstOrDefault();
         DetailFocusKeyword = trimmedFocus ?? SeoScoringService.ChooseDefaultFocus(listing.Title, EditTags);
 
         var images = await _listingRepository.GetImagesAsync(listingId);
+        if (version != _detailLoadVersion) return;
         EditImageUrl = (from i in images select i).FirstOrDefault()?.Url;
 
         var mediaAudit = await ListingMediaAuditService.LoadAsync(_settings, listingId);
+        if (version != _detailLoadVersion) return;
         MediaGallery = ListingMediaGalleryVm.Build(images, mediaAudit, allowDeletion: false, IsDemoMode);
 
         // Scores SEO / Qualité, distincts et explicites.
@@ -76,6 +83,7 @@ public partial class ListingsViewModel : ViewModelBase
     private async Task LoadHistoryAsync(int listingId)
     {
         var versions = await _versionRepository.GetForListingAsync(listingId);
+        if (SelectedRow?.Id != listingId) return;
         var title = SelectedRow?.Title ?? string.Empty;
         VersionHistory.Clear();
         foreach (var v in versions)
