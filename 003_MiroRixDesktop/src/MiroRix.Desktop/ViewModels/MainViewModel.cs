@@ -133,6 +133,7 @@ public partial class MainViewModel : ViewModelBase
             {
                 if (page == "stock-faible")
                 {
+                    SelectedItem = null;
                     SelectedItem = NavigationItems.First(n => n.Title == (IsEtsyConnected ? "Annonces Etsy" : "Annonces CSV"));
                     if (CurrentPage is ListingsViewModel) ((ListingsViewModel)CurrentPage).ShowLowStockCommand.Execute(null);
                 }
@@ -145,6 +146,7 @@ public partial class MainViewModel : ViewModelBase
             filter =>
             {
                 // Ouvre la liste des annonces filtrée sur le point à surveiller choisi.
+                SelectedItem = null;
                 SelectedItem = NavigationItems.First(n => n.Title == (IsEtsyConnected ? "Annonces Etsy" : "Annonces CSV"));
                 if (CurrentPage is ListingsViewModel listingsVm) listingsVm.ShowAttentionCommand.Execute(filter);
             });
