@@ -70,7 +70,7 @@ public partial class ListingsView : UserControl
         if (PresentationHotkeys.IsCaptureHotkeyHeld())
             return;
 
-        if (DataContext is ListingsViewModel vm && vm.CurrentPage < vm.TotalPages && vm.NextPageCommand.CanExecute(null))
+        if (e.Key == Key.Right && DataContext is ListingsViewModel vm && vm.CurrentPage < vm.TotalPages && vm.NextPageCommand.CanExecute(null))
         {
             vm.NextPageCommand.Execute(null);
             e.Handled = true;
