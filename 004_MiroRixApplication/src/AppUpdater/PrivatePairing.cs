@@ -57,6 +57,6 @@ public sealed class SharedConnectionClient
     {
         if (!IsShared(token)) return;
         try { await Request("api/connections/session", null, token, ct, HttpMethod.Delete); }
-        catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or OperationCanceledException) { }
+        catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or OperationCanceledException or JsonException) { }
     }
 }
