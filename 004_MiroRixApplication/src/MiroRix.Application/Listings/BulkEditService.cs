@@ -149,7 +149,7 @@ public class BulkEditService
             {
                 var find = action.TextValue ?? "";
                 var replace = action.TextValue2 ?? "";
-                var newTitle = title.Replace(find, replace);
+                var newTitle = find.Length == 0 ? title : title.Replace(find, replace);
                 return ("Titre", title, newTitle);
             }
             case BulkActionType.PriceChangePercent:
