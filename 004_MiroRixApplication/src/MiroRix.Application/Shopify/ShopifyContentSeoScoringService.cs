@@ -45,17 +45,17 @@ public static class ShopifyContentSeoScoringService
     public static ShopifyScoreResult Evaluate(string? resource, string? title, string? seoTitle, string? seoDescription, string? plainBody)
     {
         string subject = Subject(resource);
-        string seoTitleText = string.IsNullOrWhiteSpace(seoTitle) ? title!.Trim() : seoTitle!.Trim();
+        string seoTitleText = string.IsNullOrWhiteSpace(seoTitle) ? (title ?? "").Trim() : seoTitle!.Trim();
         int titleLength = seoTitleText.Length;
         string titleSource = string.IsNullOrWhiteSpace(seoTitle) ? "Titre de " + subject + " utilisé automatiquement"
-            : string.Equals(seoTitleText, title!.Trim(), StringComparison.OrdinalIgnoreCase) ? "Identique au titre de " + subject
+            : string.Equals(seoTitleText, title?.Trim(), StringComparison.OrdinalIgnoreCase) ? "Identique au titre de " + subject
             : "Titre SEO personnalisé";
         int descLength = seoDescription?.Length ?? 0;
 
         var checks = new List<ShopifyScoreCheck>
         {
             new("TITLE", "Titre de " + subject + " renseigné", !string.IsNullOrWhiteSpace(title), "Le titre de " + subject + " sert de repli pour la balise <title> si aucun titre SEO n'est défini.",
-                title!.Length + " caractères"),
+                (title?.Length ?? 0) + " caractères"),
             new("SEO_TITLE", $"Titre affiché dans les résultats entre {SeoTitleMin} et {SeoTitleMax} caractères",
                 titleLength is >= SeoTitleMin and <= SeoTitleMax, "Si le champ SEO est vide, Shopify reprend le titre de " + subject + " et ajoute le nom de la boutique selon le thème. Un titre différent n'est utile que s'il décrit mieux le contenu ou cible une expression pertinente.", $"{titleLength}/{SeoTitleMax} caractères · {titleSource}"),
             new("SEO_DESCRIPTION", $"Méta description entre {SeoDescriptionMin} et {SeoDescriptionMax} caractères",
