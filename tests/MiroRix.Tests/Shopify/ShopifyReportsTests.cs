@@ -110,5 +110,11 @@ public sealed class ShopifyReportsTests
         Assert.Equal(["id2→id1 grès", "id4→id2 émaillé"], result.Suggestions.Select(s => $"{s.SourceId}→{s.TargetId} {string.Join(' ', s.SharedTerms)}"));
         Assert.Equal("<p><a href=\"https://atelier.example/products/fiche-1\">Fiche 1</a></p>", result.Suggestions[0].HtmlPreview);
         Assert.Throws<ArgumentException>(() => ShopifyInternalLinkAnalyzer.Analyze([], new Uri("http://atelier.example/")));
+
+        // An accented handle is found from the link that points to it.
+        var accented = ShopifyInternalLinkAnalyzer.Analyze(
+            [Page(1, "product", "<a href=\"/products/bol-émaillé\">bol</a>"), new("id2", "Bol émaillé", "product", "bol-émaillé", "", [], true)],
+            new Uri("https://atelier.example/"));
+        Assert.Equal((1, 0), (accented.Nodes[1].IncomingCount, accented.UnresolvedPaths.Count));
     }
 }

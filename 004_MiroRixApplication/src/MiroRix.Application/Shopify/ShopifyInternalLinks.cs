@@ -19,7 +19,7 @@ public static class ShopifyInternalLinkAnalyzer
             .GroupBy(item => item.Id, StringComparer.Ordinal)
             .Select(group => group.First())
             .ToArray();
-        var nodesByPath = nodes.ToDictionary(item => CanonicalPath(item.EntityType, item.Handle), StringComparer.OrdinalIgnoreCase);
+        var nodesByPath = nodes.ToDictionary(item => Uri.UnescapeDataString(CanonicalPath(item.EntityType, item.Handle)), StringComparer.OrdinalIgnoreCase);
         var edges = new List<InternalLinkEdge>();
         var unresolved = new List<InternalLinkUnresolvedPath>();
         var parser = new HtmlParser();
