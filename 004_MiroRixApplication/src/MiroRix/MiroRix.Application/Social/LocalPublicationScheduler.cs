@@ -43,6 +43,7 @@ public sealed class LocalPublicationScheduler : IPublicationScheduler
 
         var assetsByPath = new Dictionary<string, SocialMediaAsset>(StringComparer.OrdinalIgnoreCase);
         var jobsToEnqueue = new List<SocialScheduleJob>();
+        var targetsToPublish = new List<(PublicationTargetRequest Request, SocialPublicationTarget Target)>();
 
         foreach (var targetRequest in request.Targets)
         {
@@ -73,7 +74,7 @@ public sealed class LocalPublicationScheduler : IPublicationScheduler
 
             if (request.PublishNow)
             {
-                await PublishTargetNowAsync(targetRequest, target, ct);
+                targetsToPublish.Add((targetRequest, target));
             }
             else if (targetRequest.ScheduledAtUtc is { } dueAt)
             {
@@ -89,6 +90,17 @@ public sealed class LocalPublicationScheduler : IPublicationScheduler
         }
 
         await _publications.AddAsync(publication, ct);
+        foreach (var (pendingRequest, pendingTarget) in targetsToPublish)
+        {
+            try
+            {
+                await PublishTargetNowAsync(pendingRequest, pendingTarget, ct);
+            }
+            finally
+            {
+                await _publications.UpdateAsync(publication, CancellationToken.None);
+            }
+        }
         foreach (var job in jobsToEnqueue)
             await _jobs.EnqueueAsync(job, ct);
 
