@@ -48,11 +48,12 @@ public sealed class FeedbackCoreTests
     [Fact]
     public void Redactor_masks_emails_bearer_tokens_and_key_value_secrets()
     {
-        var text = LogRedactor.Redact("user=anne@exemple.fr sent Bearer abc.DEF-123 with api_key=sk_live_42 ok");
+        var text = LogRedactor.Redact("user=anne@exemple.fr sent Bearer abc.DEF-123 with api_key=sk_live_42 password=\"ouvre sésame\" ok");
 
         Assert.DoesNotContain("anne@exemple.fr", text);
         Assert.DoesNotContain("abc.DEF-123", text);
         Assert.DoesNotContain("sk_live_42", text);
+        Assert.DoesNotContain("sésame", text);
         Assert.Contains("ok", text);
         Assert.Contains("[expurgé]", text);
     }

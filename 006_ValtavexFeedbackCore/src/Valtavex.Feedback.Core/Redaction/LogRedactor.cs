@@ -61,7 +61,7 @@ public static partial class LogRedactor
     [GeneratedRegex(@"(?im)(Cookie|Set-Cookie)\s*:\s*.*$")]
     private static partial Regex CookieHeader();
 
-    [GeneratedRegex(@"(?i)\b(api[_-]?key|access[_-]?token|refresh[_-]?token|client[_-]?secret|secret|password|pwd|token)\b\s*[:=]\s*[^\s,;""']+")]
+    [GeneratedRegex(@"(?i)\b(api[_-]?key|access[_-]?token|refresh[_-]?token|client[_-]?secret|secret|password|pwd|token)\b\s*[:=]\s*(?:""[^""\r\n]*""|'[^'\r\n]*'|[^\s,;""']+)")]
     private static partial Regex KeyValueSecret();
 
     [GeneratedRegex(@"(?i)""(api[_-]?key|access[_-]?token|refresh[_-]?token|client[_-]?secret|secret|password|token)""\s*:\s*""[^""]*""")]
