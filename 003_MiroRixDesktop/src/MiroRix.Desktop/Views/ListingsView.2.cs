@@ -11,9 +11,9 @@ namespace MiroRix.Desktop.Views
 {
     public partial class ListingsView : UserControl
     {
-        private partial class XamlClosure_12
+        private partial class ListingTemplates
         {
-            public static object? Build_21(IServiceProvider sp)
+            public static object? ChecklistItem(IServiceProvider sp)
             {
                 var topLevelGrid = new Grid
                 {
@@ -115,7 +115,7 @@ namespace MiroRix.Desktop.Views
                 return topLevelGrid;
             }
 
-            public static object? Build_22(IServiceProvider sp)
+            public static object? IndicatorItem(IServiceProvider sp)
             {
                 var checklistItemBorder = new Border
                 {

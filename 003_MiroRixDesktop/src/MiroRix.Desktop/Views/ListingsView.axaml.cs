@@ -42,16 +42,16 @@ public partial class ListingsView : UserControl
         foreach (var column in ListingsGrid.Columns)
             column.HeaderTemplate = CreateUiTextHeaderTemplate();
         ListingsGrid.Columns[0].HeaderTemplate = CreateSelectAllHeaderTemplate();
-        IDataTemplate[] cells = [CreateRowSelectionTemplate(), CreateThumbnailTemplate(), Closure(XamlClosure_12.Build_12),
-            Closure(XamlClosure_12.Build_13), Closure(XamlClosure_12.Build_14), Closure(XamlClosure_12.Build_15)];
+        IDataTemplate[] cells = [CreateRowSelectionTemplate(), CreateThumbnailTemplate(), Closure(ListingTemplates.StockBadges),
+            Closure(ListingTemplates.SeoScoreBadges), Closure(ListingTemplates.QualityScoreBadges), Closure(ListingTemplates.CardActions)];
         var templateColumns = ListingsGrid.Columns.OfType<DataGridTemplateColumn>().ToList();
         for (var i = 0; i < cells.Length; i++)
             templateColumns[i].CellTemplate = cells[i];
 
-        ColumnsCarousel.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_12.Build_16(context));
+        ColumnsCarousel.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ListingTemplates.CardsPanel(context));
         ColumnsCarousel.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildListingCard());
-        SeoChecklistList.ItemTemplate = QualityChecklistList.ItemTemplate = Closure(XamlClosure_12.Build_21);
-        SeoIndicatorList.ItemTemplate = QualityIndicatorList.ItemTemplate = Closure(XamlClosure_12.Build_22);
+        SeoChecklistList.ItemTemplate = QualityChecklistList.ItemTemplate = Closure(ListingTemplates.ChecklistItem);
+        SeoIndicatorList.ItemTemplate = QualityIndicatorList.ItemTemplate = Closure(ListingTemplates.IndicatorItem);
         TagList.ItemTemplate = CreateTagTemplate();
         StatusBox.ItemTemplate = StockBox.ItemTemplate = SortBox.ItemTemplate = PeriodBox.ItemTemplate = CreateUiTextHeaderTemplate();
         SectionBox.ItemTemplate = CreateSectionHeaderTemplate();

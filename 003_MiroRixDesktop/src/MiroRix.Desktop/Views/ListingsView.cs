@@ -6,9 +6,9 @@ namespace MiroRix.Desktop.Views
     /// </summary>
     public partial class ListingsView : global::Avalonia.Controls.UserControl
     {
-        private partial class XamlClosure_12
+        private partial class ListingTemplates
         {
-            public static global::System.Object Build_12(global::System.IServiceProvider param)
+            public static global::System.Object StockBadges(global::System.IServiceProvider param)
             {
                 global::Avalonia.Controls.StackPanel __root = new global::Avalonia.Controls.StackPanel();
                 __root.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
@@ -17,7 +17,7 @@ namespace MiroRix.Desktop.Views
                 __root.Children.Add(CreateBadge(param, "DangerBgBrush", "ShowStockBadgeOut", new global::MiroRix.Desktop.Localization.LocExtension("m45ab2e3f28dc2a99").ProvideValue(param)));
                 return __root;
             }
-            public static global::System.Object Build_13(global::System.IServiceProvider param)
+            public static global::System.Object SeoScoreBadges(global::System.IServiceProvider param)
             {
                 global::Avalonia.Controls.StackPanel __root = new global::Avalonia.Controls.StackPanel();
                 __root.Orientation = global::Avalonia.Layout.Orientation.Horizontal;

@@ -401,7 +401,7 @@ public partial class OrdersView : UserControl
     private static Panel? BuildOrdersItemsPanel() => WrapItemsPanel.Build();
 
     // The card template builds against the view as its root object (its buttons open the details and shipment dialogs).
-    private Control BuildOrderRow(OrderRowVm row) => (Control)XamlClosure_16.Build_2(new CardTemplateContext(this));
+    private Control BuildOrderRow(OrderRowVm row) => (Control)OrderTemplates.OrderCard(new CardTemplateContext(this));
 
     private static IBrush Brush(uint argb) => new ImmutableSolidColorBrush(argb);
 

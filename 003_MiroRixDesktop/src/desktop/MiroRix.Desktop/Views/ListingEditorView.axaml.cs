@@ -12,14 +12,14 @@ namespace MiroRix.Desktop.Views
 {
     public partial class ListingEditorView : UserControl
     {
-        private partial class XamlClosure_11
+        private partial class EditorTemplates
         {
-            public static object Build_1(IServiceProvider serviceProvider)
+            public static object TagPanel(IServiceProvider serviceProvider)
             {
                 return new WrapPanel();
             }
 
-            public static object Build_2(IServiceProvider serviceProvider)
+            public static object TagChip(IServiceProvider serviceProvider)
             {
                 var border = new Border
                 {

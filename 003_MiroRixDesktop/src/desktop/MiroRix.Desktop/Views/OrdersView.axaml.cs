@@ -14,9 +14,9 @@ namespace MiroRix.Desktop.Views;
 
 public partial class OrdersView : UserControl
 {
-    private partial class XamlClosure_16
+    private partial class OrderTemplates
     {
-        public static object Build_2(IServiceProvider serviceProvider)
+        public static object OrderCard(IServiceProvider serviceProvider)
         {
             var view = (OrdersView)((IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!).RootObject;
 

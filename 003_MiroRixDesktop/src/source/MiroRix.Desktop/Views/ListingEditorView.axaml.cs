@@ -18,9 +18,9 @@ public partial class ListingEditorView : UserControl
     public ListingEditorView()
     {
         InitializeComponent();
-        TagList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_11.Build_1(null!));
-        TagList.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)XamlClosure_11.Build_2(null!));
-        SuggestionList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control?)XamlClosure_11.Build_9(null!));
+        TagList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)EditorTemplates.TagPanel(null!));
+        TagList.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)EditorTemplates.TagChip(null!));
+        SuggestionList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control?)EditorTemplates.SuggestionCard(null!));
 
         DataContextChanged += (_, _) => ConnectHighlights();
         AttachedToVisualTree += (_, _) => ConnectHighlights();

@@ -14,9 +14,9 @@ namespace MiroRix.Desktop.Views;
 
 public partial class ListingEditorView : UserControl
 {
-    private partial class XamlClosure_11
+    private partial class EditorTemplates
     {
-        public static object? Build_9(global::System.IServiceProvider _)
+        public static object? SuggestionCard(global::System.IServiceProvider _)
         {
             var border = new Border
             {

@@ -16,9 +16,9 @@ namespace MiroRix.Desktop.Views
     public partial class ListingsView : 
         global::Avalonia.Controls.UserControl
     {
-        private partial class XamlClosure_12
+        private partial class ListingTemplates
         {
-            public static object Build_14(IServiceProvider prov)
+            public static object QualityScoreBadges(IServiceProvider prov)
             {
                 var pctx = prov;
                 var root = new StackPanel

@@ -10,9 +10,9 @@ namespace MiroRix.Desktop.Views
 {
     public partial class ListingsView : UserControl
     {
-        private partial class XamlClosure_12
+        private partial class ListingTemplates
         {
-            public static object Build_15(IServiceProvider serviceProvider)
+            public static object CardActions(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel
                 {
@@ -59,7 +59,7 @@ namespace MiroRix.Desktop.Views
                 return panel;
             }
 
-            public static object Build_16(IServiceProvider serviceProvider)
+            public static object CardsPanel(IServiceProvider serviceProvider)
             {
                 var panel = new WrapPanel();
                 panel.SetValue(WrapPanel.ItemWidthProperty, 180d, BindingPriority.Template);
