@@ -10,23 +10,23 @@ namespace MiroRix.Desktop.Views
         {
             public static global::System.Object StockBadges(global::System.IServiceProvider param)
             {
-                global::Avalonia.Controls.StackPanel __root = new global::Avalonia.Controls.StackPanel();
-                __root.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
-                __root.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
-                __root.Children.Add(CreateBadge(param, "ListingSuccessBadgeBrush", "ShowStockBadgeOk", new global::MiroRix.Desktop.Localization.LocExtension("mbac44c6502ca0381").ProvideValue(param)));
-                __root.Children.Add(CreateBadge(param, "DangerBgBrush", "ShowStockBadgeOut", new global::MiroRix.Desktop.Localization.LocExtension("m45ab2e3f28dc2a99").ProvideValue(param)));
-                return __root;
+                global::Avalonia.Controls.StackPanel badges = new global::Avalonia.Controls.StackPanel();
+                badges.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
+                badges.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
+                badges.Children.Add(CreateBadge(param, "ListingSuccessBadgeBrush", "ShowStockBadgeOk", new global::MiroRix.Desktop.Localization.LocExtension("mbac44c6502ca0381").ProvideValue(param)));
+                badges.Children.Add(CreateBadge(param, "DangerBgBrush", "ShowStockBadgeOut", new global::MiroRix.Desktop.Localization.LocExtension("m45ab2e3f28dc2a99").ProvideValue(param)));
+                return badges;
             }
             public static global::System.Object SeoScoreBadges(global::System.IServiceProvider param)
             {
-                global::Avalonia.Controls.StackPanel __root = new global::Avalonia.Controls.StackPanel();
-                __root.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
-                __root.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
-                ApplyValue(__root, global::Avalonia.Controls.ToolTip.TipProperty, new global::MiroRix.Desktop.Localization.LocExtension("m89213f8698f248bd").ProvideValue(param));
-                __root.Children.Add(CreateBadge(param, "ListingSuccessBadgeBrush", "IsScoreGood", new global::Avalonia.Data.Binding("ScoreDisplay")));
-                __root.Children.Add(CreateBadge(param, "WarningBgBrush", "IsScoreWarning", new global::Avalonia.Data.Binding("ScoreDisplay")));
-                __root.Children.Add(CreateBadge(param, "DangerBgBrush", "IsScoreBad", new global::Avalonia.Data.Binding("ScoreDisplay")));
-                return __root;
+                global::Avalonia.Controls.StackPanel badges = new global::Avalonia.Controls.StackPanel();
+                badges.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
+                badges.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
+                ApplyValue(badges, global::Avalonia.Controls.ToolTip.TipProperty, new global::MiroRix.Desktop.Localization.LocExtension("m89213f8698f248bd").ProvideValue(param));
+                badges.Children.Add(CreateBadge(param, "ListingSuccessBadgeBrush", "IsScoreGood", new global::Avalonia.Data.Binding("ScoreDisplay")));
+                badges.Children.Add(CreateBadge(param, "WarningBgBrush", "IsScoreWarning", new global::Avalonia.Data.Binding("ScoreDisplay")));
+                badges.Children.Add(CreateBadge(param, "DangerBgBrush", "IsScoreBad", new global::Avalonia.Data.Binding("ScoreDisplay")));
+                return badges;
             }
             private static global::Avalonia.Controls.Border CreateBadge(global::System.IServiceProvider param, global::System.String brushKey, global::System.String visibilityPath, global::System.Object text)
             {
@@ -37,7 +37,7 @@ namespace MiroRix.Desktop.Views
                 global::Avalonia.Controls.TextBlock label = new global::Avalonia.Controls.TextBlock();
                 badge.Child = label;
                 ApplyValue(label, global::Avalonia.Controls.TextBlock.TextProperty, text);
-                label.Foreground = new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(4278190080);
+                label.Foreground = global::Avalonia.Media.Brushes.Black;
                 return badge;
             }
             private static void ApplyValue(global::Avalonia.AvaloniaObject target, global::Avalonia.AvaloniaProperty property, global::System.Object value)

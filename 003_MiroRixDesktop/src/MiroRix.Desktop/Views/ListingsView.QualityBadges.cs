@@ -9,7 +9,6 @@ namespace MiroRix.Desktop.Views
     using global::Avalonia.Data;
     using global::Avalonia.Layout;
     using global::Avalonia.Media;
-    using global::Avalonia.Media.Immutable;
     using global::Avalonia.Markup.Xaml.MarkupExtensions;
     using MiroRix.Desktop.Localization;
 
@@ -20,47 +19,46 @@ namespace MiroRix.Desktop.Views
         {
             public static object QualityScoreBadges(IServiceProvider prov)
             {
-                var pctx = prov;
                 var root = new StackPanel
                 {
                     Orientation = Orientation.Horizontal,
                     VerticalAlignment = VerticalAlignment.Center
                 };
                 SetOrBind(root, ToolTip.TipProperty,
-                    new LocExtension("m89213f8698f248bd").ProvideValue(pctx));
+                    new LocExtension("m89213f8698f248bd").ProvideValue(prov));
 
-                var ideasBadge = new Border();
-                root.Children.Add(ideasBadge);
-                ideasBadge.Classes.Add("badge");
-                SetOrBind(ideasBadge, Border.BackgroundProperty,
-                    new StaticResourceExtension("ListingSuccessBadgeBrush").ProvideValue(pctx));
-                ideasBadge.Bind(Visual.IsVisibleProperty, new Binding("IsQualityScoreGood"));
-                var ideasText = new TextBlock();
-                ideasBadge.Child = ideasText;
-                ideasText.Bind(TextBlock.TextProperty, new Binding("QualityScoreDisplay"));
-                ideasText.Foreground = new ImmutableSolidColorBrush(4278190080);
+                var goodBadge = new Border();
+                root.Children.Add(goodBadge);
+                goodBadge.Classes.Add("badge");
+                SetOrBind(goodBadge, Border.BackgroundProperty,
+                    new StaticResourceExtension("ListingSuccessBadgeBrush").ProvideValue(prov));
+                goodBadge.Bind(Visual.IsVisibleProperty, new Binding("IsQualityScoreGood"));
+                var goodText = new TextBlock();
+                goodBadge.Child = goodText;
+                goodText.Bind(TextBlock.TextProperty, new Binding("QualityScoreDisplay"));
+                goodText.Foreground = Brushes.Black;
 
-                var workdeskBadge = new Border();
-                root.Children.Add(workdeskBadge);
-                workdeskBadge.Classes.Add("badge");
-                SetOrBind(workdeskBadge, Border.BackgroundProperty,
-                    new StaticResourceExtension("WarningBgBrush").ProvideValue(pctx));
-                workdeskBadge.Bind(Visual.IsVisibleProperty, new Binding("IsQualityScoreWarning"));
-                var workdeskText = new TextBlock();
-                workdeskBadge.Child = workdeskText;
-                workdeskText.Bind(TextBlock.TextProperty, new Binding("QualityScoreDisplay"));
-                workdeskText.Foreground = new ImmutableSolidColorBrush(4278190080);
+                var warningBadge = new Border();
+                root.Children.Add(warningBadge);
+                warningBadge.Classes.Add("badge");
+                SetOrBind(warningBadge, Border.BackgroundProperty,
+                    new StaticResourceExtension("WarningBgBrush").ProvideValue(prov));
+                warningBadge.Bind(Visual.IsVisibleProperty, new Binding("IsQualityScoreWarning"));
+                var warningText = new TextBlock();
+                warningBadge.Child = warningText;
+                warningText.Bind(TextBlock.TextProperty, new Binding("QualityScoreDisplay"));
+                warningText.Foreground = Brushes.Black;
 
-                var reviewsBadge = new Border();
-                root.Children.Add(reviewsBadge);
-                reviewsBadge.Classes.Add("badge");
-                SetOrBind(reviewsBadge, Border.BackgroundProperty,
-                    new StaticResourceExtension("DangerBgBrush").ProvideValue(pctx));
-                reviewsBadge.Bind(Visual.IsVisibleProperty, new Binding("IsQualityScoreBad"));
-                var reviewsText = new TextBlock();
-                reviewsBadge.Child = reviewsText;
-                reviewsText.Bind(TextBlock.TextProperty, new Binding("QualityScoreDisplay"));
-                reviewsText.Foreground = new ImmutableSolidColorBrush(4278190080);
+                var badBadge = new Border();
+                root.Children.Add(badBadge);
+                badBadge.Classes.Add("badge");
+                SetOrBind(badBadge, Border.BackgroundProperty,
+                    new StaticResourceExtension("DangerBgBrush").ProvideValue(prov));
+                badBadge.Bind(Visual.IsVisibleProperty, new Binding("IsQualityScoreBad"));
+                var badText = new TextBlock();
+                badBadge.Child = badText;
+                badText.Bind(TextBlock.TextProperty, new Binding("QualityScoreDisplay"));
+                badText.Foreground = Brushes.Black;
 
                 return root;
             }
