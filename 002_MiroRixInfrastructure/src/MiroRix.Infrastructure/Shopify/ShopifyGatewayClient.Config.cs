@@ -30,7 +30,7 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
                     System.Net.HttpStatusCode.ServiceUnavailable => "La connexion Shopify doit être configurée sur le serveur avant de connecter une boutique.",
                     _ => "L’opération Shopify n’a pas abouti. Vos brouillons locaux sont conservés."
                 };
-                if (response.StatusCode is System.Net.HttpStatusCode.Forbidden or System.Net.HttpStatusCode.Conflict or (System.Net.HttpStatusCode)422)
+                if (response.StatusCode is System.Net.HttpStatusCode.Forbidden or System.Net.HttpStatusCode.Conflict or System.Net.HttpStatusCode.UnprocessableEntity)
                     try
                     {
                         using var failure = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));

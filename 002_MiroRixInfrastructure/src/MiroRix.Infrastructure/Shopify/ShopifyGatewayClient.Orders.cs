@@ -11,11 +11,11 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
     {
         if (!session.CanReadCustomers) throw new ShopifyGatewayException("Reconnectez la boutique pour autoriser la lecture des clients (read_customers).", 403);
         if (!session.CanReadOrders) throw new ShopifyGatewayException("Reconnectez la boutique pour autoriser l’historique des commandes client (read_orders).", 403);
-        var url = customerId.StartsWith("gid://shopify/Customer/", StringComparison.Ordinal) ? customerId["gid://shopify/Customer/".Length..] : customerId;
-        if (url.Length is < 1 or > 20 || url.Any(c => c is < '0' or > '9')) throw new ArgumentException("Identifiant de client invalide.");
+        var customerNumber = customerId.StartsWith("gid://shopify/Customer/", StringComparison.Ordinal) ? customerId["gid://shopify/Customer/".Length..] : customerId;
+        if (customerNumber.Length is < 1 or > 20 || customerNumber.Any(c => c is < '0' or > '9')) throw new ArgumentException("Identifiant de client invalide.");
         var query = new List<string> { "shop=" + Uri.EscapeDataString(ShopifyAddress.Shop(session.ShopDomain)) };
         if (!string.IsNullOrWhiteSpace(cursor)) query.Add("after=" + Uri.EscapeDataString(cursor));
-        var root = await Request(session.BackendUrl, "api/shopify/customers/" + url + "?" + string.Join("&", query), HttpMethod.Get, null, session, ct);
+        var root = await Request(session.BackendUrl, "api/shopify/customers/" + customerNumber + "?" + string.Join("&", query), HttpMethod.Get, null, session, ct);
         var customer = root.GetProperty("customer");
         var emailNode = customer.TryGetProperty("defaultEmailAddress", out var emailValue) && emailValue.ValueKind == JsonValueKind.Object ? emailValue : default;
         var spentNode = customer.TryGetProperty("amountSpent", out var spentValue) && spentValue.ValueKind == JsonValueKind.Object ? spentValue : default;
@@ -97,7 +97,7 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
         return new ShopifyTrackingUpdateResult(root.TryGetProperty("invoiceSent", out var sent) && sent.GetBoolean(), Text(root, "invoiceError"));
     }
 
-    private static string SelectedOptions(JsonElement item) => item.TryGetProperty("variant", out var variants) && variants.ValueKind == JsonValueKind.Object && variants.TryGetProperty("selectedOptions", out var options) && options.ValueKind == JsonValueKind.Array ? string.Join(" · ", options.EnumerateArray().Select(option => Text(option, "name") + ": " + Text(option, "value"))) : "";
+    private static string SelectedOptions(JsonElement item) => item.TryGetProperty("variant", out var variant) && variant.ValueKind == JsonValueKind.Object && variant.TryGetProperty("selectedOptions", out var options) && options.ValueKind == JsonValueKind.Array ? string.Join(" · ", options.EnumerateArray().Select(option => Text(option, "name") + ": " + Text(option, "value"))) : "";
     private static string CustomAttributes(JsonElement item) => item.TryGetProperty("customAttributes", out var attributes) && attributes.ValueKind == JsonValueKind.Array ? string.Join(" · ", attributes.EnumerateArray().Select(attribute => Text(attribute, "key") + ": " + Text(attribute, "value"))) : "";
     private static string OrderNumber(string id)
     {
@@ -175,18 +175,18 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
             throw new ShopifyGatewayException("Cible d’envoi Shopify invalide.");
         using var content = new ByteArrayContent(data);
         content.Headers.ContentType = new MediaTypeHeaderValue(mimeType);
-        using var post = new HttpRequestMessage(HttpMethod.Put, targetUrl) { Content = content };
+        using var uploadRequest = new HttpRequestMessage(HttpMethod.Put, targetUrl) { Content = content };
         foreach (var parameter in targetValue.GetProperty("parameters").EnumerateArray())
         {
             var name = parameter.GetProperty("name").GetString()
                 ?? throw new ShopifyGatewayException("Paramètre d’envoi Shopify invalide.");
             var value = parameter.GetProperty("value").GetString()
                 ?? throw new ShopifyGatewayException("Paramètre d’envoi Shopify invalide.");
-            if (!post.Headers.TryAddWithoutValidation(name, value)
+            if (!uploadRequest.Headers.TryAddWithoutValidation(name, value)
                 && !content.Headers.TryAddWithoutValidation(name, value))
                 throw new ShopifyGatewayException("Paramètre d’envoi Shopify invalide.");
         }
-        using (var response = await http.SendAsync(post, ct))
+        using (var response = await http.SendAsync(uploadRequest, ct))
         {
             if (!response.IsSuccessStatusCode)
             {

@@ -22,20 +22,20 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
         {
             foreach (var edge in mediaList.GetProperty("edges").EnumerateArray())
             {
-                var e = edge.GetProperty("node");
-                var type = Text(e, "mediaContentType") ?? "UNKNOWN";
-                var image = e.TryGetProperty("image", out var currentImage) && currentImage.ValueKind == JsonValueKind.Object
+                var item = edge.GetProperty("node");
+                var type = Text(item, "mediaContentType") ?? "UNKNOWN";
+                var image = item.TryGetProperty("image", out var currentImage) && currentImage.ValueKind == JsonValueKind.Object
                     ? currentImage
                     : default;
                 // Lecture commerciale indexable uniquement (aucun binaire ni original.src).
                 var url = Text(image, "url");
-                if (e.TryGetProperty("preview", out var previewElement) && previewElement.ValueKind == JsonValueKind.Object &&
+                if (item.TryGetProperty("preview", out var previewElement) && previewElement.ValueKind == JsonValueKind.Object &&
                     previewElement.TryGetProperty("image", out var previewImage) && url is null)
                 {
                     url = Text(previewImage, "url");
                 }
-                var thumbnailUrl = type == "IMAGE" ? url : Text(e, "embedUrl");
-                if (thumbnailUrl is null && e.TryGetProperty("sources", out var sources) && sources.ValueKind == JsonValueKind.Array)
+                var thumbnailUrl = type == "IMAGE" ? url : Text(item, "embedUrl");
+                if (thumbnailUrl is null && item.TryGetProperty("sources", out var sources) && sources.ValueKind == JsonValueKind.Array)
                 {
                     thumbnailUrl = sources.EnumerateArray().Select(source => Text(source, "url")).FirstOrDefault(value => value is not null);
                 }
@@ -43,11 +43,11 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
                     type,
                     thumbnailUrl,
                     url,
-                    Text(e, "alt") ?? Text(image, "altText"),
+                    Text(item, "alt") ?? Text(image, "altText"),
                     Number(image, "width"),
                     Number(image, "height"),
-                    Text(e, "id"),
-                    Text(e, "status")));
+                    Text(item, "id"),
+                    Text(item, "status")));
             }
         }
         var collections = node.TryGetProperty("collections", out var collectionList)
@@ -127,7 +127,7 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
     {
         var media = product.GetProperty("media");
         var pageInfo = media.GetProperty("pageInfo");
-        var document = media.GetProperty("edges").EnumerateArray().Select(edge =>
+        var mediaItems = media.GetProperty("edges").EnumerateArray().Select(edge =>
         {
             var item = edge.GetProperty("node");
             var type = Text(item, "mediaContentType") ?? "UNKNOWN";
@@ -156,7 +156,7 @@ public sealed partial class ShopifyGatewayClient : IShopifyCommercialGateway, IS
                 Text(item, "status"));
         }).ToList();
         return new ShopifyMediaPage(
-            document,
+            mediaItems,
             pageInfo.GetProperty("hasNextPage").GetBoolean(),
             Text(pageInfo, "endCursor"),
             Text(product, "updatedAt"));

@@ -268,9 +268,9 @@ public sealed partial class ShopifyGatewayClient(HttpClient http, HttpClient? up
                     throw new InvalidDataException("Statistiques Shopify incohérentes.");
                 orders[order.Id] = order;
             }
-            var page2 = connection.GetProperty("pageInfo");
-            if (!page2.GetProperty("hasNextPage").GetBoolean()) break;
-            cursor = Text(page2, "endCursor");
+            var pageInfo = connection.GetProperty("pageInfo");
+            if (!pageInfo.GetProperty("hasNextPage").GetBoolean()) break;
+            cursor = Text(pageInfo, "endCursor");
             if (pageOrders.Length == 0 || string.IsNullOrWhiteSpace(cursor) || !cursors.Add(cursor))
                 throw new ShopifyGatewayException("Historique commercial incomplet : pagination interrompue.");
             await Task.Delay(250, ct);

@@ -8,9 +8,9 @@ namespace MiroRix.Infrastructure.Social.Auth;
 
 /// <summary>
 /// Échange de jeton via le <b>backend d'intégration</b>, seule voie sûre (le secret applicatif
-/// reste côté serveur) — parcours B.2. Contrat : <c>POST {Backend}/oauth/{fournisseur}/token</c>
+/// reste côté serveur). Contrat : <c>POST {Backend}/oauth/{fournisseur}/token</c>
 /// avec <c>{ code, code_verifier, redirect_uri }</c> → <c>{ access_token, expires_in,
-/// refresh_token?, scope? }</c>. Sans backend configuré (parcours B.1), lève une erreur claire.
+/// refresh_token?, scope? }</c>. Sans backend configuré, lève une erreur claire.
 /// </summary>
 public sealed class BackendTokenExchange : ISocialTokenExchange
 {
@@ -53,7 +53,7 @@ public sealed class BackendTokenExchange : ISocialTokenExchange
         var scope = Field(root, "scope");
         DateTimeOffset? expires = root.TryGetProperty("expires_in", out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt64(out var sec)
             ? _clock.UtcNow.AddSeconds(sec)
-            : (DateTimeOffset?)null;
+            : null;
         return new OAuthTokens(access, refresh, expires, scope);
     }
 

@@ -3,7 +3,7 @@ using System.Text;
 
 namespace MiroRix.Infrastructure.Social.Auth;
 
-/// <summary>Aides PKCE (RFC 7636) / état OAuth pour le client public (parcours B.1).</summary>
+/// <summary>Aides PKCE (RFC 7636) / état OAuth pour le client public.</summary>
 public static class OAuthPkce
 {
     /// <summary>Vérificateur aléatoire (base64url, sans padding).</summary>

@@ -4,7 +4,7 @@ using MiroRix.Domain.Social;
 namespace MiroRix.Infrastructure.Social.Auth;
 
 /// <summary>
-/// Orchestrateur de connexion OAuth (parcours B.1 public client + PKCE / B.2 via backend).
+/// Orchestrateur de connexion OAuth (client public + PKCE, ou échange via backend).
 /// Réservé au client desktop : fonctionne avec un <c>ClientId</c> réel. Sans configuration, renvoie
 /// <see cref="ConnectionStatus.NotConfigured"/> (clair, pas de plantage silencieux).
 /// </summary>
@@ -60,7 +60,7 @@ public sealed class SocialConnectionFlow : ISocialConnectionFlow
         }
         catch (InvalidOperationException ex)
         {
-            // Typiquement B.1 : pas de backend pour l'échange du jeton.
+            // Typiquement sans backend : pas d'échange possible du jeton.
             return new ConnectionOutcome(ConnectionStatus.BackendRequired, null, null, ex.Message);
         }
 

@@ -21,8 +21,7 @@ public sealed class EtsyCatalogSource : IProductCatalogSource
         {
             using var db = _contextFactory();
             var shop = db.Shops.AsNoTracking().FirstOrDefault(s => s.IsActive);
-            var key = shop is null ? "etsy" : $"etsy:{shop.EtsyShopId}";
-            return key;
+            return shop is null ? "etsy" : $"etsy:{shop.EtsyShopId}";
         }
     }
 

@@ -23,14 +23,14 @@ public sealed class ShopifyCatalogSource : IProductCatalogSource
         _demoProvider = demoProvider ?? (static () => false);
     }
 
-    private string _shopDomain => _shopDomainProvider() ?? "";
-    private bool _demo => _demoProvider();
+    private string ShopDomain => _shopDomainProvider() ?? "";
+    private bool IsDemo => _demoProvider();
 
-    public string ShopKey => (_demo ? "demo:" : "") + _shopDomain;
+    public string ShopKey => (IsDemo ? "demo:" : "") + ShopDomain;
 
     public async Task<ProductPage> SearchAsync(ProductQuery query, CancellationToken ct = default)
     {
-        var catalog = await _store.LoadAsync(_shopDomain, _demo);
+        var catalog = await _store.LoadAsync(ShopDomain, IsDemo);
         if (catalog is null) return new ProductPage([], 0);
 
         IEnumerable<ShopifyProduct> products = catalog.Products;
@@ -52,7 +52,7 @@ public sealed class ShopifyCatalogSource : IProductCatalogSource
 
     public async Task<ProductSnapshot?> GetAsync(string productId, CancellationToken ct = default)
     {
-        var catalog = await _store.LoadAsync(_shopDomain, _demo);
+        var catalog = await _store.LoadAsync(ShopDomain, IsDemo);
         var product = catalog?.Products.FirstOrDefault(p => p.Id == productId);
         if (product is null) return null;
 
@@ -75,7 +75,7 @@ public sealed class ShopifyCatalogSource : IProductCatalogSource
     {
         if (!string.IsNullOrWhiteSpace(product.OnlineStoreUrl)) return product.OnlineStoreUrl;
         if (string.IsNullOrWhiteSpace(product.Handle)) return null;
-        return $"https://{_shopDomain}/products/{Uri.EscapeDataString(product.Handle!.Trim())}";
+        return $"https://{ShopDomain}/products/{Uri.EscapeDataString(product.Handle!.Trim())}";
     }
 
     // Prix : le plus bas des variantes (prix d'appel le plus représentatif d'un produit).

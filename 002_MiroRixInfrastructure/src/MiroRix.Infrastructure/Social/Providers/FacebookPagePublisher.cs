@@ -5,8 +5,8 @@ using MiroRix.Domain.Social;
 namespace MiroRix.Infrastructure.Social.Providers;
 
 /// <summary>
-/// Facebook Page feed publisher (plan P-3). Image publish via <c>/{page-id}/photos</c> with the
-/// public <c>url</c> — acceptance row 6.
+/// Facebook Page feed publisher. Image publish via <c>/{page-id}/photos</c> with the
+/// public <c>url</c>.
 /// </summary>
 public sealed class FacebookPagePublisher : SocialProviderPublisherBase
 {

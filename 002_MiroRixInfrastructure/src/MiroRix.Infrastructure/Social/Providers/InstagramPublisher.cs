@@ -5,7 +5,7 @@ using MiroRix.Domain.Social;
 namespace MiroRix.Infrastructure.Social.Providers;
 
 /// <summary>
-/// Instagram Graph API publisher (plan P-3). Two explicit steps: (1) create a media container with
+/// Instagram Graph API publisher. Two explicit steps: (1) create a media container with
 /// the public <c>image_url</c>; (2) poll container status until <c>FINISHED</c>, then publish it.
 /// The container-then-publish flow and the status-poll wait are the documented IG Content Publishing
 /// contract.

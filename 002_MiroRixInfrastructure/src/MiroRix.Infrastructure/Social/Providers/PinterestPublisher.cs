@@ -6,7 +6,7 @@ using MiroRix.Domain.Social;
 
 namespace MiroRix.Infrastructure.Social.Providers;
 
-/// <summary>Pinterest v5 pin publisher (plan P-3): <c>POST /pins</c> with a public <c>image_url</c>.</summary>
+/// <summary>Pinterest v5 pin publisher: <c>POST /pins</c> with a public <c>image_url</c>.</summary>
 public sealed class PinterestPublisher : SocialProviderPublisherBase
 {
     public PinterestPublisher(HttpClient http, SocialProviderConfig config, ISocialTokenProvider tokens)

@@ -22,16 +22,16 @@ public static class SocialProvidersConfigLoader
 
         var options = SocialProvidersDefaults.Create(backendUrl);
         var providers = new Dictionary<SocialNetwork, SocialProviderConfig>();
-        foreach (var (n, c) in options.Providers)
+        foreach (var (network, config) in options.Providers)
         {
-            var (clientId, redirect) = n == SocialNetwork.Pinterest
+            var (clientId, redirect) = network == SocialNetwork.Pinterest
                 ? (pinterestClientId, pinterestRedirectUri)
                 : (metaClientId, metaRedirectUri);
-            providers[n] = c with
+            providers[network] = config with
             {
-                ClientId = string.IsNullOrWhiteSpace(clientId) ? c.ClientId : clientId,
-                RedirectUri = string.IsNullOrWhiteSpace(redirect) ? c.RedirectUri : redirect,
-                ConfigId = n == SocialNetwork.Pinterest || string.IsNullOrWhiteSpace(metaConfigId) ? c.ConfigId : metaConfigId,
+                ClientId = string.IsNullOrWhiteSpace(clientId) ? config.ClientId : clientId,
+                RedirectUri = string.IsNullOrWhiteSpace(redirect) ? config.RedirectUri : redirect,
+                ConfigId = network == SocialNetwork.Pinterest || string.IsNullOrWhiteSpace(metaConfigId) ? config.ConfigId : metaConfigId,
             };
         }
 

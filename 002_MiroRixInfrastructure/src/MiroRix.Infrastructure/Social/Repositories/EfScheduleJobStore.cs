@@ -5,7 +5,7 @@ using MiroRix.Infrastructure.Social.Database;
 
 namespace MiroRix.Infrastructure.Social.Repositories;
 
-/// <summary>The durable scheduler job queue (plan P-5) — enqueue / lease-next-due / complete / cancel.</summary>
+/// <summary>The durable scheduler job queue — enqueue / lease-next-due / complete / cancel.</summary>
 public sealed class EfScheduleJobStore : IScheduleJobStore
 {
     private readonly Func<SocialStudioDbContext> _contextFactory;

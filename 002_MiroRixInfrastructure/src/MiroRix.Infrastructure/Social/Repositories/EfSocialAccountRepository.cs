@@ -6,7 +6,7 @@ using MiroRix.Infrastructure.Social.Database;
 namespace MiroRix.Infrastructure.Social.Repositories;
 
 /// <summary>
-/// EF Core persistence for connected publishing accounts (plan P-4b). Token material is never stored
+/// EF Core persistence for connected publishing accounts. Token material is never stored
 /// here — only the account references + scopes.
 /// </summary>
 public sealed class EfSocialAccountRepository : ISocialAccountRepository
