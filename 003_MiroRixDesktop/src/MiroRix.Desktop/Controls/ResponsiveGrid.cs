@@ -21,7 +21,7 @@ public static class ResponsiveGridLayout
         var result = new ResponsiveCell[cells.Count];
         var row = 0;
         var column = 0;
-        var rows = cells
+        var cellGroups = cells
             .Select((cell, index) => (cell, index))
             .GroupBy(x => x.cell)
             .OrderBy(g => g.Key.RowSpan > 1 && g.Key.Column > 0 ? 1 : 0)
@@ -29,7 +29,7 @@ public static class ResponsiveGridLayout
             .ThenBy(g => g.Key.Column)
             .ToList();
         var previousRow = -1;
-        foreach (var group in rows)
+        foreach (var group in cellGroups)
         {
             var span = Math.Min(columns, group.Key.ColumnSpan);
             if (column > 0 && (previousRow != group.Key.Row || column + span > columns))

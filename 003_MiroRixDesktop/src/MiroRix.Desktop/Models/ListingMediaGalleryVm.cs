@@ -112,14 +112,10 @@ public partial class ListingMediaGalleryVm : ObservableObject
             $"Vidéo {i + 1}", v.ThumbnailUrl, v.Url, v.Width, v.Height, null, true, null, v.EtsyVideoId)).ToList() ?? new List<MediaGalleryItem>();
         photos = photos.Select(p => p with { AllowLocalMedia = allowLocalMedia }).ToList();
         videos = videos.Select(v => v with { AllowLocalMedia = allowLocalMedia }).ToList();
-        photos = photos.Select(p =>
+        photos = photos.Select(p => p with
         {
-            var remote = p with
-            {
-                CanDelete = allowDeletion && (p.LocalImageId is not null || p.EtsyImageId is not null),
-                CanEditAltText = allowDeletion && p.EtsyImageId is not null && p.HasImage
-            };
-            return remote;
+            CanDelete = allowDeletion && (p.LocalImageId is not null || p.EtsyImageId is not null),
+            CanEditAltText = allowDeletion && p.EtsyImageId is not null && p.HasImage
         }).ToList();
         videos = videos.Select(v => v with { CanDelete = allowDeletion && v.EtsyImageId is not null }).ToList();
         return new ListingMediaGalleryVm { Photos = photos, Videos = videos, PhotosFromApi = audit?.Photos is not null, VideosKnown = audit?.Videos is not null };

@@ -75,7 +75,7 @@ public sealed class DemoWorkspace
 
     private void AddFixture(Shop shop, Fixture fixture)
     {
-        var l = new Listing {
+        var listing = new Listing {
             ShopId = shop.Id,
             Title = fixture.Title,
             Description = fixture.Description,
@@ -87,19 +87,19 @@ public sealed class DemoWorkspace
             State = "draft",
             RemoteId = null
         };
-        Db.Listings.Add(l);
+        Db.Listings.Add(listing);
         Db.SaveChanges();
-        var m = fixture.Media with {
+        var media = fixture.Media with {
             Photos = fixture.Media.Photos?.Select(p => p with { Url = FixtureFileUri(p.Url), EtsyImageId = null }).ToList(),
             Videos = fixture.Media.Videos?.Select(v => v with { Url = FixtureFileUri(v.Url), ThumbnailUrl = FixtureFileUri(v.ThumbnailUrl), EtsyVideoId = null }).ToList(),
             Source = "Copie locale · Démo"
         };
-        Db.ListingTags.AddRange(fixture.Tags.Select(t => new ListingTag { ListingId = l.Id, Value = t }));
-        Db.ListingImages.AddRange((m.Photos ?? []).Select((p, i) => new ListingImage { ListingId = l.Id, ShopId = shop.Id, Url = p.Url ?? "", Rank = i }));
-        Db.AppSettings.Add(new AppSetting { Key = $"listing:{l.Id}:media-audit", Value = JsonSerializer.Serialize(m) });
+        Db.ListingTags.AddRange(fixture.Tags.Select(t => new ListingTag { ListingId = listing.Id, Value = t }));
+        Db.ListingImages.AddRange((media.Photos ?? []).Select((p, i) => new ListingImage { ListingId = listing.Id, ShopId = shop.Id, Url = p.Url ?? "", Rank = i }));
+        Db.AppSettings.Add(new AppSetting { Key = $"listing:{listing.Id}:media-audit", Value = JsonSerializer.Serialize(media) });
         if (fixture.Id is not null) Db.AppSettings.Add(new AppSetting { Key = $"demo:fixture:{fixture.Id}", Value = "added" });
-        l.SeoScore = EtsySeoScoringService.Evaluate(l.Title, l.Description, fixture.Tags).Score;
-        l.QualityScore = ListingQualityScoringService.Evaluate(m.Photos?.Count, m).Score;
+        listing.SeoScore = EtsySeoScoringService.Evaluate(listing.Title, listing.Description, fixture.Tags).Score;
+        listing.QualityScore = ListingQualityScoringService.Evaluate(media.Photos?.Count, media).Score;
         Db.SaveChanges();
     }
 

@@ -127,8 +127,8 @@ public partial class AiAssistantViewModel : ViewModelBase
                 imageCount = (await _repository.GetImagesAsync(listing.Id)).Count;
                 media = await ListingMediaAuditService.LoadAsync(_settings, listing.Id);
                 focusKeyword = _settings is null ? null : await _settings.GetAsync($"listing:{listing.Id}:focus");
-                var local0 = SeoScoringService.Evaluate(listing.Title, listing.Description, tags, listing.Materials, focusKeyword, imageCount, media);
-                ScoreDisplay = $"{local0.Score} / 100";
+                var seoEvaluation = SeoScoringService.Evaluate(listing.Title, listing.Description, tags, listing.Materials, focusKeyword, imageCount, media);
+                ScoreDisplay = $"{seoEvaluation.Score} / 100";
                 ListingSummary = $"{tags.Count}/13 tags · {listing.Quantity} en stock · {listing.Price:0.00} {listing.Currency}";
             }
             string answer;

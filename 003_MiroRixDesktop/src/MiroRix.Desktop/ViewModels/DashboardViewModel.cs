@@ -95,13 +95,13 @@ public partial class DashboardViewModel : ViewModelBase
                 .Select(c => c.ShopId).Distinct().ToList();
             ShopsCount = allShops.Count(s => s.IsActive && connectedShopIds.Contains(s.Id));
 
-            var activeLocalShops = allShops.Where(s => db.Listings.AsNoTracking().Any(l => l.ShopId == s.Id)).ToList();
-            ShopDisplay = activeLocalShops.Count == 1 ? activeLocalShops[0].ShopName
-                : Localization.UiText.Translate(activeLocalShops.Count > 1 ? $"{activeLocalShops.Count} boutiques locales" : "Votre espace boutique");
+            var shopsWithListings = allShops.Where(s => db.Listings.AsNoTracking().Any(l => l.ShopId == s.Id)).ToList();
+            ShopDisplay = shopsWithListings.Count == 1 ? shopsWithListings[0].ShopName
+                : Localization.UiText.Translate(shopsWithListings.Count > 1 ? $"{shopsWithListings.Count} boutiques locales" : "Votre espace boutique");
 
-            var activeIds = allShops.Select(s => s.Id).ToList();
+            var allShopIds = allShops.Select(s => s.Id).ToList();
             var attentionShopIds = allShops.Where(s => s.IsActive).Select(s => s.Id).ToHashSet();
-            var localListings = db.Listings.AsNoTracking().Where(l => activeIds.Contains(l.ShopId)).ToList();
+            var localListings = db.Listings.AsNoTracking().Where(l => allShopIds.Contains(l.ShopId)).ToList();
             var withPhotos = db.ListingImages.AsNoTracking().Where(i => i.Url != "").Select(i => i.ListingId).ToHashSet();
             var tags = db.ListingTags.AsNoTracking()
                 .Select(t => new { t.ListingId, t.Value })
@@ -163,7 +163,7 @@ public partial class DashboardViewModel : ViewModelBase
             LastUpdatedDisplay = $"Actualisé à {DateTime.Now:HH:mm}";
 
             Priorities.Clear();
-            var prior = localListings
+            var priorityListings = localListings
                 .Where(l => l.SeoScore == null || l.SeoScore < 80 || l.Quantity < 5 ||
                             !withPhotos.Contains(l.Id) || incompleteTags.Contains(l.Id) ||
                             unclearTitles.Contains(l.Id) ||
@@ -172,7 +172,7 @@ public partial class DashboardViewModel : ViewModelBase
                 .ThenBy(l => l.Quantity)
                 .ThenBy(l => l.Id)
                 .Take(5);
-            foreach (var l in prior)
+            foreach (var l in priorityListings)
             {
                 var reasons = new List<string>();
                 if (l.SeoScore == null) reasons.Add("Analyse SEO à effectuer");

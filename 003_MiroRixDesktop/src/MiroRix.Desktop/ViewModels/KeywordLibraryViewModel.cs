@@ -51,7 +51,7 @@ public partial class KeywordLibraryViewModel : WorkspaceModuleViewModel<TagColle
     {
         var tags = ParseTags();
         if (tags.Count is > 13 or 0) throw new ArgumentException("Saisissez entre 1 et 13 tags.");
-        if (tags.Any(t => t.Length > 30)) throw new ArgumentException("Un tag dépasse 30 caractères. Raccourcissez les tags rouges.");
+        if (tags.Any(t => t.Length > TagNormalizer.MaxLength)) throw new ArgumentException("Un tag dépasse 30 caractères. Raccourcissez les tags rouges.");
         if (tags.Distinct(StringComparer.OrdinalIgnoreCase).Count() != tags.Count) throw new ArgumentException("Retirez les doublons de tags affichés en rouge.");
         return tags;
     }
@@ -92,7 +92,7 @@ public partial class KeywordLibraryViewModel : WorkspaceModuleViewModel<TagColle
         var tags = ParseTags();
         var counts = tags.GroupBy(t => t, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Count(), StringComparer.OrdinalIgnoreCase);
         TagPreviews.Clear();
-        foreach (var tag in tags) TagPreviews.Add(new TagLengthPreview(tag, tag.Length, tag.Length > 30 || counts[tag] > 1));
+        foreach (var tag in tags) TagPreviews.Add(new TagLengthPreview(tag, tag.Length, tag.Length > TagNormalizer.MaxLength || counts[tag] > 1));
         OnPropertyChanged(nameof(TagStatistics));
     }
     partial void OnSearchChanged(string value) => OnPropertyChanged(nameof(VisibleItems));

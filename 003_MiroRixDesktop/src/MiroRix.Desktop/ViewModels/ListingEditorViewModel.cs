@@ -78,7 +78,7 @@ public partial class ListingEditorViewModel : ViewModelBase
         if (IsBusy || DemoWorkspace is null || _mediaPicker is null) return;
         var picked = await _mediaPicker.PickMediaAsync(videos);
         if (picked.Count == 0) return;
-        var maximum = videos ? 2 : 20;
+        var maximum = videos ? ListingMediaPolicy.MaximumVideos : ListingMediaPolicy.MaximumPhotos;
         var existing = videos ? _mediaAudit?.Videos?.Count : _mediaAudit?.Photos?.Count;
         if ((existing ?? 0) + picked.Count > maximum) { StatusMessage = string.Format(UiText.Translate(videos ? "La démo accepte au maximum {0} vidéos." : "La démo accepte au maximum {0} photos."), maximum); return; }
         IsBusy = true;
@@ -245,7 +245,7 @@ public partial class ListingEditorViewModel : ViewModelBase
         .GroupBy(TagNormalizer.Normalize, StringComparer.OrdinalIgnoreCase)
         .ToDictionary(g => g.Key, g => g.Count(), StringComparer.OrdinalIgnoreCase);
     public bool HasDuplicateTags => TagOccurrences.Values.Any(count => count > 1);
-    public bool HasOverlongTags => EditTags.Any(t => TagNormalizer.Normalize(t).Length > 30);
+    public bool HasOverlongTags => EditTags.Any(t => TagNormalizer.Normalize(t).Length > TagNormalizer.MaxLength);
 
     [ObservableProperty]
     private string newTagInput = string.Empty;
@@ -263,7 +263,7 @@ public partial class ListingEditorViewModel : ViewModelBase
             .Select(TagNormalizer.Normalize)
             .Where(t => t.Length > 0)
             .ToList();
-        var overlong = proposals.Where(t => t.Length > 30).ToList();
+        var overlong = proposals.Where(t => t.Length > TagNormalizer.MaxLength).ToList();
         if (overlong.Count > 0)
         {
             StatusMessage = "Ajout refusé : " + string.Join(", ", overlong.Select(t => $"« {t} » ({t.Length}/30 caractères)")) + ". Raccourcissez ces tags avant de les ajouter.";
@@ -737,7 +737,7 @@ public partial class ListingEditorViewModel : ViewModelBase
             if (session is null) return;
             await RefreshRemoteMediaAsync(session, remoteId);
             var rank = (_mediaAudit?.Photos?.Count ?? 0) + 1;
-            if (rank - 1 + files.Count > 20) { StatusMessage = "Limite Etsy : 20 photos par annonce. Choisissez moins de fichiers ou retirez une photo avant d’en ajouter."; return; }
+            if (rank - 1 + files.Count > ListingMediaPolicy.MaximumPhotos) { StatusMessage = "Limite Etsy : 20 photos par annonce. Choisissez moins de fichiers ou retirez une photo avant d’en ajouter."; return; }
             var altText = string.IsNullOrWhiteSpace(NewPhotoAltText) ? null : NewPhotoAltText.Trim();
             foreach (var file in files)
             {
@@ -826,7 +826,7 @@ public partial class ListingEditorViewModel : ViewModelBase
             var session = await LoadWritableSessionAsync();
             if (session is null) return;
             await RefreshRemoteVideosAsync(session, remoteId);
-            if ((_mediaAudit?.Videos?.Count ?? 0) + files.Count > 2) { StatusMessage = "Limite Etsy : 2 vidéos par annonce. Choisissez moins de fichiers ou retirez une vidéo avant d’en ajouter."; return; }
+            if ((_mediaAudit?.Videos?.Count ?? 0) + files.Count > ListingMediaPolicy.MaximumVideos) { StatusMessage = "Limite Etsy : 2 vidéos par annonce. Choisissez moins de fichiers ou retirez une vidéo avant d’en ajouter."; return; }
             foreach (var file in files)
                 await _gateway.UploadListingVideoAsync(session, remoteId, file, CancellationToken.None);
             try { await RefreshRemoteVideosAsync(session, remoteId); }

@@ -41,13 +41,13 @@ public partial class ListingsViewModel : ViewModelBase
         // le choix intelligent titre → tags. Le champ ne crée jamais de tag.
         var focus = _settings is null ? null : await _settings.GetAsync($"listing:{listingId}:focus");
         if (version != _detailLoadVersion) return;
-        var trimmedFocus = (from t in EditTags where t.Equals(focus, StringComparison.OrdinalIgnoreCase) select t)
+        var savedFocusTag = (from t in EditTags where t.Equals(focus, StringComparison.OrdinalIgnoreCase) select t)
             .FirstOrDefault();
-        DetailFocusKeyword = trimmedFocus ?? SeoScoringService.ChooseDefaultFocus(listing.Title, EditTags);
+        DetailFocusKeyword = savedFocusTag ?? SeoScoringService.ChooseDefaultFocus(listing.Title, EditTags);
 
         var images = await _listingRepository.GetImagesAsync(listingId);
         if (version != _detailLoadVersion) return;
-        EditImageUrl = (from i in images select i).FirstOrDefault()?.Url;
+        EditImageUrl = images.FirstOrDefault()?.Url;
 
         var mediaAudit = await ListingMediaAuditService.LoadAsync(_settings, listingId);
         if (version != _detailLoadVersion) return;
@@ -71,9 +71,9 @@ public partial class ListingsViewModel : ViewModelBase
         // Checklists détaillées, distinctes. Seuls les critères évaluables
         // apparaissent (X/Y) ; les non-évaluables restent exclus du calcul.
         SeoChecklist.Clear();
-        foreach (var r in from r in seoEvaluation.Rules where r.Evaluable select ScoreRuleMapping.ToChecklistItem(r)) SeoChecklist.Add(r);
+        foreach (var item in from r in seoEvaluation.Rules where r.Evaluable select ScoreRuleMapping.ToChecklistItem(r)) SeoChecklist.Add(item);
         QualityChecklist.Clear();
-        foreach (var r in from r in qualityEvaluation.Rules where r.Evaluable select ScoreRuleMapping.ToChecklistItem(r)) QualityChecklist.Add(r);
+        foreach (var item in from r in qualityEvaluation.Rules where r.Evaluable select ScoreRuleMapping.ToChecklistItem(r)) QualityChecklist.Add(item);
         SeoChecklistSummary = $"Checklist SEO ({SeoChecklist.Count(c => c.Passed)}/{SeoChecklist.Count})";
         QualityChecklistSummary = $"Checklist Qualité ({QualityChecklist.Count(c => c.Passed)}/{QualityChecklist.Count})";
 

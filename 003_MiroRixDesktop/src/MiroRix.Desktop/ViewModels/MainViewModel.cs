@@ -135,7 +135,7 @@ public partial class MainViewModel : ViewModelBase
                 {
                     SelectedItem = null;
                     SelectedItem = NavigationItems.First(n => n.Title == (IsEtsyConnected ? "Annonces Etsy" : "Annonces CSV"));
-                    if (CurrentPage is ListingsViewModel) ((ListingsViewModel)CurrentPage).ShowLowStockCommand.Execute(null);
+                    if (CurrentPage is ListingsViewModel listingsVm) listingsVm.ShowLowStockCommand.Execute(null);
                 }
                 else
                 {

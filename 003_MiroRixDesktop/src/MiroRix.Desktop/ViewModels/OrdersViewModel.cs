@@ -389,11 +389,11 @@ public partial class OrdersViewModel : ViewModelBase
             var refresh = await Task.Run(() => _synchronization.RefreshAsync());
             if (refresh is null) return;
             _autoRefresh?.SetResultFeedback(refresh);
-            var sync = refresh.Changes;
+            var changes = refresh.Changes;
             if (await LoadLocalAsync())
             {
                 NeedsReconnect = false;
-                StatusMessage = refresh.Warning ?? string.Format(UiText.Get("orders_sync_complete"), sync.Total, sync.Added, sync.Updated);
+                StatusMessage = refresh.Warning ?? string.Format(UiText.Get("orders_sync_complete"), changes.Total, changes.Added, changes.Updated);
             }
         }
         catch (EtsyGatewayException exception)

@@ -8,7 +8,7 @@ namespace MiroRix.Desktop.ViewModels;
 
 /// <summary>
 /// Saisie opérationnelle des lignes réellement vendues. Le CSV est un vrai
-/// import/export (FC-63), pas un rapport en lecture seule.
+/// import/export, pas un rapport en lecture seule.
 /// </summary>
 public partial class ProfitabilityViewModel : WorkspaceModuleViewModel<SaleEntry>
 {

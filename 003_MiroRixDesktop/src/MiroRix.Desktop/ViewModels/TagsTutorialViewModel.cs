@@ -14,7 +14,7 @@ public string Progress => $"Étape {Step + 1} / 4 · Tags Etsy";
 public bool CanPrevious => Step > 0;
 public bool CanNext => Step < 3;
 public bool IsVerificationStep => Step == 3;
-public int CharacterLimit => 30;
+public int CharacterLimit => TagNormalizer.MaxLength;
 public int TagLimit => 13;
 public IReadOnlyList<string> Tags { get; set; } = Array.Empty<string>();
 public int DuplicateCount => Tags.GroupBy(TagNormalizer.Normalize, StringComparer.OrdinalIgnoreCase).Sum(g => Math.Max(0, g.Count() - 1));

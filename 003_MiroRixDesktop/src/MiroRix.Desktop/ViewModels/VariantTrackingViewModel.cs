@@ -24,10 +24,10 @@ Before=new VariantPeriod{From=BeforeFrom.Value.Date,To=BeforeTo.Value.Date,Title
 After=new VariantPeriod{From=AfterFrom.Value.Date,To=AfterTo.Value.Date,Title=AfterTitle,Photo=AfterPhoto,Price=AfterPrice,Visits=AfterVisits,Orders=AfterOrders,Revenue=AfterRevenue,Costs=AfterCosts}};
 }
 protected override System.Guid ItemId(VariantComparison item)=>item.Id;
-protected override void LoadEditor(VariantComparison? item){var e=item??new VariantComparison{Before=new VariantPeriod{From=System.DateTime.Today.AddDays(-14),To=System.DateTime.Today.AddDays(-8)},After=new VariantPeriod{From=System.DateTime.Today.AddDays(-7),To=System.DateTime.Today.AddDays(-1)}};
-Name=e.Name;Kind=e.Kind;Notes=e.Notes;SelectListing(e.ListingId);
-BeforeFrom=new(e.Before.From);BeforeTo=new(e.Before.To);BeforeTitle=e.Before.Title;BeforePhoto=e.Before.Photo;BeforePrice=e.Before.Price;BeforeVisits=e.Before.Visits;BeforeOrders=e.Before.Orders;BeforeRevenue=e.Before.Revenue;BeforeCosts=e.Before.Costs;
-AfterFrom=new(e.After.From);AfterTo=new(e.After.To);AfterTitle=e.After.Title;AfterPhoto=e.After.Photo;AfterPrice=e.After.Price;AfterVisits=e.After.Visits;AfterOrders=e.After.Orders;AfterRevenue=e.After.Revenue;AfterCosts=e.After.Costs;}
+protected override void LoadEditor(VariantComparison? item){var comparison=item??new VariantComparison{Before=new VariantPeriod{From=System.DateTime.Today.AddDays(-14),To=System.DateTime.Today.AddDays(-8)},After=new VariantPeriod{From=System.DateTime.Today.AddDays(-7),To=System.DateTime.Today.AddDays(-1)}};
+Name=comparison.Name;Kind=comparison.Kind;Notes=comparison.Notes;SelectListing(comparison.ListingId);
+BeforeFrom=new(comparison.Before.From);BeforeTo=new(comparison.Before.To);BeforeTitle=comparison.Before.Title;BeforePhoto=comparison.Before.Photo;BeforePrice=comparison.Before.Price;BeforeVisits=comparison.Before.Visits;BeforeOrders=comparison.Before.Orders;BeforeRevenue=comparison.Before.Revenue;BeforeCosts=comparison.Before.Costs;
+AfterFrom=new(comparison.After.From);AfterTo=new(comparison.After.To);AfterTitle=comparison.After.Title;AfterPhoto=comparison.After.Photo;AfterPrice=comparison.After.Price;AfterVisits=comparison.After.Visits;AfterOrders=comparison.After.Orders;AfterRevenue=comparison.After.Revenue;AfterCosts=comparison.After.Costs;}
 [RelayCommand] Task CaptureListingAsync(string side)=>RunAsync(async()=>{var id=SelectedListing?.Id??throw new System.ArgumentException("Sélectionnez une annonce.");
 var listing=await Repository.GetByIdAsync(id)??throw new System.ArgumentException("Annonce introuvable.");
 if(listing.Currency!="EUR")throw new System.ArgumentException("Convertissez le prix en EUR avant d’utiliser cette comparaison.");

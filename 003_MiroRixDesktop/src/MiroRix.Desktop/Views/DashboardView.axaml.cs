@@ -18,8 +18,8 @@ namespace MiroRix.Desktop.Views;
 
 public partial class DashboardView : UserControl
 {
-    internal static readonly IDataTemplate ProjectItemTemplate =
-        new FuncDataTemplate<object>((_, _) => BuildProjectItem());
+    internal static readonly IDataTemplate PriorityItemTemplate =
+        new FuncDataTemplate<object>((_, _) => BuildPriorityItem());
 
     internal static readonly IDataTemplate ActivityItemTemplate =
         new FuncDataTemplate<object>((_, _) => BuildActivityItem());
@@ -27,11 +27,11 @@ public partial class DashboardView : UserControl
     public DashboardView()
     {
         InitializeComponent();
-        PriorityList.ItemTemplate = ProjectItemTemplate;
+        PriorityList.ItemTemplate = PriorityItemTemplate;
         ActivityList.ItemTemplate = ActivityItemTemplate;
     }
 
-    private static Control BuildProjectItem()
+    private static Control BuildPriorityItem()
     {
         var button = new Button
         {

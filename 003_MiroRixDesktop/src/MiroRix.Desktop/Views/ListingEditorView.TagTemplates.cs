@@ -57,7 +57,7 @@ namespace MiroRix.Desktop.Views
                 });
                 content.Children.Add(label);
 
-                var toggleButton = new Button
+                var focusButton = new Button
                 {
                     FontSize = 11,
                     Foreground = new ImmutableSolidColorBrush(0xFF000000),
@@ -66,15 +66,15 @@ namespace MiroRix.Desktop.Views
                     BorderThickness = new Thickness(0, 0, 0, 0),
                     Padding = new Thickness(0, 0, 0, 0)
                 };
-                toggleButton.Bind(ContentControl.ContentProperty, new Binding());
+                focusButton.Bind(ContentControl.ContentProperty, new Binding());
                 var tip = new LocExtension("ma66994b531923731").ProvideValue(serviceProvider);
                 if (tip is BindingBase tipBinding)
-                    toggleButton.Bind(ToolTip.TipProperty, tipBinding);
+                    focusButton.Bind(ToolTip.TipProperty, tipBinding);
                 else
-                    ToolTip.SetTip(toggleButton, tip);
-                toggleButton.Bind(Button.CommandProperty, ViewModelBinding("SetFocusCommand"));
-                toggleButton.Bind(Button.CommandParameterProperty, new Binding());
-                content.Children.Add(toggleButton);
+                    ToolTip.SetTip(focusButton, tip);
+                focusButton.Bind(Button.CommandProperty, ViewModelBinding("SetFocusCommand"));
+                focusButton.Bind(Button.CommandParameterProperty, new Binding());
+                content.Children.Add(focusButton);
 
                 var removeButton = new Button
                 {

@@ -13,7 +13,7 @@ namespace MiroRix.Desktop.Views;
 
 public partial class ListingEditorView : UserControl
 {
-    private ListingEditorViewModel? _highlightOwner;
+    private ListingEditorViewModel? _sectionFocusSource;
 
     public ListingEditorView()
     {
@@ -22,19 +22,19 @@ public partial class ListingEditorView : UserControl
         TagList.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)EditorTemplates.TagChip(null!));
         SuggestionList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control?)EditorTemplates.SuggestionCard(null!));
 
-        DataContextChanged += (_, _) => ConnectHighlights();
-        AttachedToVisualTree += (_, _) => ConnectHighlights();
+        DataContextChanged += (_, _) => ConnectSectionFocus();
+        AttachedToVisualTree += (_, _) => ConnectSectionFocus();
         DetachedFromVisualTree += (_, _) => {
-            if (_highlightOwner is not null) _highlightOwner.SectionFocusRequested -= FocusSection;
-            _highlightOwner = null;
+            if (_sectionFocusSource is not null) _sectionFocusSource.SectionFocusRequested -= FocusSection;
+            _sectionFocusSource = null;
         };
     }
 
-    private void ConnectHighlights()
+    private void ConnectSectionFocus()
     {
-        if (_highlightOwner is not null) _highlightOwner.SectionFocusRequested -= FocusSection;
-        _highlightOwner = DataContext as ListingEditorViewModel;
-        if (_highlightOwner is not null) _highlightOwner.SectionFocusRequested += FocusSection;
+        if (_sectionFocusSource is not null) _sectionFocusSource.SectionFocusRequested -= FocusSection;
+        _sectionFocusSource = DataContext as ListingEditorViewModel;
+        if (_sectionFocusSource is not null) _sectionFocusSource.SectionFocusRequested += FocusSection;
     }
 
     private void FocusSection(string section)

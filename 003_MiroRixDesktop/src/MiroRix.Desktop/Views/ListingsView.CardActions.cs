@@ -40,13 +40,13 @@ namespace MiroRix.Desktop.Views
                 editButton.Bind(Button.CommandProperty, ViewModelCommand("EditListingCommand"));
                 editButton.Bind(Button.CommandParameterProperty, new Binding());
 
-                var copyButton = new Button();
-                panel.Children.Add(copyButton);
-                copyButton.Classes.Add("iconBtn");
-                copyButton.Content = "⧉";
-                SetLocalized(copyButton, ToolTip.TipProperty, new LocExtension("m9d726e2b316de2ac").ProvideValue(serviceProvider));
-                copyButton.Bind(Button.CommandProperty, ViewModelCommand("DuplicateListingCommand"));
-                copyButton.Bind(Button.CommandParameterProperty, new Binding());
+                var duplicateButton = new Button();
+                panel.Children.Add(duplicateButton);
+                duplicateButton.Classes.Add("iconBtn");
+                duplicateButton.Content = "⧉";
+                SetLocalized(duplicateButton, ToolTip.TipProperty, new LocExtension("m9d726e2b316de2ac").ProvideValue(serviceProvider));
+                duplicateButton.Bind(Button.CommandProperty, ViewModelCommand("DuplicateListingCommand"));
+                duplicateButton.Bind(Button.CommandParameterProperty, new Binding());
 
                 var deleteButton = new Button();
                 panel.Children.Add(deleteButton);

@@ -49,7 +49,7 @@ namespace MiroRix.Desktop.Views
                 passedBorder.Child = new Avalonia.Controls.Shapes.Path
                 {
                     Data = Geometry.Parse("M 2,6 L 5,9 L 11,2"),
-                    Stroke = new ImmutableSolidColorBrush(uint.MaxValue),
+                    Stroke = Brushes.White,
                     StrokeThickness = 2d,
                     Width = 11d,
                     Height = 9d,
@@ -117,15 +117,15 @@ namespace MiroRix.Desktop.Views
 
             public static object? IndicatorItem(IServiceProvider sp)
             {
-                var checklistItemBorder = new Border
+                var indicatorBorder = new Border
                 {
                     BorderThickness = new Thickness(1d),
                     CornerRadius = new CornerRadius(8d),
                     Padding = new Thickness(10d),
                     Margin = new Thickness(0d, 0d, 0d, 6d)
                 };
-                checklistItemBorder.Bind(Border.BackgroundProperty, checklistItemBorder.GetResourceObservable("PageBackgroundBrush"));
-                checklistItemBorder.Bind(Border.BorderBrushProperty, checklistItemBorder.GetResourceObservable("BorderLightBrush"));
+                indicatorBorder.Bind(Border.BackgroundProperty, indicatorBorder.GetResourceObservable("PageBackgroundBrush"));
+                indicatorBorder.Bind(Border.BorderBrushProperty, indicatorBorder.GetResourceObservable("BorderLightBrush"));
 
                 var tipText = new TextBlock
                 {
@@ -134,13 +134,13 @@ namespace MiroRix.Desktop.Views
                     Foreground = new ImmutableSolidColorBrush(0xFF000000)
                 };
                 tipText.Bind(TextBlock.TextProperty, new Binding("Help") { Converter = UiTextConverter.Instance });
-                ToolTip.SetTip(checklistItemBorder, tipText);
+                ToolTip.SetTip(indicatorBorder, tipText);
 
                 var stackPanel = new StackPanel
                 {
                     Spacing = 3d
                 };
-                checklistItemBorder.Child = stackPanel;
+                indicatorBorder.Child = stackPanel;
 
                 var captionText = new TextBlock
                 {
@@ -161,7 +161,7 @@ namespace MiroRix.Desktop.Views
                 valueText.Bind(TextBlock.TextProperty, new Binding("Value"));
                 stackPanel.Children.Add(valueText);
 
-                return checklistItemBorder;
+                return indicatorBorder;
             }
         }
     }

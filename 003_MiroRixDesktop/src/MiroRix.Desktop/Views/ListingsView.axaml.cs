@@ -27,31 +27,31 @@ public partial class ListingsView : UserControl
     {
         InitializeComponent();
         ColumnsCarousel.AddHandler(KeyDownEvent, OnColumnsCarouselKeyDown, RoutingStrategies.Tunnel);
-        JoinTemplates();
+        AssignTemplates();
     }
 
     /// <summary>
     /// Modèles de la page : en-têtes et cellules de la grille, cartes du carrousel,
     /// checklists, indicateurs, tags et libellés des filtres.
     /// </summary>
-    private void JoinTemplates()
+    private void AssignTemplates()
     {
-        var context = XamlIlRuntimeHelpers.CreateRootServiceProviderV2();
-        IDataTemplate Closure(Func<IServiceProvider, object?> build) => new FuncDataTemplate<object>((_, _) => (Control)build(context)!);
+        var serviceProvider = XamlIlRuntimeHelpers.CreateRootServiceProviderV2();
+        IDataTemplate TemplateFrom(Func<IServiceProvider, object?> build) => new FuncDataTemplate<object>((_, _) => (Control)build(serviceProvider)!);
 
         foreach (var column in ListingsGrid.Columns)
             column.HeaderTemplate = CreateUiTextHeaderTemplate();
         ListingsGrid.Columns[0].HeaderTemplate = CreateSelectAllHeaderTemplate();
-        IDataTemplate[] cells = [CreateRowSelectionTemplate(), CreateThumbnailTemplate(), Closure(ListingTemplates.StockBadges),
-            Closure(ListingTemplates.SeoScoreBadges), Closure(ListingTemplates.QualityScoreBadges), Closure(ListingTemplates.CardActions)];
+        IDataTemplate[] cells = [CreateRowSelectionTemplate(), CreateThumbnailTemplate(), TemplateFrom(ListingTemplates.StockBadges),
+            TemplateFrom(ListingTemplates.SeoScoreBadges), TemplateFrom(ListingTemplates.QualityScoreBadges), TemplateFrom(ListingTemplates.CardActions)];
         var templateColumns = ListingsGrid.Columns.OfType<DataGridTemplateColumn>().ToList();
         for (var i = 0; i < cells.Length; i++)
             templateColumns[i].CellTemplate = cells[i];
 
-        ColumnsCarousel.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ListingTemplates.CardsPanel(context));
+        ColumnsCarousel.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ListingTemplates.CardsPanel(serviceProvider));
         ColumnsCarousel.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildListingCard());
-        SeoChecklistList.ItemTemplate = QualityChecklistList.ItemTemplate = Closure(ListingTemplates.ChecklistItem);
-        SeoIndicatorList.ItemTemplate = QualityIndicatorList.ItemTemplate = Closure(ListingTemplates.IndicatorItem);
+        SeoChecklistList.ItemTemplate = QualityChecklistList.ItemTemplate = TemplateFrom(ListingTemplates.ChecklistItem);
+        SeoIndicatorList.ItemTemplate = QualityIndicatorList.ItemTemplate = TemplateFrom(ListingTemplates.IndicatorItem);
         TagList.ItemTemplate = CreateTagTemplate();
         StatusBox.ItemTemplate = StockBox.ItemTemplate = SortBox.ItemTemplate = PeriodBox.ItemTemplate = CreateUiTextHeaderTemplate();
         SectionBox.ItemTemplate = CreateSectionHeaderTemplate();
@@ -210,16 +210,16 @@ public partial class ListingsView : UserControl
         onlineButton.Bind(Button.CommandParameterProperty, new Binding());
         actions.Children.Add(onlineButton);
 
-        var detailsButton = new Button
+        var editButton = new Button
         {
             Padding = new Thickness(9, 4, 9, 4),
             MinHeight = 32,
         };
-        detailsButton.Classes.Add("outline");
-        SetLocalized(detailsButton, ContentControl.ContentProperty, "m42e37604b638b627");
-        detailsButton.Bind(Button.CommandProperty, ViewModelBinding("EditListingCommand"));
-        detailsButton.Bind(Button.CommandParameterProperty, new Binding());
-        actions.Children.Add(detailsButton);
+        editButton.Classes.Add("outline");
+        SetLocalized(editButton, ContentControl.ContentProperty, "m42e37604b638b627");
+        editButton.Bind(Button.CommandProperty, ViewModelBinding("EditListingCommand"));
+        editButton.Bind(Button.CommandParameterProperty, new Binding());
+        actions.Children.Add(editButton);
 
         details.Children.Add(actions);
 

@@ -101,12 +101,12 @@ public partial class OrdersView : UserControl
         return banners;
     }
 
-    private Control BuildReconnectBanner(uint background, uint borderBrush, string visibilityPath, string messageKey)
+    private Control BuildReconnectBanner(uint backgroundColor, uint borderColor, string visibilityPath, string messageKey)
     {
         var banner = new Border
         {
-            Background = Brush(background),
-            BorderBrush = Brush(borderBrush),
+            Background = Brush(backgroundColor),
+            BorderBrush = Brush(borderColor),
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(12)
