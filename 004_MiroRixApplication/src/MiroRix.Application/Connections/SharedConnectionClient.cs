@@ -21,8 +21,8 @@ public sealed class SharedConnectionClient
         if (body is not null) request.Content = JsonContent.Create(body);
         using var response = await http.SendAsync(request, ct);
         if (!response.IsSuccessStatusCode) throw new InvalidOperationException("Le jumelage n’a pas abouti. Vérifiez le code, sa validité de cinq minutes et la connexion Internet.");
-        using var d = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
-        return d.RootElement.Clone();
+        using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
+        return document.RootElement.Clone();
     }
 
     public async Task<DevicePairingCode> CreateAsync(string platform, string token, CancellationToken ct = default)
@@ -35,20 +35,20 @@ public sealed class SharedConnectionClient
     public async Task<EtsySession> RedeemEtsyAsync(string code, CancellationToken ct = default)
     {
         var result = await Request("api/connections/pair/redeem", new { platform = "etsy", code = code.Trim() }, null, ct);
-        var s = JsonSerializer.Deserialize<EtsySession>(result.GetProperty("session"), Json) ?? throw new InvalidDataException();
-        if (result.GetProperty("platform").GetString() != "etsy" || s.BackendUrl != Backend.AbsoluteUri || !IsShared(s.AccessToken) || s.Shop is null || s.Shop.RemoteId <= 0)
+        var session = JsonSerializer.Deserialize<EtsySession>(result.GetProperty("session"), Json) ?? throw new InvalidDataException();
+        if (result.GetProperty("platform").GetString() != "etsy" || session.BackendUrl != Backend.AbsoluteUri || !IsShared(session.AccessToken) || session.Shop is null || session.Shop.RemoteId <= 0)
             throw new InvalidDataException("Connexion appareil invalide.");
-        return s;
+        return session;
     }
 
     public async Task<ShopifySession> RedeemShopifyAsync(string code, CancellationToken ct = default)
     {
         var result = await Request("api/connections/pair/redeem", new { platform = "shopify", code = code.Trim() }, null, ct);
-        var s = JsonSerializer.Deserialize<ShopifySession>(result.GetProperty("session"), Json) ?? throw new InvalidDataException();
-        if (result.GetProperty("platform").GetString() != "shopify" || s.BackendUrl != Backend.AbsoluteUri || !IsShared(s.AccessToken))
+        var session = JsonSerializer.Deserialize<ShopifySession>(result.GetProperty("session"), Json) ?? throw new InvalidDataException();
+        if (result.GetProperty("platform").GetString() != "shopify" || session.BackendUrl != Backend.AbsoluteUri || !IsShared(session.AccessToken))
             throw new InvalidDataException("Connexion appareil invalide.");
-        ShopifyAddress.Shop(s.ShopDomain);
-        return s;
+        ShopifyAddress.Shop(session.ShopDomain);
+        return session;
     }
 
     /// <summary>Révoque un jeton partagé à la déconnexion. Un appareil hors ligne

@@ -30,16 +30,16 @@ public static class ListingQualityAnalysis
 
     public static IntroductionAnalysis Introduction(string title,string description,IEnumerable<string>tags,string focus)
     {
-        var e=HtmlDescriptionService.ToPlainText(description);
-        var L=Math.Min(150,e.Length);
-        var sm=Regex.Matches(e,@"[.!?](?=\s|$)",RegexOptions.CultureInvariant,TimeSpan.FromMilliseconds(200));
-        if(sm.Count>=2)L=Math.Min(L,sm[1].Index+sm[1].Length);
-        var intro=e[..L];
+        var plainText=HtmlDescriptionService.ToPlainText(description);
+        var introLength=Math.Min(150,plainText.Length);
+        var sentenceEnds=Regex.Matches(plainText,@"[.!?](?=\s|$)",RegexOptions.CultureInvariant,TimeSpan.FromMilliseconds(200));
+        if(sentenceEnds.Count>=2)introLength=Math.Min(introLength,sentenceEnds[1].Index+sentenceEnds[1].Length);
+        var intro=plainText[..introLength];
         var eligible=MiroRix.Application.Listings.TagNormalizer.NormalizeMany(tags).Where(t=>PhraseIndex(title,t)>=0)
             .OrderByDescending(t=>t.Equals(focus,StringComparison.OrdinalIgnoreCase)).ThenBy(t=>PhraseIndex(title,t)).ToList();
-        bool[]used=new bool[L];var found=new List<string>();
-        foreach(var tag in eligible.OrderByDescending(t=>t.Length)){var phrase=MatchPhrase(e,tag);if(!phrase.Success||phrase.Index+phrase.Length>L)continue;if(used.Skip(phrase.Index).Take(phrase.Length).Any(x=>x))continue;found.Add(tag);Array.Fill(used,true,phrase.Index,phrase.Length);}
-        return new(intro,eligible,found,eligible.Except(found,StringComparer.OrdinalIgnoreCase).ToList(),!string.IsNullOrWhiteSpace(focus)&&Inside(e,focus,L));
+        bool[]used=new bool[introLength];var found=new List<string>();
+        foreach(var tag in eligible.OrderByDescending(t=>t.Length)){var phrase=MatchPhrase(plainText,tag);if(!phrase.Success||phrase.Index+phrase.Length>introLength)continue;if(used.Skip(phrase.Index).Take(phrase.Length).Any(x=>x))continue;found.Add(tag);Array.Fill(used,true,phrase.Index,phrase.Length);}
+        return new(intro,eligible,found,eligible.Except(found,StringComparer.OrdinalIgnoreCase).ToList(),!string.IsNullOrWhiteSpace(focus)&&Inside(plainText,focus,introLength));
     }
 
     public static bool HasBulletList(string description)
@@ -52,11 +52,11 @@ public static class ListingQualityAnalysis
 
     public static List<string> RawKeywordLists(string description,IEnumerable<string>tags)
     {
-        var e=HtmlDescriptionService.ToPlainText(description);
+        var plainText=HtmlDescriptionService.ToPlainText(description);
         var result=new List<string>();
-        foreach(Match m in Regex.Matches(e,@"(?:#[\p{L}\p{N}_-]+[^\S\r\n]*){3,}",RegexOptions.CultureInvariant,TimeSpan.FromMilliseconds(200)))result.Add(m.Value.Trim());
+        foreach(Match m in Regex.Matches(plainText,@"(?:#[\p{L}\p{N}_-]+[^\S\r\n]*){3,}",RegexOptions.CultureInvariant,TimeSpan.FromMilliseconds(200)))result.Add(m.Value.Trim());
         var normalized=MiroRix.Application.Listings.TagNormalizer.NormalizeMany(tags).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var lines=e.Split('\n',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries);
+        var lines=plainText.Split('\n',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries);
         foreach(var line in lines)
         {
             var parts=line.Split(new[]{',',';','|'},StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries).Select(p=>MiroRix.Application.Listings.TagNormalizer.Normalize(p.Trim().TrimEnd('.','!'))).ToList();
@@ -68,21 +68,21 @@ public static class ListingQualityAnalysis
             var stripped=Regex.Replace(line,@"^\s*(?:[•●▪◦\-*–]|\d+[.)])\s*","",RegexOptions.CultureInvariant,TimeSpan.FromMilliseconds(200));
             if(normalized.Contains(MiroRix.Application.Listings.TagNormalizer.Normalize(stripped))) buffer.Add(line); else {if(buffer.Count>=3)result.Add(string.Join(" / ",buffer));buffer.Clear();}
         }
-        if(e.Count(c=>c==',')>=3&&!Regex.IsMatch(e,@"[.!?\n]"))result.Add(e);
+        if(plainText.Count(c=>c==',')>=3&&!Regex.IsMatch(plainText,@"[.!?\n]"))result.Add(plainText);
         return result.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     public static (bool Ok,string Message) TitleTechnical(string title)
     {
-        var t=title.Trim();
-        int symbols=t.EnumerateRunes().Count(r=>!Rune.IsLetterOrDigit(r)&&!Rune.IsWhiteSpace(r)&&Rune.GetUnicodeCategory(r) is not UnicodeCategory.NonSpacingMark and not UnicodeCategory.SpacingCombiningMark&&!",.-–—|:;!?()[]{}'’\"/\\".Contains(r.ToString(),StringComparison.Ordinal));
-        bool blocks=t.Length==0||!char.IsLetterOrDigit(t[0]);
-        bool hidden=t.Any(c=>char.IsControl(c)||char.GetUnicodeCategory(c)==UnicodeCategory.Format);
+        var trimmed=title.Trim();
+        int symbols=trimmed.EnumerateRunes().Count(r=>!Rune.IsLetterOrDigit(r)&&!Rune.IsWhiteSpace(r)&&Rune.GetUnicodeCategory(r) is not UnicodeCategory.NonSpacingMark and not UnicodeCategory.SpacingCombiningMark&&!",.-–—|:;!?()[]{}'’\"/\\".Contains(r.ToString(),StringComparison.Ordinal));
+        bool badStart=trimmed.Length==0||!char.IsLetterOrDigit(trimmed[0]);
+        bool hidden=trimmed.Any(c=>char.IsControl(c)||char.GetUnicodeCategory(c)==UnicodeCategory.Format);
         var reasons=new List<string>();
-        if(blocks)reasons.Add("Commencez par une lettre ou un chiffre, puis indiquez le produit.");
+        if(badStart)reasons.Add("Commencez par une lettre ou un chiffre, puis indiquez le produit.");
         if(symbols>3)reasons.Add($"{symbols} symboles spéciaux détectés : gardez-en au maximum 3 selon le conseil de rédaction SEO Studio. Les virgules, tirets et barres | sont admis comme séparateurs.");
         if(hidden)reasons.Add("Retirez les retours à la ligne et caractères invisibles du titre.");
-        return(!blocks&&symbols<=3&&!hidden,reasons.Count==0?"Lettres, chiffres, espaces et ponctuation standard sont admis. Commencez par une lettre ou un chiffre. SEO Studio conseille au maximum 3 symboles spéciaux au total ; ce seuil est une règle interne de lisibilité, pas une limite Etsy universelle vérifiée.":string.Join(" ",reasons));
+        return(!badStart&&symbols<=3&&!hidden,reasons.Count==0?"Lettres, chiffres, espaces et ponctuation standard sont admis. Commencez par une lettre ou un chiffre. SEO Studio conseille au maximum 3 symboles spéciaux au total ; ce seuil est une règle interne de lisibilité, pas une limite Etsy universelle vérifiée.":string.Join(" ",reasons));
     }
 
     public static bool ExcessiveUppercase(string title)

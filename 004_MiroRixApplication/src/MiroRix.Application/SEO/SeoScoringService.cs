@@ -35,8 +35,8 @@ public static class SeoScoringService
         var normalizedTags=tags.Where(t=>!string.IsNullOrWhiteSpace(t)).Select(TagNormalizer.Normalize).Where(t=>t.Length>0).ToList();
         var uniqueNormalized=normalizedTags.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         Add("tags",$"13 tags distincts utilisés : {uniqueNormalized.Count}/13",uniqueNormalized.Count==13,26,uniqueNormalized.Count>13?"Etsy accepte au maximum 13 tags. Gardez les expressions les plus pertinentes.":"Complétez jusqu'à 13 tags pertinents et distincts. Réutiliser un mot dans plusieurs expressions n'est pas un doublon de tag.","warning",Math.Min(13,uniqueNormalized.Count)*2);
-        var badLists=normalizedTags.Where(t=>t.Length>30||!Regex.IsMatch(t,@"^[\p{L}\p{M}\p{N}](?:[\p{L}\p{M}\p{N} '’\-]*[\p{L}\p{M}\p{N}])?$",RegexOptions.CultureInvariant)).ToList();
-        Add("tags","Tags valides : longueur, caractères et absence de doublons",normalizedTags.Count>0&&normalizedTags.Count<=13&&badLists.Count==0&&normalizedTags.Count==uniqueNormalized.Count,9,"Utilisez au maximum 13 tags de 30 caractères chacun, sans doublons. Lettres, chiffres et espaces sont admis ; apostrophes et tirets à l'intérieur des mots.","error");
+        var invalidTags=normalizedTags.Where(t=>t.Length>TagNormalizer.MaxLength||!Regex.IsMatch(t,@"^[\p{L}\p{M}\p{N}](?:[\p{L}\p{M}\p{N} '’\-]*[\p{L}\p{M}\p{N}])?$",RegexOptions.CultureInvariant)).ToList();
+        Add("tags","Tags valides : longueur, caractères et absence de doublons",normalizedTags.Count>0&&normalizedTags.Count<=13&&invalidTags.Count==0&&normalizedTags.Count==uniqueNormalized.Count,9,"Utilisez au maximum 13 tags de 30 caractères chacun, sans doublons. Lettres, chiffres et espaces sont admis ; apostrophes et tirets à l'intérieur des mots.","error");
         if(uniqueNormalized.Count>0)
         {
             bool shortOnly=uniqueNormalized.All(t=>Words(t).Length<2);
@@ -68,7 +68,7 @@ public static class SeoScoringService
         var photoTotal=photos?.Count??imageCount;
         if(photoTotal is not null)
         {
-            Add("photos",$"Photos : {photoTotal}/20 (plein score dès 5)",photoTotal>=5,10,"5 à 7 vues utiles suffisent : plein score de quantité dès 5 photos. Etsy accepte jusqu’à 20 photos, sans obligation de remplir tous les emplacements.","warning",ListingMediaPolicy.PhotoPoints(photoTotal.Value,10));
+            Add("photos",$"Photos : {photoTotal}/20 (plein score dès 5)",photoTotal>=ListingMediaPolicy.PhotosForFullPoints,10,"5 à 7 vues utiles suffisent : plein score de quantité dès 5 photos. Etsy accepte jusqu’à 20 photos, sans obligation de remplir tous les emplacements.","warning",ListingMediaPolicy.PhotoPoints(photoTotal.Value,10));
         }
         else Pending("Nombre de photos (maximum 20)","Inventaire photo indisponible. À vérifier après connexion ; aucun point retiré.");
         qualityIndicators.Insert(0,new("Photos · objectif 5 à 7",photoTotal is null?"À vérifier après connexion":photoTotal+"/20"+(photos is null?" importées · inventaire à confirmer":" sur Etsy"),"5 à 7 vues utiles suffisent : plein score de quantité dès 5 photos. Etsy accepte jusqu’à 20 photos, sans obligation de remplir tous les emplacements."));

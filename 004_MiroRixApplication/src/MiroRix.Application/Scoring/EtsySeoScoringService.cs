@@ -109,7 +109,7 @@ public static class EtsySeoScoringService
 
     private static bool IsValidTag(string tag)
     {
-        if (tag.Length == 0 || tag.Length > 30) return false;
+        if (tag.Length == 0 || tag.Length > TagNormalizer.MaxLength) return false;
         // Unicode-aware — a generic /[^a-z0-9[\]]/ would wrongly reject
         // accented letters like é.
         return Regex.IsMatch(tag, @"^[\p{L}\p{M}\p{N}](?:[\p{L}\p{M}\p{N} '’\-]*[\p{L}\p{M}\p{N}])?$", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(200));

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace MiroRix.Application.Shopify;
 
 // Lectura del catálogo de colecciones para la vista de listado.
-// Adaptador en MiroRix.Infrastructure; sin contrato, se rechaza con OperacionNoDisponible.
+// Adaptador en MiroRix.Infrastructure; sin contrato, se rechaza con NotSupportedException.
 public interface IShopifyCollectionCatalog
 {
     // Devuelve una página de colecciones; el tamaño de página es fijo en la implementación.

@@ -18,7 +18,7 @@ public interface IShopifyContentGateway
     // Devuelve los errores comunicables de userErrors (vacíos si todo fue bien); la excepción queda para fallos de transporte.
     Task<IReadOnlyList<string>> UpdateAsync(ShopifySession session, string resource, string id, ShopifyContentDraft draft, CancellationToken ct);
 
-    // Recuperación de un borrador local corrupto o incompatible (F7.14).
+    // Recuperación de un borrador local corrupto o incompatible.
     // La implementa solo el adaptador de producción; los dobles de prueba conservan el borrador.
     void DiscardDraft(string resource, string id)
     {
@@ -29,7 +29,7 @@ public interface IShopifyContentGateway
 }
 
 // Borrador local sin confirmar. Solo se escribe el HTML real: el de resumen es ayuda de lectura y no se guarda.
-// Se conserva localmente ante cualquier fallo (red, mutación, expiración); jamás se envía solo por el retorno al escritorio (F7.14).
+// Se conserva localmente ante cualquier fallo (red, mutación, expiración); jamás se envía solo por el retorno al escritorio.
 // BaseUpdatedAt es la versión del recurso desde la que se editó, para detectar cambios ajenos antes de publicar.
 public record ShopifyContentDraft(
     string Id, string Resource, string Title, string? Handle, string BodyHtml,

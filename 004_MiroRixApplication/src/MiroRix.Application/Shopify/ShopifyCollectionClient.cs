@@ -1,7 +1,7 @@
 namespace MiroRix.Application.Shopify;
 
 /// <summary>
-/// Pagination result returned by <see cref="IShopifyCollectionClient.GetProductCollectionsAsync"/>.
+/// Pagination result returned by <see cref="IShopifyGateway.ProductCollectionsAsync"/>.
 /// </summary>
 public record ShopifyProductCollectionsPage(
     List<ShopifyCollection> Collections,

@@ -73,8 +73,8 @@ public static class ShopifyCollectionSeoScoringService
         var passed = checks.Count(c => c.Passed);
         var score = passed * 100 / checks.Count;
         var bucket = string.IsNullOrWhiteSpace(title) ? ShopifyScoreBucket.Unscored :
-            score >= 80 ? ShopifyScoreBucket.Good :
-            score >= 50 ? ShopifyScoreBucket.Medium : ShopifyScoreBucket.Low;
+            score >= ShopifyDashboardQueries.GoodScoreMinimum ? ShopifyScoreBucket.Good :
+            score >= ShopifyDashboardQueries.MediumScoreMinimum ? ShopifyScoreBucket.Medium : ShopifyScoreBucket.Low;
 
         return new ShopifyScoreResult(score, bucket, checks);
     }

@@ -213,7 +213,7 @@ public static class ShopifyCommercialAnalyticsService
         }
         var periodOrders = localizedOrders.Where(order =>
             order.LocalDate >= coveredFrom).Select(order => order.Order).ToArray();
-        var days7 = Enumerable.Range(0, 7).Select(day =>
+        var weekdays = Enumerable.Range(0, 7).Select(day =>
         {
             var selection = periodOrders.Where(order =>
                 ((int)TimeZoneInfo.ConvertTime(order.CreatedAt, zone).DayOfWeek) == day)
@@ -228,7 +228,7 @@ public static class ShopifyCommercialAnalyticsService
             return new ShopifyTimeBucket(hour, selection.Sum(order => order.CurrentTotal),
                 selection.Length);
         }).ToArray();
-        return new ShopifyAdvancedCommercialMetrics(months, days7, hours, coveredFrom,
+        return new ShopifyAdvancedCommercialMetrics(months, weekdays, hours, coveredFrom,
             theoreticalStart, retrievalDate, coveredFrom != theoreticalStart);
     }
 }

@@ -46,10 +46,9 @@ public static class ShopifyCommercialMetricsService
         if (covered == start && previousStart >= snapshot.CoveredFrom &&
             (!month || end.Day <= DateTime.DaysInMonth(previousStart.Year, previousStart.Month)))
         {
-            var businessNow = businessTime.DateTime;
             var local = month
                 ? new DateTime(previousStart.Year, previousStart.Month, end.Day).Add(businessTime.TimeOfDay)
-                : businessNow.AddDays(-days);
+                : businessTime.DateTime.AddDays(-days);
             var previousEnd = new DateTimeOffset(local, zone.GetUtcOffset(local));
             var previous = rows.Where(o => InRange(o, previousStart, previousEnd))
                 .Sum(o => o.CurrentTotal);

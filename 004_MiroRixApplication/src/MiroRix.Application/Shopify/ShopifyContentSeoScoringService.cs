@@ -70,8 +70,8 @@ public static class ShopifyContentSeoScoringService
 
         int score = checks.Count(c => c.Passed) * 100 / checks.Count;
         var bucket = string.IsNullOrWhiteSpace(title) ? ShopifyScoreBucket.Unscored
-            : score >= 80 ? ShopifyScoreBucket.Good
-            : score >= 50 ? ShopifyScoreBucket.Medium
+            : score >= ShopifyDashboardQueries.GoodScoreMinimum ? ShopifyScoreBucket.Good
+            : score >= ShopifyDashboardQueries.MediumScoreMinimum ? ShopifyScoreBucket.Medium
             : ShopifyScoreBucket.Low;
         return new ShopifyScoreResult(score, bucket, checks);
     }

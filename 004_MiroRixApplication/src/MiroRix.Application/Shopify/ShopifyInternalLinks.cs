@@ -26,9 +26,9 @@ public static class ShopifyInternalLinkAnalyzer
         var externalLinkCount = 0;
         var invalidLinkCount = 0;
 
-        foreach (var body in nodes)
+        foreach (var node in nodes)
         {
-            var document = parser.ParseDocument(body.DescriptionHtml ?? "");
+            var document = parser.ParseDocument(node.DescriptionHtml ?? "");
             foreach (var anchor in document.QuerySelectorAll("a[href]"))
             {
                 var rawHref = anchor.GetAttribute("href")?.Trim();
@@ -59,13 +59,13 @@ public static class ShopifyInternalLinkAnalyzer
                 }
                 if (!nodesByPath.TryGetValue(path, out var target))
                 {
-                    unresolved.Add(new InternalLinkUnresolvedPath(body.Id, body.Title, rawHref, path));
+                    unresolved.Add(new InternalLinkUnresolvedPath(node.Id, node.Title, rawHref, path));
                     continue;
                 }
 
                 edges.Add(new InternalLinkEdge(
-                    body.Id, body.Title, target.Id, target.Title, rawHref,
-                    NormalizeAnchor(anchor.TextContent), body.EntityType, target.EntityType));
+                    node.Id, node.Title, target.Id, target.Title, rawHref,
+                    NormalizeAnchor(anchor.TextContent), node.EntityType, target.EntityType));
             }
         }
 
@@ -178,9 +178,9 @@ public static class ShopifyInternalLinkAnalyzer
 
     private static string CanonicalPath(string entityType, string handle)
     {
-        var collection = entityType.Equals("Collection", StringComparison.OrdinalIgnoreCase) ||
+        var isCollection = entityType.Equals("Collection", StringComparison.OrdinalIgnoreCase) ||
             entityType.Equals("Collections", StringComparison.OrdinalIgnoreCase);
-        return "/" + (collection ? "collections" : "products") + "/" + Uri.EscapeDataString(handle.Trim());
+        return "/" + (isCollection ? "collections" : "products") + "/" + Uri.EscapeDataString(handle.Trim());
     }
 
     private static string NormalizePath(string path)

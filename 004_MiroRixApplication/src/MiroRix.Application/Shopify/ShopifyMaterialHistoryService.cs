@@ -17,7 +17,7 @@ public static class ShopifyMaterialHistoryService
         var purged = material.CreatedAt is null && (days is null || since.Value > start);
         var from = start > since.Value ? start : since.Value;
         var windowMovements = movements.Where(item => item.CreatedAt >= from).ToArray();
-        var current = purged ? null as decimal? : material.Stock - windowMovements.Sum(item => item.QuantityDelta);
+        var startingStock = purged ? null as decimal? : material.Stock - windowMovements.Sum(item => item.QuantityDelta);
         DateOnly BucketStart(ShopifyMaterialMovement item)
         {
             var local = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(item.CreatedAt, zone).Date);
@@ -27,7 +27,7 @@ public static class ShopifyMaterialHistoryService
         var buckets = windowMovements.GroupBy(BucketStart).OrderBy(group => group.Key).Select(group => new ShopifyMaterialHistoryBucket(group.Key,
             group.Where(item => item.QuantityDelta > 0).Sum(item => item.QuantityDelta), group.Where(item => item.QuantityDelta < 0).Sum(item => -item.QuantityDelta),
             material.Stock - windowMovements.Where(item => BucketStart(item) > group.Key).Sum(item => item.QuantityDelta), group.Count())).ToArray();
-        return new(true, purged, from, current, windowMovements.Where(item => item.QuantityDelta > 0).Sum(item => item.QuantityDelta),
+        return new(true, purged, from, startingStock, windowMovements.Where(item => item.QuantityDelta > 0).Sum(item => item.QuantityDelta),
             windowMovements.Where(item => item.QuantityDelta < 0).Sum(item => -item.QuantityDelta), material.Stock, buckets);
     }
 }

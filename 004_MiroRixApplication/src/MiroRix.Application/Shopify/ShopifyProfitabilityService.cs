@@ -65,25 +65,25 @@ public static class ShopifyProfitabilityCalculator
         var shippingIncome = costs.ShippingIncome.Value;
         var revenue = net + shippingIncome;
         var paymentBase = price + shippingIncome;
-        var fixedPayment = paymentBase * costs.PaymentFeePercent.Value / 100m + costs.PaymentFeeFixed.Value;
+        var paymentFees = paymentBase * costs.PaymentFeePercent.Value / 100m + costs.PaymentFeeFixed.Value;
         var labor = costs.LaborMinutes.Value * costs.HourlyLaborRate.Value / 60m;
-        var knownCostFloor = costs.MaterialCost.Value + labor + costs.CustomizationCost.Value + costs.PackagingCost.Value + fixedPayment
+        var knownCostFloor = costs.MaterialCost.Value + labor + costs.CustomizationCost.Value + costs.PackagingCost.Value + paymentFees
             + costs.ShippingCost.Value + costs.AttributedAdvertising.Value + costs.OtherVariableCosts.Value;
         var variableCosts = knownCostFloor;
         var margin = revenue - variableCosts;
-        var contributionMargin = revenue > 0m ? margin / revenue * 100m : (decimal?)null;
+        var markupRate = revenue > 0m ? margin / revenue * 100m : (decimal?)null;
         var breakEven = input.FixedCostsPerPeriod is { } fixedCosts && margin > 0m ? Math.Ceiling(fixedCosts / margin) : (decimal?)null;
         decimal? target = null;
         if (input.TargetMarginRate is { } targetRate && targetRate < 100m)
         {
             var taxFactor = input.PriceIncludesTax.Value && input.IsTaxable.Value ? 100m / (100m + rate) : 1m;
             var paymentRate = costs.PaymentFeePercent.Value / 100m;
-            var fixedExcludingPayment = knownCostFloor - fixedPayment + costs.PaymentFeeFixed.Value;
+            var fixedExcludingPayment = knownCostFloor - paymentFees + costs.PaymentFeeFixed.Value;
             var desiredRetention = shippingIncome * (paymentRate + targetRate / 100m - 1m);
             var denominator = taxFactor * (1m - targetRate / 100m) - paymentRate;
             if (denominator > 0m) target = Math.Max(0m, (fixedExcludingPayment + desiredRetention) / denominator);
         }
-        return new ShopifyProfitabilityResult(true, null, revenue, tax, variableCosts, margin, contributionMargin, breakEven, target, currency, costs.UpdatedAt);
+        return new ShopifyProfitabilityResult(true, null, revenue, tax, variableCosts, margin, markupRate, breakEven, target, currency, costs.UpdatedAt);
     }
 
     private static void ValidateRate(decimal? value, string name)

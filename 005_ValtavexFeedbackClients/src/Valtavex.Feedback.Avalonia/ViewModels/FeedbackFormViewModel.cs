@@ -115,13 +115,13 @@ public sealed partial class FeedbackFormViewModel : ObservableObject
     {
         try
         {
-            var d = await _services.Context.GetSafeDiagnosticsAsync(false);
-            ContextLine = $"{d.AppId}  ·  v{d.AppVersion}  ·  {d.ReleaseChannel}"
-                        + (string.IsNullOrWhiteSpace(d.Module) ? "" : $"  ·  {d.Module}");
-            DiagnosticsPreview = $"Application : {d.AppId} v{d.AppVersion} ({d.ReleaseChannel})\n"
-                               + $"Module : {d.Module ?? "—"}\n"
-                               + $"Système : {d.OperatingSystem} ({d.Architecture})\n"
-                               + $"Horodatage UTC : {d.TimestampUtc:u}";
+            var diagnostics = await _services.Context.GetSafeDiagnosticsAsync(false);
+            ContextLine = $"{diagnostics.AppId}  ·  v{diagnostics.AppVersion}  ·  {diagnostics.ReleaseChannel}"
+                        + (string.IsNullOrWhiteSpace(diagnostics.Module) ? "" : $"  ·  {diagnostics.Module}");
+            DiagnosticsPreview = $"Application : {diagnostics.AppId} v{diagnostics.AppVersion} ({diagnostics.ReleaseChannel})\n"
+                               + $"Module : {diagnostics.Module ?? "—"}\n"
+                               + $"Système : {diagnostics.OperatingSystem} ({diagnostics.Architecture})\n"
+                               + $"Horodatage UTC : {diagnostics.TimestampUtc:u}";
         }
         catch { ContextLine = "Contexte application indisponible"; }
     }
@@ -129,16 +129,16 @@ public sealed partial class FeedbackFormViewModel : ObservableObject
     private async Task AddAttachmentAsync()
     {
         if (PickAttachments is null) return;
-        foreach (var a in await PickAttachments())
+        foreach (var attachment in await PickAttachments())
         {
-            if (Attachments.Count >= 3) break;
-            Attachments.Add(a);
+            if (Attachments.Count >= FeedbackValidator.MaxAttachments) break;
+            Attachments.Add(attachment);
         }
     }
 
-    private void RemoveAttachment(FeedbackAttachment? a)
+    private void RemoveAttachment(FeedbackAttachment? attachment)
     {
-        if (a is not null) Attachments.Remove(a);
+        if (attachment is not null) Attachments.Remove(attachment);
     }
 
     private async Task SubmitAsync()

@@ -35,8 +35,7 @@ public partial class FeedbackWindow : Window
 
     private async Task<IReadOnlyList<FeedbackAttachment>> PickAttachmentsAsync()
     {
-        var provider = StorageProvider;
-        var files = await provider.OpenFilePickerAsync(new FilePickerOpenOptions
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Choisir un fichier à joindre",
             AllowMultiple = true,
@@ -74,8 +73,7 @@ public partial class FeedbackWindow : Window
 
     private async Task<bool> SaveTextFileAsync(string suggestedName, string content)
     {
-        var provider = StorageProvider;
-        var file = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "Exporter le brouillon",
             SuggestedFileName = suggestedName,

@@ -61,32 +61,32 @@ public sealed class FeedbackApiClient : IFeedbackSubmissionService
         };
     }
 
-    private static FeedbackSubmissionRequest ToRequest(FeedbackDraft d)
+    private static FeedbackSubmissionRequest ToRequest(FeedbackDraft draft)
     {
-        bool allowAttachments = d.Consent.HasFlag(ConsentFlags.IncludeAttachments);
-        bool allowDiag = d.Consent.HasFlag(ConsentFlags.IncludeDiagnostics);
+        bool allowAttachments = draft.Consent.HasFlag(ConsentFlags.IncludeAttachments);
+        bool allowDiag = draft.Consent.HasFlag(ConsentFlags.IncludeDiagnostics);
 
         return new FeedbackSubmissionRequest
         {
-            Kind = d.Kind,
-            AppId = d.AppId,
-            AppVersion = d.AppVersion,
-            ReleaseChannel = d.ReleaseChannel,
-            Module = d.Module,
-            Title = d.Title.Trim(),
-            Description = d.Description.Trim(),
-            Steps = Trim(d.Steps),
-            Expected = Trim(d.Expected),
-            Actual = Trim(d.Actual),
-            Impact = d.Impact,
-            Rating = d.Rating,
-            ContactEmail = d.Consent.HasFlag(ConsentFlags.AllowContact) ? Trim(d.ContactEmail) : null,
-            Consent = d.Consent,
-            Diagnostics = allowDiag ? d.Diagnostics : null,
+            Kind = draft.Kind,
+            AppId = draft.AppId,
+            AppVersion = draft.AppVersion,
+            ReleaseChannel = draft.ReleaseChannel,
+            Module = draft.Module,
+            Title = draft.Title.Trim(),
+            Description = draft.Description.Trim(),
+            Steps = Trim(draft.Steps),
+            Expected = Trim(draft.Expected),
+            Actual = Trim(draft.Actual),
+            Impact = draft.Impact,
+            Rating = draft.Rating,
+            ContactEmail = draft.Consent.HasFlag(ConsentFlags.AllowContact) ? Trim(draft.ContactEmail) : null,
+            Consent = draft.Consent,
+            Diagnostics = allowDiag ? draft.Diagnostics : null,
             Attachments = allowAttachments
-                ? d.Attachments.Select(a => new AttachmentWire(a.FileName, a.ContentType, Convert.ToBase64String(a.Content))).ToList()
+                ? draft.Attachments.Select(a => new AttachmentWire(a.FileName, a.ContentType, Convert.ToBase64String(a.Content))).ToList()
                 : new List<AttachmentWire>(),
-            ClientRequestId = d.ClientRequestId
+            ClientRequestId = draft.ClientRequestId
         };
     }
 

@@ -22,7 +22,7 @@ public sealed class SafeDiagnosticsProvider
         IEnumerable<string>? rawLogLines = null,
         string? appCulture = null)
     {
-        var diag = new SafeDiagnostics
+        return new SafeDiagnostics
         {
             AppId = appId,
             AppVersion = appVersion,
@@ -36,6 +36,5 @@ public sealed class SafeDiagnosticsProvider
                 ? LogRedactor.Redact(rawLogLines)
                 : Array.Empty<string>()
         };
-        return diag;
     }
 }

@@ -51,8 +51,8 @@ public sealed class LocalDraftStore : ILocalDraftStore
             try
             {
                 var json = await File.ReadAllTextAsync(file, ct);
-                var d = JsonSerializer.Deserialize<FeedbackDraft>(json, FeedbackJson.Options);
-                if (d is not null) list.Add(d);
+                var draft = JsonSerializer.Deserialize<FeedbackDraft>(json, FeedbackJson.Options);
+                if (draft is not null) list.Add(draft);
             }
             catch
             {
