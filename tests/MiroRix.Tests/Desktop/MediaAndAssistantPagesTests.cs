@@ -8,6 +8,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using MiroRix.Application.AI;
+using MiroRix.Application.Media;
 using MiroRix.Application.SEO;
 using MiroRix.Desktop.Services;
 using MiroRix.Desktop.ViewModels;
@@ -15,6 +16,7 @@ using MiroRix.Desktop.Views;
 using MiroRix.Domain.Entities;
 using MiroRix.Domain.Interfaces;
 using MiroRix.Infrastructure.AI;
+using MiroRix.Infrastructure.Media;
 using static MiroRix.Tests.Desktop.Ui;
 
 namespace MiroRix.Tests.Desktop;
@@ -83,6 +85,12 @@ public sealed class MediaAndAssistantPagesTests
         Assert.Equal((Path.Combine(directory, "export", "clip.mp4"), 320, 240, 1.5),
             (file.Result!.Path, file.Result.Width, file.Result.Height, Math.Round(file.Result.Duration, 1)));
         Assert.Equal("Exporté · à vérifier pour Etsy", file.Status);
+
+        // Sans dimension maximale, une taille impaire est ramenée au pair qu'exige le yuv420p.
+        var odd = await Ffmpeg(directory, "impair.mp4", "testsrc=size=321x241:rate=25:duration=1");
+        var exported = await new FfmpegMediaProcessor().ExportAsync(odd, videos.OutputDirectory,
+            new MediaExportOptions(true, "MP4", 80, 0, true, 0, null), CancellationToken.None);
+        Assert.Equal((320, 240), (exported.Width, exported.Height));
         window.Close();
         Directory.Delete(directory, true);
     }
