@@ -16,7 +16,6 @@ using MiroRix.Desktop.Views;
 using MiroRix.Domain.Entities;
 using MiroRix.Domain.Interfaces;
 using MiroRix.Infrastructure.AI;
-using MiroRix.Infrastructure.Media;
 using static MiroRix.Tests.Desktop.Ui;
 
 namespace MiroRix.Tests.Desktop;
@@ -69,7 +68,8 @@ public sealed class MediaAndAssistantPagesTests
     {
         var directory = Directory.CreateTempSubdirectory("mirorix-videos-").FullName;
         var clip = await Ffmpeg(directory, "clip.mp4", "testsrc=size=320x240:rate=25:duration=3", "-pix_fmt", "yuv420p");
-        var (window, main) = ProgramHost.Open(ProgramHost.Create(), "Vidéos");
+        var services = ProgramHost.Create();
+        var (window, main) = ProgramHost.Open(services, "Vidéos");
         var videos = Assert.IsType<VideosViewModel>(main.CurrentPage);
 
         await videos.AddFilesAsync([clip]);
@@ -88,7 +88,7 @@ public sealed class MediaAndAssistantPagesTests
 
         // Sans dimension maximale, une taille impaire est ramenée au pair qu'exige le yuv420p.
         var odd = await Ffmpeg(directory, "impair.mp4", "testsrc=size=321x241:rate=25:duration=1");
-        var exported = await new FfmpegMediaProcessor().ExportAsync(odd, videos.OutputDirectory,
+        var exported = await services.GetRequiredService<IMediaProcessor>().ExportAsync(odd, videos.OutputDirectory,
             new MediaExportOptions(true, "MP4", 80, 0, true, 0, null), CancellationToken.None);
         Assert.Equal((320, 240), (exported.Width, exported.Height));
         window.Close();
